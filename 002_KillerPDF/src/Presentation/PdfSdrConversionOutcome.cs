@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+using KillerPdf.Engine.Color;
+
+namespace KillerPDF.Presentation;
+
+/// <summary>
+/// Stale means the conversion finished but its result no longer applies.
+/// </summary>
+public enum PdfSdrConversionOutcome { Converted, Stale, Unavailable }

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using KillerPdfEngine.Models;
+
+namespace KillerPDF.Services;
+
+/// <summary>
+/// Draws a page's visible annotations over a grid thumbnail.
+/// </summary>
+internal static class ThumbnailOverlay
+{
+    /// <summary>
+    /// Returns the page bitmap itself when nothing is visible or the canvas size is zero or
+    /// negative, so a caller cannot assume a new bitmap; otherwise the result is frozen and usable
+    /// from any thread.
+    /// </summary>
+    internal static BitmapSource Compose(BitmapSource page, IReadOnlyList<PageAnnotation> items, Size canvas,
+        Func<PlacedAnnotation, BitmapSource?> picture)
+    {
+        var visible = items.Where(item => item.IsVisible).ToList();
+        // A zero canvas size would make the scale below divide by zero, so it is rejected here.
+        if (visible.Count == 0 || canvas.Width <= 0 || canvas.Height <= 0) return page;
+        int width = page.PixelWidth;
+        int height = page.PixelHeight;
+        var visual = new DrawingVisual();
+        using (DrawingContext context = visual.RenderOpen())
+        {
+            context.DrawImage(page, new Rect(0, 0, width, height));
+            // Maps the annotations from the canvas size onto the thumbnail's pixel size.
+            context.PushTransform(new ScaleTransform(width / canvas.Width, height / canvas.Height));
+            foreach (PageAnnotation item in visible) Draw(context, item, picture);
+            context.Pop();
+        }
+        // The target matches the page's pixel size at 96 DPI, so one device-independent unit is
+        // one pixel and the scale above lines up.
+        var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        bitmap.Freeze();
+        return bitmap;
+    }
+
+    /// <summary>
+    /// Annotation kinds not matched below draw nothing; the order of the cases matters where one
+    /// kind derives from another.
+    /// </summary>
+    private static void Draw(DrawingContext context, PageAnnotation item, Func<PlacedAnnotation, BitmapSource?> picture)
+    {
+        switch (item)
+        {
+            case HighlightAnnotation highlight:
+                context.DrawRectangle(new SolidColorBrush(highlight.GetColor()), null, highlight.DrawRect());
+                break;
+            // A single point makes no line, so ink needs at least two points; one-point ink is
+            // skipped.
+            case InkAnnotation { Points.Count: > 1 } ink:
+            {
+                var geometry = new StreamGeometry();
+                using (StreamGeometryContext path = geometry.Open())
+                {
+                    // Filled ink is closed so the fill brush covers the enclosed shape.
+                    path.BeginFigure(ink.Points[0], ink.HasFill, ink.HasFill);
+                    path.PolyLineTo(ink.Points.Skip(1).ToList(), true, true);
+                }
+                context.DrawGeometry(ink.HasFill ? new SolidColorBrush(ink.GetFillColor()) : null,
+                    new Pen(new SolidColorBrush(ink.GetColor()), Math.Max(1, ink.StrokeWidth))
+                    {
+                        StartLineCap = ink.SquareEnds ? PenLineCap.Square : PenLineCap.Round,
+                        EndLineCap = ink.SquareEnds ? PenLineCap.Square : PenLineCap.Round,
+                        LineJoin = ink.SquareEnds ? PenLineJoin.Miter : PenLineJoin.Round,
+                        MiterLimit = 8,
+                    }, geometry);
+                break;
+            }
+            // Measurements hidden on screen are also left off the thumbnail.
+            case MeasurementAnnotation { IsVisibleOnScreen: true, Points.Count: > 1 } measurement:
+            {
+                var pen = new Pen(new SolidColorBrush(measurement.GetColor()), Math.Max(1, measurement.StrokeWidth));
+                for (int index = 1; index < measurement.Points.Count; index++)
+                    context.DrawLine(pen, measurement.Points[index - 1], measurement.Points[index]);
+                // A closed measurement adds the segment from the last point back to the first.
+                if (measurement.Closed) context.DrawLine(pen, measurement.Points[^1], measurement.Points[0]);
+                break;
+            }
+            case TextAnnotation text:
+                DrawText(context, text);
+                break;
+            case PlacedAnnotation placed:
+            {
+                // The footprint is the source size times the scale, anchored at the annotation's
+                // position.
+                var bounds = new Rect(placed.Position, new Size(placed.SourceWidth * placed.Scale,
+                    placed.SourceHeight * placed.Scale));
+                BitmapSource? raster = picture(placed);
+                if (raster != null) context.DrawImage(raster, bounds);
+                else if (item is SignatureAnnotation { Strokes: { Count: > 0 } strokes } signature)
+                {
+                    // A signature without an image: draw its ink directly so it is not invisible.
+                    var pen = new Pen(Brushes.Black, Math.Max(1, signature.StrokeWidth * signature.Scale));
+                    foreach (List<Point> path in strokes)
+                        for (int index = 1; index < path.Count; index++)
+                            context.DrawLine(pen, Place(path[index - 1], signature), Place(path[index], signature));
+                }
+                break;
+            }
+        }
+    }
+
+    /// <summary>A point stored in an annotation's own frame, in page (canvas-pixel) coordinates.</summary>
+    private static Point Place(Point source, PlacedAnnotation placed)
+        => new(placed.Position.X + source.X * placed.Scale, placed.Position.Y + source.Y * placed.Scale);
+
+    /// <summary>
+    /// Rotation turns around the centre of the footprint, while the text frame uses the text's own
+    /// width and height centred on that point.
+    /// </summary>
+    private static void DrawText(DrawingContext context, TextAnnotation text)
+    {
+        Size footprint = text.FootprintSize;
+        var centre = new Point(text.Position.X + footprint.Width / 2, text.Position.Y + footprint.Height / 2);
+        context.PushTransform(new RotateTransform(TextTurn.Normalize(text.Rotation), centre.X, centre.Y));
+        var frame = new Rect(centre.X - text.Width / 2, centre.Y - text.Height / 2, text.Width, text.Height);
+        if (text.HasFill) context.DrawRectangle(new SolidColorBrush(text.GetFill()), null, frame);
+        if (!string.IsNullOrEmpty(text.Content))
+        {
+            var typeface = new Typeface(new FontFamily(text.FontName), text.Italic ? FontStyles.Italic : FontStyles.Normal,
+                text.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
+            var layout = new FormattedText(text.Content, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                typeface, Math.Max(1, text.FontSize), new SolidColorBrush(text.GetColor()), 1)
+            {
+                // Both limits are kept at one or more because a zero maximum size is not accepted.
+                MaxTextWidth = Math.Max(1, text.Width),
+                MaxTextHeight = Math.Max(1, text.Height),
+            };
+            context.DrawText(layout, frame.TopLeft);
+        }
+        // Pops the rotation pushed above, which keeps every push matched with one pop.
+        context.Pop();
+    }
+}
