@@ -148,6 +148,8 @@ internal static class DialogParts
         return hint;
     }
 
+    internal static DockPanel Footer(params Button[] confirm) => Footer(confirm, Array.Empty<UIElement>());
+
     internal static DockPanel Footer(Button[] confirm, params UIElement[] left)
     {
         var footer = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };

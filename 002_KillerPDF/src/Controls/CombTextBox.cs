@@ -39,7 +39,7 @@ internal sealed class CombTextBox : Grid
         // The cell width comes from the editor's original width. Example: 200 px across 10 cells
         // gives 20 px per cell. Width is then reset to cells × cell width, so cellCount ≤ 0 counts
         // as one cell of the full width.
-        _cellWidth = editor.Width / cellCount;
+        _cellWidth = editor.Width / Cells;
         Width = _cellWidth * Cells;
         Background = Brushes.Transparent;
         // The editor is set to fill the grid so that it still receives every click and key over

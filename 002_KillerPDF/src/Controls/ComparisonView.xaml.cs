@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using KillerPDF.Rendering;
 using KillerPDF.ViewModels;
 
 namespace KillerPDF.Controls

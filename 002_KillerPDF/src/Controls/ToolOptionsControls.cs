@@ -140,7 +140,7 @@ public static class ToolOptionsControls
 
     // A 28x24 icon toggle: the shared toggle family's edges, wash,
     // and checked-glow verbatim, around a centered visual glyph.
-    public static FrameworkElement IconToggle(
+    public static ToggleButton IconToggle(
         UIElement glyph, bool isChecked, string name, Action click,
         object? toolTip = null)
     {

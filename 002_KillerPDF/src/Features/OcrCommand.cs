@@ -9,5 +9,7 @@ internal enum OcrCommand
     RegionToClipboard,
     SearchablePdf,
     ScanToText,
-    ExtractAllText
+    ExtractAllText,
+    SearchablePdfA2B,
+    SearchablePdfA2U
 }

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using KillerPdf.Engine.Color;
 
 namespace KillerPDF.Presentation;
 

@@ -13,7 +13,7 @@ namespace KillerPDF.Services;
 /// </summary>
 internal static class CodeSignature
 {
-    internal static (bool signed, string subject, string thumbprint) GetSignerInfo()
+    internal static (bool Signed, string Subject, string Serial) GetSignerInfo()
     {
         try
         {
@@ -24,7 +24,7 @@ internal static class CodeSignature
         catch { return (false, "(unavailable)", "(none)"); }
     }
 
-    internal static (bool signed, string subject, string thumbprint) GetSignerInfo(string exePath)
+    internal static (bool Signed, string Subject, string Serial) GetSignerInfo(string exePath)
     {
         var (signed, subject, thumbprint, _) = Inspect(exePath);
         return (signed, subject, thumbprint);

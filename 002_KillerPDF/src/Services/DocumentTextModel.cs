@@ -195,7 +195,7 @@ internal sealed class DocumentTextModel
     }
 
     /// <summary>The nearest boundary strictly before the position.</summary>
-    internal TextPosition Previous(TextPosition position, ReadingUnit unit)
+    internal TextPosition Previous(TextPosition position, ReadingUnit unit = ReadingUnit.Character)
     {
         position = Normalize(position);
         if (position <= Start)

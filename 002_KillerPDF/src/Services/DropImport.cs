@@ -7,6 +7,13 @@ using System.IO.Compression;
 /// <summary>Remembers one dropped or shortcut path for the app's only post-drop use.</summary>
 internal readonly record struct DropImportFile(string Path, string Name, bool TemporarySnapshot);
 
+/// <summary>Caps on what one drop may expand to (entries, folder depth, one file's and all files' bytes).</summary>
+internal sealed record DropImportLimits(
+    int Entries = 10_000,
+    int Depth = 64,
+    long FileBytes = 1_073_741_824,
+    long TotalBytes = 2_147_483_648);
+
 /// <summary>Reports why a drop cannot provide a safe importable file set.</summary>
 internal enum DropImportFailure
 {

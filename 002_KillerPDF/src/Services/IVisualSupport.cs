@@ -7,7 +7,6 @@ using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Rendering;
 using KillerPdf.Engine.Security;
-using KillerPdf.Engine.Signatures;
 
 namespace KillerPDF.Services;
 
@@ -16,6 +15,7 @@ namespace KillerPDF.Services;
 /// </summary>
 internal enum PdfRenderBackend
 {
+    Unknown,
     Engine
 }
 
@@ -64,7 +64,7 @@ public enum ProofProfileResolutionKind
 /// </summary>
 internal interface IVisibleRegionLease : IDisposable
 {
-    (int, int) Dimensions(int pageIndex, int maximumWidth, int maximumHeight);
+    (int Width, int Height) Dimensions(int pageIndex, int maximumWidth, int maximumHeight);
     PdfRenderedFrame RenderFrameRegion(int pageIndex, int maximumWidth, int maximumHeight, VisibleRenderRegion region,
         CancellationToken cancellationToken, PdfDocumentProofSettings? proof = null);
     PdfRenderedPage RenderRegion(int pageIndex, int maximumWidth, int maximumHeight, int left, int top, int width, int height,

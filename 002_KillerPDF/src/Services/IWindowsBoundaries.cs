@@ -12,7 +12,6 @@ using System.Windows.Media;
 using KillerPDF.Features;
 using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
-using KillerPdf.Engine.Encoding;
 using KillerPdf.Engine.Security;
 using KillerPDF.Services.Signing;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Interop;
 using KillerPdf.Engine.ColorManagement;
-using KillerPdf.Engine.Text;
 using KillerPDF.Services;
 using WPoint = System.Windows.Point;
 

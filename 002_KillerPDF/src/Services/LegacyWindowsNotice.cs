@@ -10,7 +10,7 @@ internal static class LegacyWindowsNotice
     private static int _claimed;
 
     internal static bool ShouldShow(Version osVersion, LaunchSurface surface)
-        => surface == LaunchSurface.Plain && osVersion < MinimumWindows;
+        => surface == LaunchSurface.Window && osVersion < MinimumWindows;
 
     /// <summary>
     /// The exchange makes only the first qualifying call in the process return true, even when

@@ -1,4 +1,3 @@
-using KillerPDF.Engine.Interop;
 
 namespace KillerPDF.Services;
 
@@ -28,7 +27,7 @@ internal sealed class MergePageArrangement
     }
 
     /// <summary>Append a file's pages, an unknown count standing for all of them.</summary>
-    internal void AddFile(string path, int? pageCount) => InsertFile(path, pageCount, _pages.Count);
+    internal void AddFile(string path, int? pageCount = null) => InsertFile(path, pageCount, _pages.Count);
 
     /// <summary>Insert a file's rows before a row; returns the rows added, none if the file is already listed.</summary>
     internal int InsertFile(string path, int? pageCount, int before)

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 namespace KillerPDF.Services;
 
-internal enum OfficeTabKind { FourTabs, List, Next }
-
 // Shared inline vocabulary for the OpenXML converters. Runs keep their
 // character formatting.
 internal abstract record OfficeInline;

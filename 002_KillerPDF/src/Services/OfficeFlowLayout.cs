@@ -407,7 +407,7 @@ internal sealed class OfficeFlowLayout
                 case OfficeText text: AddText(text.Text, text.Style); break;
                 // The page and pages values given by the caller are printed as they are. Body text
                 // is laid out with 0 for both.
-                case OfficeField field: AddText(field.Kind == OfficeField.FieldKind.PageNumber ? page.ToString(CultureInfo.CurrentCulture) : pages.ToString(CultureInfo.CurrentCulture), field.Style); break;
+                case OfficeField field: AddText(field.Kind == OfficeFieldKind.Page ? page.ToString(CultureInfo.CurrentCulture) : pages.ToString(CultureInfo.CurrentCulture), field.Style); break;
                 case OfficeTab tab: atoms.Add(new Atom { Kind = AtomKind.Tab, Style = tab.Style, Absolute = tab.Absolute }); breakable = true; break;
                 case OfficeLineBreak br: atoms.Add(new Atom { Kind = br.Page ? AtomKind.PageBreak : AtomKind.Break, Style = br.Style }); breakable = true; break;
                 case OfficePicture picture:

@@ -1,4 +1,3 @@
-using KillerPDF.Engine;
 
 namespace KillerPDF.Services;
 

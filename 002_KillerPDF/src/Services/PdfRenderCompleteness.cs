@@ -4,14 +4,6 @@ using System.Linq;
 
 namespace KillerPDF.Services;
 
-internal enum PdfRenderDiagnosticKind
-{
-    Information,
-    Recovery,
-    Degraded,
-    OmittedContent
-}
-
 internal sealed record PdfRenderDiagnostic(PdfRenderDiagnosticKind Kind, string Message)
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using KillerPDF.Engine;
 
 namespace KillerPDF.Services;
 

@@ -144,7 +144,7 @@ public static class ReplacementLayers
             // A hit whose own movement is locked still brings its pair's partner along.
             if (!CanMove(item) && (FindPair(item, page) is { } pair))
             {
-                var partner = ReferenceEquals(item, pair.Text) ? pair.Cover : pair.Text;
+                PageAnnotation partner = ReferenceEquals(item, pair.Text) ? pair.Cover : pair.Text;
                 if (!members.Contains(partner)) members.Add(partner);
             }
         }

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using KillerPdf.Engine.Documents;
-using KillerPdf.Engine.Forms;
-using KillerPdf.Engine.Protection;
 
 namespace KillerPDF.Services;
 

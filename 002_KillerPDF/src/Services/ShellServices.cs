@@ -2,20 +2,13 @@ using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using KillerPDF.Controls;
 using KillerPDF.Features.About;
-using KillerPDF.Services.AccessibilityAi;
 using KillerPDF.Signing;
 using KillerPDF.Services.Signing;
 using KillerPDF.Shell;
-using LiteSettings = KillerPDF.Settings.SettingsStore;
-using KillerPDF.IntegrityMonitor;
 using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
-using KillerPdf.Engine.Encoding;
 using KillerPdf.Engine.Rendering;
 using KillerPdf.Engine.Security;
-using KillerPdf.Engine.Signatures;
-using KillerPdf.Engine.Structure;
-using KillerPdf.Engine.Text;
 
 namespace KillerPDF.Services;
 

@@ -133,7 +133,7 @@ internal sealed class SignatureStore
                     var painted = (vector.Fill is { } fillArgb && fillArgb >> 24 != 0) ||
                                   (vector.Stroke is { } strokeArgb && strokeArgb >> 24 != 0 && vector.StrokeWidth > 0);
                     foundPaintedSegment |= painted &&
-                        parsed.Any(segment => segment.Verb is VectorVerb.Line or VectorVerb.Curve);
+                        parsed.Any(segment => segment.Verb is VectorVerb.Line or VectorVerb.Cubic);
                 }
                 catch (FormatException)
                 {

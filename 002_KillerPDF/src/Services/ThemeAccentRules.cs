@@ -8,7 +8,7 @@ internal static class ThemeAccentRules
     /// </summary>
     private static readonly System.Collections.Generic.HashSet<string> AccentFamilies =
         new System.Collections.Generic.HashSet<string>(
-            new[] { "Dark", "Light", "Black", "98SE", "TrashPolka" },
+            new[] { "Dark", "Light", "Black", "SE98", "TrashPolka" },
             System.StringComparer.Ordinal);
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using KillerPdfEngine.Models;
 
 namespace KillerPDF.Services;
 

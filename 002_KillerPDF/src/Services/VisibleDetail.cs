@@ -1,5 +1,4 @@
 using System.Windows;
-using KillerPdf.Engine.Capability;
 using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Rendering;
 using KillerPDF.Presentation;

@@ -17,9 +17,9 @@ internal sealed record CertificateCatalogEntry(
     byte[]? RawData)
 {
     /// <summary>
-    /// Only entries whose source is Store are editable; every other source is read-only.
+    /// Only entries whose source is KillerPdf are editable; every other source is read-only.
     /// </summary>
-    public bool IsReadOnly => Source != CertificateCatalogSource.Store;
+    public bool IsReadOnly => Source != CertificateCatalogSource.KillerPdf;
 
     public string DisplayName => Subject;
 }
