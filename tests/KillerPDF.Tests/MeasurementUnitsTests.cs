@@ -33,6 +33,7 @@ public class MeasurementUnitsTests
         comma.NumberFormat.NumberDecimalSeparator = ",";
         comma.NumberFormat.NumberGroupSeparator = ".";
         Assert.True(MeasurementUnits.TryParseLength(" 4,5 ", comma, out var value) && value == 4.5);
+        Assert.True(MeasurementUnits.TryParseLength("4.5", comma, out value) && value == 4.5);
         Assert.False(MeasurementUnits.TryParseLength("-1", comma, out _));
         Assert.False(MeasurementUnits.TryParseLength("1e400", Invariant, out _));
     }

@@ -175,9 +175,10 @@ internal static class MeasurementUnits
             return false;
         var trimmed = text.Trim();
         // The local culture is tried first, so "4,5" in a comma-decimal culture is 4.5; invariant
-        // then catches "4.5" typed there.
-        if (double.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, culture, out value) ||
-            double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+        // then catches "4.5" typed there. Thousands separators come last, or "4.5" would read 45.
+        if (double.TryParse(trimmed, NumberStyles.Float, culture, out value) ||
+            double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
+            double.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, culture, out value))
             return double.IsFinite(value) && value > 0;
         return false;
     }
