@@ -1,6 +1,7 @@
 namespace KillerPDF.Services;
 
 using KillerPdf.Engine;
+using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Fonts;
 
 /// <summary>
