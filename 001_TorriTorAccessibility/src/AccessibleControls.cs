@@ -70,6 +70,11 @@ namespace TorriTor.Accessibility
         {
             ModalOverlayPanel panel;
 
+            public ModalOverlayPeer(ModalOverlayPanel owner) : base(owner)
+            {
+                panel = owner;
+            }
+
             protected override string GetClassNameCore()
             {
                 // Together with the Window control type, this makes the overlay announced as a

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
@@ -10,4 +11,10 @@ public class ImageAnnotation : PlacedAnnotation
     /// </summary>
     public string ImageData { get; set; } = "";
     public int Rotation { get; set; }   // 0/90/180/270
+    /// <summary>
+    /// True for a picture lifted out of the document's own content. Left out of the stored model
+    /// while false, so an overlay without such a picture keeps its version 1 shape.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool SourcePdfImage { get; set; }
 }

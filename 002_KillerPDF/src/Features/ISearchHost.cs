@@ -20,7 +20,7 @@ internal interface ISearchHost : IShellServices
     /// <summary>
     /// Restated from IShellServices so search callers see the page index next to GoToPage.
     /// </summary>
-    int CurrentPageIndex { get; }
+    new int CurrentPageIndex { get; }
     /// <summary>
     /// Takes a zero-based index, the same basis as CurrentPageIndex.
     /// </summary>

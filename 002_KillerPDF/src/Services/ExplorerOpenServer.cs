@@ -78,6 +78,18 @@ internal static partial class ExplorerOpenServer
         : IClassFactory
     {
         public int LockServer(int keepLoaded) => 0;
+
+        /// <summary>
+        /// Hands out one open command carrying this factory's callback; aggregation is refused.
+        /// </summary>
+        public unsafe int CreateInstance(nint outer, Guid* iid, nint* instance)
+        {
+            *instance = 0;
+            if (outer != 0) return unchecked((int)0x80040110); // CLASS_E_NOAGGREGATION
+            nint unknown = Wrappers.GetOrCreateComInterfaceForObject(new OpenCommand(onExecute), CreateComInterfaceFlags.None);
+            try { return Marshal.QueryInterface(unknown, in *iid, out *instance); }
+            finally { Marshal.Release(unknown); }
+        }
     }
 
     [GeneratedComClass]

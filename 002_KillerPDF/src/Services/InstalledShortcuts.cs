@@ -113,6 +113,10 @@ internal static partial class InstalledShortcuts
         finally { Marshal.FinalReleaseComObject(shortcut); }
     }
 
+    /// <summary>The Shell's link object (CLSID_ShellLink), used through IShellLink and IPersistFile.</summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink { }
+
     /// <summary>
     /// Members must stay in the interface's vtable order; unused methods are kept only as slots,
     /// and removing or reordering them would call the wrong native method.

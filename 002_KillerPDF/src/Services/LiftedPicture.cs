@@ -14,6 +14,7 @@ internal static class LiftedPicture
             Scale = 1,
             SourceWidth = bounds.Width,
             SourceHeight = bounds.Height,
-            Rotation = ((pageRotation % 360) + 360) % 360
+            Rotation = ((pageRotation % 360) + 360) % 360,
+            SourcePdfImage = true
         };
 }

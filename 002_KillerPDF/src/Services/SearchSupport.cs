@@ -117,6 +117,13 @@ internal sealed class RedactionPagesSkippedException : InvalidOperationException
 
     internal IReadOnlyList<int> ContentPages { get; } = Array.Empty<int>();
 
+    internal RedactionPagesSkippedException(IReadOnlyList<int> fieldPages, IReadOnlyList<int> contentPages)
+        : base("Some pages could not be searched for redaction.")
+    {
+        FieldPages = fieldPages;
+        ContentPages = contentPages;
+    }
+
     internal string Localized(string fieldPagesText, string contentPagesText)
     {
         return Describe(FieldPages, ContentPages, fieldPagesText, contentPagesText);

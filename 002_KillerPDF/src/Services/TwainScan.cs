@@ -27,6 +27,13 @@ internal sealed partial class ScannerStatusException : InvalidOperationException
     private readonly ScannerStatus _status;
     internal string Code { get; }
 
+    /// <summary>The code is the device's own return code, kept as the message.</summary>
+    internal ScannerStatusException(ScannerStatus status, string code) : base(code)
+    {
+        _status = status;
+        Code = code;
+    }
+
     internal string Key => _status switch
     {
         ScannerStatus.NotClosed => "Str_Scan_NotClosed",
