@@ -202,7 +202,7 @@ internal sealed class NativeWorkingDocument : IDisposable
         return document.ConvertToPdf(new DjvuPdfConversionOptions
         {
             JpegEncoder = (pixels, width, height, components, quality) =>
-                PdfImageJpeg.EncodePhoto(
+                NativeWicJpegEncoder.EncodePhoto(
                     pixels, width, height, components, quality, cancellationToken),
             JpegQuality = 100,
         }, notices, cancellationToken);
