@@ -24,7 +24,7 @@ public class AtomicFileOutputTests
                 stream.Write("new"u8);
                 cancelled.Cancel();
             }, cancelled.Token));
-            // WriteNew never replaces a file, even one it could.
+            // WriteNew refuses a destination that exists.
             Assert.Throws<IOException>(() => AtomicFileOutput.WriteNew(path, "new"u8.ToArray()));
 
             Assert.Equal("old", File.ReadAllText(path));
