@@ -117,6 +117,25 @@ public sealed partial class ProofPresetLibrary
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { throw new IOException("The previous proof preset library could not be restored."); }
     }
 
+    /// <summary>
+    /// Reads a catalog as <see cref="Update"/> writes it. A missing file is an empty catalog when
+    /// <paramref name="missingIsEmpty"/>, and otherwise throws its FileNotFoundException; a damaged
+    /// one throws FormatException, so the callers can turn to the backup.
+    /// </summary>
+    private static IReadOnlyList<PdfProofPreset> ReadCatalog(string path, bool missingIsEmpty)
+    {
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(File.ReadAllBytes(path), new JsonDocumentOptions { MaxDepth = 8 });
+            JsonElement root = document.RootElement;
+            // An unknown schema version is not damage to recover from, as in the profile library.
+            if (root.GetProperty("schemaVersion").GetInt32() != 1) throw new NotSupportedException("The proof preset library schema is unsupported.");
+            return root.GetProperty("presets").EnumerateArray().Select(item => PdfProofPreset.FromJson(item.GetRawText())).ToList().AsReadOnly();
+        }
+        catch (Exception error) when (missingIsEmpty && error is FileNotFoundException or DirectoryNotFoundException) { return []; }
+        catch (Exception error) when (error is JsonException or InvalidOperationException or KeyNotFoundException) { throw new FormatException("The proof preset library is damaged."); }
+    }
+
     public IReadOnlyList<PdfProofPreset> GetPresets()
     {
         // Reads take no lock. Because writes are atomic swaps, a reader sees either the old
