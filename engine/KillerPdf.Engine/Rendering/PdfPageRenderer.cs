@@ -71,7 +71,14 @@ public sealed class PdfPageRenderer
         Prepare(pageIndex, options);
         var plain = options with { TransparentBackground = false, Proof = null };
         int process = Array.IndexOf(PdfSeparationPreview.ProcessPlates, plateName);
-        byte[] Draw(byte[]? copy) => Render(pageIndex, plain, copy, cancellationToken);
+        var diagnostics = new List<string>();
+        byte[] Draw(byte[]? copy)
+        {
+            // A rewritten copy is rendered on its own, the document (when null) by this renderer.
+            var frame = (copy is null ? this : new PdfPageRenderer(PdfDocument.Open(copy), _fonts)).Render(pageIndex, plain, cancellationToken);
+            diagnostics.AddRange(frame.Diagnostics.Except(diagnostics));
+            return frame.Pixels.ToArray();
+        }
         var output = new byte[(long)options.Width * options.Height * 4];
         if (process >= 0)
         {
@@ -98,7 +105,7 @@ public sealed class PdfPageRenderer
             // The document has no such colourant: the plate carries no ink.
             Array.Fill(output, (byte)255);
         }
-        return new PdfRenderedFrame(options.Width, options.Height, output);
+        return new PdfRenderedFrame(options.Width, options.Height, output, diagnostics);
     }
 
     private static void Grey(byte[] output, int index, double ink)
@@ -106,12 +113,6 @@ public sealed class PdfPageRenderer
         byte value = (byte)Math.Round(255 * (1 - Math.Clamp(ink, 0, 1)));
         (output[index], output[index + 1], output[index + 2], output[index + 3]) = (value, value, value, 255);
     }
-
-    /// <summary>Renders a rewritten copy (or the document, when null) on white.</summary>
-    private byte[] Render(int pageIndex, PdfRenderOptions options, byte[]? copy, CancellationToken cancellationToken)
-        => copy is null
-            ? Render(pageIndex, options, cancellationToken).Pixels.ToArray()
-            : new PdfPageRenderer(PdfDocument.Open(copy), _fonts).Render(pageIndex, options, cancellationToken).Pixels.ToArray();
 
     /// <summary>Checks the request and returns what PDFium is to read: the document, or its copy
     /// with installed faces for the fonts it only names.</summary>
