@@ -76,7 +76,8 @@ public class PdfDocumentTests
         byte[] plain = Save(Pages(([0, 0, 300, 400], null, 0)));
         Assert.False(PdfSecurityIndicators.NamesEncryption(new MemoryStream(plain)));
         var document = PdfDocument.Open(plain);
-        Assert.False(document.IsEncrypted || document.IsDecrypted);
+        Assert.False(document.IsEncrypted);
+        Assert.True(document.IsDecrypted);
         Assert.True(document.CanReadPageContent);
         Assert.Null(document.CaptureEncryption());
     }

@@ -68,9 +68,10 @@ public sealed class PdfDocument
     /// <summary>Whether the file is encrypted, whether or not it has been unlocked.</summary>
     public bool IsEncrypted { get; }
 
-    /// <summary>Whether an encrypted file has been unlocked, on its own (an empty user password) or by
-    /// <see cref="Authenticate"/>.</summary>
-    public bool IsDecrypted => IsEncrypted && _sharp is not null;
+    /// <summary>Whether the content reads in the clear: the file is not encrypted, or it has been
+    /// unlocked on its own (an empty user password) or by <see cref="Authenticate"/>. The --pdfua
+    /// check reads a false value as "needs a password".</summary>
+    public bool IsDecrypted => _sharp is not null;
 
     public bool CanReadPageContent => _sharp is not null;
 
