@@ -113,6 +113,22 @@ public class DiagnosticsTests
     }
 
     [Fact]
+    public void NavigationAuditFindsBrokenAndUnsafeLinksAndRemovesEachKindAlone()
+    {
+        byte[] pdf = Pdf("<< /Type /Catalog /Pages 2 0 R /OpenAction [3 0 R /Fit] >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Annots [4 0 R 5 0 R] >>",
+            "<< /Type /Annot /Subtype /Link /Rect [0 0 10 10] /Dest (Missing) >>",
+            "<< /Type /Annot /Subtype /Link /Rect [20 0 30 10] /A << /S /URI /URI (javascript:alert(1)) >> >>");
+        var findings = PdfNavigationAudit.Audit(PdfDocument.Open(pdf));
+        Assert.Equal([new PdfNavigationFinding("Link", "UnresolvedNamedDestination", PdfNavigationRepairKind.ChooseDestination, 0, 4, "Missing"),
+            new PdfNavigationFinding("Link", "UnsafeUri", PdfNavigationRepairKind.RemoveDestination, 0, 5, "javascript:alert(1)")], findings);
+
+        var safe = PdfDocument.Open(PdfNavigationAudit.RemoveUnsafe(PdfDocument.Open(pdf)));
+        Assert.Equal(["UnresolvedNamedDestination"], PdfNavigationAudit.Audit(safe).Select(finding => finding.Code));
+        Assert.Empty(PdfNavigationAudit.Audit(PdfDocument.Open(PdfNavigationAudit.RemoveUnresolved(safe))));
+    }
+
+    [Fact]
     public void PdfUaCommandLineExitsByTheWorstFileAndWritesValidJson()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;

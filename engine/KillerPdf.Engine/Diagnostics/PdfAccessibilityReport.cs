@@ -1,6 +1,5 @@
 using KillerPdf.Engine.Documents;
 using static KillerPdf.Engine.Diagnostics.SharpRead;
-using SharpDictionary = PdfSharp.Pdf.PdfDictionary;
 
 namespace KillerPdf.Engine.Diagnostics;
 
