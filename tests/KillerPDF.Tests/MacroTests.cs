@@ -165,6 +165,11 @@ public class MacroTests
         using (var zip = new ZipArchive(new MemoryStream(export.Data.ToArray())))
         using (var body = new StreamReader(zip.GetEntry("word/document.xml")!.Open()))
             Assert.Contains(">P2</w:t>", body.ReadToEnd());
+        // Page pictures instead of text: one PNG a chosen page.
+        var pictures = PdfStructuredExportMacro.Execute(step with { Settings = new Dictionary<string, string>(step.Settings!) { ["mode"] = "PageImages", ["range"] = "1-2" } },
+            Labelled(2), new Dictionary<string, string>(), default).Export!;
+        using (var zip = new ZipArchive(new MemoryStream(pictures.Data.ToArray())))
+            Assert.Equal(["word/media/page1.png", "word/media/page2.png"], zip.Entries.Select(entry => entry.FullName).Where(name => name.EndsWith(".png")));
 
         var spread = Labelled(1, 400, 300);
         var halves = PdfSpreadDivision.Divide(spread, PdfSpreadDivisionDirection.LeftRight, 0.25);

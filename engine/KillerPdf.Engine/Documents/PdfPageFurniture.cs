@@ -177,14 +177,15 @@ internal static class PageStamp
     private static int Rotation(SharpPage page) => (page.Rotate % 360 + 360) % 360;
 }
 
-/// <summary>Reads each page through PDFium at 1 pixel a point; calls are serialised on the one library instance.</summary>
+/// <summary>Reads each page through PDFium, by default at 1 pixel a point; calls are serialised on
+/// the one library instance.</summary>
 internal static class PdfiumPages
 {
-    internal static List<T> Read<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read)
+    internal static List<T> Read<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read, double scale = 1)
     {
         lock (DocLib.Instance)
         {
-            using var document = DocLib.Instance.GetDocReader(source.ToArray(), new PageDimensions(1.0));
+            using var document = DocLib.Instance.GetDocReader(source.ToArray(), new PageDimensions(scale));
             var pages = new List<T>();
             for (int index = 0; index < document.GetPageCount(); index++)
             {
