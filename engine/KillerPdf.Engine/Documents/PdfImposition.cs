@@ -89,19 +89,19 @@ public static class PdfImpositionMacro
         switch (step.Operation)
         {
             case PdfMacroOperation.SaddleStitchBooklet:
-                sheets.Place(Booklet(pages, step.Read("signaturePages", 0), preset.CreepPerSheet), cells, token);
+                sheets.Place(Booklet(pages, step.Read("signaturePages", 0), preset.CreepPerSheet), token);
                 break;
             case PdfMacroOperation.StepAndRepeat:
                 int copies = step.Read("copyCount", 1);
                 if (copies < 1) throw new ArgumentOutOfRangeException(nameof(step), "The copy count must be at least 1.");
-                sheets.Place(Enumerable.Repeat(new Slot(SourcePage(step, pages)), copies), cells, token);
+                sheets.Place(Enumerable.Repeat(new Slot(SourcePage(step, pages)), copies), token);
                 break;
             case PdfMacroOperation.CutStack:
                 // Cell k of sheet s holds page k·S + s: cut the stack into piles and put them one
                 // on the other, and the pages run in order.
                 int stack = Math.Max(1, (pages + cells - 1) / cells);
                 sheets.Place(Enumerable.Range(0, stack * cells).Select(slot => slot % cells * stack + slot / cells)
-                    .Select(page => new Slot(page < pages ? page : null)), cells, token);
+                    .Select(page => new Slot(page < pages ? page : null)), token);
                 break;
             case PdfMacroOperation.Poster:
                 sheets.Poster(SourcePage(step, pages), step.Read("overlap", 0.0), token);
@@ -110,10 +110,10 @@ public static class PdfImpositionMacro
                 var sequence = JsonSerializer.Deserialize<int?[]>(step.Setting("pageSequence") ?? "[]") ?? [];
                 if (sequence.Length == 0 || sequence.Any(page => page < 0 || page >= pages))
                     throw new ArgumentOutOfRangeException(nameof(step), "The sequence names no page or a page the document lacks.");
-                sheets.Place(sequence.Select(page => new Slot(page)), cells, token);
+                sheets.Place(sequence.Select(page => new Slot(page)), token);
                 break;
             default:
-                sheets.Place(Enumerable.Range(0, pages).Select(page => new Slot(page)), cells, token);
+                sheets.Place(Enumerable.Range(0, pages).Select(page => new Slot(page)), token);
                 break;
         }
         return new(sheets.Save());
@@ -125,7 +125,7 @@ public static class PdfImpositionMacro
     /// carries pages n−1−2i and 2i on its front, 2i+1 and n−2−2i on its back, and moves them
     /// toward the spine by i × creep so the inner sheets do not stick out once folded.
     /// </summary>
-    internal static IEnumerable<Slot> Booklet(int pages, int signaturePages, double creep)
+    private static IEnumerable<Slot> Booklet(int pages, int signaturePages, double creep)
     {
         int padded = (pages + 3) / 4 * 4, size = signaturePages <= 0 ? padded : signaturePages;
         if (size % 4 != 0) throw new ArgumentOutOfRangeException(nameof(signaturePages), "A signature holds a multiple of 4 pages.");

@@ -104,7 +104,8 @@ public static class PdfPageFurnitureMacro
 }
 
 /// <summary>
-/// Appends one line of text to a page in the standard Helvetica font (no font file needed). The
+/// Appends one line of text to a page in the standard Helvetica font (no font file needed; what
+/// WinAnsi and Latin-1 do not share prints as "?"). The
 /// position is measured as the page is shown: from the lower-left corner of its crop box after its
 /// /Rotate, and the text runs upright on the screen whatever the rotation.
 /// </summary>
@@ -151,7 +152,7 @@ internal static class PageStamp
             fonts.Elements["/KPStamp"] = font.Reference;
         }
         var escaped = new StringBuilder();
-        foreach (char ch in text) escaped.Append(ch is '(' or ')' or '\\' ? "\\" + ch : ch is >= ' ' and <= 'ÿ' ? ch : '?');
+        foreach (char ch in text) escaped.Append(ch is '(' or ')' or '\\' ? "\\" + ch : ch is (>= ' ' and <= '~') or (>= '\u00A0' and <= 'ÿ') ? ch : '?');
         // The page's own content is closed in q … Q so that the state it leaves cannot move the text.
         page.Contents.PrependContent().CreateStream("q\n"u8.ToArray());
         page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(string.Create(CultureInfo.InvariantCulture,

@@ -13,7 +13,7 @@ public static class PdfResizeMacro
         ArgumentNullException.ThrowIfNull(step);
         var preset = new PdfImpositionPreset("Resize", 1, 1, step.Read("width", 595.276), step.Read("height", 841.89), 0, 0, false, false);
         using var sheets = new SheetComposer(source, preset);
-        sheets.Place(Enumerable.Range(0, sheets.PageCount).Select(page => new Slot(page)), 1, token);
+        sheets.Place(Enumerable.Range(0, sheets.PageCount).Select(page => new Slot(page)), token);
         return new(sheets.Save());
     }
 }

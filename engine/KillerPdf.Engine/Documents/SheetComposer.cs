@@ -40,9 +40,9 @@ internal sealed class SheetComposer : IDisposable
     internal int PageCount => _pages.Length;
 
     /// <summary>Fills the cells of new sheets with <paramref name="slots"/> in order, row by row from the top left.</summary>
-    internal void Place(IEnumerable<Slot> slots, int cells, CancellationToken token)
+    internal void Place(IEnumerable<Slot> slots, CancellationToken token)
     {
-        foreach (var sheet in slots.Chunk(cells))
+        foreach (var sheet in slots.Chunk(_preset.Columns * _preset.Rows))
         {
             token.ThrowIfCancellationRequested();
             var placed = new List<XRect>();
