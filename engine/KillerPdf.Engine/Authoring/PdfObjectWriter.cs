@@ -85,4 +85,14 @@ public sealed class PdfObjectWriter
         using (var zlib = new ZLibStream(buffer, level)) zlib.Write(data);
         return buffer.ToArray();
     }
+
+    /// <summary>The data of a FlateDecode stream; data that ends early gives what it held.</summary>
+    internal static byte[] Inflate(ReadOnlySpan<byte> data)
+    {
+        using var zlib = new ZLibStream(new MemoryStream(data.ToArray()), CompressionMode.Decompress);
+        var inflated = new MemoryStream();
+        try { zlib.CopyTo(inflated); }
+        catch (InvalidDataException) when (inflated.Length > 0) { }
+        return inflated.ToArray();
+    }
 }

@@ -87,6 +87,21 @@ internal static partial class CrossReferenceRepair
         return output.ToArray();
     }
 
+    /// <summary>Every object the scan finds, by number (the last definition of each), read as a
+    /// direct object without its stream data: what the file's own bytes say, whatever a parser
+    /// made of them.</summary>
+    internal static Dictionary<int, PdfObject> ScanObjects(byte[] source)
+    {
+        var objects = new Dictionary<int, PdfObject>();
+        foreach (Match match in ObjectHeader().Matches(Encoding.Latin1.GetString(source)))
+        {
+            int position = match.Index + match.Length;
+            if (int.TryParse(match.Groups[1].ValueSpan, out int number) && TryRead(source, ref position) is { } value)
+                objects[number] = value;
+        }
+        return objects;
+    }
+
     private static readonly PdfName Root = new("Root"u8);
 
     private static bool IsType(PdfDictionary dictionary, string type) => dictionary.Get("Type") is PdfName name && name.ValueAsLatin1() == type;

@@ -16,10 +16,22 @@ public sealed class PdfDocument
     private SharpDocument? _objects;
     private Dictionary<int, PdfSharp.Pdf.PdfObject>? _index;
     private PdfCrossReferences? _crossReferences;
+    private readonly PdfDictionary? _certificateEncryption;
 
     private PdfDocument(byte[] source)
     {
         Source = source;
+        // A file encrypted for recipients opens with a certificate from the user's store, or stays locked.
+        if (CertificateEncryption.Open(source) is { } opened)
+        {
+            _certificateEncryption = opened.Dictionary;
+            if (opened.Unlocked is null)
+            {
+                IsEncrypted = true;
+                return;
+            }
+            Source = opened.Unlocked;
+        }
         _sharp = Parse(null, flatten: true);
         IsEncrypted = _sharp is null || CrossReferences.TryGetTrailerValue(EncryptName, out _);
         if (_sharp is not null && IsEncrypted)
@@ -83,6 +95,12 @@ public sealed class PdfDocument
     {
         ArgumentNullException.ThrowIfNull(password);
         if (!IsEncrypted) return;
+        // No password opens a file encrypted for recipients: a certificate did when it was opened, or none can.
+        if (_certificateEncryption is not null)
+        {
+            if (_sharp is null) throw new UnauthorizedAccessException("No certificate in the current user's store opens this PDF.");
+            return;
+        }
         var parsed = Parse(password, flatten: true) ?? throw new UnauthorizedAccessException("The password does not open this PDF.");
         var role = RoleOf(password);
         using (_sync.EnterScope())
@@ -100,8 +118,8 @@ public sealed class PdfDocument
 
     /// <summary>What it takes to encrypt a rewritten copy the same way; null when not encrypted or still locked.</summary>
     public PdfEncryptionSnapshot? CaptureEncryption()
-        => EncryptionDictionary() is { } encryption
-            ? new PdfEncryptionSnapshot(encryption, CrossReferences.Trailer.Get("ID") as PdfArray, Password, PasswordAuthenticationRole)
+        => EncryptionDictionary() is { } encryption && (_certificateEncryption ?? encryption) is var original
+            ? new PdfEncryptionSnapshot(original, CrossReferences.Trailer.Get("ID") as PdfArray, Password, PasswordAuthenticationRole)
             : null;
 
     public PdfCrossReferences CrossReferences => _crossReferences ??= new PdfCrossReferences(Source);
@@ -119,6 +137,23 @@ public sealed class PdfDocument
     private PdfObject Lookup(int number, int? generation)
     {
         using var _ = _sync.EnterScope();
+        return Index().TryGetValue(number, out var found) && (generation is null || found.Reference!.GenerationNumber == generation)
+            ? SharpObjects.Convert(found)
+            : PdfNull.Instance;
+    }
+
+    /// <summary>The generation the file gives object <paramref name="objectNumber"/>; 0 for one it lacks.</summary>
+    internal int GenerationOf(int objectNumber)
+        => Index().TryGetValue(objectNumber, out var found) ? found.Reference!.GenerationNumber : 0;
+
+    /// <summary>The first number an incremental update may give a new object: past the trailer's
+    /// /Size and past every object the file holds.</summary>
+    internal int NextObjectNumber()
+        => Math.Max(CrossReferences.Trailer.Get("Size") is PdfInteger size ? (int)size.Value : 1, Index().Keys.DefaultIfEmpty(0).Max() + 1);
+
+    private Dictionary<int, PdfSharp.Pdf.PdfObject> Index()
+    {
+        using var _ = _sync.EnterScope();
         if (_index is null)
         {
             // Resolve reads from a parse of its own that no other part touches: PDFsharp rewrites
@@ -130,9 +165,7 @@ public sealed class PdfDocument
                 if (item.Reference is { } reference)
                     _index[reference.ObjectNumber] = item;
         }
-        return _index.TryGetValue(number, out var found) && (generation is null || found.Reference!.GenerationNumber == generation)
-            ? SharpObjects.Convert(found)
-            : PdfNull.Instance;
+        return _index;
     }
 
     /// <summary>The bytes the document was parsed from: the file as given, or with a rebuilt

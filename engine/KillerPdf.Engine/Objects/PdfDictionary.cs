@@ -35,4 +35,13 @@ public sealed class PdfDictionary : PdfObject, IReadOnlyDictionary<PdfName, PdfO
 
     /// <summary>The value under <paramref name="key"/> (a name without its slash), or null.</summary>
     internal PdfObject? Get(string key) => _entries.GetValueOrDefault(new PdfName(System.Text.Encoding.Latin1.GetBytes(key)));
+
+    /// <summary>A copy with <paramref name="key"/> set to <paramref name="value"/>, or left out when
+    /// <paramref name="value"/> is null; the model is immutable, so editors build changed copies.</summary>
+    internal PdfDictionary With(string key, PdfObject? value)
+    {
+        var name = new PdfName(System.Text.Encoding.Latin1.GetBytes(key));
+        var entries = _entries.Where(entry => !entry.Key.Equals(name));
+        return new PdfDictionary(value is null ? entries : entries.Append(new(name, value)));
+    }
 }

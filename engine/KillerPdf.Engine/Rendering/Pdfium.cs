@@ -1,0 +1,68 @@
+using Docnet.Core;
+using Docnet.Core.Exceptions;
+using Docnet.Core.Models;
+using KillerPdf.Engine.Documents;
+
+namespace KillerPdf.Engine.Rendering;
+
+/// <summary>
+/// The one PDFium in the process. Docnet's DocLib is a singleton over a library that is not
+/// thread-safe, so every use of it in the engine goes through <see cref="Gate"/>.
+/// </summary>
+internal static class Pdfium
+{
+    internal static readonly Lock Gate = new();
+
+    /// <summary>A copy of the document without its encryption, for rewriting with PDFsharp
+    /// whichever of its passwords opened it.</summary>
+    internal static byte[] Unlocked(PdfDocument document)
+    {
+        if (!document.IsEncrypted) return document.Source;
+        using var _ = Gate.EnterScope();
+        return DocLib.Instance.Unlock(document.Source, document.Password ?? string.Empty);
+    }
+
+    /// <summary>
+    /// Renders one page to exactly <paramref name="width"/> by <paramref name="height"/> straight
+    /// (not premultiplied) BGRA pixels, transparent where nothing is drawn. Null, with the reason
+    /// PDFium gave, when the document or the page does not load.
+    /// </summary>
+    internal static byte[]? Render(byte[] source, string? password, int pageIndex, int width, int height, RenderFlags flags, out string? failure)
+    {
+        byte[] pixels;
+        int renderedWidth, renderedHeight;
+        using (Gate.EnterScope())
+        {
+            try
+            {
+                // Docnet fits the page inside the two sides, smaller one first, and truncates the
+                // scaled size, so a side can come out a pixel short; it is stretched below.
+                using var reader = DocLib.Instance.GetDocReader(source, password, new PageDimensions(Math.Min(width, height), Math.Max(width, height)));
+                using var page = reader.GetPageReader(pageIndex);
+                (renderedWidth, renderedHeight) = (page.GetPageWidth(), page.GetPageHeight());
+                pixels = page.GetImage(flags);
+            }
+            catch (DocnetException error)
+            {
+                failure = error.Message;
+                return null;
+            }
+        }
+        failure = null;
+        return renderedWidth == width && renderedHeight == height ? pixels : Stretch(pixels, renderedWidth, renderedHeight, width, height);
+    }
+
+    /// <summary>Nearest-pixel resampling to the asked size.</summary>
+    private static byte[] Stretch(byte[] pixels, int fromWidth, int fromHeight, int width, int height)
+    {
+        var output = new byte[(long)width * height * 4];
+        if (fromWidth <= 0 || fromHeight <= 0) return output;
+        for (int y = 0; y < height; y++)
+        {
+            int sourceRow = (int)((long)y * fromHeight / height) * fromWidth;
+            for (int x = 0; x < width; x++)
+                Array.Copy(pixels, (sourceRow + (int)((long)x * fromWidth / width)) * 4L, output, ((long)y * width + x) * 4, 4);
+        }
+        return output;
+    }
+}
