@@ -153,6 +153,9 @@ public class EditingTests
             Assert.True(permissions.AllowLowQualityPrinting && permissions.AllowHighQualityPrinting && permissions.DeclaresLimits);
             Assert.False(permissions.AllowContentCopying || permissions.AllowDocumentModification);
             Assert.Equal(100, PdfPageInformation.Read(document)[0].Width);
+            // A sealed copy is encrypted for the same recipients.
+            byte[] sealedCopy = PdfProtection.Seal(PdfDocument.Open(PdfRewriter.WritePlain(document)), document.CaptureEncryption()!);
+            Assert.True(PdfDocument.Open(sealedCopy).IsDecrypted);
         }
         finally
         {
@@ -186,5 +189,35 @@ public class EditingTests
         byte[] pixels = page.GetImage();
         int middle = (150 * 300 + 150) * 4;
         Assert.InRange(pixels[middle + 2], 40, 140);
+    }
+
+    [Theory]
+    [InlineData("V5", "user")]
+    [InlineData("V4UsingAES", "owner")]
+    [InlineData("V2With128Bits", "owner")]
+    [InlineData("V2With128Bits", "user")]
+    public void SealedCopyOpensWithTheOriginalsPasswordsAndRights(string encryption, string password)
+    {
+        var made = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(Squares(100)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        made.SecurityHandler.SetEncryption(Enum.Parse<PdfSharp.Pdf.Security.PdfDefaultEncryption>(encryption));
+        made.SecuritySettings.UserPassword = "user";
+        made.SecuritySettings.OwnerPassword = "owner";
+        made.SecuritySettings.PermitExtractContent = false;
+        var saved = new MemoryStream();
+        made.Save(saved, false);
+        var original = PdfDocument.OpenWithCompatibilityRecovery(saved.ToArray(), password);
+
+        byte[] sealedCopy = PdfProtection.Seal(PdfDocument.Open(PdfRewriter.WritePlain(original)), original.CaptureEncryption()!);
+        var user = PdfDocument.OpenWithCompatibilityRecovery(sealedCopy, "user");
+        Assert.Equal(PdfPasswordAuthenticationRole.User, user.PasswordAuthenticationRole);
+        Assert.False(user.DeclaredPermissions!.AllowContentCopying);
+        Assert.Equal(100, PdfPageInformation.Read(user)[0].Width);
+        Assert.Equal(PdfPasswordAuthenticationRole.Owner, PdfDocument.OpenWithCompatibilityRecovery(sealedCopy, "owner").PasswordAuthenticationRole);
+        // The content decrypts: the page's black square shows at its lower-left corner.
+        using var reader = DocLib.Instance.GetDocReader(sealedCopy, "user", new PageDimensions(1.0));
+        using var page = reader.GetPageReader(0);
+        byte[] pixels = page.GetImage();
+        int corner = (97 * 100 + 2) * 4;
+        Assert.Equal((0, 255), (pixels[corner], pixels[corner + 3]));
     }
 }

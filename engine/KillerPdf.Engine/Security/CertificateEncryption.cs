@@ -63,15 +63,26 @@ internal static class CertificateEncryption
             || !CrossReferenceRepair.ScanObjects(source).TryGetValue(reference.ObjectNumber, out var found)
             || found is not PdfDictionary handler || handler.Get("Filter") is not PdfName { } filter || filter.ValueAsLatin1() != "Adobe.PubSec")
             return null;
-        // Revision 6 carries only the AES-256 key of /V 5; other public-key files stay locked here.
-        var cryptFilter = (handler.Get("CF") as PdfDictionary)?.Get((handler.Get("StmF") as PdfName)?.ValueAsLatin1() ?? "DefaultCryptFilter") as PdfDictionary;
-        var recipients = (cryptFilter?.Get("Recipients") ?? handler.Get("Recipients")) as PdfArray;
-        bool metadata = (cryptFilter?.Get("EncryptMetadata") ?? handler.Get("EncryptMetadata")) is not PdfBoolean { Value: false };
-        if (handler.Get("V") is not PdfInteger { Value: 5 } || recipients is null) return new Opened(handler, null, 0);
+        if (Key(handler) is not { } opened) return new Opened(handler, null, 0);
+        var standard = Standard(opened.Key, opened.Permissions, Metadata(handler));
+        int size = crossReferences.Trailer.Get("Size") is PdfInteger given ? (int)given.Value : reference.ObjectNumber + 1;
+        byte[] unlocked = PdfIncrementalUpdateBuilder.Append(source, crossReferences, [(reference.ObjectNumber, reference.Generation, standard)],
+            new PdfObjectWriter(Math.Max(size, reference.ObjectNumber + 1)));
+        return new Opened(handler, unlocked, opened.Permissions);
+    }
 
+    /// <summary>
+    /// The file key and the permissions of a public-key handler, from the first recipient envelope
+    /// a certificate with its private key in CurrentUser\My opens; null when none does. Only /V 5
+    /// (AES-256), as revision 6 of the standard handler carries no other key.
+    /// </summary>
+    internal static (byte[] Key, int Permissions)? Key(PdfDictionary handler)
+    {
+        var recipients = (CryptFilter(handler)?.Get("Recipients") ?? handler.Get("Recipients")) as PdfArray;
+        if (handler.Get("V") is not PdfInteger { Value: 5 } || recipients is null) return null;
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         try { store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly); }
-        catch (CryptographicException) { return new Opened(handler, null, 0); }
+        catch (CryptographicException) { return null; }
         var certificates = new X509Certificate2Collection(store.Certificates.Where(certificate => certificate.HasPrivateKey).ToArray());
         foreach (var recipient in recipients.OfType<PdfString>())
         {
@@ -92,16 +103,19 @@ internal static class CertificateEncryption
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             hash.AppendData(content.AsSpan(0, 20));
             foreach (var each in recipients.OfType<PdfString>()) hash.AppendData(each.Bytes.Span);
-            if (!metadata) hash.AppendData([0xFF, 0xFF, 0xFF, 0xFF]);
-            int permissions = BinaryPrimitives.ReadInt32BigEndian(content.AsSpan(20));
-            var standard = Standard(hash.GetHashAndReset(), permissions, metadata);
-            int size = crossReferences.Trailer.Get("Size") is PdfInteger given ? (int)given.Value : reference.ObjectNumber + 1;
-            byte[] unlocked = PdfIncrementalUpdateBuilder.Append(source, crossReferences, [(reference.ObjectNumber, reference.Generation, standard)],
-                new PdfObjectWriter(Math.Max(size, reference.ObjectNumber + 1)));
-            return new Opened(handler, unlocked, permissions);
+            if (!Metadata(handler)) hash.AppendData([0xFF, 0xFF, 0xFF, 0xFF]);
+            return (hash.GetHashAndReset(), BinaryPrimitives.ReadInt32BigEndian(content.AsSpan(20)));
         }
-        return new Opened(handler, null, 0);
+        return null;
     }
+
+    /// <summary>Whether metadata streams are encrypted too (/EncryptMetadata, on the crypt filter or the handler).</summary>
+    private static bool Metadata(PdfDictionary handler)
+        => (CryptFilter(handler)?.Get("EncryptMetadata") ?? handler.Get("EncryptMetadata")) is not PdfBoolean { Value: false };
+
+    /// <summary>The crypt filter streams use (/StmF), which holds the recipients under /SubFilter /adbe.pkcs7.s5.</summary>
+    internal static PdfDictionary? CryptFilter(PdfDictionary handler)
+        => (handler.Get("CF") as PdfDictionary)?.Get((handler.Get("StmF") as PdfName)?.ValueAsLatin1() ?? "DefaultCryptFilter") as PdfDictionary;
 
     /// <summary>
     /// A standard handler, revision 6 (ISO 32000-2 7.6.4.4), for <paramref name="key"/>: the empty
@@ -138,7 +152,7 @@ internal static class CertificateEncryption
     }
 
     /// <summary>The revision 6 password hash (ISO 32000-2 algorithm 2.B).</summary>
-    private static byte[] Hash(byte[] password, byte[] salt, byte[] user)
+    internal static byte[] Hash(byte[] password, byte[] salt, byte[] user)
     {
         byte[] k = SHA256.HashData([.. password, .. salt, .. user]);
         byte[] e = [];

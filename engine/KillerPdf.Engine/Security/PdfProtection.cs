@@ -57,7 +57,33 @@ public static class PdfProtection
         envelope.Encrypt(new CmsRecipientCollection(SubjectIdentifierType.IssuerAndSerialNumber, [.. options.Recipients]));
         byte[] recipient = envelope.Encode();
         byte[] key = SHA256.HashData([.. seed, .. recipient]);
-        return PdfRewriter.Rewrite(document, null, null, (CertificateEncryption.Dictionary(recipient), data => CertificateEncryption.Encrypt(key, data.Span)));
+        return PdfRewriter.Rewrite(document, null, null, (CertificateEncryption.Dictionary(recipient), (_, data) => CertificateEncryption.Encrypt(key, data.Span)));
+    }
+
+    /// <summary>
+    /// Encrypts <paramref name="plain"/> (a rewritten copy of the original) as the original was:
+    /// the same encryption dictionary, file identifier and file key, so the passwords or certificates
+    /// that opened the original open the copy, with the same rights. The key comes from the password
+    /// that unlocked the original, or for recipients from the certificate in the store.
+    /// </summary>
+    /// <exception cref="UnauthorizedAccessException">No certificate in the store opens the envelope any more.</exception>
+    public static byte[] Seal(PdfDocument plain, PdfEncryptionSnapshot encryption)
+    {
+        ArgumentNullException.ThrowIfNull(encryption);
+        var dictionary = encryption.Dictionary;
+        Func<int, ReadOnlyMemory<byte>, byte[]> encrypt;
+        if (dictionary.Get("Filter") is PdfName { } filter && filter.ValueAsLatin1() == "Adobe.PubSec")
+        {
+            byte[] key = CertificateEncryption.Key(dictionary)?.Key ?? throw new UnauthorizedAccessException("No certificate in the current user's store opens this PDF.");
+            encrypt = (_, data) => CertificateEncryption.Encrypt(key, data.Span);
+        }
+        else
+        {
+            // The file key of revisions 2 to 4 is made from the first identifier, which the copy keeps.
+            var identifier = encryption.Identifier is { Count: > 0 } given && given[0] is PdfString first ? first.Bytes.Span : default;
+            encrypt = StandardEncryption.Encryptor(dictionary, identifier, encryption.Password ?? string.Empty, encryption.Role == PdfPasswordAuthenticationRole.Owner);
+        }
+        return PdfRewriter.Rewrite(plain, null, null, (dictionary, encrypt), encryption.Identifier).Bytes;
     }
 
     /// <summary>Whether the certificate's key can wrap a seed: an RSA key, with key encipherment

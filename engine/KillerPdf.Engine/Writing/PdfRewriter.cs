@@ -62,10 +62,12 @@ public static class PdfRewriter
     /// <summary>
     /// The copy itself. <paramref name="pageOrder"/>, when given, makes a new flat page tree of
     /// those pages; <paramref name="transform"/> changes objects on the way; <paramref name="encryption"/>
-    /// adds an /Encrypt dictionary and encrypts every string and stream with the function given.
+    /// adds an /Encrypt dictionary and encrypts every string and stream with the function given
+    /// (which takes the object's number); <paramref name="identifier"/> replaces the file's /ID.
     /// </summary>
     internal static (byte[] Bytes, IReadOnlyList<PdfReferenceRepair> References) Rewrite(PdfDocument document, IReadOnlyList<int>? pageOrder,
-        Func<int, PdfObject, PdfObject>? transform, (PdfDictionary Dictionary, Func<ReadOnlyMemory<byte>, byte[]> Encrypt)? encryption)
+        Func<int, PdfObject, PdfObject>? transform, (PdfDictionary Dictionary, Func<int, ReadOnlyMemory<byte>, byte[]> Encrypt)? encryption,
+        PdfArray? identifier = null)
     {
         ArgumentNullException.ThrowIfNull(document);
         var trailer = document.CrossReferences.Trailer;
@@ -107,12 +109,12 @@ public static class PdfRewriter
             if (copied.Contains(number))
                 foreach (int missing in References(value).Distinct())
                     if (document.Resolve(missing) is PdfNull) repairs.Add(new PdfReferenceRepair(number, missing));
-        return (Write(objects, root, info, trailer.Get("ID"), encryption), repairs);
+        return (Write(objects, root, info, identifier ?? trailer.Get("ID"), encryption), repairs);
     }
 
     /// <summary>Writes objects numbered from 1 as a complete file with a cross-reference table.</summary>
     internal static byte[] Write(IReadOnlyList<PdfObject?> objects, PdfObject root, PdfObject? info, PdfObject? identifier,
-        (PdfDictionary Dictionary, Func<ReadOnlyMemory<byte>, byte[]> Encrypt)? encryption)
+        (PdfDictionary Dictionary, Func<int, ReadOnlyMemory<byte>, byte[]> Encrypt)? encryption)
     {
         using var output = new MemoryStream();
         output.Write("%PDF-1.7\n"u8);
@@ -126,7 +128,7 @@ public static class PdfRewriter
             CosSyntax.Ascii(output, "\nendobj\n");
         }
         foreach (var value in objects)
-            Put(encryption is { } encrypting ? Encrypt(value ?? PdfNull.Instance, encrypting.Encrypt) : value ?? PdfNull.Instance);
+            Put(encryption is { } encrypting ? Encrypt(value ?? PdfNull.Instance, data => encrypting.Encrypt(offsets.Count + 1, data)) : value ?? PdfNull.Instance);
         // The encryption dictionary itself is never encrypted.
         if (encryption is { } used) Put(used.Dictionary);
         long start = output.Position;
