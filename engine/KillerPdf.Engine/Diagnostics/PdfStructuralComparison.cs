@@ -59,14 +59,12 @@ public sealed record PdfStructuralComparison(bool HasChanges, IReadOnlyList<PdfS
     /// text; images by pixel size; Images is null when the page content cannot be read.</summary>
     private sealed record Pages(double Width, double Height, List<string> Words, List<string> Annotations, List<(int, int)>? Images)
     {
-        private static readonly Lock Pdfium = new();
-
         internal static List<Pages> Read(PdfDocument document)
         {
             var sharp = document.Sharp;
             var sizes = PdfPageInformation.Read(document);
             var text = new List<string>();
-            lock (Pdfium)
+            lock (Rendering.Pdfium.Gate)
             {
                 using var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(1.0));
                 for (int page = 0; page < reader.GetPageCount(); page++)

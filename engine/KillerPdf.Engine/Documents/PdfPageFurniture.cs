@@ -184,7 +184,7 @@ internal static class PdfiumPages
 {
     internal static List<T> Read<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read, double scale = 1)
     {
-        lock (DocLib.Instance)
+        lock (Rendering.Pdfium.Gate)
         {
             using var document = DocLib.Instance.GetDocReader(source.ToArray(), new PageDimensions(scale));
             var pages = new List<T>();
