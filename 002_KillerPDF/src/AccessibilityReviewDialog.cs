@@ -199,8 +199,7 @@ internal sealed class AccessibilityReviewDialog : Window
         content.Children.Add(_columns);
 
 
-        Content = DialogFrame.Frame(this, owner, Title, Close, content,
-            productKey: "Killer", iconFileName: "kp-icon.ico");
+        Content = DialogFrame.Frame(this, owner, Title, Close, content);
         _findings.SelectionChanged += async (_, _) => await SelectFinding();
         _input.TextChanged += (_, _) => UpdateButtons();
         Closing += (_, _) => { _closed = true; _preview?.Cancel(); };

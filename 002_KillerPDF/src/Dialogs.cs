@@ -74,7 +74,7 @@ internal sealed class DocumentCommandDialog : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         });
 
-        Content = DialogFrame.Frame(this, owner, Title, Close, body, brand: "Killer", glyphAsset: "kp-icon.ico");
+        Content = DialogFrame.Frame(this, owner, Title, Close, body);
         // Placeholders are not Controls, so focus goes to the first tile, or to Close when there
         // are none.
         Loaded += (_, _) =>
@@ -139,7 +139,7 @@ internal sealed class DocumentListDialog : Window
         }
         body.Children.Add(DialogParts.Well(_list));
 
-        Content = DialogFrame.Frame(this, owner, Title, Close, body, brand: "Killer", glyphAsset: "kp-icon.ico");
+        Content = DialogFrame.Frame(this, owner, Title, Close, body);
         Loaded += (_, _) => _list.Focus();
     }
 

@@ -73,8 +73,7 @@ internal sealed class DocumentValuesDialog : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         });
         Content = DialogFrame.Frame(
-            this, owner, Title, Close, body,
-            markAlpha: 1, icon: "Killer", appIcon: "kp-icon.ico");
+            this, owner, Title, Close, body, markAlpha: 1);
         Loaded += (_, _) => _fields.FirstOrDefault()?.Focus();
     }
 

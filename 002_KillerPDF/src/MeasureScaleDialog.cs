@@ -202,7 +202,7 @@ internal sealed class MeasureScaleDialog : Window
         var cancel = UiKit.Make(L("Str_Btn_Cancel"));
         cancel.IsCancel = true;
         cancel.Click += (_, _) => { DialogResult = false; Close(); };
-        var save = UiKit.Make(L("Str_Btn_Ok"), primary: true); save.IsDefault = true;
+        var save = UiKit.Make(L("Str_Btn_OK"), primary: true); save.IsDefault = true;
         save.Click += (_, _) => Commit();
 
         // Reset sits at its own end of the row, apart from Cancel and OK.

@@ -219,7 +219,7 @@ internal sealed class MergeFilesDialog : Window
         var dialog = new KillerPDF.Controls.FileDialog(KillerPDF.Controls.FileDialogMode.Open)
         {
             Filter = L("Str_Filter_Pdf") + "|*.pdf",
-            Title = L(""),
+            Title = L("Str_MergeFiles_AddFiles"),
             Multiselect = true,
         };
         if (dialog.ShowDialog(this) == true)

@@ -51,7 +51,7 @@ namespace KillerPDF
             Title = "KillerPDF - " + L("Str_Raster_Title");
             SizeToContent = SizeToContent.WidthAndHeight;
             UseLayoutRounding = true;
-            DialogFrame.Configure(this, owner, allowResize: false, forceMaximizeBox: true);
+            DialogFrame.Configure(this, owner, resizable: false, forceMaximizeBox: true);
 
             var body = new StackPanel();
             var hint = new TextBlock { Text = L("Str_Raster_Hint"), TextWrapping = TextWrapping.Wrap, FontFamily = UiKit.UiFont, FontSize = 12, Margin = new Thickness(0, 0, 0, 10) };

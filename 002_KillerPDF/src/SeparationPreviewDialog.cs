@@ -33,13 +33,13 @@ sealed class SeparationPreviewDialog : Window
 
         Title = "KillerPDF - " + L("Str_DocumentTools_Separations");
         Width = 820; Height = 620; MinWidth = 560; MinHeight = 460;
-        DialogFrame.Configure(this, owner, sizable: true);
+        DialogFrame.Configure(this, owner, resizable: true);
         Closed += (_, _) => _session.Dispose();
 
         var intro = new TextBlock { Text = L("Str_Sep_Hint"), TextWrapping = TextWrapping.Wrap, FontFamily = UiKit.UiFont, FontSize = 12, Margin = new Thickness(0, 0, 0, 10) };
         intro.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
         var report = DialogParts.LabeledAction("Str_Sep_Report", 0xE9F9, (_, _) => showReport());
-        var close = UiKit.Make(L(""), accent: true); close.IsCancel = true; close.Click += (_, _) => Close();
+        var close = UiKit.Make(L("Str_DocumentTools_Close"), accent: true); close.IsCancel = true; close.Click += (_, _) => Close();
         var actions = DialogParts.Footer([close], [report]);
         _status = new TextBlock { FontFamily = UiKit.UiFont, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         _status.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");

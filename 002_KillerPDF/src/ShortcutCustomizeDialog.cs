@@ -54,7 +54,7 @@ sealed class ShortcutCustomizeDialog : Window
         var cancel = UiKit.Make(L("Str_Tf_Cancel"));
         cancel.IsCancel = true;
         cancel.Click += delegate { Close(); };
-        var ok = UiKit.Make(L("UI_Ok"), primary: true);
+        var ok = UiKit.Make(L("Str_Btn_OK"), primary: true);
         ok.Click += delegate { Saved = true; Close(); };
         var footer = DialogParts.Footer([cancel, ok], [resetAll]);
         DockPanel.SetDock(footer, Dock.Bottom);

@@ -261,7 +261,7 @@ internal sealed class TableExportDialog : Window
 		UseNarrowLayout((Width - 64) / uiScale < NarrowBodyWidth);
 		body.SizeChanged += (_, e) => UseNarrowLayout(e.NewSize.Width < NarrowBodyWidth);
 		_side.SizeChanged += (_, e) => StackFooter(e.NewSize.Width);
-		Content = DialogFrame.Frame(this, owner, Title, Close, body, null, 1.0, glyph: "Killer", asset: "kp-icon.ico");
+		Content = DialogFrame.Frame(this, owner, Title, Close, body, null, 1.0);
 		// Content exists only now; height-to-content is applied once.
 		SourceInitialized += (_, _) =>
 		{

@@ -75,7 +75,7 @@ internal sealed class CommentsDialog : Window
         var cancel = UiKit.Make(L("Str_Btn_Cancel"));
         cancel.IsCancel = true;
         cancel.Click += (_, _) => Close();
-        var save = UiKit.Make(L(""), primary: true);
+        var save = UiKit.Make(L("Str_Btn_Save"), primary: true);
         save.Click += (_, _) => { Saved = true; Close(); };
         var footer = DialogParts.Footer([cancel, save]);
         DockPanel.SetDock(footer, Dock.Bottom);

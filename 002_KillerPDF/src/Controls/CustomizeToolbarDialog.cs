@@ -52,7 +52,7 @@ internal sealed class CustomizeToolbarDialog : Window
         var cancel = UiKit.Make(L("Str_Btn_Cancel"));
         cancel.IsCancel = true;
         cancel.Click += (_, _) => { DialogResult = false; Close(); };
-        var ok = UiKit.Make(L("Str_Btn_Ok"), primary: true);
+        var ok = UiKit.Make(L("Str_Btn_OK"), primary: true);
         ok.IsDefault = true;
         ok.Click += (_, _) => { Result = BuildLayout(); DialogResult = true; Close(); };
         var footer = DialogParts.Footer([cancel, ok], reset);

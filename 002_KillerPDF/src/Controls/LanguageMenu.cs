@@ -20,7 +20,7 @@ internal sealed class LanguageMenu
     /// Table order is display order. The first half of the rows fills the left column and the rest
     /// fill the right.
     /// </summary>
-    private static readonly (Locale Locale, string Name, string Code)[] Languages =
+    internal static readonly (Locale Locale, string Name, string Code)[] Languages =
     {
         (Locale.EnUS, "English",              "en-US"),
         (Locale.Bn,   "বাংলা",                "bn"),

@@ -47,7 +47,7 @@ internal sealed class TextFieldPresetsDialog : Window
         root.Children.Add(hint);
         var cancel = UiKit.Make(L("Str_Btn_Cancel")); cancel.IsCancel = true;
         cancel.Click += (_, _) => Close();
-        var save = UiKit.Make(L(""), accent: true); save.IsDefault = pending is not null;
+        var save = UiKit.Make(L("Str_Btn_Save"), accent: true); save.IsDefault = pending is not null;
         save.Click += (_, _) => Save();
         var footer = DialogParts.Footer(new Button[] { cancel, save });
         DockPanel.SetDock(footer, Dock.Bottom);
