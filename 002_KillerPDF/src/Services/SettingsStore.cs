@@ -4,8 +4,8 @@ namespace KillerPDF.Services;
 
 /// <summary>
 /// The program's settings: string values by key, kept in one JSON file. The file is read on the
-/// first lookup and written whole after every change, through a temporary file beside it so a
-/// reader never sees half of one.
+/// first lookup and written whole after every change (<see cref="AtomicFileOutput"/>, so a reader
+/// never sees half of one).
 /// </summary>
 internal sealed class SettingsStore(string path)
 {
@@ -27,10 +27,8 @@ internal sealed class SettingsStore(string path)
             // An unchanged value leaves the file alone.
             if (Values.TryGetValue(key, out string? old) && old == value) return;
             Values[key] = value;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            string temp = path + ".tmp";
-            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(Values));
-            File.Move(temp, path, overwrite: true);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            AtomicFileOutput.Write(path, JsonSerializer.SerializeToUtf8Bytes(Values));
         }
     }
 

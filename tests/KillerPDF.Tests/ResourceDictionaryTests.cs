@@ -1,0 +1,73 @@
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+
+namespace KillerPDF.Tests;
+
+/// <summary>
+/// The resource keys the program's code names must be in the dictionaries it loads: a missing
+/// string shows its raw key, and a missing style or value makes FindResource throw.
+/// </summary>
+public class ResourceDictionaryTests
+{
+    private static readonly XNamespace Xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
+    private static readonly string App = Path.Combine(RepoRoot(), "002_KillerPDF");
+
+    [Fact]
+    public void EveryStringKeyTheCodeNamesHasAnEnglishText()
+    {
+        var english = Keys(Path.Combine(App, "Strings", "en-US.xaml"));
+        var named = Sources().SelectMany(text => Regex.Matches(text, "\"(Str_[A-Za-z0-9_]*[A-Za-z0-9])\"").Select(m => m.Groups[1].Value)).ToHashSet();
+        // Keys composed from the Theme and Accent members (ThemePicker).
+        string shell = File.ReadAllText(Path.Combine(App, "src", "Services", "ShellServices.cs"));
+        string accents = File.ReadAllText(Path.Combine(App, "src", "Services", "Accent.cs"));
+        named.UnionWith(Members(shell, "Theme").Select(t => "Str_Theme_" + (t == "SE98" ? "98SE" : t)));
+        named.UnionWith(Members(accents, "Accent").Select(a => "Str_Color_" + a));
+
+        Assert.True(named.Count > 700);
+        Assert.Empty(named.Where(key => !english.Contains(key)).Order());
+    }
+
+    [Fact]
+    public void EveryThemeHasEveryResourceKeyTheCodeLooksUp()
+    {
+        var looked = Sources().SelectMany(text => Regex.Matches(text,
+                "(?:FindResource\\(|SetResourceReference\\([^,()]+,|Resources\\[)\\s*\"([A-Za-z]\\w*)\"\\s*[)\\]]")
+            .Select(m => m.Groups[1].Value))
+            .Where(key => !key.StartsWith("Str_", StringComparison.Ordinal)).ToHashSet();
+        string shell = File.ReadAllText(Path.Combine(App, "src", "Services", "ShellServices.cs"));
+
+        Assert.Contains("ThemeRadio", looked);
+        foreach (string theme in Members(shell, "Theme"))
+        {
+            var keys = Keys(Path.Combine(App, "Themes", theme + ".xaml"));
+            Assert.Empty(looked.Where(key => !keys.Contains(key)).Select(key => theme + ": " + key).Order());
+        }
+    }
+
+    /// <summary>The x:Key of every entry, following merged dictionaries by their Source.</summary>
+    private static HashSet<string> Keys(string file)
+    {
+        XElement root = XDocument.Load(file).Root!;
+        var keys = root.Elements().Select(e => (string?)e.Attribute(Xaml + "Key")).OfType<string>().ToHashSet();
+        foreach (XElement merged in root.Descendants().Where(e => e.Name.LocalName == "ResourceDictionary" && e.Attribute("Source") is not null))
+            keys.UnionWith(Keys(Path.Combine(Path.GetDirectoryName(file)!, (string)merged.Attribute("Source")!)));
+        return keys;
+    }
+
+    private static IEnumerable<string> Sources() =>
+        new[] { Path.Combine(App, "src"), Path.Combine(RepoRoot(), "001_TorriTorAccessibility", "src") }
+            .SelectMany(dir => Directory.EnumerateFiles(dir, "*.cs", SearchOption.AllDirectories))
+            .Select(File.ReadAllText);
+
+    private static IEnumerable<string> Members(string source, string enumName) =>
+        Regex.Match(source, "enum " + enumName + "\\s*\\{([^}]*)\\}").Groups[1].Value
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(member => Regex.Replace(member, "^(?:\\s*///.*\\n)*", "").Trim());
+
+    private static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "KillerPDF.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+}
