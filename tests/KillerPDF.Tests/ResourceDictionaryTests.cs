@@ -22,6 +22,10 @@ public class ResourceDictionaryTests
         string accents = File.ReadAllText(Path.Combine(App, "src", "Services", "Accent.cs"));
         named.UnionWith(Members(shell, "Theme").Select(t => "Str_Theme_" + (t == "SE98" ? "98SE" : t)));
         named.UnionWith(Members(accents, "Accent").Select(a => "Str_Color_" + a));
+        // Signature statuses, read out by LocalizedReports as Str_Rep_Status_<member>.
+        string statuses = File.ReadAllText(Path.Combine(RepoRoot(), "engine", "KillerPdf.Engine", "Signing", "PdfSignatureInspectionReport.cs"));
+        foreach (string status in new[] { "PdfSignatureValidationStatus", "PdfCertificateTrustStatus", "PdfRevocationStatus", "PdfSignatureTimestampStatus", "PdfCertificateTimeStatus" })
+            named.UnionWith(Members(statuses, status).Select(member => "Str_Rep_Status_" + member));
 
         Assert.True(named.Count > 700);
         Assert.Empty(named.Where(key => !english.Contains(key)).Order());
@@ -59,10 +63,10 @@ public class ResourceDictionaryTests
             .SelectMany(dir => Directory.EnumerateFiles(dir, "*.cs", SearchOption.AllDirectories))
             .Select(File.ReadAllText);
 
+    /// <summary>The member names of an enum declared in the source, its comments left out.</summary>
     private static IEnumerable<string> Members(string source, string enumName) =>
-        Regex.Match(source, "enum " + enumName + "\\s*\\{([^}]*)\\}").Groups[1].Value
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(member => Regex.Replace(member, "^(?:\\s*///.*\\n)*", "").Trim());
+        Regex.Replace(Regex.Match(source, "enum " + enumName + "\\s*\\{([^}]*)\\}").Groups[1].Value, "//.*", "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private static string RepoRoot()
     {
