@@ -17,15 +17,21 @@ public class ResourceDictionaryTests
     {
         var english = Keys(Path.Combine(App, "Strings", "en-US.xaml"));
         var named = Sources().SelectMany(text => Regex.Matches(text, "\"(Str_[A-Za-z0-9_]*[A-Za-z0-9])\"").Select(m => m.Groups[1].Value)).ToHashSet();
-        // Keys composed from the Theme and Accent members (ThemePicker).
-        string shell = File.ReadAllText(Path.Combine(App, "src", "Services", "ShellServices.cs"));
-        string accents = File.ReadAllText(Path.Combine(App, "src", "Services", "Accent.cs"));
-        named.UnionWith(Members(shell, "Theme").Select(t => "Str_Theme_" + (t == "SE98" ? "98SE" : t)));
-        named.UnionWith(Members(accents, "Accent").Select(a => "Str_Color_" + a));
-        // Signature statuses, read out by LocalizedReports as Str_Rep_Status_<member>.
-        string statuses = File.ReadAllText(Path.Combine(RepoRoot(), "engine", "KillerPdf.Engine", "Signing", "PdfSignatureInspectionReport.cs"));
-        foreach (string status in new[] { "PdfSignatureValidationStatus", "PdfCertificateTrustStatus", "PdfRevocationStatus", "PdfSignatureTimestampStatus", "PdfCertificateTimeStatus" })
-            named.UnionWith(Members(statuses, status).Select(member => "Str_Rep_Status_" + member));
+        // Keys composed from enum member names: (file, enum, prefix).
+        (string Source, string Enum, string Prefix)[] composed =
+        [
+            ("002_KillerPDF/src/Services/ShellServices.cs", "Theme", "Str_Theme_"),
+            ("002_KillerPDF/src/Services/Accent.cs", "Accent", "Str_Color_"),
+            ("engine/KillerPdf.Engine/Diagnostics/PdfDiagnosticSeverity.cs", "PdfDiagnosticSeverity", "Str_Rep_Severity_"),
+            ("engine/KillerPdf.Engine/Diagnostics/PdfDiagnosticSeverity.cs", "PdfDiagnosticCode", "Str_Rep_Pre_Structural_"),
+            ("engine/KillerPdf.Engine/Diagnostics/PdfAccessibilityReport.cs", "PdfAccessibilityFindingCode", "Str_Rep_A11y_"),
+            ("engine/KillerPdf.Engine/Diagnostics/PdfStructuralComparison.cs", "PdfStructuralChangeKind", "Str_Rep_Change_"),
+            .. new[] { "PdfSignatureValidationStatus", "PdfCertificateTrustStatus", "PdfRevocationStatus", "PdfSignatureTimestampStatus", "PdfCertificateTimeStatus" }
+                .Select(status => ("engine/KillerPdf.Engine/Signing/PdfSignatureInspectionReport.cs", status, "Str_Rep_Status_")),
+        ];
+        foreach (var (file, type, prefix) in composed)
+            named.UnionWith(Members(File.ReadAllText(Path.Combine(RepoRoot(), file)), type)
+                .Select(member => prefix + (member == "SE98" ? "98SE" : member)));
 
         Assert.True(named.Count > 700);
         Assert.Empty(named.Where(key => !english.Contains(key)).Order());

@@ -5,7 +5,9 @@ using KillerPDF.Features.About;
 using KillerPDF.Signing;
 using KillerPDF.Services.Signing;
 using KillerPDF.Shell;
+using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Rendering;
 using KillerPdf.Engine.Security;
 
 namespace KillerPDF.Services;
