@@ -93,8 +93,8 @@ internal static class TextReplacePlanner
             // Inside a merged region the output takes the folded text, so characters between
             // matches come out folded rather than in their original form.
             var foldedPrev = Array.FindIndex(sourceOrigin, value => value == sourceStart);
-            // FindIndex returns -1 when no folded character reaches sourceEnd, which only happens
-            // when the region runs to the end of the text.
+            // When the region runs to the end of the text, the origin's closing entry (the source
+            // length) is what reaches sourceEnd, so foldedEnd is the folded length.
             var foldedEnd = Array.FindIndex(sourceOrigin, value => value >= sourceEnd);
             for (var index = firstIndex; index < first; index++)
             {
