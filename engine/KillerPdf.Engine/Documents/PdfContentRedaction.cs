@@ -219,7 +219,7 @@ public static class PdfContentRedaction
     private static void Rasterise(PdfDocument document, SharpDocument sharp, PdfPage page, int pageIndex,
         PdfPageInformation info, List<PdfContentBounds> boxes, string paint)
     {
-        var (rgb, width, height) = Pdfium.Render(document, pageIndex, RasterScale);
+        var (rgb, width, height) = PdfiumText.Render(document, pageIndex, RasterScale);
         foreach (var box in boxes)
         {
             int x1 = Math.Clamp((int)Math.Floor((box.Left - info.Left) * RasterScale), 0, width);

@@ -25,16 +25,16 @@ public sealed class PdfPageContent
     {
         ArgumentNullException.ThrowIfNull(document);
         var (_, lost) = ContentStream.Decode(document.Sharp.Pages[pageIndex]);
-        return new PdfPageContent(WordsOf(Pdfium.ReadCharacters(document, pageIndex)), lost is null ? [] : [lost]);
+        return new PdfPageContent(WordsOf(PdfiumText.ReadCharacters(document, pageIndex)), lost is null ? [] : [lost]);
     }
 
     /// <summary>Characters split at white space; a character without a box (one PDFium made up
     /// between lines) ends a word too.</summary>
-    internal static List<PdfExtractedWord> WordsOf(IReadOnlyList<Pdfium.Glyph> glyphs)
+    internal static List<PdfExtractedWord> WordsOf(IReadOnlyList<PdfiumText.Glyph> glyphs)
     {
         var words = new List<PdfExtractedWord>();
-        var letters = new List<(Pdfium.Glyph Glyph, PdfExtractedLetter Letter)>();
-        foreach (var glyph in glyphs.Append(new Pdfium.Glyph(' ', new PdfContentBounds(0, 0, 0, 0), 0, 0)))
+        var letters = new List<(PdfiumText.Glyph Glyph, PdfExtractedLetter Letter)>();
+        foreach (var glyph in glyphs.Append(new PdfiumText.Glyph(' ', new PdfContentBounds(0, 0, 0, 0), 0, 0)))
         {
             // PDFium marks a hyphen at a line end with 2 and runs the word on into the next line;
             // the hyphen is what the page shows, and the line ends the word.

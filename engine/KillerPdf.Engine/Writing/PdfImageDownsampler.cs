@@ -130,7 +130,7 @@ internal static class PdfImageDownsampler
         objects.Add(new PdfStream(new PdfDictionary([]), Encoding.ASCII.GetBytes("q " + columns + " 0 0 " + rows + " 0 0 cm /Im Do Q")));
         byte[] file = PdfRewriter.Write(objects, new PdfIndirectReference(1, 0), null, null, null);
 
-        byte[]? pixels = Pdfium.Render(file, null, 0, columns, rows, 0, out _);
+        byte[]? pixels = Rendering.Pdfium.Render(file, null, 0, columns, rows, 0, out _);
         if (pixels is null) return null;
         bool gray = true;
         for (int i = 0; i < pixels.Length && gray; i += 4) gray = pixels[i] == pixels[i + 1] && pixels[i + 1] == pixels[i + 2];

@@ -6,13 +6,11 @@ namespace KillerPdf.Engine.Documents;
 /// <summary>
 /// PDFium through Docnet: the characters of a page with their boxes, and a page drawn to pixels.
 /// Docnet's DocLib is one per process and PDFium is not thread-safe, so every use goes through
-/// <see cref="Sync"/>. Results are turned back from PDFium's rotated view to the page as it is
+/// the engine's one lock, <see cref="Rendering.Pdfium.Gate"/>. Results are turned back from PDFium's rotated view to the page as it is
 /// stored, relative to the lower-left corner of its visible box.
 /// </summary>
-internal static class Pdfium
+internal static class PdfiumText
 {
-    internal static readonly Lock Sync = new();
-
     /// <summary>Docnet gives character boxes in whole device pixels; eight to the point keeps
     /// them within an eighth of a point.</summary>
     private const double CharacterScale = 8;
@@ -25,7 +23,7 @@ internal static class Pdfium
     {
         var page = PageOf(document, pageIndex);
         var glyphs = new List<Glyph>();
-        using (Sync.EnterScope())
+        using (Rendering.Pdfium.Gate.EnterScope())
         using (var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(CharacterScale)))
         using (var pageReader = reader.GetPageReader(pageIndex))
         {
@@ -49,7 +47,7 @@ internal static class Pdfium
         var page = PageOf(document, pageIndex);
         byte[] bgra;
         int viewWidth, viewHeight;
-        using (Sync.EnterScope())
+        using (Rendering.Pdfium.Gate.EnterScope())
         using (var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(scale)))
         using (var pageReader = reader.GetPageReader(pageIndex))
         {
