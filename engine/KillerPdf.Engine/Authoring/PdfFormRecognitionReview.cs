@@ -1,7 +1,5 @@
 using System.Text;
-using Docnet.Core;
 using Docnet.Core.Exceptions;
-using Docnet.Core.Models;
 using KillerPdf.Engine.Documents;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
@@ -71,7 +69,7 @@ public sealed class PdfFormRecognitionReview
     {
         ArgumentNullException.ThrowIfNull(document);
         var boxes = PdfPageBoxInformation.Read(document);
-        var letters = Letters(document, boxes);
+        var letters = Letters(document, boxes.Count);
         var names = PdfFormDataExporter.Export(document).Fields.Select(field => field.Name).ToHashSet(StringComparer.Ordinal);
         var proposals = new List<PdfFormFieldProposal>();
         for (int pageIndex = 0; pageIndex < boxes.Count; pageIndex++)
@@ -122,51 +120,24 @@ public sealed class PdfFormRecognitionReview
     /// <summary>A letter of a page in user space, with the font size it was drawn at.</summary>
     private sealed record Letter(char Value, double Left, double Bottom, double Right, double Top, double Size);
 
-    // PDFium is one library for the whole process; its calls are taken one at a time.
-    private static readonly Lock Pdfium = new();
-
-    /// <summary>Each page's printed letters; null for a page (or all pages) PDFium could not read.</summary>
-    private static List<Letter>?[] Letters(PdfDocument document, IReadOnlyList<PdfPageBoxInformation> boxes)
+    /// <summary>Each page's printed letters in user space; null for a page PDFium could not read.</summary>
+    private static List<Letter>?[] Letters(PdfDocument document, int pageCount)
     {
-        const double scale = 4;
-        var pages = new List<Letter>?[boxes.Count];
-        var rotations = PdfPageInformation.Read(document);
-        using var _ = Pdfium.EnterScope();
-        try
+        var pages = PdfPageInformation.Read(document);
+        var letters = new List<Letter>?[pageCount];
+        for (int i = 0; i < pageCount; i++)
         {
-            using var reader = document.Password is null
-                ? DocLib.Instance.GetDocReader(document.Source, new PageDimensions(scale))
-                : DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(scale));
-            for (int i = 0; i < Math.Min(boxes.Count, reader.GetPageCount()); i++)
+            try
             {
-                try
-                {
-                    using var page = reader.GetPageReader(i);
-                    var crop = boxes[i].CropBox;
-                    // PDFium gives device pixels from the turned page's top-left corner.
-                    (double X, double Y) User(double x, double y) => rotations[i].Rotation switch
-                    {
-                        90 => (crop.Left + y / scale, crop.Bottom + x / scale),
-                        180 => (crop.Right - x / scale, crop.Bottom + y / scale),
-                        270 => (crop.Right - y / scale, crop.Top - x / scale),
-                        _ => (crop.Left + x / scale, crop.Top - y / scale),
-                    };
-                    pages[i] = [.. page.GetCharacters().Where(c => !char.IsWhiteSpace(c.Char) && !char.IsControl(c.Char)).Select(c =>
-                    {
-                        var (a, b) = (User(c.Box.Left, c.Box.Top), User(c.Box.Right, c.Box.Bottom));
-                        return new Letter(c.Char, Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y),
-                            Math.Clamp(c.FontSize, 6, 36));
-                    })];
-                }
-                catch (DocnetException)
-                {
-                }
+                letters[i] = [.. Pdfium.ReadCharacters(document, i).Where(c => !char.IsWhiteSpace(c.Value) && !char.IsControl(c.Value))
+                    .Select(c => new Letter(c.Value, pages[i].Left + c.Box.Left, pages[i].Bottom + c.Box.Bottom,
+                        pages[i].Left + c.Box.Right, pages[i].Bottom + c.Box.Top, Math.Clamp(c.FontSize, 6, 36)))];
+            }
+            catch (DocnetException)
+            {
             }
         }
-        catch (DocnetException)
-        {
-        }
-        return pages;
+        return letters;
     }
 
     /// <summary>Runs of three or more underscores on one line: from just under them to a line's height above.</summary>
