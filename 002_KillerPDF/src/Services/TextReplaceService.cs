@@ -59,3 +59,18 @@ internal sealed class PageTextRuns
     public double PdfWidth, PdfHeight;
     public string NativeSourceText;
 }
+internal static class TextRunService
+{
+    /// <summary>
+    /// One glyph's box in PDF space: along the line its own Left..Right; across it its own
+    /// Bottom..Top when the producer gave them, else the line's. A vertical line advances down
+    /// the page, so there Left..Right run along y and the box takes the line's width.
+    /// </summary>
+    internal static PdfContentBounds CharacterBounds(RunChar character, RunLine line)
+    {
+        if (line.Vertical)
+            return new(line.Left, Math.Min(character.Left, character.Right), line.Right, Math.Max(character.Left, character.Right));
+        bool given = double.IsFinite(character.Bottom) && double.IsFinite(character.Top);
+        return new(character.Left, given ? character.Bottom : line.Bottom, character.Right, given ? character.Top : line.Top);
+    }
+}
