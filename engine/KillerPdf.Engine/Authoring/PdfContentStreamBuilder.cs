@@ -17,6 +17,7 @@ public sealed class PdfContentStreamBuilder
     private readonly StringBuilder _content = new();
     private readonly Dictionary<TrueTypeFont, FontUse> _fonts = [];
     private readonly Dictionary<PdfImage, string> _images = [];
+    private readonly Dictionary<(double Fill, double Stroke, bool Multiply), string> _states = [];
     private TrueTypeFont? _font;
 
     /// <summary>The operators written so far (ASCII).</summary>
@@ -34,6 +35,25 @@ public sealed class PdfContentStreamBuilder
 
     public PdfContentStreamBuilder SetLineWidth(double width) => Operator("w", width);
 
+    /// <summary>0 butt, 1 round, 2 projecting square.</summary>
+    public PdfContentStreamBuilder SetLineCap(int cap) => Operator("J", cap);
+
+    /// <summary>0 mitre, 1 round, 2 bevel.</summary>
+    public PdfContentStreamBuilder SetLineJoin(int join) => Operator("j", join);
+
+    /// <summary>
+    /// Opacity from 0 to 1 for what is filled and what is stroked from here on; with
+    /// <paramref name="multiply"/> the paint darkens what lies under it instead of covering it.
+    /// </summary>
+    public PdfContentStreamBuilder SetOpacity(double fill, double stroke, bool multiply = false)
+    {
+        if (!_states.TryGetValue((fill, stroke, multiply), out string? name)) _states[(fill, stroke, multiply)] = name = "GS" + (_states.Count + 1);
+        return Operator("/" + name + " gs");
+    }
+
+    /// <summary>Concatenates the matrix (a b c d e f) to the current transformation.</summary>
+    public PdfContentStreamBuilder Transform(double a, double b, double c, double d, double e, double f) => Operator("cm", a, b, c, d, e, f);
+
     public PdfContentStreamBuilder MoveTo(double x, double y) => Operator("m", x, y);
 
     public PdfContentStreamBuilder LineTo(double x, double y) => Operator("l", x, y);
@@ -43,6 +63,11 @@ public sealed class PdfContentStreamBuilder
     public PdfContentStreamBuilder Fill() => Operator("f");
 
     public PdfContentStreamBuilder Stroke() => Operator("S");
+
+    public PdfContentStreamBuilder ClosePath() => Operator("h");
+
+    /// <summary>Fills the path (nonzero winding) and then strokes it.</summary>
+    public PdfContentStreamBuilder FillStroke() => Operator("B");
 
     /// <summary>Intersects the clip with the current path and ends the path without painting.</summary>
     public PdfContentStreamBuilder Clip() => Operator("W n");
@@ -101,7 +126,10 @@ public sealed class PdfContentStreamBuilder
     {
         var fonts = _fonts.Select(pair => "/" + pair.Value.Name + " " + WriteFont(writer, pair.Key, pair.Value.Glyphs) + " 0 R");
         var images = _images.Select(pair => "/" + pair.Value + " " + pair.Key.Write(writer) + " 0 R");
-        return "<< /Font << " + string.Join(" ", fonts) + " >> /XObject << " + string.Join(" ", images) + " >> >>";
+        var states = _states.Select(pair => "/" + pair.Value + " << /ca " + Number(pair.Key.Fill) + " /CA " + Number(pair.Key.Stroke) +
+            (pair.Key.Multiply ? " /BM /Multiply" : "") + " >>");
+        return "<< /Font << " + string.Join(" ", fonts) + " >> /XObject << " + string.Join(" ", images) +
+            " >> /ExtGState << " + string.Join(" ", states) + " >> >>";
     }
 
     private PdfContentStreamBuilder Operator(string name, params double[] operands)

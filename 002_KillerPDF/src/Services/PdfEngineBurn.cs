@@ -1,0 +1,231 @@
+using System.Windows;
+using System.Windows.Media;
+using KillerPdf.Engine.Authoring;
+using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Editing;
+
+namespace KillerPDF.Services;
+
+internal static partial class PdfEngineBurn
+{
+    /// <summary>
+    /// Burns the stamps and then the annotations into the file at <paramref name="path"/>, in
+    /// place; the marks lie over the stamps, as the preview stacks them. Marks are drawn as
+    /// ThumbnailOverlay draws them on screen, from the canvas size <paramref name="renderDims"/>
+    /// gives for their page (the page's shown size in points when it gives none) onto the page as
+    /// shown, turned further by <paramref name="rotations"/>. <paramref name="marks"/> makes each
+    /// mark an annotation of its own (FreeText for text, Stamp for the rest) with the same drawing
+    /// as its appearance, so a renderer shows the markup as its own layer. Without
+    /// <paramref name="baseColors"/> highlighter marks darken the page's colours under them
+    /// (multiply), as a pen does on ink, instead of laying their own colour over them.
+    /// <paramref name="onlyPage"/> limits the burn to one page. The document-level passes then do
+    /// not run: redaction, and the flattening of form fields and layers that
+    /// <paramref name="keepForms"/> and <paramref name="keepLayers"/> hold back.
+    /// </summary>
+    internal static void Burn(string path,
+        IReadOnlyDictionary<int, List<PageAnnotation>> annotations,
+        IReadOnlyDictionary<int, (int W, int H)> renderDims,
+        StampSpec? stamps, int? onlyPage,
+        IReadOnlyDictionary<int, int>? rotations = null,
+        bool marks = false, bool baseColors = true,
+        CancellationToken cancellationToken = default,
+        bool redact = true, bool keepForms = false, bool keepLayers = false)
+    {
+        byte[] source = File.ReadAllBytes(path), bytes = source;
+        if (stamps is not null)
+            bytes = Stamp(bytes, stamps, onlyPage, rotations, cancellationToken);
+        var document = PdfDocument.Open(bytes);
+        var pages = PdfPageInformation.Read(document);
+        var fonts = new OfficeFonts();
+        var units = new List<PdfEditablePageOverlayUnit>();
+        var native = new List<(int Page, string Subtype, PdfContentStreamBuilder Drawing, (double, double, double, double) Area, int Turn, string? Contents)>();
+        foreach (var (index, items) in annotations.OrderBy(pair => pair.Key))
+        {
+            var visible = items.Where(item => item.IsVisible).ToList();
+            if (onlyPage is { } only && only != index || visible.Count == 0)
+                continue;
+            cancellationToken.ThrowIfCancellationRequested();
+            var (turn, width, height) = Shown(pages[index], index, rotations);
+            var (canvasWidth, canvasHeight) = renderDims.TryGetValue(index, out var dims) && dims.W > 0 && dims.H > 0 ? dims : (width, height);
+            // Canvas pixels, y downward from the top-left corner, onto shown points, y upward.
+            double sx = width / canvasWidth, sy = height / canvasHeight;
+            PdfContentStreamBuilder Canvas() => new PdfContentStreamBuilder().Transform(sx, 0, 0, -sy, 0, height);
+            var content = Canvas();
+            foreach (var item in visible)
+            {
+                if (!marks)
+                {
+                    Draw(content, fonts, item, baseColors);
+                    continue;
+                }
+                Rect area = Area(item);
+                if (area.IsEmpty)
+                    continue;
+                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", Draw(Canvas(), fonts, item, baseColors),
+                    (area.Left * sx, height - area.Bottom * sy, area.Right * sx, height - area.Top * sy), turn,
+                    (item as TextAnnotation)?.Content));
+            }
+            if (!marks)
+                units.Add(new(index, pages[index].Width, pages[index].Height, content, [], "Markup", turn));
+        }
+        if (units.Count > 0)
+            bytes = PdfEditablePageOverlayEditor.AppendMany(document, [.. units]);
+        if (native.Count > 0)
+        {
+            var editor = new PdfIncrementalAnnotationEditor(PdfDocument.Open(bytes));
+            foreach (var (page, subtype, drawing, (left, bottom, right, top), turn, contents) in native)
+                editor.AddAnnotation(page, subtype, drawing, left, bottom, right, top, turn, contents);
+            bytes = editor.Build();
+        }
+        if (!ReferenceEquals(bytes, source))
+            AtomicFileOutput.Write(path, bytes, cancellationToken);
+    }
+
+    /// <summary>Draws one mark in canvas space; kinds ThumbnailOverlay does not draw are left out here too.</summary>
+    private static PdfContentStreamBuilder Draw(PdfContentStreamBuilder content, OfficeFonts fonts, PageAnnotation item, bool baseColors)
+    {
+        content.SaveState();
+        switch (item)
+        {
+            case HighlightAnnotation highlight:
+                Rect box = highlight.DrawRect();
+                content.SetOpacity(highlight.ColorA / 255.0, 1, !baseColors && PdfBurn.IsHighlighterMark(highlight))
+                    .SetFillRgb(highlight.ColorR / 255.0, highlight.ColorG / 255.0, highlight.ColorB / 255.0)
+                    .Rectangle(box.X, box.Y, box.Width, box.Height).Fill();
+                break;
+            case InkAnnotation { Points.Count: > 1 } ink:
+                content.SetOpacity(ink.FillA / 255.0, ink.ColorA / 255.0).SetLineWidth(Math.Max(1, ink.StrokeWidth))
+                    .SetLineCap(ink.SquareEnds ? 2 : 1).SetLineJoin(ink.SquareEnds ? 0 : 1)
+                    .SetStrokeRgb(ink.ColorR / 255.0, ink.ColorG / 255.0, ink.ColorB / 255.0)
+                    .SetFillRgb(ink.FillR / 255.0, ink.FillG / 255.0, ink.FillB / 255.0);
+                Path(content, ink.Points);
+                if (ink.HasFill) content.ClosePath().FillStroke();
+                else content.Stroke();
+                break;
+            case MeasurementAnnotation { IsVisibleOnScreen: true, Points.Count: > 1 } measurement:
+                content.SetOpacity(1, measurement.ColorA / 255.0).SetLineWidth(Math.Max(1, measurement.StrokeWidth))
+                    .SetStrokeRgb(measurement.ColorR / 255.0, measurement.ColorG / 255.0, measurement.ColorB / 255.0);
+                Path(content, measurement.Points);
+                if (measurement.Closed) content.ClosePath();
+                content.Stroke();
+                break;
+            case TextAnnotation text:
+                DrawText(content, fonts, text);
+                break;
+            case PlacedAnnotation placed:
+                var bounds = new Rect(placed.Position, new Size(placed.SourceWidth * placed.Scale, placed.SourceHeight * placed.Scale));
+                string? data = placed is ImageAnnotation image ? image.ImageData : ((SignatureAnnotation)placed).ImageData;
+                if (!string.IsNullOrEmpty(data) && OfficeImages.Decode(Convert.FromBase64String(data)) is { } picture)
+                {
+                    // The picture keeps its pixels unturned; the turn is the image's, about the
+                    // centre of its footprint.
+                    int turn = TextTurn.Normalize((placed as ImageAnnotation)?.Rotation ?? 0);
+                    Size upright = TextTurn.Footprint(turn, bounds.Width, bounds.Height);
+                    var matrix = Matrix.Identity;
+                    matrix.Translate(-upright.Width / 2, -upright.Height / 2);
+                    matrix.Rotate(turn);
+                    matrix.Translate(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
+                    content.Transform(matrix.M11, matrix.M12, matrix.M21, matrix.M22, matrix.OffsetX, matrix.OffsetY)
+                        .DrawImage(picture, 0, upright.Height, upright.Width, -upright.Height);
+                }
+                else if (placed is SignatureAnnotation { Strokes.Count: > 0 } signature)
+                {
+                    // A signature without an image: its ink, as on screen.
+                    content.SetLineWidth(Math.Max(1, signature.StrokeWidth * signature.Scale)).SetLineCap(1).SetLineJoin(1).SetStrokeRgb(0, 0, 0);
+                    foreach (var stroke in signature.Strokes.Where(stroke => stroke.Count > 1))
+                        Path(content, stroke.Select(point => new Point(placed.Position.X + point.X * placed.Scale, placed.Position.Y + point.Y * placed.Scale)).ToList());
+                    content.Stroke();
+                }
+                break;
+        }
+        return content.RestoreState();
+    }
+
+    /// <summary>
+    /// The text box as ThumbnailOverlay sets it: turned about the centre of its footprint, filled
+    /// when asked, the text wrapped to the box width from its top-left corner and cut off after
+    /// the last line that fits its height (the first line always shows).
+    /// </summary>
+    private static void DrawText(PdfContentStreamBuilder content, OfficeFonts fonts, TextAnnotation text)
+    {
+        Size footprint = text.FootprintSize;
+        var centre = new Point(text.Position.X + footprint.Width / 2, text.Position.Y + footprint.Height / 2);
+        var turn = new RotateTransform(TextTurn.Normalize(text.Rotation), centre.X, centre.Y).Value;
+        var frame = new Rect(centre.X - text.Width / 2, centre.Y - text.Height / 2, text.Width, text.Height);
+        content.Transform(turn.M11, turn.M12, turn.M21, turn.M22, turn.OffsetX, turn.OffsetY);
+        if (text.HasFill)
+            content.SetOpacity(text.FillA / 255.0, 1).SetFillRgb(text.FillR / 255.0, text.FillG / 255.0, text.FillB / 255.0)
+                .Rectangle(frame.X, frame.Y, frame.Width, frame.Height).Fill();
+        if (string.IsNullOrEmpty(text.Content))
+            return;
+        var style = new OfficeRunStyle(text.FontName, Math.Max(1, text.FontSize), text.Bold, text.Italic);
+        var metrics = fonts.Metrics(fonts.Primary(style));
+        // From here y runs upward from the frame's top-left corner, so the glyphs stand upright.
+        content.SetOpacity(text.ColorA / 255.0, 1).SetFillRgb(text.ColorR / 255.0, text.ColorG / 255.0, text.ColorB / 255.0)
+            .Transform(1, 0, 0, -1, frame.X, frame.Y);
+        double line = metrics.LineHeight * style.Size, top = 0;
+        foreach (string row in Wrap(fonts, style, text.Content, Math.Max(1, text.Width)))
+        {
+            if (top > 0 && top + line > Math.Max(1, text.Height))
+                break;
+            ShowLine(content, fonts, style, row, 0, -top - metrics.Ascent * style.Size);
+            top += line;
+        }
+    }
+
+    /// <summary>Lines broken at line ends, then after the last space that fits the width; a word wider than the line breaks where it overflows.</summary>
+    private static IEnumerable<string> Wrap(OfficeFonts fonts, OfficeRunStyle style, string text, double width)
+    {
+        foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
+        {
+            string rest = paragraph;
+            while (fonts.Measure(rest, style) > width)
+            {
+                int fit = 1;
+                while (fit < rest.Length && fonts.Measure(rest[..(fit + 1)], style) <= width)
+                    fit++;
+                int space = rest.LastIndexOf(' ', fit);
+                int cut = space > 0 ? space + 1 : fit;
+                yield return rest[..cut].TrimEnd();
+                rest = rest[cut..];
+            }
+            yield return rest;
+        }
+    }
+
+    private static void Path(PdfContentStreamBuilder content, IReadOnlyList<Point> points)
+    {
+        content.MoveTo(points[0].X, points[0].Y);
+        foreach (var point in points.Skip(1))
+            content.LineTo(point.X, point.Y);
+    }
+
+    /// <summary>The canvas area a mark covers, its pen width included; empty for a mark that draws nothing.</summary>
+    private static Rect Area(PageAnnotation item)
+    {
+        static Rect Around(IEnumerable<Point> points, double pen)
+        {
+            var area = Rect.Empty;
+            foreach (var point in points)
+                area.Union(point);
+            area.Inflate(pen, pen);
+            return area;
+        }
+        return item switch
+        {
+            HighlightAnnotation highlight => highlight.DrawRect(),
+            InkAnnotation { Points.Count: > 1 } ink => Around(ink.Points, Math.Max(1, ink.StrokeWidth)),
+            MeasurementAnnotation { IsVisibleOnScreen: true, Points.Count: > 1 } measurement => Around(measurement.Points, Math.Max(1, measurement.StrokeWidth)),
+            TextAnnotation text => new Rect(text.Position, text.FootprintSize),
+            PlacedAnnotation placed => new Rect(placed.Position, new Size(placed.SourceWidth * placed.Scale, placed.SourceHeight * placed.Scale)),
+            _ => Rect.Empty,
+        };
+    }
+}
+
+internal static partial class PdfBurn
+{
+    /// <summary>A highlighter pen's mark: the translucent highlight style, not a text markup line nor an opaque surface.</summary>
+    internal static bool IsHighlighterMark(HighlightAnnotation highlight)
+        => highlight.Style == HighlightStyle.Highlight && highlight is not CoverAnnotation;
+}
