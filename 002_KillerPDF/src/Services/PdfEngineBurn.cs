@@ -10,7 +10,9 @@ internal static partial class PdfEngineBurn
 {
     /// <summary>
     /// Burns the stamps and then the annotations into the file at <paramref name="path"/>, in
-    /// place; the marks lie over the stamps, as the preview stacks them. Marks are drawn as
+    /// place; the marks lie over the stamps, as the preview stacks them. With
+    /// <paramref name="redact"/> the document's redaction marks are applied first, so what they
+    /// cover is gone before anything is drawn. Marks are drawn as
     /// ThumbnailOverlay draws them on screen, from the canvas size <paramref name="renderDims"/>
     /// gives for their page (the page's shown size in points when it gives none) onto the page as
     /// shown, turned further by <paramref name="rotations"/>. <paramref name="marks"/> makes each
@@ -18,9 +20,9 @@ internal static partial class PdfEngineBurn
     /// as its appearance, so a renderer shows the markup as its own layer. Without
     /// <paramref name="baseColors"/> highlighter marks darken the page's colours under them
     /// (multiply), as a pen does on ink, instead of laying their own colour over them.
-    /// <paramref name="onlyPage"/> limits the burn to one page. The document-level passes then do
-    /// not run: redaction, and the flattening of form fields and layers that
-    /// <paramref name="keepForms"/> and <paramref name="keepLayers"/> hold back.
+    /// <paramref name="onlyPage"/> limits the burn to one page; the document-level passes do not
+    /// run then. Flattening form fields and layers, which <paramref name="keepForms"/> and
+    /// <paramref name="keepLayers"/> would hold back, has no engine pass yet: both stay as they are.
     /// </summary>
     internal static void Burn(string path,
         IReadOnlyDictionary<int, List<PageAnnotation>> annotations,
@@ -29,9 +31,16 @@ internal static partial class PdfEngineBurn
         IReadOnlyDictionary<int, int>? rotations = null,
         bool marks = false, bool baseColors = true,
         CancellationToken cancellationToken = default,
-        bool redact = true, bool keepForms = false, bool keepLayers = false)
+        bool redact = false, bool keepForms = false, bool keepLayers = false)
     {
         byte[] source = File.ReadAllBytes(path), bytes = source;
+        if (redact && onlyPage is null && PdfRedactionMarkReader.Read(PdfDocument.Open(bytes)) is { Count: > 0 } found)
+        {
+            // Every mark is applied; a page whose covered content cannot be cut out is rasterised.
+            var marked = PdfDocument.Open(bytes);
+            PdfRedactionRegion[] regions = [.. found.Select(mark => new PdfRedactionRegion(mark.PageIndex, mark.Bounds))];
+            bytes = PdfContentRedaction.Apply(marked, regions, PdfContentRedaction.FindRasterPages(marked, regions));
+        }
         if (stamps is not null)
             bytes = Stamp(bytes, stamps, onlyPage, rotations, cancellationToken);
         var document = PdfDocument.Open(bytes);

@@ -330,6 +330,49 @@ public static partial class PdfOverlayAnnotations
     }
 
     /// <summary>
+    /// Writes each record's editing metadata into its native annotation, all in one incremental
+    /// update, as /KillerPDFOverlay &lt;&lt; /V 1|2 /Data (json) &gt;&gt;: exactly the shape TryRead
+    /// accepts, checked against the reader's limits before it is written. The fingerprint is taken
+    /// from the annotation as it stands; the entry added is the one part the fingerprint leaves
+    /// out. Lenient: a record that cannot be written is skipped instead of failing the chunk. Null
+    /// when nothing was attached.
+    /// </summary>
+    static byte[]? AttachChunk(PdfDocument document, IReadOnlyList<OverlayWriteRecord> records, bool lenient)
+    {
+        IReadOnlyList<PdfPageInformation> pages = PdfPageInformation.Read(document);
+        var update = new PdfIncrementalUpdateBuilder(document);
+        int attached = 0;
+        foreach (OverlayWriteRecord record in records)
+        {
+            try
+            {
+                PageAnnotation model = record?.Annotation ?? throw new ArgumentException("Missing overlay record.");
+                ValidateModel(model);
+                ValidateCanvas(record.RenderWidth, record.RenderHeight, record.Rotation);
+                if (document.Resolve(record.ObjectNumber) is not PdfDictionary annotation)
+                    throw new ArgumentException("The overlay record names no annotation.");
+                PdfPageInformation page = pages[model.PageIndex];
+                string kind = Kind(model);
+                byte[] encoded = JsonSerializer.SerializeToUtf8Bytes(new Envelope(kind, model.HistoryId,
+                    record.RenderWidth, record.RenderHeight, record.Rotation, page.Left, page.Bottom, page.Width, page.Height,
+                    page.UserUnit, Fingerprint(document, annotation), JsonSerializer.SerializeToElement(model, ModelType(kind), Json)), Json);
+                if (encoded.Length > MaximumPayload) throw new ArgumentException("Overlay metadata exceeds the payload limit.");
+                using (JsonDocument parsed = JsonDocument.Parse(encoded, new JsonDocumentOptions { MaxDepth = 32 }))
+                    ValidateJson(parsed.RootElement);
+                var payload = new PdfDictionary([
+                    new(Name("V"), new PdfInteger(IsSourcePdfImage(model) ? 2 : 1)),
+                    new(Name("Data"), new PdfString(encoded)),
+                ]);
+                update.ReplaceObject(record.ObjectNumber, new PdfDictionary(annotation.Where(entry => !entry.Key.Equals(MetadataName))
+                    .Append(new(MetadataName, payload))));
+                attached++;
+            }
+            catch (Exception error) when (lenient && Unsupported(error)) { }
+        }
+        return attached == 0 ? null : update.Build();
+    }
+
+    /// <summary>
     /// Any unsupported failure makes the whole result empty instead of partial. Annotation records
     /// come first, then batch records.
     /// </summary>
