@@ -34,12 +34,13 @@ internal static partial class PdfEngineBurn
         bool redact = false, bool keepForms = false, bool keepLayers = false)
     {
         byte[] source = File.ReadAllBytes(path), bytes = source;
-        if (redact && onlyPage is null && PdfRedactionMarkReader.Read(PdfDocument.Open(bytes)) is { Count: > 0 } found)
+        if (redact && onlyPage is null)
         {
             // Every mark is applied; a page whose covered content cannot be cut out is rasterised.
             var marked = PdfDocument.Open(bytes);
-            PdfRedactionRegion[] regions = [.. found.Select(mark => new PdfRedactionRegion(mark.PageIndex, mark.Bounds))];
-            bytes = PdfContentRedaction.Apply(marked, regions, PdfContentRedaction.FindRasterPages(marked, regions));
+            PdfRedactionRegion[] regions = [.. PdfRedactionMarkReader.Read(marked).Select(mark => new PdfRedactionRegion(mark.PageIndex, mark.Bounds))];
+            if (regions.Length > 0)
+                bytes = PdfContentRedaction.Apply(marked, regions, PdfContentRedaction.FindRasterPages(marked, regions));
         }
         if (stamps is not null)
             bytes = Stamp(bytes, stamps, onlyPage, rotations, cancellationToken);

@@ -110,7 +110,7 @@ public static class ReplacementLayers
             if (!members.Contains(item)) members.Add(item);
             if (FindPair(item, page) is not { } pair)
                 continue;
-            foreach (PageAnnotation partner in [pair.Cover, pair.Text])
+            foreach (PageAnnotation partner in new PageAnnotation[] { pair.Cover, pair.Text })
                 if (!members.Contains(partner)) members.Add(partner);
         }
         var ordered = new List<PageAnnotation>();
