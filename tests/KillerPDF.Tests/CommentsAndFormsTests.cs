@@ -11,7 +11,7 @@ namespace KillerPDF.Tests;
 public class CommentsAndFormsTests
 {
     /// <summary>A PDF of the given objects, numbered from 1; object 1 must be the catalog.</summary>
-    private static byte[] Raw(params string[] objects)
+    internal static byte[] Raw(params string[] objects)
     {
         var file = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
@@ -27,7 +27,7 @@ public class CommentsAndFormsTests
         return Encoding.Latin1.GetBytes(file.ToString());
     }
 
-    private static string Stream(string content, string entries = "") => $"<< {entries} /Length {content.Length} >>\nstream\n{content}\nendstream";
+    internal static string Stream(string content, string entries = "") => $"<< {entries} /Length {content.Length} >>\nstream\n{content}\nendstream";
 
     [Fact]
     public void CommentsReadAsThreadsAndEditsRepliesAndRemovalsWriteBack()

@@ -2,13 +2,15 @@ using System.IO.Compression;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Editing;
+using KillerPdf.Engine.Fonts;
 using KillerPdf.Engine.Security;
 using KillerPdf.Engine.Writing;
 using KillerPDF.Services;
 
 namespace KillerPDF.Tests;
 
-/// <summary>Whole-file jobs as the program runs them: split, reduce, protected save, merge arrangement.</summary>
+/// <summary>Whole-file jobs as the program runs them: split, reduce, protected save, merge arrangement,
+/// form values, redaction, comments.</summary>
 public sealed class DocumentFileJobsTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("kpdf-jobs").FullName;
@@ -115,5 +117,84 @@ public sealed class DocumentFileJobsTests : IDisposable
         MergePageArrangement.Apply(merged, plan);
 
         Assert.Equal([(120, 0), (110, 0)], Pages(merged));
+    }
+
+    [Fact]
+    public void FormValuesAppliedToTheFileReadBack()
+    {
+        string path = Path.Combine(_folder, "form.pdf");
+        File.WriteAllBytes(path, CommentsAndFormsTests.Raw(
+            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R 5 0 R 6 0 R] /DA (/Helv 0 Tf 0 g) >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 300] /Annots [4 0 R 5 0 R 6 0 R] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /Rect [20 250 220 280] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Ch /Ff 131072 /T (color) /Opt [(red) (blue)] /Rect [20 200 120 220] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Btn /T (agree) /Rect [20 170 30 180] /AP << /N << /Yes 7 0 R /Off 7 0 R >> >> /AS /Off >>",
+            CommentsAndFormsTests.Stream("0 0 10 10 re f", "/Type /XObject /Subtype /Form /BBox [0 0 10 10]")));
+
+        PdfEngineIntegration.ApplyFormValues(path, new PdfEngineIntegration.FormEdits(
+            new() { ["name"] = "Ada" }, new() { ["color"] = "blue" }, [], new() { ["agree"] = true }, [], [], null));
+
+        var values = PdfFormDataExporter.Export(PdfDocument.Open(File.ReadAllBytes(path))).Fields.ToDictionary(field => field.Name, field => field.Value);
+        Assert.Equal(("Ada", "blue", "Yes"), (values["name"], values["color"], values["agree"]));
+    }
+
+    [Fact]
+    public void RedactionFromAMarkLeavesNoCoveredTextAndARefusedRasterPageLeavesTheFile()
+    {
+        var font = TrueTypeFont.Load(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(612, 792, new PdfContentStreamBuilder().BeginText().SetFont(font, 11)
+            .SetTextMatrix(1, 0, 0, 1, 72, 700).ShowUnicodeText("Keep secret words").EndText());
+        builder.AddPage(612, 792, new PdfContentStreamBuilder()
+            .DrawImage(PdfImage.FromRgb(1, 1, [200, 200, 255], CompressionLevel.Fastest), 60, 690, 400, 30)
+            .BeginText().SetFont(font, 11).SetTextMatrix(1, 0, 0, 1, 72, 700).ShowUnicodeText("Pictured").EndText());
+        string path = Path.Combine(_folder, "redact.pdf");
+        File.WriteAllBytes(path, builder.Build());
+        string Text(int page)
+        {
+            using var content = PdfContentDocument.Open(path);
+            return string.Join(" ", content.GetPage(page).Words.Select(word => word.Text));
+        }
+        PdfContentBounds secret, pictured;
+        using (var content = PdfContentDocument.Open(path))
+            (secret, pictured) = (content.GetPage(1).Words[1].BoundingBox, content.GetPage(2).Words[0].BoundingBox);
+
+        PdfEngineIntegration.WriteRedactionMarks(path,
+            [new(0, secret.Left, secret.Bottom, secret.Right, secret.Top, "X", new PdfRgbColor(1, 0, 0), 4)]);
+        var mark = Assert.Single(PdfEngineIntegration.ReadRedactionMarks(PdfEngineIntegration.OpenForReading(File.ReadAllBytes(path))));
+        Assert.Equal((0, "X", new PdfRgbColor(1, 0, 0), 4L), (mark.PageIndex, mark.OverlayText, mark.FillColor, mark.AnnotationFlags));
+        // Bounds are page-relative both ways; the file keeps two decimals.
+        Assert.True(Math.Abs(mark.Left - secret.Left) + Math.Abs(mark.Top - secret.Top) < 0.02);
+
+        PdfRedactionRegion[] regions = [new(0, new(mark.Left, mark.Bottom, mark.Right, mark.Top)), new(1, pictured)];
+        byte[] before = File.ReadAllBytes(path);
+        IReadOnlyList<int>? asked = null;
+        Assert.Throws<OperationCanceledException>(() => PdfEngineIntegration.ApplyRedaction(path, regions, [], more => (asked = more) is null));
+        Assert.Equal([1], asked);
+        Assert.Equal(before, File.ReadAllBytes(path));
+
+        PdfEngineIntegration.ApplyRedaction(path, regions, [], _ => true);
+        // The mark's overlay text now stands where the word was.
+        Assert.Equal(("Keep words X", ""), (Text(1), Text(2)));
+    }
+
+    [Fact]
+    public void CommentEditsAdditionsAndRemovalsWriteBackUnderTheUsersName()
+    {
+        string path = Path.Combine(_folder, "comments.pdf");
+        File.WriteAllBytes(path, CommentsAndFormsTests.Raw(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /Annots [4 0 R 5 0 R] >>",
+            "<< /Type /Annot /Subtype /Text /Rect [100 320 120 340] /NM (a) /Contents (Hello) >>",
+            "<< /Type /Annot /Subtype /Text /Rect [100 200 120 220] /NM (b) /Contents (Gone) >>"));
+        var comments = PdfCommentReader.Read(PdfDocument.Open(File.ReadAllBytes(path)), false, []);
+
+        PdfEngineIntegration.ApplyCommentEdits(path, [new CommentTextEdit(comments[0], "Edited"),
+            new CommentAddition(0, "Answer", "c", "a"), new CommentRemoval(comments[1])]);
+
+        comments = PdfCommentReader.Read(PdfDocument.Open(File.ReadAllBytes(path)), false, []);
+        Assert.Equal([("Edited", null), ("Answer", Environment.UserName)], comments.Select(c => (c.Contents, c.Author)));
     }
 }

@@ -1,4 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
+using KillerPdf.Engine;
+using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Security;
 using KillerPdf.Engine.Signing;
@@ -16,6 +18,19 @@ internal static class PdfEngineIntegration
     /// <summary>What the finishing pass of a redaction strips from the document besides the marked areas.</summary>
     internal sealed record SanitizeChoices(bool RemoveComments, bool RemoveAttachments, bool FlattenForms,
         bool RemoveLayers, bool RemoveJavaScript, bool RemoveLinks, bool RemoveBookmarks);
+
+    /// <summary>Form values to write, by field full name; <c>TextStyles</c> may be left out.</summary>
+    internal sealed record FormEdits(Dictionary<string, string> TextValues, Dictionary<string, string> ChoiceValues,
+        Dictionary<string, IReadOnlyList<string>> MultiChoiceValues, Dictionary<string, bool> CheckBoxValues,
+        Dictionary<string, string> RadioValues, Dictionary<string, double> TextFontSizes,
+        Dictionary<string, FormTextStyle>? TextStyles);
+
+    /// <summary>A redaction mark not yet applied, in points relative to the page's lower-left corner.</summary>
+    internal sealed record RedactionMarkData(int PageIndex, double Left, double Bottom, double Right, double Top,
+        string? OverlayText, PdfRgbColor? FillColor, long AnnotationFlags);
+
+    /// <summary>The pages whose regions can be removed only by rasterising them.</summary>
+    internal sealed record RedactionAnalysis(IReadOnlyList<int> RasterPages);
 
     /// <summary>
     /// Opens for reading, rebuilding a damaged cross-reference table. A file still locked after
@@ -78,6 +93,50 @@ internal static class PdfEngineIntegration
     /// <summary>Puts page <c>order[i]</c> at position i.</summary>
     internal static void ReorderPages(string path, IReadOnlyList<int> order)
         => AtomicFileOutput.Write(path, PdfRewriter.ReorderPages(Open(path), order));
+
+    /// <summary>Writes the values into the file's form fields.</summary>
+    internal static void ApplyFormValues(string path, FormEdits edits)
+        => AtomicFileOutput.Write(path, PdfFormFiller.Fill(Open(path), edits.TextValues, edits.ChoiceValues,
+            edits.MultiChoiceValues, edits.CheckBoxValues, edits.RadioValues, edits.TextFontSizes, edits.TextStyles));
+
+    /// <summary>Makes <paramref name="marks"/> the file's redaction annotations, replacing those it had.</summary>
+    internal static void WriteRedactionMarks(string path, IReadOnlyList<RedactionMarkData> marks)
+        => AtomicFileOutput.Write(path, PdfContentRedaction.WriteMarks(Open(path), [.. marks.Select(mark =>
+            new PdfRedactionMark(mark.PageIndex, -1, new PdfContentBounds(mark.Left, mark.Bottom, mark.Right, mark.Top),
+                mark.OverlayText, mark.FillColor, mark.AnnotationFlags))]));
+
+    internal static IEnumerable<RedactionMarkData> ReadRedactionMarks(PdfDocument document)
+        => PdfRedactionMarkReader.Read(document).Select(mark => new RedactionMarkData(mark.PageIndex,
+            mark.Bounds.Left, mark.Bounds.Bottom, mark.Bounds.Right, mark.Bounds.Top, mark.OverlayText, mark.FillColor, mark.AnnotationFlags));
+
+    internal static RedactionAnalysis AnalyzeRedaction(PdfDocument document, IReadOnlyList<PdfRedactionRegion> regions)
+        => new(PdfContentRedaction.FindRasterPages(document, regions));
+
+    /// <summary>
+    /// Redacts <paramref name="regions"/>, rasterising the pages in <paramref name="forceRasterPages"/>.
+    /// Further pages that can only be redacted as pixels go to <paramref name="approveMore"/> first;
+    /// a refusal leaves the file as it was.
+    /// </summary>
+    /// <exception cref="OperationCanceledException"><paramref name="approveMore"/> refused.</exception>
+    internal static void ApplyRedaction(string path, IReadOnlyList<PdfRedactionRegion> regions,
+        IReadOnlyList<int> forceRasterPages, Func<IReadOnlyList<int>, bool> approveMore)
+    {
+        var document = Open(path);
+        int[] more = [.. PdfContentRedaction.FindRasterPages(document, regions).Except(forceRasterPages)];
+        if (more.Length > 0 && !approveMore(more)) throw new OperationCanceledException();
+        AtomicFileOutput.Write(path, PdfContentRedaction.Apply(document, regions, [.. forceRasterPages, .. more]));
+    }
+
+    /// <summary>
+    /// Writes what the comments dialog's <c>Edits</c> hold: text edits, new notes signed with the
+    /// user's name, removals.
+    /// </summary>
+    internal static void ApplyCommentEdits(string path, IReadOnlyList<CommentEdit> edits)
+        => AtomicFileOutput.Write(path, PdfCommentWriter.Apply(Open(path),
+            edits.OfType<CommentTextEdit>().Select(edit => (edit.Comment, edit.Contents)),
+            edits.OfType<CommentAddition>().Select(note => (note.PageIndex, note.Contents, note.Name, (string?)note.ReplyTo, note.X, note.Y)),
+            edits.OfType<CommentRemoval>().Select(removal => removal.Comment),
+            Environment.UserName));
 
     /// <summary>A preset or profile exported for use elsewhere.</summary>
     internal static void WriteExchangeFile(string path, byte[] bytes) => AtomicFileOutput.Write(path, bytes);

@@ -414,6 +414,11 @@ namespace KillerPDF.Services
 
             internal void Refused(Exception failure) { _count++; _first ??= failure; }
 
+            // A page whose stream could not be decoded reads as fewer words than it shows;
+            // the note says which way it was lost.
+            internal string? LostContent(PdfPageContent page) =>
+                page.Diagnostics.FirstOrDefault(note => LostContentNotes.Contains(note));
+
             internal void RequireAReadablePage(int pageCount)
             {
                 if (_first != null && _count == pageCount)
