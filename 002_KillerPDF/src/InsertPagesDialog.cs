@@ -52,6 +52,86 @@ internal sealed class InsertPagesDialog : Window
     internal int InsertAt { get; private set; }
 
     /// <summary>
+    /// Offers <paramref name="sources"/> (the open tabs) and, last, files on disk, to go into a
+    /// document of <paramref name="targetPageCount"/> pages. It opens on the first source, all of
+    /// its pages, after the last page.
+    /// </summary>
+    internal InsertPagesDialog(Window owner, IReadOnlyList<InsertPagesSource> sources, int targetPageCount)
+    {
+        _sources = sources;
+        _counts = new InsertPagesCounts(sources.Select(source => source.PageCount));
+        _targetPageCount = targetPageCount;
+
+        Title = "KillerPDF - " + L("Str_InsertPages_Title");
+        Width = 500;
+        SizeToContent = SizeToContent.Height;
+        UseLayoutRounding = true;
+        DialogFrame.Configure(this, owner);
+        var radio = owner.TryFindResource("ThemeRadio") as Style;
+        var content = new StackPanel { Margin = new Thickness(20, 0, 20, 16) };
+
+        _list = new ListBox { Height = 170 };
+        AutomationProperties.SetAutomationId(_list, "InsertPagesSources");
+        AutomationProperties.SetName(_list, L("Str_InsertPages_From"));
+        foreach (var source in sources)
+            _list.Items.Add(Row(Document(), source.Title, PageCountText(source.PageCount), source.Path));
+        // The last row stands for files still to be chosen: its index is past the sources.
+        _list.Items.Add(Row(DialogParts.Glyph(0xE8E5, 16), L("Str_InsertPages_Disk"), L("Str_InsertPages_ChooseFiles"), null));
+        content.Children.Add(Section("Str_InsertPages_From", _list));
+
+        _from = Number("1", "InsertPagesFrom");
+        _to = Number("1", "InsertPagesTo");
+        _all = Choose("Str_InsertPages_All", "pages", radio);
+        _range = Choose("Str_InsertPages_Range", "pages", radio, _from, _to);
+        _all.IsChecked = true;
+        _pages = Group(_all, _range);
+        content.Children.Add(Section("Str_InsertPages_Pages", _pages));
+
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        _beforePage = Number("1", "InsertPagesBefore");
+        _afterPage = Number(Math.Max(1, targetPageCount).ToString(culture), "InsertPagesAfter");
+        _before = Choose("Str_InsertPages_Before", "where", radio, _beforePage);
+        _after = Choose("Str_InsertPages_After", "where", radio, _afterPage);
+        _after.IsChecked = true;
+        content.Children.Add(Section("Str_InsertPages_Where", Group(_before, _after)));
+
+        Follow(_from, _range);
+        Follow(_to, _range);
+        Follow(_beforePage, _before);
+        Follow(_afterPage, _after);
+
+        _summary = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 10, 0, 0) };
+        _summary.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
+        AutomationProperties.SetAutomationId(_summary, "InsertPagesSummary");
+        content.Children.Add(_summary);
+        _problem = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
+        _problem.SetResourceReference(TextBlock.ForegroundProperty, "DangerRed");
+        content.Children.Add(_problem);
+
+        var cancel = UiKit.Make(L("Str_Btn_Cancel"));
+        cancel.IsCancel = true;
+        cancel.Click += (_, _) => Close();
+        _insert = UiKit.Make(L("Str_InsertPages_Insert"), primary: true);
+        _insert.IsDefault = true;
+        // Checked again at the click, so the dialog only answers with a plan that still resolves.
+        _insert.Click += (_, _) => { if (Replan()) DialogResult = true; };
+        content.Children.Add(DialogParts.Footer(cancel, _insert));
+
+        _list.SelectionChanged += (_, _) =>
+        {
+            SpanWholeSource();
+            Replan();
+        };
+        _list.SelectedIndex = 0;
+        Closed += (_, _) => _closed = true;
+        Content = DialogFrame.Frame(this, owner, Title, Close, content);
+        // Set last: the values written above must not move the choices, and Replan waits for it.
+        _ready = true;
+        Replan();
+        Loaded += (_, _) => _list.Focus();
+    }
+
+    /// <summary>
     /// Fills in a source's page total once the viewer has read the whole file,
     /// so the dialog can redraw itself in place rather than reopening.
     /// </summary>

@@ -1,10 +1,12 @@
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Fonts;
 using KillerPdf.Engine.Rendering;
 using KillerPDF.Controls;
 using KillerPDF.Services;
 using KillerPDF.Shell;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -403,6 +405,100 @@ internal sealed partial class ParagraphEditDialog : Window
 		_editedImage = null; _image.Source = _originalImage; _original.IsChecked = true;
 		_fontLabel.Text = ""; _status.Text = HyphenNote();
 		PlaceBox();
+	}
+
+	/// <summary>
+	/// Builds the plan from the chosen paragraph, its text and the fields, and renders the page
+	/// with it applied off the UI thread. Apply is possible only once that preview is shown; any
+	/// edit in between cancels it (Invalidate).
+	/// </summary>
+	private async Task Preview()
+	{
+		int index = _candidateBox.SelectedIndex;
+		if (_operation is not null || index < 0 || index >= _candidates.Count) return;
+		if (!TryNumbers(out _))
+		{
+			_status.Text = L("Str_Paragraph_BadBox");
+			return;
+		}
+		Invalidate();
+		var candidate = _candidates[index];
+		// Untouched fields hold the default box and the paragraph's own size and spacing, rounded
+		// for show: Unrounded gives those back exactly.
+		var box = PdfParagraphEditor.DefaultBox(candidate, _page.Width, _page.Height);
+		if (_boxEdited)
+		{
+			double left = Unrounded(0, box.Left), top = _page.Height - Unrounded(1, _page.Height - box.Top);
+			box = new PdfContentBounds(left, top - Unrounded(3, box.Top - box.Bottom), left + Unrounded(2, box.Right - box.Left), top);
+		}
+		double fontSize = Unrounded(4, candidate.FontSize), leading = Unrounded(5, candidate.Leading);
+		var alignment = (PdfParagraphAlignment)Math.Max(0, _alignment.SelectedIndex);
+		string text = _text.Text;
+		int pageIndex = _pageIndex, generation = _pageGeneration;
+		var page = _page;
+		var operation = _operation = new CancellationTokenSource();
+		_preview.IsEnabled = false;
+		UpdatePageNavigation();
+		try
+		{
+			var (plan, image, fontName) = await Task.Run(() =>
+			{
+				var (name, font) = ParagraphFont(candidate.FontName, text);
+				var plan = new PdfParagraphPlan(pageIndex, candidate, text, box, fontSize, leading, alignment, font);
+				var edited = KillerPdf.Engine.Documents.PdfDocument.Open(PdfParagraphEditor.Apply(_document, plan));
+				return (plan, Render(edited, pageIndex, page, operation.Token), name);
+			}, operation.Token);
+			if (_closed || operation.IsCancellationRequested || generation != _pageGeneration) return;
+			_plan = plan;
+			_editedImage = image;
+			_fontLabel.Text = string.Format(L("Str_Paragraph_Font"), fontName);
+			_original.IsChecked = false;
+			_apply.IsEnabled = true;
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception ex) when (ex is not OutOfMemoryException)
+		{
+			if (!_closed && !operation.IsCancellationRequested) _status.Text = L("Str_Paragraph_Unsupported");
+		}
+		finally
+		{
+			// Cleared before the source is disposed, so a later Invalidate never cancels a disposed one.
+			if (_operation == operation) _operation = null;
+			operation.Dispose();
+			if (!_closed)
+			{
+				_preview.IsEnabled = _candidates.Count > 0;
+				UpdatePageNavigation();
+			}
+		}
+	}
+
+	/// <summary>
+	/// The installed face the new text is set in, with the name the dialog shows for it: the
+	/// paragraph's own font when it is installed, may be embedded and has every character (the
+	/// PDF name gives the family, and the style in a suffix such as "-BoldItalic"); else an
+	/// installed family that has them, in the same style.
+	/// </summary>
+	private static (string Name, TrueTypeFont Font) ParagraphFont(string pdfName, string text)
+	{
+		string family = pdfName.Split('-', ',')[0];
+		bool bold = pdfName.Contains("Bold", StringComparison.OrdinalIgnoreCase);
+		bool italic = pdfName.Contains("Italic", StringComparison.OrdinalIgnoreCase)
+			|| pdfName.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
+		int[] needed = [.. text.EnumerateRunes().Where(rune => !Rune.IsControl(rune) && !Rune.IsWhiteSpace(rune)).Select(rune => rune.Value)];
+		TrueTypeFont? Usable(byte[]? bytes)
+		{
+			if (bytes is null) return null;
+			var font = TrueTypeFont.Load(bytes);
+			return font.EmbeddingAllowed && needed.All(code => font.GetGlyphId(code) != 0) ? font : null;
+		}
+		if (family.Length > 0 && Usable(InstalledPdfFontResolver.Instance.Resolve(family, bold, italic)) is { } own)
+			return (family, own);
+		string installed = FontCoverage.PickFamily(family, text);
+		return (installed, Usable(InstalledFontCatalog.FaceBytes(installed, bold, italic))
+			?? throw new InvalidOperationException("No installed font can set this text."));
 	}
 
 	private string HyphenNote()
