@@ -278,7 +278,7 @@ internal sealed class ContentCutter
 
     /// <summary>The rectangle (x1, y1)-(x2, y2) through <paramref name="matrix"/>, as the box
     /// around its corners.</summary>
-    private static PdfContentBounds Box(Matrix matrix, double x1, double y1, double x2, double y2)
+    internal static PdfContentBounds Box(Matrix matrix, double x1, double y1, double x2, double y2)
     {
         var corners = new[] { matrix.Apply(x1, y1), matrix.Apply(x2, y1), matrix.Apply(x1, y2), matrix.Apply(x2, y2) };
         return new PdfContentBounds(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.X), corners.Max(c => c.Y));
@@ -318,7 +318,7 @@ internal sealed class ContentCutter
     }
 
     /// <summary>A PDF matrix [a b c d e f]; points are rows, so <c>m.Times(n)</c> applies m first.</summary>
-    private readonly record struct Matrix(double A, double B, double C, double D, double E, double F)
+    internal readonly record struct Matrix(double A, double B, double C, double D, double E, double F)
     {
         internal static readonly Matrix Identity = new(1, 0, 0, 1, 0, 0);
 

@@ -260,7 +260,7 @@ public static class PdfContentRedaction
         page.Elements["/Contents"] = stream.Reference;
     }
 
-    private static SharpDictionary OverlayFont(SharpDocument sharp)
+    internal static SharpDictionary OverlayFont(SharpDocument sharp)
     {
         var font = new SharpDictionary(sharp);
         font.Elements["/Type"] = new PdfName("/Font");

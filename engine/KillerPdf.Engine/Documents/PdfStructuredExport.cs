@@ -112,10 +112,15 @@ public static class PdfStructuredExportMacro
                     Picture(index, picture.Width * scale, picture.Height * scale, "xdr") + "<xdr:clientData/></xdr:oneCellAnchor>";
             })) + "</xdr:wsDr>"));
         }
-        return Package("xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml",
-            $"<workbook xmlns=\"{Main}spreadsheetml/2006/main\" xmlns:r=\"{Relations}\"><sheets><sheet name=\"{(pictures is null ? "Text" : "Pages")}\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
-            [("rId1", Kind("worksheet"), "worksheets/sheet1.xml")], pictures, "xl/", parts);
+        return Workbook(pictures is null ? "Text" : "Pages", parts, pictures);
     }
+
+    /// <summary>A workbook of one sheet, named <paramref name="name"/>: the first part is the
+    /// sheet, the others what it draws.</summary>
+    internal static byte[] Workbook(string name, List<(string Name, string Xml)> parts, List<(byte[] Png, double Width, double Height)>? pictures = null)
+        => Package("xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml",
+            $"<workbook xmlns=\"{Main}spreadsheetml/2006/main\" xmlns:r=\"{Relations}\"><sheets><sheet name=\"{name}\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
+            [("rId1", Kind("worksheet"), "worksheets/sheet1.xml")], pictures, "xl/", parts);
 
     /// <summary>A page or line number, as a number below the header row.</summary>
     private static string Cell(string column, int row, string value)
@@ -169,9 +174,9 @@ public static class PdfStructuredExportMacro
 
     private static string Emu(double points) => ((long)Math.Round(points * 12700)).ToString(CultureInfo.InvariantCulture);
 
-    private const string Main = "http://schemas.openxmlformats.org/";
+    internal const string Main = "http://schemas.openxmlformats.org/";
     private const string Drawing = "http://schemas.openxmlformats.org/drawingml/2006/";
-    private const string Relations = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    internal const string Relations = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
     /// <summary>The rendered page as PNG on white, with its size in points.</summary>
     private static (byte[] Png, double Width, double Height) Picture(IPageReader page)
@@ -231,10 +236,10 @@ public static class PdfStructuredExportMacro
     }
 
     /// <summary>A field quoted only when it holds a comma, a quote or a line break.</summary>
-    private static string Csv(string text) => text.IndexOfAny([',', '"', '\r', '\n']) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
+    internal static string Csv(string text) => text.IndexOfAny([',', '"', '\r', '\n']) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
 
     /// <summary>Escapes markup and drops the control characters XML cannot hold.</summary>
-    private static string Xml(string text) => SecurityElement.Escape(new string([.. text.Where(c => c >= ' ' || c == '\t')]));
+    internal static string Xml(string text) => SecurityElement.Escape(new string([.. text.Where(c => c >= ' ' || c == '\t')]));
 
     private static string Text(int value) => value.ToString(CultureInfo.InvariantCulture);
 }
