@@ -192,12 +192,13 @@ public static class PdfDataMerge
                     string? value = Includes(record, mapping.IncludeWhenField, mapping.IncludeWhenValue)
                         ? Resolve(record, mapping.SourceField, mapping.DefaultValue, profile.MissingValueBehavior, ref include)
                         : null;
-                    if (mapping.TargetKind == PdfDataMergeTargetKind.Placeholder) texts[Placeholder(mapping.TargetField)] = value is null ? "" : Convert(value, mapping);
-                    else if (value is not null) fields[mapping.TargetField] = Convert(value, mapping);
+                    string text = string.IsNullOrEmpty(value) ? "" : Convert(value, mapping);
+                    if (mapping.TargetKind == PdfDataMergeTargetKind.Placeholder) texts[Placeholder(mapping.TargetField)] = text;
+                    else if (value is not null) fields[mapping.TargetField] = text;
                 }
                 foreach (var mapping in include ? profile.ImageMappings : [])
                     if (Includes(record, mapping.IncludeWhenField, mapping.IncludeWhenValue)
-                        && Resolve(record, mapping.SourceField, mapping.DefaultValue, profile.MissingValueBehavior, ref include) is { } path)
+                        && Resolve(record, mapping.SourceField, mapping.DefaultValue, profile.MissingValueBehavior, ref include) is { Length: > 0 } path)
                         images.Add((mapping, path));
                 if (!include)
                 {
@@ -227,17 +228,18 @@ public static class PdfDataMerge
 
     /// <summary>Whether a record meets a condition: none, or the column holds the value (trimmed, any case).</summary>
     private static bool Includes(IReadOnlyDictionary<string, string> record, string? field, string? value)
-        => string.IsNullOrEmpty(field) || string.Equals(Value(record, field)?.Trim(), value?.Trim() ?? "", StringComparison.OrdinalIgnoreCase);
+        => string.IsNullOrEmpty(field) || string.Equals(Value(record, field)?.Trim() ?? "", value?.Trim() ?? "", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>The record's value, or the default; when neither, null after the missing-value
-    /// behaviour has had its way (a skip clears <paramref name="include"/>, a failure throws).</summary>
+    /// <summary>The record's value, or the default; when neither, what the missing-value behaviour
+    /// says: empty, or null with <paramref name="include"/> cleared to skip the record, or a failure.</summary>
     private static string? Resolve(IReadOnlyDictionary<string, string> record, string column, string? fallback,
         PdfMissingMergeValueBehavior behavior, ref bool include)
     {
         string? value = Value(record, column) is { Length: > 0 } given ? given : fallback is { Length: > 0 } ? fallback : null;
         if (value is not null) return value;
         if (behavior == PdfMissingMergeValueBehavior.FailRecord) throw new InvalidDataException($"The record has no value for \"{column}\".");
-        include &= behavior != PdfMissingMergeValueBehavior.SkipRecord;
+        if (behavior == PdfMissingMergeValueBehavior.LeaveEmpty) return "";
+        include = false;
         return null;
     }
 
