@@ -62,6 +62,10 @@ public sealed class PdfContentStreamBuilder
         return Operator("Tf", size);
     }
 
+    /// <summary>0 fills the glyphs; 3 paints nothing, which leaves the text there to select and
+    /// search over a picture of the page.</summary>
+    public PdfContentStreamBuilder SetTextRenderingMode(int mode) => Operator("Tr", mode);
+
     public PdfContentStreamBuilder SetTextMatrix(double a, double b, double c, double d, double e, double f) =>
         Operator("Tm", a, b, c, d, e, f);
 
