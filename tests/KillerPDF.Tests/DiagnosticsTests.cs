@@ -16,7 +16,7 @@ public class DiagnosticsTests
 
     /// <summary>One page with a blue square: untagged, or a tagged figure with alternate text in a
     /// file that meets the PDF/UA conditions the validator checks.</summary>
-    private static byte[] Square(bool tagged, string? language = "en-US")
+    internal static byte[] Square(bool tagged, string? language = "en-US")
         => Pdf("<< /Type /Catalog /Pages 2 0 R" + (language is null ? "" : $" /Lang ({language})") + (tagged
                 ? " /StructTreeRoot 5 0 R /MarkInfo << /Marked true >> /ViewerPreferences << /DisplayDocTitle true >> /Metadata 7 0 R >>" : " >>"),
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",

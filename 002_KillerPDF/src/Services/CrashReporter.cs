@@ -12,7 +12,8 @@ internal static class CrashReporter
     private static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KillerPDF", "Crashes");
 
-    internal static void Capture(Exception exception, string context)
+    /// <summary>Writes the record and returns its path.</summary>
+    internal static string Capture(Exception exception, string context)
     {
         var text = new StringBuilder();
         text.AppendLine($"KillerPDF {typeof(CrashReporter).Assembly.GetName().Version}");
@@ -30,5 +31,6 @@ internal static class CrashReporter
         // The random part keeps two captures in the same second apart.
         string path = Path.Combine(Folder, $"crash-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}.txt");
         AtomicFileOutput.Write(path, Encoding.UTF8.GetBytes(CrashTextScrub.Paths(text.ToString())));
+        return path;
     }
 }

@@ -1,0 +1,213 @@
+using System.Diagnostics;
+using System.Security.Principal;
+using System.Windows;
+using System.Windows.Threading;
+using KillerLauncher;
+using KillerPDF.Controls;
+using KillerPDF.Services;
+using TorriTor.Accessibility;
+using TorriTor.Controls;
+using TorriTor.Theming;
+using ShellMain = KillerPDF.Shell.MainWindow;
+
+namespace KillerPDF;
+
+/// <summary>
+/// The window side of the start: one instance a user session, the launch's documents, the saved
+/// session, the first window, and the process that takes over when the render thread fails.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>Every temporary file of this process, in one leased folder.</summary>
+    private static readonly Lazy<ProcessTempFiles> TempFiles = new(() =>
+    {
+        var files = new ProcessTempFiles(Path.Combine(Path.GetTempPath(), Program.AppName));
+        files.CleanupStale();
+        return files;
+    });
+
+    private readonly DateTime _started = DateTime.UtcNow;
+    private readonly bool _startedWithShift;
+
+    private App(bool startedWithShift)
+    {
+        _startedWithShift = startedWithShift;
+        DispatcherUnhandledException += OnDispatcherUnhandledException;
+        Exit += (_, _) => { if (TempFiles.IsValueCreated) TempFiles.Value.Dispose(); };
+    }
+
+    /// <summary>The update restart handoff of this installation, account and session: the window
+    /// stages its files before an update, and the next start claims them.</summary>
+    internal static UpdateRestartStore UpdateRestart { get; } =
+        new(AppDataPaths.UserRoot, AppContext.BaseDirectory, Account(), SessionId());
+
+    /// <summary>A new path in this process's temporary folder; nothing is there yet.</summary>
+    internal static string MakeTempFile(string tag) => TempFiles.Value.CreatePath(tag);
+
+    internal static int Start(string[] args)
+    {
+        // An Explorer activation brings its documents and its Shift state instead of a command line.
+        ExplorerOpenRequest? explorer = null;
+        if (ExplorerOpenServer.IsServerLaunch(args) && (explorer = ExplorerOpenServer.Serve()) is null) return 0;
+        string[] launch = explorer is null ? args : [.. explorer.Paths];
+        bool shift = explorer?.NewWindow ?? ShiftLaunch.ShiftHeld();
+        var documents = new List<string>();
+        string? recovery = null;
+        bool minimized = false, restore = false;
+        for (var i = 0; i < launch.Length; i++)
+        {
+            string argument = launch[i];
+            bool valued = i + 1 < launch.Length;
+            switch (argument)
+            {
+                case "--minimized": minimized = true; break;
+                case "--restore": restore = true; break;
+                // The image verb: the window's opening turns pictures into a new PDF.
+                case "--images-to-pdf" when valued: documents.Add(Path.GetFullPath(launch[++i])); break;
+                case RenderFailureRecovery.RecoverySwitch when valued: recovery = launch[++i]; break;
+                default:
+                    if (argument.StartsWith("killerpdf:", StringComparison.OrdinalIgnoreCase)) documents.Add(LinkPath(argument));
+                    else if (!argument.StartsWith('-') && !argument.StartsWith('/')) documents.Add(Path.GetFullPath(argument));
+                    break;
+            }
+        }
+
+        var channel = new SingleInstanceChannel(Program.AppName, Account(), SessionId());
+        using var mutex = new Mutex(true, channel.MutexName, out bool primary);
+        // A second launch hands its documents to the running instance (Shift asks for a window of
+        // their own) and ends; the process taking over from a failed one always starts itself.
+        if (!primary && recovery is null
+            && (documents.Count == 0 ? channel.TrySend("") : documents.All(path => channel.TrySend(shift ? ShiftLaunch.Mark(path) : path))))
+            return 0;
+
+        var app = new App(shift);
+        AccessibleControls.Initialize();
+        WheelScroll.Register();
+        AccentShadow.Initialize();
+        FilmGrain.Initialize();
+        ThemeManager.Apply(ThemeManager.Current);
+        LocaleManager.Apply(LocaleManager.Current);
+        ThemeMotif.EnableForAllWindows();
+        if (LegacyWindowsNotice.TryClaim(Environment.OSVersion.Version, LaunchSurface.Window))
+            KillerDialog.Show(null, L("Str_LegacyWindows"), Program.AppName);
+
+        // After an update: the document named on the relaunch and the files the old process staged.
+        if (UpdateRelaunchArguments.Requested(args) && UpdateRelaunchArguments.ReopenFile(args) is { } reopen) documents.Add(reopen);
+        try
+        {
+            // The active file goes last, so it ends in front.
+            if (UpdateRestart.TryClaim() is { Files.Length: > 0 } staged) documents.AddRange([.. staged.Files, staged.ActiveFile]);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // A handoff that cannot be read now stays for the next start.
+        }
+        IReadOnlyList<RecoveredDocument> recovered = recovery is null ? [] : RenderFailureRecovery.ReadManifest(recovery);
+        foreach (var (key, value) in RenderFailureRecovery.SessionSettingsWithout(ThemeManager.GetSetting, recovered))
+            ThemeManager.SetSetting(key, value ?? "");
+        documents.AddRange(recovered.Where(document => File.Exists(document.RecoveredPath)).Select(document => document.RecoveredPath));
+
+        var saved = SessionStore.Load(SessionStore.DefaultFile);
+        var session = SessionStore.WithoutMissing(saved ?? SessionStore.FromLegacy(ThemeManager.GetSetting)!, File.Exists).Kept;
+        var action = SessionStore.Decide(SessionStore.ParseMode(ThemeManager.GetSetting(SessionStore.ModeSetting) ?? ""),
+            [Program.AppName, .. launch, .. documents], File.Exists, restore, session.FileCount);
+        // Explorer copies older than a week go, unless the saved session still names them.
+        ExplorerCopySweep.Sweep(ShellItems.CopyRoot, DateTime.UtcNow - ExplorerCopySweep.MaxAge, ExplorerCopySweep.InUse(
+            saved is null && File.Exists(SessionStore.DefaultFile) ? null : saved?.Windows.SelectMany(w => w.Panes).SelectMany(p => p.Tabs).Select(t => t.Path) ?? []));
+
+        var window = new ShellMain();
+        documents.ForEach(window.OpenDocument);
+        if (minimized) window.WindowState = WindowState.Minimized;
+        window.Show();
+        if (action == SessionRestoreAction.Silent || action == SessionRestoreAction.Ask && KillerDialog.Show(window,
+                string.Format(L("Str_Session_RestoreAsk"), session.FileCount), Program.AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+        {
+            for (var i = 0; i < session.Windows.Count; i++) (i == 0 ? window : Shown(new ShellMain())).Restore(session.Windows[i]);
+        }
+        var notes = recovered.Select(document => RenderFailureRecovery.RestartLine(document, L("Str_Recovery_Pictures"),
+            File.Exists(document.RecoveredPath), null)).OfType<string>().ToList();
+        if (notes.Count > 0)
+            KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
+        if (primary) app.Listen(channel);
+        return app.Run();
+    }
+
+    /// <summary>The document a <c>killerpdf:</c> link names: <c>killerpdf:C:\a.pdf</c> or <c>killerpdf:///C:/a.pdf</c>.</summary>
+    private static string LinkPath(string link)
+    {
+        string path = Uri.UnescapeDataString(link["killerpdf:".Length..]);
+        return Path.GetFullPath(path.StartsWith("///", StringComparison.Ordinal) ? path[3..] : path);
+    }
+
+    /// <summary>Serves later launches: each message is a document (or "" to come to the front).
+    /// When the pipe cannot be made, later launches open their own window.</summary>
+    private void Listen(SingleInstanceChannel channel) => new Thread(() =>
+    {
+        try
+        {
+            while (true)
+            {
+                using var server = channel.CreateServer();
+                server.WaitForConnection();
+                if (SingleInstanceChannel.ReadMessage(server, SingleInstanceChannel.MaximumMessageBytes, SingleInstanceChannel.MessageDeadline) is { } message)
+                    Dispatcher.BeginInvoke(() => Receive(message));
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }) { IsBackground = true, Name = "KillerPDF-OpenPipe" }.Start();
+
+    private void Receive(string message)
+    {
+        bool marked = ShiftLaunch.TryUnmark(message, out string path);
+        var window = marked && ShiftLaunch.OpensNewWindow(_startedWithShift, DateTime.UtcNow - _started)
+            ? new ShellMain()
+            : Windows.OfType<ShellMain>().FirstOrDefault(shown => shown.IsActive) ?? Windows.OfType<ShellMain>().LastOrDefault() ?? new ShellMain();
+        if (!marked) path = message;
+        if (path.Length > 0) window.OpenDocument(path);
+        Shown(window);
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
+        window.Activate();
+    }
+
+    private static ShellMain Shown(ShellMain window)
+    {
+        window.Show();
+        return window;
+    }
+
+    /// <summary>
+    /// The render thread's failure ends this process: its documents are copied to a recovery
+    /// folder, and a new process reopens them (<see cref="RenderFailureRecovery.RecoverySwitch"/>).
+    /// </summary>
+    private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        if (!RenderFailureRecovery.IsRenderThreadFailure(e.Exception)) return;
+        CrashReporter.Capture(e.Exception, "Render thread failure");
+        string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Program.AppName);
+        if (RenderFailureRecovery.CreateFolder(RenderFailureRecovery.FolderRoots(AppDataPaths.UserRoot, local, Path.GetTempPath())) is not { } folder)
+            return;
+        var documents = new List<RecoveredDocument>();
+        foreach (var window in Windows.OfType<ShellMain>()) documents.AddRange(window.Recover(folder, documents.Count));
+        string manifest = RenderFailureRecovery.WriteManifest(folder, documents);
+        if (TempFiles.IsValueCreated) TempFiles.Value.RetainForRecovery(manifest);
+        Process.Start(Environment.ProcessPath!, [RenderFailureRecovery.RecoverySwitch, manifest]);
+        e.Handled = true;
+        Shutdown();
+    }
+
+    private static string L(string key) => Current.TryFindResource(key) as string ?? key;
+
+    private static string Account()
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        return identity.User!.Value;
+    }
+
+    private static int SessionId()
+    {
+        using var process = Process.GetCurrentProcess();
+        return process.SessionId;
+    }
+}
