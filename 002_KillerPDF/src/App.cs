@@ -72,14 +72,6 @@ public partial class App : Application
             }
         }
 
-        var channel = new SingleInstanceChannel(Program.AppName, Account(), SessionId());
-        using var mutex = new Mutex(true, channel.MutexName, out bool primary);
-        // A second launch hands its documents to the running instance (Shift asks for a window of
-        // their own) and ends; the process taking over from a failed one always starts itself.
-        if (!primary && recovery is null
-            && (documents.Count == 0 ? channel.TrySend("") : documents.All(path => channel.TrySend(shift ? ShiftLaunch.Mark(path) : path))))
-            return 0;
-
         var app = new App(shift);
         AccessibleControls.Initialize();
         WheelScroll.Register();
@@ -128,7 +120,6 @@ public partial class App : Application
             File.Exists(document.RecoveredPath), null)).OfType<string>().ToList();
         if (notes.Count > 0)
             KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
-        if (primary) app.Listen(channel);
         return app.Run();
     }
 
@@ -138,25 +129,6 @@ public partial class App : Application
         string path = Uri.UnescapeDataString(link["killerpdf:".Length..]);
         return Path.GetFullPath(path.StartsWith("///", StringComparison.Ordinal) ? path[3..] : path);
     }
-
-    /// <summary>Serves later launches: each message is a document (or "" to come to the front).
-    /// When the pipe cannot be made, later launches open their own window.</summary>
-    private void Listen(SingleInstanceChannel channel) => new Thread(() =>
-    {
-        try
-        {
-            while (true)
-            {
-                using var server = channel.CreateServer();
-                server.WaitForConnection();
-                if (SingleInstanceChannel.ReadMessage(server, SingleInstanceChannel.MaximumMessageBytes, SingleInstanceChannel.MessageDeadline) is { } message)
-                    Dispatcher.BeginInvoke(() => Receive(message));
-            }
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-        }
-    }) { IsBackground = true, Name = "KillerPDF-OpenPipe" }.Start();
 
     private void Receive(string message)
     {
