@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Printing;
 using System.Security.Principal;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using KillerLauncher;
 using KillerPDF.Controls;
@@ -52,7 +55,7 @@ public partial class App : Application
         string[] launch = explorer is null ? args : [.. explorer.Paths];
         bool shift = explorer?.NewWindow ?? ShiftLaunch.ShiftHeld();
         var documents = new List<string>();
-        string? recovery = null;
+        string? recovery = null, print = null, printer = null;
         bool minimized = false, restore = false;
         for (var i = 0; i < launch.Length; i++)
         {
@@ -62,6 +65,8 @@ public partial class App : Application
             {
                 case "--minimized": minimized = true; break;
                 case "--restore": restore = true; break;
+                case "--print" when valued: print = Path.GetFullPath(launch[++i]); break;
+                case "--printer" when valued: printer = launch[++i]; break;
                 // The image verb: the window's opening turns pictures into a new PDF.
                 case "--images-to-pdf" when valued: documents.Add(Path.GetFullPath(launch[++i])); break;
                 case RenderFailureRecovery.RecoverySwitch when valued: recovery = launch[++i]; break;
@@ -71,6 +76,16 @@ public partial class App : Application
                     break;
             }
         }
+        // The print verbs print without a window, in a process of their own.
+        if (print is not null) return Print(print, printer);
+
+        var channel = new SingleInstanceChannel(Program.AppName, Account(), SessionId());
+        using var mutex = new Mutex(true, channel.MutexName, out bool primary);
+        // A second launch hands its documents to the running instance (Shift asks for a window of
+        // their own) and ends; the process taking over from a failed one always starts itself.
+        if (!primary && recovery is null
+            && (documents.Count == 0 ? channel.TrySend("") : documents.All(path => channel.TrySend(shift ? ShiftLaunch.Mark(path) : path))))
+            return 0;
 
         var app = new App(shift);
         AccessibleControls.Initialize();
@@ -120,7 +135,32 @@ public partial class App : Application
             File.Exists(document.RecoveredPath), null)).OfType<string>().ToList();
         if (notes.Count > 0)
             KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
+        if (primary) app.Listen(channel);
         return app.Run();
+    }
+
+    /// <summary>
+    /// Prints every page on the named printer, or the default one, at the resolution the
+    /// document's permissions allow. 1 when it may not be printed.
+    /// </summary>
+    private static int Print(string path, string? printer)
+    {
+        var access = PdfRestrictions.Read(path, null);
+        if (access.Print == PrintAllowance.Forbidden) return 1;
+        using var session = PrintPermission.OpenRenderSession(path, access.Print, OpenedProtection.Capture(path, null));
+        using var pages = new PrintRasterDocument(1);
+        for (var i = 0; i < session.PageCount; i++)
+        {
+            var page = session.RenderPage(i, keepAnnotations: true, pageContentOnly: false, requireComplete: true);
+            pages.Add(BitmapSource.Create(page.Width, page.Height, 96, 96, PixelFormats.Bgra32, null, page.Pixels, page.Width * 4));
+        }
+        using var server = new LocalPrintServer();
+        using var queue = printer is null ? server.DefaultPrintQueue
+            : server.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).First(queue => queue.FullName == printer);
+        var ticket = PrintJobTicket.Apply(queue.DefaultPrintTicket, new PrintJobTicket.Settings(pages.Landscape, false, false, null, null), 1, false);
+        pages.PageSize = new Size(ticket.PageMediaSize?.Width ?? 816, ticket.PageMediaSize?.Height ?? 1056);
+        PrintQueue.CreateXpsDocumentWriter(queue).Write(pages, ticket);
+        return 0;
     }
 
     /// <summary>The document a <c>killerpdf:</c> link names: <c>killerpdf:C:\a.pdf</c> or <c>killerpdf:///C:/a.pdf</c>.</summary>
@@ -129,6 +169,33 @@ public partial class App : Application
         string path = Uri.UnescapeDataString(link["killerpdf:".Length..]);
         return Path.GetFullPath(path.StartsWith("///", StringComparison.Ordinal) ? path[3..] : path);
     }
+
+    /// <summary>Serves later launches: each message is a document (or "" to come to the front).
+    /// When the pipe cannot be made, later launches open their own window.</summary>
+    private void Listen(SingleInstanceChannel channel) => new Thread(() =>
+    {
+        try
+        {
+            while (true)
+            {
+                using var server = channel.CreateServer();
+                try
+                {
+                    server.WaitForConnection();
+                }
+                catch (IOException)
+                {
+                    // The caller left before it was served.
+                    continue;
+                }
+                if (SingleInstanceChannel.ReadMessage(server, SingleInstanceChannel.MaximumMessageBytes, SingleInstanceChannel.MessageDeadline) is { } message)
+                    Dispatcher.BeginInvoke(() => Receive(message));
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }) { IsBackground = true, Name = "KillerPDF-OpenPipe" }.Start();
 
     private void Receive(string message)
     {
