@@ -3,6 +3,7 @@ using System.Windows.Media;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Editing;
+using KillerPdf.Engine.Writing;
 
 namespace KillerPDF.Services;
 
@@ -21,8 +22,9 @@ internal static partial class PdfEngineBurn
     /// <paramref name="baseColors"/> highlighter marks darken the page's colours under them
     /// (multiply), as a pen does on ink, instead of laying their own colour over them.
     /// <paramref name="onlyPage"/> limits the burn to one page; the document-level passes do not
-    /// run then. Flattening form fields and layers, which <paramref name="keepForms"/> and
-    /// <paramref name="keepLayers"/> would hold back, has no engine pass yet: both stay as they are.
+    /// run then. Those passes also draw the form fields into their pages and flatten the layers
+    /// (what is hidden goes), unless <paramref name="keepForms"/> or <paramref name="keepLayers"/>
+    /// holds them back.
     /// </summary>
     internal static void Burn(string path,
         IReadOnlyDictionary<int, List<PageAnnotation>> annotations,
@@ -42,6 +44,8 @@ internal static partial class PdfEngineBurn
             if (regions.Length > 0)
                 bytes = PdfContentRedaction.Apply(marked, regions, PdfContentRedaction.FindRasterPages(marked, regions));
         }
+        if (onlyPage is null && !(keepForms && keepLayers))
+            bytes = PdfSanitizer.Apply(PdfDocument.Open(bytes), flattenForms: !keepForms, removeLayers: !keepLayers);
         if (stamps is not null)
             bytes = Stamp(bytes, stamps, onlyPage, rotations, cancellationToken);
         var document = PdfDocument.Open(bytes);

@@ -127,6 +127,11 @@ internal static class PdfEngineIntegration
         AtomicFileOutput.Write(path, PdfContentRedaction.Apply(document, regions, [.. forceRasterPages, .. more]));
     }
 
+    /// <summary>Strips from the file what the redaction finish dialog's <paramref name="choices"/> name.</summary>
+    internal static void ApplySanitize(string path, SanitizeChoices choices)
+        => AtomicFileOutput.Write(path, PdfSanitizer.Apply(Open(path), choices.RemoveComments, choices.RemoveAttachments,
+            choices.FlattenForms, choices.RemoveLayers, choices.RemoveJavaScript, choices.RemoveLinks, choices.RemoveBookmarks));
+
     /// <summary>
     /// Writes what the comments dialog's <c>Edits</c> hold: text edits, new notes signed with the
     /// user's name, removals.

@@ -1,8 +1,12 @@
+using KillerPdf.Engine.Diagnostics;
+using KillerPdf.Engine.Writing;
+
 namespace KillerPdf.Engine.Documents;
 
 /// <summary>
 /// Runs macros: each step goes to the handler for its operation. The engine's own operations
-/// (imposition, Bates numbers, resize, rename, structured export) have handlers already; the
+/// (imposition, Bates numbers, resize, rename, structured export, compression, navigation
+/// clean-up, removing attachments, flattening forms and layers) have handlers already; the
 /// entries given add the rest and replace the built-in ones for their operations.
 /// </summary>
 public sealed class PdfMacroDispatcher
@@ -19,6 +23,13 @@ public sealed class PdfMacroDispatcher
         [PdfMacroOperation.ResizePage] = PdfResizeMacro.Execute,
         [PdfMacroOperation.BatesRename] = PdfRenameMacro.Execute,
         [PdfMacroOperation.ExportDocuments] = PdfStructuredExportMacro.Execute,
+        [PdfMacroOperation.Compress] = (step, source, _, token) => new(PdfRewriter.ReduceSize(PdfDocument.OpenWithCompatibilityRecovery(source),
+            new(step.Read("downsample", false), step.Read("dpi", 150.0), step.Read("quality", 80)), token).Bytes),
+        [PdfMacroOperation.RemoveUnsafeNavigation] = (_, source, _, _) => new(PdfNavigationAudit.RemoveUnsafe(PdfDocument.OpenWithCompatibilityRecovery(source))),
+        [PdfMacroOperation.RemoveUnresolvedNavigation] = (_, source, _, _) => new(PdfNavigationAudit.RemoveUnresolved(PdfDocument.OpenWithCompatibilityRecovery(source))),
+        [PdfMacroOperation.RemoveAttachments] = (_, source, _, _) => new(PdfSanitizer.Apply(PdfDocument.OpenWithCompatibilityRecovery(source), removeAttachments: true)),
+        [PdfMacroOperation.FlattenForms] = (_, source, _, _) => new(PdfSanitizer.Apply(PdfDocument.OpenWithCompatibilityRecovery(source), flattenForms: true)),
+        [PdfMacroOperation.FlattenLayers] = (_, source, _, _) => new(PdfSanitizer.Apply(PdfDocument.OpenWithCompatibilityRecovery(source), removeLayers: true)),
     };
 
     public PdfMacroDispatcher(IEnumerable<PdfMacroHandler> handlers)
