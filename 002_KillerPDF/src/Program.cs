@@ -22,6 +22,9 @@ internal static class Program
         // become a second app.
         if (args.Length > 0 && args[0] == ThemeMotif.CacheBuilderArgument && BuildMotifCache(args) is int built)
             return built;
+        // The elevated copy TrustedUpdate.Start runs to swap in a verified update.
+        if (args.Length > 0 && args[0] == TrustedUpdate.HelperArgument)
+            return TrustedUpdate.Apply(args);
         if (CliRunner.IsCommand(args))
             return CliRunner.Run(args, Console.In, Console.Out);
         return StartApp(args);
