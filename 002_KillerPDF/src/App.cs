@@ -136,6 +136,8 @@ public partial class App : Application
         if (notes.Count > 0)
             KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
         if (primary) app.Listen(channel);
+        // The watched folder the settings name runs until the program ends.
+        using var watched = WatchedFolderService.FromSetting(ThemeManager.GetSetting(WatchedFolderService.Setting), Path.Combine(AppDataPaths.UserRoot, "WatchedFolder"));
         return app.Run();
     }
 
