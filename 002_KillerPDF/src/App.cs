@@ -47,6 +47,9 @@ public partial class App : Application
     /// <summary>A new path in this process's temporary folder; nothing is there yet.</summary>
     internal static string MakeTempFile(string tag) => TempFiles.Value.CreatePath(tag);
 
+    /// <summary>A new folder path in this process's temporary folder for a drop's import.</summary>
+    internal static string MakeImportDirectory() => TempFiles.Value.CreateImportDirectoryPath();
+
     internal static int Start(string[] args)
     {
         // An Explorer activation brings its documents and its Shift state instead of a command line.
@@ -147,20 +150,30 @@ public partial class App : Application
     {
         var access = PdfRestrictions.Read(path, null);
         if (access.Print == PrintAllowance.Forbidden) return 1;
-        using var session = PrintPermission.OpenRenderSession(path, access.Print, OpenedProtection.Capture(path, null));
+        using var server = new LocalPrintServer();
+        using var queue = printer is null ? server.DefaultPrintQueue
+            : server.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).First(queue => queue.FullName == printer);
+        PrintPages(path, access.Print, OpenedProtection.Capture(path, null), queue, queue.DefaultPrintTicket, null);
+        return 0;
+    }
+
+    /// <summary>
+    /// Prints the pages (zero-based; null for all) of a document on a queue, rendered at the
+    /// resolution its permissions allow, the ticket's orientation following the pages.
+    /// </summary>
+    internal static void PrintPages(string path, PrintAllowance allowance, OpenedProtection protection,
+        PrintQueue queue, PrintTicket ticket, IEnumerable<int>? pageIndexes)
+    {
+        using var session = PrintPermission.OpenRenderSession(path, allowance, protection);
         using var pages = new PrintRasterDocument(1);
-        for (var i = 0; i < session.PageCount; i++)
+        foreach (int i in pageIndexes ?? Enumerable.Range(0, session.PageCount))
         {
             var page = session.RenderPage(i, keepAnnotations: true, pageContentOnly: false, requireComplete: true);
             pages.Add(BitmapSource.Create(page.Width, page.Height, 96, 96, PixelFormats.Bgra32, null, page.Pixels, page.Width * 4));
         }
-        using var server = new LocalPrintServer();
-        using var queue = printer is null ? server.DefaultPrintQueue
-            : server.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).First(queue => queue.FullName == printer);
-        var ticket = PrintJobTicket.Apply(queue.DefaultPrintTicket, new PrintJobTicket.Settings(pages.Landscape, false, false, null, null), 1, false);
+        ticket = PrintJobTicket.Apply(ticket, new PrintJobTicket.Settings(pages.Landscape, false, false, null, null), 1, false);
         pages.PageSize = new Size(ticket.PageMediaSize?.Width ?? 816, ticket.PageMediaSize?.Height ?? 1056);
         PrintQueue.CreateXpsDocumentWriter(queue).Write(pages, ticket);
-        return 0;
     }
 
     /// <summary>The document a <c>killerpdf:</c> link names: <c>killerpdf:C:\a.pdf</c> or <c>killerpdf:///C:/a.pdf</c>.</summary>

@@ -27,7 +27,15 @@ internal static class ShortcutTable
             ("Str_Rail_DocumentTools", ["Alt:D7"])),
         Group(ToolsCat, "Str_KS_Cat_Tools",
             ("Str_KS_ToolSearch", ["Ctrl:F"]),
-            ("Str_Rail_DocumentTools", ["CtrlShift:D"])),
+            ("Str_Rail_DocumentTools", ["CtrlShift:D"]),
+            ("Str_Btn_Open", ["Ctrl:O"]),
+            ("Str_Btn_Save", ["Ctrl:S"]),
+            ("Str_Cmd_SaveAs", ["Base:F12"]),
+            ("Str_Cmd_Print", ["Ctrl:P"]),
+            ("Str_Cmd_CloseTab", ["Ctrl:W"]),
+            ("Str_Cmd_Undo", ["Ctrl:Z"]),
+            ("Str_Cmd_Redo", ["Ctrl:Y"]),
+            ("Str_Cmd_Find", ["Base:F3"])),
     ];
 
     internal static IReadOnlyList<KsBinding> KsAll { get; } = [.. KsGroups.SelectMany(group => group.Bindings)];

@@ -80,16 +80,20 @@ public class CommentsAndFormsTests
         byte[] pdf = Raw(
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [6 0 R 9 0 R] >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /CropBox [20 30 300 400] /Annots [4 0 R 5 0 R 7 0 R 8 0 R] >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /CropBox [20 30 300 400] /Annots [4 0 R 5 0 R 7 0 R 8 0 R 11 0 R 12 0 R] >>",
             "<< /Type /Annot /Subtype /Text /Rect [0 0 10 10] >>",
             "<< /Type /Annot /Subtype /Link /Rect [60 50 30 70] >>",
             "<< /T (addr) /Kids [10 0 R] >>",
             "<< /Type /Annot /Subtype /Widget /Parent 10 0 R /Rect [40 100 140 120] >>",
             "<< /Type /Annot /Subtype /Widget /Parent 10 0 R /MaxLen 5 /Rect [40 130 140 150] >>",
             "<< /FT /Btn /Ff 65536 /T (go) /Type /Annot /Subtype /Widget /Rect [0 0 1 1] >>",
-            "<< /FT /Tx /T (zip) /Parent 6 0 R /MaxLen 9 /V (12345) /Kids [7 0 R 8 0 R] >>");
+            "<< /FT /Tx /T (zip) /Parent 6 0 R /MaxLen 9 /V (12345) /Kids [7 0 R 8 0 R] >>",
+            "<< /Type /Annot /Subtype /Link /Rect [0 0 5 5] /Dest [3 0 R /Fit] >>",
+            "<< /Type /Annot /Subtype /Link /Rect [0 0 5 5] /A << /S /URI /URI (https://example.org/) >> >>");
         var document = PdfDocument.Open(pdf);
-        Assert.Equal(new PdfLinkInfo(1, 30, 50, 60, 70), Assert.Single(PdfLinkReader.ReadPage(document, 0)));
+        Assert.Equal(
+            [new PdfLinkInfo(1, 30, 50, 60, 70), new PdfLinkInfo(4, 0, 0, 5, 5) { PageIndex = 0 }, new PdfLinkInfo(5, 0, 0, 5, 5) { Uri = "https://example.org/" }],
+            PdfLinkReader.ReadPage(document, 0));
         Assert.Equal(
             [new PdfFormWidgetInfo("addr.zip", 9, 2, 40, 100, 140, 120), new PdfFormWidgetInfo("addr.zip", 5, 3, 40, 130, 140, 150)],
             PdfFormWidgetReader.ReadPage(document, 0));

@@ -19,7 +19,7 @@ internal sealed class ProtectedRecoveryList
         new(StringComparer.OrdinalIgnoreCase);
 
     /// The render process wrote this copy; its opening will come back to
-    /// <see cref="KillerPDF.MainWindow.OpenDocument"/>, which must restore the seal rather than
+    /// <see cref="KillerPDF.Shell.MainWindow.OpenDocument"/>, which must restore the seal rather than
     /// open the result as an ordinary file.
     internal void Expect(RecoveredDocument document) => _waiting[document.RecoveredPath] = document;
 

@@ -64,7 +64,7 @@ public static class PdfBookmarkReader
 
     /// <summary>The page of the item's /Dest, or of its GoTo action's /D; named destinations are
     /// looked up in the catalog's /Dests and in its /Names /Dests tree.</summary>
-    private static int? Target(PdfDocument document, PdfDictionary catalog, PdfDictionary item, Dictionary<int, int> pages)
+    internal static int? Target(PdfDocument document, PdfDictionary catalog, PdfDictionary item, Dictionary<int, int> pages)
     {
         PdfObject? destination = Deref(document, item.Get("Dest"));
         if (destination is null && Deref(document, item.Get("A")) is PdfDictionary action

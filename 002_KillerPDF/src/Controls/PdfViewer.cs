@@ -1,0 +1,345 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using KillerPDF.Features;
+using KillerPDF.Services;
+using KillerPDF.ViewModels;
+using KillerPdf.Engine.Documents;
+
+namespace KillerPDF.Controls;
+
+/// <summary>
+/// One pane of documents: a tab strip over the pages of the tab in front. The pages scroll
+/// continuously, or show one page or two facing pages, at the zoom each tab keeps for itself.
+/// </summary>
+internal sealed partial class PdfViewer : UserControl
+{
+    internal const double MinZoom = 0.1, MaxZoom = 8;
+
+    private readonly List<DocumentSession> _sessions = [];
+    private readonly StackPanel _tabs = new() { Orientation = Orientation.Horizontal };
+    private readonly Border _placeholder = new();
+    private readonly ScrollViewer _scroller;
+    private readonly SafeCanvas _canvas = new() { HorizontalAlignment = HorizontalAlignment.Center };
+    private readonly DocumentSurface _surface;
+
+    internal PdfViewer()
+    {
+        _scroller = new ScrollViewer
+        {
+            Content = _canvas,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Focusable = false,
+        };
+        _scroller.SetResourceReference(BackgroundProperty, "BgCanvas");
+        _scroller.ScrollChanged += (_, _) => ViewportMoved();
+        _scroller.SizeChanged += (_, _) => { if (Active is { } session) KeepPageInView(session); };
+        _scroller.PreviewMouseWheel += OnWheel;
+        _surface = new DocumentSurface { Child = _scroller, Source = this };
+        _surface.PreviewMouseLeftButtonDown += (_, _) => _surface.Focus();
+
+        var strip = new ScrollViewer
+        {
+            Content = _tabs,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Focusable = false,
+        };
+        strip.SetResourceReference(BackgroundProperty, "TitleBarBrush");
+        DockPanel.SetDock(strip, Dock.Top);
+        var pages = new Grid();
+        pages.Children.Add(_surface);
+        pages.Children.Add(_placeholder);
+        var root = new DockPanel();
+        root.Children.Add(strip);
+        root.Children.Add(pages);
+        Content = root;
+        InitializeRendering();
+        Refresh();
+    }
+
+    /// <summary>Raised when the front tab, its page, zoom or view, or the set of tabs changes.</summary>
+    internal event Action? StateChanged;
+
+    /// <summary>Raised by a tab's close button; the host decides (unsaved changes) and closes it.</summary>
+    internal event Action<DocumentSession>? CloseRequested;
+
+    internal IReadOnlyList<DocumentSession> Sessions => _sessions;
+
+    internal DocumentSession? Active { get; private set; }
+
+    /// <summary>What the pane shows while it holds no document.</summary>
+    internal UIElement? Placeholder
+    {
+        set => _placeholder.Child = value;
+    }
+
+    /// <summary>Adds a tab for the document and brings it to the front.</summary>
+    internal void Add(DocumentSession session)
+    {
+        _sessions.Add(session);
+        Activate(session);
+    }
+
+    internal void Activate(DocumentSession session)
+    {
+        if (Active is { } previous) previous.Offset = _scroller.VerticalOffset;
+        Active = session;
+        _textChanged?.Invoke();
+        Refresh();
+        // The front tab comes back where it was left, once it is laid out.
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
+        {
+            if (Active != session) return;
+            if (double.IsNaN(session.Offset)) GoToPage(session.Page);
+            else _scroller.ScrollToVerticalOffset(session.Offset);
+        });
+    }
+
+    /// <summary>Removes the tab and frees its document; the next tab comes to the front.</summary>
+    internal void Remove(DocumentSession session)
+    {
+        int at = _sessions.IndexOf(session);
+        if (at < 0) return;
+        _sessions.RemoveAt(at);
+        session.Close();
+        if (Active == session)
+        {
+            Active = null;
+            if (_sessions.Count > 0) Activate(_sessions[Math.Min(at, _sessions.Count - 1)]);
+        }
+        _textChanged?.Invoke();
+        Refresh();
+    }
+
+    /// <summary>Shows the session's document again after it was reloaded or its state changed.</summary>
+    internal void Refresh()
+    {
+        RebuildTabs();
+        _placeholder.Visibility = Active is null ? Visibility.Visible : Visibility.Collapsed;
+        _surface.Visibility = Active is null ? Visibility.Collapsed : Visibility.Visible;
+        Relayout();
+        StateChanged?.Invoke();
+    }
+
+    /// <summary>Goes to a page (zero-based), in every view mode.</summary>
+    internal void GoToPage(int page)
+    {
+        if (Active is not { } session || session.Pages.Count == 0) return;
+        session.Page = Math.Clamp(page, 0, session.Pages.Count - 1);
+        if (session.Mode == ViewMode.Single) Relayout();
+        else if (_slots.Count > session.Page) _scroller.ScrollToVerticalOffset(_slots[session.Page].Y - Margin0);
+        StateChanged?.Invoke();
+    }
+
+    /// <summary>Sets a fixed zoom (1 = the page's actual size); the fit mode ends.</summary>
+    internal void SetZoom(double zoom)
+    {
+        if (Active is not { } session) return;
+        session.Fit = null;
+        session.Zoom = Math.Clamp(zoom, MinZoom, MaxZoom);
+        KeepPageInView(session);
+    }
+
+    internal void SetFit(FitMode fit)
+    {
+        if (Active is not { } session) return;
+        session.Fit = fit;
+        if (fit == FitMode.ActualSize) session.Zoom = 1;
+        KeepPageInView(session);
+    }
+
+    internal void SetMode(ViewMode mode)
+    {
+        if (Active is not { } session) return;
+        session.Mode = mode;
+        KeepPageInView(session);
+    }
+
+    /// <summary>The zoom steps of the zoom buttons: a quarter more or less.</summary>
+    internal void StepZoom(bool larger)
+    {
+        if (Active is { } session) SetZoom(larger ? session.Zoom * 1.25 : session.Zoom / 1.25);
+    }
+
+    private void KeepPageInView(DocumentSession session)
+    {
+        int page = session.Page;
+        Relayout();
+        GoToPage(page);
+    }
+
+    /// <summary>Ctrl+wheel zooms; the notches of one gesture are gathered and applied once.</summary>
+    private void OnWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (Keyboard.Modifiers != ModifierKeys.Control || Active is not { } session) return;
+        e.Handled = true;
+        bool first = _pendingZoom is null;
+        _pendingZoom ??= new DeferredManualZoom(session.Zoom);
+        _pendingZoom.QueueScale(e.Delta > 0 ? 1.1 : 1 / 1.1);
+        if (first)
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
+            {
+                var pending = _pendingZoom;
+                _pendingZoom = null;
+                if (pending is not null && Active == session) SetZoom(pending.ResolveFromInternal(session.Zoom, MinZoom, MaxZoom));
+            });
+    }
+
+    private DeferredManualZoom? _pendingZoom;
+
+    private void RebuildTabs()
+    {
+        _tabs.Children.Clear();
+        foreach (var session in _sessions)
+        {
+            var title = new TextBlock
+            {
+                Text = session.Title + (session.Dirty ? " •" : ""),
+                VerticalAlignment = VerticalAlignment.Center,
+                MaxWidth = 220,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+            };
+            title.SetResourceReference(TextBlock.ForegroundProperty, session == Active ? "TextBrush" : "MutedTextBrush");
+            var close = new Button { Content = "\uE711", FontFamily = UiKit.IconFont, FontSize = 10, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(3), ToolTip = L("Str_Cmd_CloseTab") };
+            close.SetResourceReference(StyleProperty, "BareButton");
+            close.Click += (_, _) => CloseRequested?.Invoke(session);
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            row.Children.Add(title);
+            row.Children.Add(close);
+            var tab = new RetroTabBorder
+            {
+                Child = row,
+                Padding = new Thickness(12, 5, 6, 5),
+                BorderThickness = new Thickness(1, 1, 1, 0),
+                CornerRadius = new CornerRadius(6, 6, 0, 0),
+                Margin = new Thickness(2, 4, 0, 0),
+                ToolTip = session.OriginalFile,
+            };
+            tab.SetResourceReference(Border.BorderBrushProperty, "PaneBorderBrush");
+            if (session == Active) tab.SetResourceReference(Border.BackgroundProperty, "ContentPaneBrush");
+            else tab.Background = Brushes.Transparent;
+            tab.MouseLeftButtonUp += (_, _) => { if (session != Active) Activate(session); };
+            tab.MouseUp += (_, e) => { if (e.ChangedButton == MouseButton.Middle) CloseRequested?.Invoke(session); };
+            _tabs.Children.Add(tab);
+        }
+    }
+
+    private static string L(string key) => Application.Current?.TryFindResource(key) as string ?? key;
+
+    /// <summary>
+    /// One open document (a tab): the file it stands for, the file it shows (the same file, or a
+    /// working copy once it was changed), the protection it was opened with, and where the user
+    /// left it.
+    /// </summary>
+    internal sealed class DocumentSession
+    {
+        private static long s_revisions;
+        private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
+        private byte[] _bytes = [];
+        private PdfDocument? _parsed;
+
+        internal DocumentSession(string originalFile, OpenedProtection protection, PdfAccess access, bool untitled = false)
+        {
+            OriginalFile = originalFile;
+            Protection = protection;
+            Access = access;
+            Untitled = untitled;
+        }
+
+        /// <summary>The file a save writes to.</summary>
+        internal string OriginalFile { get; set; }
+
+        /// <summary>A document made here (pictures turned into a PDF): its first save asks for a name.</summary>
+        internal bool Untitled { get; set; }
+
+        /// <summary>The file shown and rendered.</summary>
+        internal string Path { get; private set; } = "";
+
+        internal OpenedProtection Protection { get; }
+
+        internal PdfAccess Access { get; }
+
+        internal PdfWorkingDocument Document { get; private set; } = null!;
+
+        internal IReadOnlyList<PdfPageInformation> Pages { get; private set; } = [];
+
+        /// <summary>Unique across every document of the process: render caches key on it.</summary>
+        internal long Revision { get; private set; }
+
+        internal bool Dirty { get; set; }
+
+        internal int Page { get; set; }
+
+        internal double Zoom { get; set; } = 1;
+
+        /// <summary>The fit the zoom follows; null for a zoom the user set.</summary>
+        internal FitMode? Fit { get; set; } = FitMode.FitWidth;
+
+        internal ViewMode Mode { get; set; } = ViewMode.Continuous;
+
+        /// <summary>Where the tab was scrolled when it went to the back; NaN before it was shown.</summary>
+        internal double Offset { get; set; } = double.NaN;
+
+        internal Stack<UndoEntry> Undo { get; } = new();
+
+        internal Stack<UndoEntry> Redo { get; } = new();
+
+        internal string Title => System.IO.Path.GetFileName(OriginalFile);
+
+        /// <summary>The bytes shown, as the document holds them.</summary>
+        internal byte[] Bytes => _bytes;
+
+        /// <summary>A parse of the bytes shown, for reading text, links and outlines.</summary>
+        internal PdfDocument Parsed => _parsed ??= PdfEngineIntegration.OpenForReading(_bytes, Protection);
+
+        /// <summary>Opens <paramref name="path"/> as what this tab shows, replacing what it showed.</summary>
+        internal void Load(string path)
+        {
+            var document = PdfWorkingDocument.Open(path, Protection, !Access.MayModify);
+            using var bytes = new MemoryStream();
+            document.Save(bytes);
+            _bytes = bytes.ToArray();
+            _parsed = null;
+            Pages = PdfPageInformation.Read(Parsed);
+            Document?.Close();
+            Document = document;
+            Path = path;
+            Revision = Interlocked.Increment(ref s_revisions);
+            _text.Clear();
+            Page = Math.Clamp(Page, 0, Math.Max(0, Pages.Count - 1));
+        }
+
+        /// <summary>A page's reading text and its glyph runs, read once.</summary>
+        internal (PageReadingText Reading, PageTextRuns Runs) Text(int page)
+        {
+            if (_text.TryGetValue(page, out var known)) return known;
+            var text = new System.Text.StringBuilder();
+            var carets = new List<(int Start, int Length)>();
+            var info = Pages[page];
+            var runs = new PageTextRuns { PdfWidth = info.Width, PdfHeight = info.Height };
+            var words = PdfPageContent.Read(Parsed, page).Words;
+            for (int word = 0; word < words.Count; word++)
+            {
+                // Words read with one space between them, as search counts them.
+                if (text.Length > 0) text.Append(' ');
+                foreach (var letter in words[word].Letters)
+                {
+                    var box = letter.BoundingBox;
+                    carets.Add((text.Length, letter.Value.Length));
+                    runs.Chars.Add(new RunChar(letter.Value, box.Left, box.Right, word, 0,
+                        bottom: box.Bottom, top: box.Top, sourceStart: text.Length, sourceLength: letter.Value.Length));
+                    text.Append(letter.Value);
+                }
+            }
+            runs.NativeSourceText = text.ToString();
+            return _text[page] = (new PageReadingText(runs.NativeSourceText, carets), runs);
+        }
+
+        /// <summary>Frees the document and the render key of its protection.</summary>
+        internal void Close() => TabRelease.Release(Document, Protection);
+    }
+}

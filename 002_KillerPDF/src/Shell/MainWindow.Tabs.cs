@@ -1,0 +1,395 @@
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using KillerPDF.Controls;
+using KillerPDF.Features;
+using KillerPDF.Services;
+using KillerPDF.ViewModels;
+using KillerPdf.Engine.Authoring;
+using DocumentSession = KillerPDF.Controls.PdfViewer.DocumentSession;
+
+namespace KillerPDF.Shell;
+
+/// <summary>
+/// The documents: opening (passwords, protection, pictures), saving, closing, printing, the
+/// changes commands make and their undo, recent files, closed tabs, dropped files and the session
+/// the next start restores.
+/// </summary>
+internal sealed partial class MainWindow
+{
+    private const string RecentSetting = "RecentFiles";
+    private const int RecentLimit = 10;
+
+    /// <summary>Opens a document in this window; one already open comes to the front instead.
+    /// Pictures become a new PDF, one page each.</summary>
+    internal void OpenDocument(string path) => Open(path);
+
+    private DocumentSession? Open(string path)
+    {
+        path = Path.GetFullPath(path);
+        if (ImagesToPdfPlan.IsPicture(path)) return OpenPictures([path]);
+        if (_viewer.Sessions.FirstOrDefault(open => string.Equals(open.OriginalFile, path, StringComparison.OrdinalIgnoreCase)) is { } known)
+        {
+            _viewer.Activate(known);
+            return known;
+        }
+        try
+        {
+            string? password = null;
+            var access = PdfRestrictions.Read(path, null);
+            // A locked file asks for its password until it opens or the user gives up.
+            while (access.Refusal is PdfRestrictions.LockedMessage or PdfRestrictions.WrongPasswordMessage)
+            {
+                if ((password = AskPassword(Path.GetFileName(path), password is not null)) is null) return null;
+                access = PdfRestrictions.Read(path, password);
+            }
+            if (access.Role == PdfAccessRole.Refused) throw new InvalidDataException(access.Refusal);
+            var protection = OpenedProtection.Capture(path, password);
+            string shown = path;
+            // A file that opens without a password is worked on as a plain copy, sealed again when saved.
+            if (protection.KeepsEncryption && password is null)
+            {
+                string working = App.MakeTempFile("open");
+                var prepared = ProtectedDocumentFiles.PrepareWorkingCopy(path, working, (_, _) => false);
+                if (prepared.Stripped) (shown, protection) = (working, prepared.Protection);
+            }
+            var session = new DocumentSession(path, protection, access);
+            session.Load(shown);
+            _viewer.Add(session);
+            Remember(path);
+            return session;
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException
+            or InvalidOperationException or NotSupportedException)
+        {
+            KillerDialog.Show(this, string.Format(Loc("Str_Open_Failed"), Path.GetFileName(path), failure.Message),
+                Program.AppName, icon: MessageBoxImage.Warning);
+            return null;
+        }
+    }
+
+    /// <summary>The pictures as a new PDF, one page each, opened as an unsaved document named
+    /// after the first.</summary>
+    private DocumentSession? OpenPictures(IReadOnlyList<string> pictures)
+    {
+        string pdf = App.MakeTempFile("pictures");
+        try
+        {
+            File.WriteAllBytes(pdf, ImagesToPdfPlan.Build(pictures.Select(Picture)));
+            var session = new DocumentSession(Path.ChangeExtension(pictures[0], ".pdf"), OpenedProtection.Capture(pdf, null),
+                PdfAccess.Unrestricted, untitled: true) { Dirty = true };
+            session.Load(pdf);
+            _viewer.Add(session);
+            return session;
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException
+            or NotSupportedException or FileFormatException)
+        {
+            KillerDialog.Show(this, string.Format(Loc("Str_Open_Failed"), Path.GetFileName(pictures[0]), failure.Message),
+                Program.AppName, icon: MessageBoxImage.Warning);
+            return null;
+        }
+    }
+
+    /// <summary>A picture for a page: a JPEG as it is, anything else as its pixels, with its resolution.</summary>
+    private static (PdfImage Picture, double DpiX, double DpiY) Picture(string path)
+    {
+        var frame = BitmapFrame.Create(new Uri(path), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        if (frame.Decoder is JpegBitmapDecoder) return (PdfImage.FromJpeg(File.ReadAllBytes(path)), frame.DpiX, frame.DpiY);
+        var pixels = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+        var rgba = new byte[pixels.PixelWidth * pixels.PixelHeight * 4];
+        pixels.CopyPixels(rgba, pixels.PixelWidth * 4, 0);
+        for (int i = 0; i < rgba.Length; i += 4) (rgba[i], rgba[i + 2]) = (rgba[i + 2], rgba[i]);
+        return (PdfImage.FromRgba(pixels.PixelWidth, pixels.PixelHeight, rgba, CompressionLevel.Optimal), frame.DpiX, frame.DpiY);
+    }
+
+    private string? AskPassword(string name, bool wrong)
+    {
+        var box = new PasswordBox { Margin = new Thickness(0, 10, 0, 0), MinWidth = 300 };
+        var dialog = new Window { Title = Program.AppName + " - " + Loc("Str_Password_Title") };
+        DialogFrame.Configure(dialog, this, extendGlass: false, sizeToContent: true);
+        var open = UiKit.Make(Loc("Str_Btn_Open"), primary: true);
+        open.IsDefault = true;
+        open.Click += (_, _) => dialog.DialogResult = true;
+        var cancel = UiKit.Make(Loc("Str_Btn_Cancel"));
+        cancel.IsCancel = true;
+        var body = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
+        body.Children.Add(new TextBlock { Text = string.Format(Loc(wrong ? "Str_Password_Wrong" : "Str_Password_Prompt"), name), TextWrapping = TextWrapping.Wrap, MaxWidth = 360 });
+        body.Children.Add(box);
+        body.Children.Add(DialogParts.Footer(cancel, open));
+        dialog.Content = DialogFrame.Frame(dialog, this, dialog.Title, dialog.Close, body);
+        dialog.Loaded += (_, _) => box.Focus();
+        return dialog.ShowDialog() == true ? box.Password : null;
+    }
+
+    private void OpenWithPicker()
+    {
+        var picker = new FileDialog(FileDialogMode.Open)
+        {
+            Title = Loc("Str_Btn_Open"),
+            Filter = Loc("Str_Open_Filter") + "|*.pdf;" + string.Join(";", ImagesToPdfPlan.Extensions.Select(extension => "*" + extension)),
+            Multiselect = true,
+        };
+        if (picker.ShowDialog(this) == true) foreach (string path in picker.FileNames) Open(path);
+    }
+
+    /// <summary>Writes the document to its file; a document made here asks for a name first.</summary>
+    private bool Save(DocumentSession session) => session.Untitled ? SaveAs(session) : SaveTo(session, session.OriginalFile);
+
+    private bool SaveAs(DocumentSession session)
+    {
+        var picker = new FileDialog(FileDialogMode.Save)
+        {
+            Title = Loc("Str_Cmd_SaveAs"), Filter = "PDF|*.pdf", DefaultExt = ".pdf", FileName = Path.GetFileName(session.OriginalFile),
+        };
+        if (picker.ShowDialog(this) != true) return false;
+        string target = SaveFileNamePolicy.ApplyExtension(picker.FileName, ".pdf", true, true);
+        if (!SaveTo(session, target)) return false;
+        session.OriginalFile = target;
+        session.Untitled = false;
+        Remember(target);
+        _viewer.Refresh();
+        return true;
+    }
+
+    /// <summary>
+    /// The file shown carries every change. A plain one goes out under the original's encryption
+    /// (<see cref="ProtectedDocumentFiles.Publish"/>); an encrypted one is the original unchanged,
+    /// copied as it is.
+    /// </summary>
+    private bool SaveTo(DocumentSession session, string destination)
+    {
+        try
+        {
+            if (!string.Equals(Path.GetFullPath(session.Path), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
+            {
+                if (PdfRestrictions.HasEncryption(session.Path)) PdfEngineIntegration.ReplaceFileAtomically(session.Path, destination);
+                else ProtectedDocumentFiles.Publish(session.Path, destination, session.Protection);
+            }
+            session.Dirty = false;
+            _viewer.Refresh();
+            return true;
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+        {
+            KillerDialog.Show(this, string.Format(Loc("Str_Save_Failed"), Path.GetFileName(destination), failure.Message),
+                Program.AppName, icon: MessageBoxImage.Warning);
+            return false;
+        }
+    }
+
+    internal bool SaveActiveDocument() => _viewer.Active is { } session && Save(session);
+
+    /// <summary>Closes a tab, asking first about unsaved changes; it joins the closed tabs.</summary>
+    private bool CloseTab(DocumentSession session)
+    {
+        if (session.Dirty && !ConfirmDiscard(session)) return false;
+        if (!session.Untitled) ClosedTabs.Remember(session.OriginalFile);
+        _viewer.Remove(session);
+        return true;
+    }
+
+    /// <summary>Save, discard or keep: false when the user keeps the document open.</summary>
+    private bool ConfirmDiscard(DocumentSession session)
+    {
+        _viewer.Activate(session);
+        var answer = KillerDialog.Show(this, string.Format(Loc("Str_Save_AskBeforeClose"), session.Title), Program.AppName,
+            MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+        return answer == MessageBoxResult.Yes ? Save(session) : answer == MessageBoxResult.No;
+    }
+
+    private void ReopenClosedTab()
+    {
+        if (ClosedTabs.Take() is { } path) Open(path);
+    }
+
+    /// <summary>Prints the front document, on the printer and pages the print dialog chose.</summary>
+    private void Print()
+    {
+        if (_viewer.Active is not { } session) return;
+        if (session.Access.Print == PrintAllowance.Forbidden)
+        {
+            KillerDialog.Show(this, Loc("Str_Print_Refused"), Program.AppName, icon: MessageBoxImage.Information);
+            return;
+        }
+        var dialog = new PrintDialog { UserPageRangeEnabled = true, MinPage = 1, MaxPage = (uint)session.Pages.Count, PageRange = new PageRange(1, session.Pages.Count) };
+        if (dialog.ShowDialog() != true) return;
+        var pages = dialog.PageRangeSelection == PageRangeSelection.UserPages
+            ? Enumerable.Range(dialog.PageRange.PageFrom - 1, dialog.PageRange.PageTo - dialog.PageRange.PageFrom + 1)
+            : null;
+        try
+        {
+            App.PrintPages(session.Path, session.Access.Print, session.Protection, dialog.PrintQueue, dialog.PrintTicket, pages);
+        }
+        catch (Exception failure) when (failure is IOException or InvalidOperationException or System.Printing.PrintSystemException)
+        {
+            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>
+    /// The pipeline of the commands that change a document: the front document is written to a new
+    /// plain working copy, <paramref name="finalizeSavedFile"/> changes that copy, and the tab shows
+    /// it, marked changed, with the state before kept for undo. Markups, rotations and kept rasters
+    /// (<paramref name="keepAnnotations"/>, <paramref name="remapRotations"/>,
+    /// <paramref name="preserveRenderedPages"/>) belong to the markup layer, which carries its own.
+    /// </summary>
+    internal void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
+        Action<string>? finalizeSavedFile = null, Action<Dictionary<int, int>>? remapRotations = null,
+        int? selectedPageAfterReload = null, UndoEntry? documentUndo = null, bool preserveRenderedPages = false, Action? onPublished = null)
+    {
+        if (_viewer.Active is not { } session) return;
+        string working = App.MakeTempFile("edit");
+        try
+        {
+            var undo = documentUndo ?? Checkpoint(session);
+            session.Document.SavePlainThrowawayCopy(working);
+            finalizeSavedFile?.Invoke(working);
+            session.Load(working);
+            UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
+            session.Redo.Clear();
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+        {
+            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+            return;
+        }
+        session.Dirty = true;
+        if (selectedPageAfterReload is int page) session.Page = page;
+        if (!preserveZoom) session.Fit = FitMode.FitWidth;
+        _viewer.Refresh();
+        _viewer.GoToPage(session.Page);
+        onPublished?.Invoke();
+    }
+
+    /// <summary>A copy of the file the tab shows, for undo.</summary>
+    private static UndoEntry Checkpoint(DocumentSession session)
+    {
+        string copy = App.MakeTempFile("undo");
+        File.Copy(session.Path, copy);
+        return new UndoEntry(copy, session.Page);
+    }
+
+    /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other history.</summary>
+    private void StepHistory(bool back)
+    {
+        if (_viewer.Active is not { } session) return;
+        var (from, to) = back ? (session.Undo, session.Redo) : (session.Redo, session.Undo);
+        UndoHistoryBudget.TryApply(from, entry =>
+        {
+            try
+            {
+                var current = Checkpoint(session);
+                session.Load(entry.File);
+                to.Push(current);
+                session.Page = entry.PageIndex;
+                return true;
+            }
+            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+                return false;
+            }
+        });
+        session.Dirty = true;
+        _viewer.Refresh();
+        _viewer.GoToPage(session.Page);
+    }
+
+    private static IReadOnlyList<string> RecentFiles =>
+        (ThemeManager.GetSetting(RecentSetting) ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries);
+
+    private void Remember(string path)
+    {
+        ThemeManager.SetSetting(RecentSetting, string.Join('|', RecentFilesList.With(RecentFiles, path, RecentLimit)));
+        _viewer.Placeholder = BuildStartPanel();
+    }
+
+    /// <summary>What an empty window shows: how to open a document, and the recent files.</summary>
+    private UIElement BuildStartPanel()
+    {
+        var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 460 };
+        var hint = new TextBlock { Text = Loc("Str_Start_Hint"), FontSize = 16, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
+        hint.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
+        panel.Children.Add(hint);
+        var open = UiKit.Make(Loc("Str_Btn_Open"), primary: true);
+        open.Margin = new Thickness(0, 14, 0, 18);
+        open.HorizontalAlignment = HorizontalAlignment.Center;
+        open.Click += (_, _) => OpenWithPicker();
+        panel.Children.Add(open);
+        var recent = RecentFiles.Where(File.Exists).ToList();
+        if (recent.Count == 0) return panel;
+        panel.Children.Add(UiKit.GroupLabel(Loc("Str_Start_Recent")));
+        foreach (string path in recent)
+        {
+            var row = new Button
+            {
+                Content = Path.GetFileName(path) + "   " + RecentFilesList.DateLabel(File.GetLastWriteTime(path)),
+                ToolTip = path,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+            };
+            row.SetResourceReference(StyleProperty, "MenuRowButton");
+            row.Click += (_, _) => Open(path);
+            panel.Children.Add(row);
+        }
+        panel.Children.Add(UiKit.LinkLabel(Loc("Str_Start_ClearRecent"), () =>
+        {
+            ThemeManager.SetSetting(RecentSetting, "");
+            _viewer.Placeholder = BuildStartPanel();
+        }));
+        return panel;
+    }
+
+    /// <summary>This window's tabs as the session keeps them: real files only, each at its page and zoom.</summary>
+    private SessionWindow Snapshot() => new([SessionStore.PaneFrom(
+        _viewer.Sessions.Where(session => !session.Untitled).Select(session => (session.OriginalFile, session.Page, session.Zoom)),
+        _viewer.Active?.OriginalFile, path => path.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))]);
+
+    private void OnDragOver(object sender, DragEventArgs e)
+    {
+        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Dropped files, folders and ZIPs, within the drop limits: one PDF opens; pictures alone become
+    /// one new PDF; anything more is offered for merging or for opening separately. Files taken out
+    /// of a folder or ZIP stay in the process's temporary folder while their tabs show them.
+    /// </summary>
+    private void OnDrop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } dropped) return;
+        e.Handled = true;
+        List<string> files;
+        try
+        {
+            files = [.. DropImport.Prepare(dropped, App.MakeImportDirectory()).Files.Select(file => file.Path)];
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException or DropImportException)
+        {
+            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+            return;
+        }
+        if (files.Count == 0) return;
+        if (files.All(ImagesToPdfPlan.IsPicture))
+        {
+            OpenPictures(files);
+            return;
+        }
+        if (files.Count == 1)
+        {
+            Open(files[0]);
+            return;
+        }
+        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true);
+        if (merge.ShowDialog() != true) return;
+        if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path);
+        else ApplyMerge(merge);
+    }
+
+    /// <summary>Merges the files the dialog holds, in its order, into a new document and opens it:
+    /// the merge command's own second half.</summary>
+    partial void ApplyMerge(MergeFilesDialog dialog);
+}
