@@ -126,9 +126,10 @@ public partial class App : Application
             saved is null && File.Exists(SessionStore.DefaultFile) ? null : saved?.Windows.SelectMany(w => w.Panes).SelectMany(p => p.Tabs).Select(t => t.Path) ?? []));
 
         var window = new ShellMain();
-        documents.ForEach(window.OpenDocument);
         if (minimized) window.WindowState = WindowState.Minimized;
+        // Shown first: a document's password prompt takes the window as its owner.
         window.Show();
+        documents.ForEach(window.OpenDocument);
         if (action == SessionRestoreAction.Silent || action == SessionRestoreAction.Ask && KillerDialog.Show(window,
                 string.Format(L("Str_Session_RestoreAsk"), session.FileCount), Program.AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
         {
@@ -217,8 +218,8 @@ public partial class App : Application
             ? new ShellMain()
             : Windows.OfType<ShellMain>().FirstOrDefault(shown => shown.IsActive) ?? Windows.OfType<ShellMain>().LastOrDefault() ?? new ShellMain();
         if (!marked) path = message;
-        if (path.Length > 0) window.OpenDocument(path);
         Shown(window);
+        if (path.Length > 0) window.OpenDocument(path);
         if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
         window.Activate();
     }

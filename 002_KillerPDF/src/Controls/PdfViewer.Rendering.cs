@@ -193,8 +193,8 @@ internal sealed partial class PdfViewer
         }
         catch (OperationCanceledException)
         {
-            // Superseded: asked again when the page is next in reach.
-            view.Box = default;
+            // Superseded: asked again when the page is next in reach, unless a newer box was asked.
+            if (view.Box == (width, height)) view.Box = default;
         }
         catch (Exception failure) when (failure is not OutOfMemoryException)
         {

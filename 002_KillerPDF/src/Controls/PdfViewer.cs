@@ -38,8 +38,8 @@ internal sealed partial class PdfViewer : UserControl
         _scroller.ScrollChanged += (_, _) => ViewportMoved();
         _scroller.SizeChanged += (_, _) => { if (Active is { } session) KeepPageInView(session); };
         _scroller.PreviewMouseWheel += OnWheel;
+        // Tabbing into the surface reads the pages with the keyboard and screen readers.
         _surface = new DocumentSurface { Child = _scroller, Source = this };
-        _surface.PreviewMouseLeftButtonDown += (_, _) => _surface.Focus();
 
         var strip = new ScrollViewer
         {
@@ -86,16 +86,14 @@ internal sealed partial class PdfViewer : UserControl
 
     internal void Activate(DocumentSession session)
     {
-        if (Active is { } previous) previous.Offset = _scroller.VerticalOffset;
         Active = session;
+        int page = session.Page;
         _textChanged?.Invoke();
         Refresh();
-        // The front tab comes back where it was left, once it is laid out.
+        // The tab comes back at its page once it is laid out.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
         {
-            if (Active != session) return;
-            if (double.IsNaN(session.Offset)) GoToPage(session.Page);
-            else _scroller.ScrollToVerticalOffset(session.Offset);
+            if (Active == session) GoToPage(page);
         });
     }
 
@@ -131,7 +129,7 @@ internal sealed partial class PdfViewer : UserControl
         if (Active is not { } session || session.Pages.Count == 0) return;
         session.Page = Math.Clamp(page, 0, session.Pages.Count - 1);
         if (session.Mode == ViewMode.Single) Relayout();
-        else if (_slots.Count > session.Page) _scroller.ScrollToVerticalOffset(_slots[session.Page].Y - Margin0);
+        if (_slots.Count > session.Page && !_slots[session.Page].IsEmpty) _scroller.ScrollToVerticalOffset(_slots[session.Page].Y - Margin0);
         StateChanged?.Invoke();
     }
 
@@ -239,8 +237,6 @@ internal sealed partial class PdfViewer : UserControl
     {
         private static long s_revisions;
         private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
-        private byte[] _bytes = [];
-        private PdfDocument? _parsed;
 
         internal DocumentSession(string originalFile, OpenedProtection protection, PdfAccess access, bool untitled = false)
         {
@@ -281,9 +277,6 @@ internal sealed partial class PdfViewer : UserControl
 
         internal ViewMode Mode { get; set; } = ViewMode.Continuous;
 
-        /// <summary>Where the tab was scrolled when it went to the back; NaN before it was shown.</summary>
-        internal double Offset { get; set; } = double.NaN;
-
         internal Stack<UndoEntry> Undo { get; } = new();
 
         internal Stack<UndoEntry> Redo { get; } = new();
@@ -291,23 +284,30 @@ internal sealed partial class PdfViewer : UserControl
         internal string Title => System.IO.Path.GetFileName(OriginalFile);
 
         /// <summary>The bytes shown, as the document holds them.</summary>
-        internal byte[] Bytes => _bytes;
+        internal byte[] Bytes { get; private set; } = [];
 
-        /// <summary>A parse of the bytes shown, for reading text, links and outlines.</summary>
-        internal PdfDocument Parsed => _parsed ??= PdfEngineIntegration.OpenForReading(_bytes, Protection);
+        /// <summary>A parse of the bytes shown, for reading text and links.</summary>
+        internal PdfDocument Parsed { get; private set; } = null!;
 
         /// <summary>Opens <paramref name="path"/> as what this tab shows, replacing what it showed.</summary>
         internal void Load(string path)
         {
             var document = PdfWorkingDocument.Open(path, Protection, !Access.MayModify);
-            using var bytes = new MemoryStream();
-            document.Save(bytes);
-            _bytes = bytes.ToArray();
-            _parsed = null;
-            Pages = PdfPageInformation.Read(Parsed);
-            Document?.Close();
-            Document = document;
-            Path = path;
+            try
+            {
+                using var stream = new MemoryStream();
+                document.Save(stream);
+                byte[] bytes = stream.ToArray();
+                var parsed = PdfEngineIntegration.OpenForReading(bytes, Protection);
+                var pages = PdfPageInformation.Read(parsed);
+                Document?.Close();
+                (Document, Path, Bytes, Parsed, Pages) = (document, path, bytes, parsed, pages);
+            }
+            catch
+            {
+                document.Close();
+                throw;
+            }
             Revision = Interlocked.Increment(ref s_revisions);
             _text.Clear();
             Page = Math.Clamp(Page, 0, Math.Max(0, Pages.Count - 1));

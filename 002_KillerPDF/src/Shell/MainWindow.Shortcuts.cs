@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using KillerPDF.Controls;
 using KillerPDF.Services;
 using TorriTor.Accessibility;
 
@@ -62,8 +63,10 @@ internal sealed partial class MainWindow
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         if (CapIdForKey(key) is not { } id || LayerFor(Keyboard.Modifiers) is not { } layer
             || _aboutOverlay.IsVisible || _shortcutsOverlay.IsVisible) return;
-        // Typing keeps its plain and shifted keys.
-        if (layer is KbLayer.Base or KbLayer.Shift && Keyboard.FocusedElement is TextBoxBase or PasswordBox) return;
+        // Typing keeps its plain and shifted keys and its own undo, and the document surface its
+        // reading keys.
+        if (Keyboard.FocusedElement is TextBoxBase or PasswordBox && (layer is KbLayer.Base or KbLayer.Shift || layer == KbLayer.Ctrl && id is "Z" or "Y")
+            || Keyboard.FocusedElement is DocumentSurface && DocumentSurface.IsReadingNavigation(key, Keyboard.Modifiers)) return;
         if (Shortcuts.Current.Translate(layer, id) is not { } chord) return;
         var binding = ShortcutTable.KsAll.FirstOrDefault(row => row.Caps.Any(cap => cap.Layer == chord.Layer && cap.Id == chord.Id));
         if (binding.LabelKey is { } label) e.Handled = Run(label);

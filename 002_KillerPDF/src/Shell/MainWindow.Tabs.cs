@@ -241,6 +241,11 @@ internal sealed partial class MainWindow
         int? selectedPageAfterReload = null, UndoEntry? documentUndo = null, bool preserveRenderedPages = false, Action? onPublished = null)
     {
         if (_viewer.Active is not { } session) return;
+        if (!session.Access.MayModify)
+        {
+            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            return;
+        }
         string working = App.MakeTempFile("edit");
         try
         {

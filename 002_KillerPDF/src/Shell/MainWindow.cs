@@ -41,6 +41,7 @@ internal sealed partial class MainWindow : Window, IShellServices
         SetResourceReference(BackgroundProperty, "BackgroundBrush");
         SetResourceReference(ForegroundProperty, "TextBrush");
         FontFamily = UiKit.UiFont;
+        DwmChrome.SetThemeBorder(this);
         // Dialogs and the rest of the window tile the grain this window makes.
         Application.Current.Resources["GrainTileBrush"] = new ImageBrush(Grain.Value)
         {
@@ -180,7 +181,11 @@ internal sealed partial class MainWindow : Window, IShellServices
         navigation.Children.Add(_pageTotal);
         navigation.Children.Add(PageNavButtons.Next(() => _viewer.GoToPage(CurrentPageIndex + 1)));
         foreach (string key in new[] { "Str_Zoom_FitWidth", "Str_Zoom_FitPage", "Str_Zoom_ActualSize", "50%", "75%", "100%", "125%", "150%", "200%", "400%" })
-            _zoom.Items.Add(new ComboBoxItem { Content = key.StartsWith("Str_", StringComparison.Ordinal) ? Loc(key) : key, Tag = key });
+        {
+            var item = new ComboBoxItem { Content = key, Tag = key };
+            if (key.StartsWith("Str_", StringComparison.Ordinal)) item.SetResourceReference(ContentControl.ContentProperty, key);
+            _zoom.Items.Add(item);
+        }
         _zoom.Margin = new Thickness(12, 0, 0, 0);
         _zoom.SelectionChanged += (_, _) =>
         {
