@@ -219,7 +219,7 @@ internal sealed partial class MainWindow : Window, IShellServices
             FitMode.FitWidth => "Str_Zoom_FitWidth",
             FitMode.FitPage => "Str_Zoom_FitPage",
             FitMode.ActualSize => "Str_Zoom_ActualSize",
-            _ => "",
+            _ => Math.Round(session?.Zoom * 100 ?? 0) + "%",
         };
         _zoom.SelectedItem = _zoom.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == tag);
         _status.Text = session is null ? "" : Math.Round(session.Zoom * 100) + "%" + (session.Access.MayModify ? "" : "  " + Loc("Str_Status_ReadOnly"));
