@@ -6,29 +6,37 @@ namespace KillerPDF.Tests;
 public class CliRunnerTests
 {
     [Fact]
-    public void PdfUaSwitchChecksTheInputsAndReportsACrashInOneLine()
+    public void PdfUaSwitchExitsByTheWorstFileWritesValidJsonAndReportsACrashInOneLine()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            string good = Path.Combine(folder, "good.pdf"), bad = Path.Combine(folder, "bad.pdf");
+            string good = Path.Combine(folder, "a.pdf");
             File.WriteAllBytes(good, DiagnosticsTests.Square(tagged: true));
-            File.WriteAllBytes(bad, DiagnosticsTests.Square(tagged: false));
             Assert.True(CliRunner.IsCommand(["--PDFUA", good]));
             Assert.False(CliRunner.IsCommand([good]));
 
             var output = new StringWriter();
             Assert.Equal(0, CliRunner.Run(["--pdfua", good], new StringReader(""), output));
-            Assert.Contains("1 passed machine checks", output.ToString());
+            Assert.Contains("0 failed, 0 incomplete, 1 passed machine checks, 0 could not be read.", output.ToString());
 
-            // A password switch takes its value, which is not an input.
+            // A folder stands for its PDFs; a password switch takes its value, which is not an input.
+            File.WriteAllBytes(Path.Combine(folder, "b.PDF"), DiagnosticsTests.Square(tagged: false));
             output = new StringWriter();
-            Assert.Equal(3, CliRunner.Run(["--pdfua", good, "--password", "secret", bad, "--json"], new StringReader(""), output));
+            Assert.Equal(3, CliRunner.Run(["--pdfua", folder, "--password", "secret", "--json"], new StringReader(""), output));
             using (var json = JsonDocument.Parse(output.ToString()))
-                Assert.Equal(2, json.RootElement.GetProperty("summary").GetProperty("files").GetInt32());
+            {
+                var files = json.RootElement.GetProperty("files");
+                Assert.Equal(["passedMachineChecks", "failed"], files.EnumerateArray().Select(file => file.GetProperty("verdict").GetString()));
+                Assert.Contains("7.1-MarkInfo", files[1].GetProperty("failedConditions").EnumerateArray().Select(condition => condition.GetString()));
+                Assert.Equal("PDF/UA-1", json.RootElement.GetProperty("standard").GetString());
+            }
+            File.WriteAllText(Path.Combine(folder, "c.pdf"), "not a PDF");
+            Assert.Equal(1, CliRunner.Run(["--pdfua", folder], new StringReader(""), new StringWriter()));
+            Assert.Equal(2, CliRunner.Run(["--pdfua"], new StringReader(""), new StringWriter()));
 
             output = new StringWriter();
-            CliRunner.Run(["--pdfua", Path.Combine(folder, "missing.pdf")], new StringReader(""), output);
+            Assert.Equal(2, CliRunner.Run(["--pdfua", Path.Combine(folder, "missing.pdf")], new StringReader(""), output));
             Assert.True(CommandLineCrash.TryReport(new IOException("disk\r\ngone"), "crash.txt"));
             Assert.EndsWith("KillerPDF stopped unexpectedly: disk gone Details: crash.txt" + Environment.NewLine, output.ToString());
         }
@@ -43,11 +51,18 @@ public class CliRunnerTests
     {
         var inputs = new List<string>();
         var options = CliRunner.Options(["--pdfua", "a.pdf", "--secrets-stdin"],
-            new StringReader("""{"password":"p","owner-password":"o"}"""), inputs, out string? error);
+            new StringReader("""{"Password":"p","owner-password":"o"}"""), inputs, out string? error);
         Assert.Null(error);
         Assert.Equal(["a.pdf"], inputs);
-        Assert.Equal(("p", "o"), (options["--password"], options["--owner-password"]));
+        Assert.Equal(new Dictionary<string, string> { ["--pdfua"] = "", ["--password"] = "p", ["--owner-password"] = "o" }, options);
 
+        // An unknown name, no object, no JSON: the run stops and no secret is taken, not even the valid one.
+        foreach (var input in new[] { """{"password":"p","token":"x"}""", """["p"]""", "not json" })
+        {
+            options = CliRunner.Options(["--pdfua", "a.pdf", "--secrets-stdin"], new StringReader(input), [], out error);
+            Assert.StartsWith("--secrets-stdin expects", error);
+            Assert.Equal(["--pdfua"], options.Keys);
+        }
         var output = new StringWriter();
         Assert.Equal(2, CliRunner.Run(["--pdfua", "a.pdf", "--secrets-stdin"], new StringReader("[1]"), output));
         Assert.StartsWith("--secrets-stdin expects", output.ToString());

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using KillerPdf.Engine.Diagnostics;
 using KillerPdf.Engine.Documents;
-using KillerPDF.Features;
 
 namespace KillerPDF.Tests;
 
@@ -126,39 +125,5 @@ public class DiagnosticsTests
         var safe = PdfDocument.Open(PdfNavigationAudit.RemoveUnsafe(PdfDocument.Open(pdf)));
         Assert.Equal(["UnresolvedNamedDestination"], PdfNavigationAudit.Audit(safe).Select(finding => finding.Code));
         Assert.Empty(PdfNavigationAudit.Audit(PdfDocument.Open(PdfNavigationAudit.RemoveUnresolved(safe))));
-    }
-
-    [Fact]
-    public void PdfUaCommandLineExitsByTheWorstFileAndWritesValidJson()
-    {
-        string folder = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            string good = Path.Combine(folder, "a.pdf"), bad = Path.Combine(folder, "b.PDF"), broken = Path.Combine(folder, "c.pdf");
-            File.WriteAllBytes(good, Square(tagged: true));
-            var output = new StringWriter();
-            Assert.Equal(0, PdfUaBatch.Run([good], false, output));
-            Assert.Contains("0 failed, 0 incomplete, 1 passed machine checks, 0 could not be read.", output.ToString());
-
-            File.WriteAllBytes(bad, Square(tagged: false));
-            output = new StringWriter();
-            Assert.Equal(3, PdfUaBatch.Run([folder], true, output));
-            using (var json = JsonDocument.Parse(output.ToString()))
-            {
-                var files = json.RootElement.GetProperty("files");
-                Assert.Equal(["passedMachineChecks", "failed"], files.EnumerateArray().Select(file => file.GetProperty("verdict").GetString()));
-                Assert.Contains("7.1-MarkInfo", files[1].GetProperty("failedConditions").EnumerateArray().Select(condition => condition.GetString()));
-                Assert.Equal("PDF/UA-1", json.RootElement.GetProperty("standard").GetString());
-            }
-
-            File.WriteAllText(broken, "not a PDF");
-            Assert.Equal(1, PdfUaBatch.Run([folder], false, new StringWriter()));
-            Assert.Equal(2, PdfUaBatch.Run([Path.Combine(folder, "missing.pdf")], false, new StringWriter()));
-            Assert.Equal(2, PdfUaBatch.Run([], false, new StringWriter()));
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
     }
 }

@@ -3,6 +3,8 @@ using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Editing;
 using KillerPdf.Engine.Fonts;
+using KillerPdf.Engine.Objects;
+using KillerPdf.Engine.Rendering;
 using KillerPdf.Engine.Security;
 using KillerPdf.Engine.Writing;
 using KillerPDF.Services;
@@ -50,9 +52,11 @@ public sealed class DocumentFileJobsTests : IDisposable
     [Fact]
     public void ReducingAFileWithAnImageMakesItSmallerAndReportsBothSizes()
     {
+        // Left to right from dark to mid red, green and blue, with noise so that it does not deflate.
         const int side = 600;
         var rgb = new byte[side * side * 3];
-        new Random(3).NextBytes(rgb);
+        var noise = new Random(3);
+        for (int i = 0; i < rgb.Length; i++) rgb[i] = (byte)(i / 3 % side * 255 / side / 2 + noise.Next(64));
         var builder = new PdfDocumentBuilder();
         builder.AddPage(150, 150, new PdfContentStreamBuilder().DrawImage(PdfImage.FromRgb(side, side, rgb, CompressionLevel.NoCompression), 0, 0, 150, 150));
         string finished = Path.Combine(_folder, "big.pdf"), destination = Path.Combine(_folder, "small.pdf");
@@ -66,6 +70,13 @@ public sealed class DocumentFileJobsTests : IDisposable
         Assert.True(result.After < result.Before / 10, $"{result.After} of {result.Before} bytes");
         Assert.Equal([(150, 0)], Pages(destination));
         Assert.False(File.Exists(Path.Combine(_folder, "work.pdf")));
+        // Drawn 150 points wide at 72 pixels per inch: 150 pixels, the middle still mid-dark.
+        var reduced = PdfDocument.Open(File.ReadAllBytes(destination));
+        var image = Assert.Single(Enumerable.Range(1, 20).Select(reduced.Resolve).OfType<PdfStream>(), stream =>
+            stream.Dictionary.TryGetValue(new PdfName("Subtype"u8), out var subtype) && ((PdfName)subtype).ValueAsLatin1() == "Image");
+        Assert.Equal(150, ((PdfInteger)image.Dictionary[new PdfName("Width"u8)]).Value);
+        var frame = new PdfPageRenderer(reduced).Render(0, new PdfRenderOptions(150, 150));
+        Assert.InRange(frame.Pixels.Span[(75 * 150 + 75) * 4 + 2], 40, 140);
     }
 
     [Fact]

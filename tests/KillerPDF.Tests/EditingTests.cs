@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -164,31 +163,6 @@ public class EditingTests
         var locked = PdfDocument.Open(bytes);
         Assert.True(locked.IsEncrypted && !locked.IsDecrypted);
         Assert.Throws<UnauthorizedAccessException>(() => locked.Authenticate(string.Empty));
-    }
-
-    [Fact]
-    public void ReducingTheSizeDownsamplesABigUncompressedImageAndTheFileStillOpens()
-    {
-        const int side = 1200;
-        var rgb = new byte[side * side * 3];
-        var noise = new Random(7);
-        for (int i = 0; i < rgb.Length; i++) rgb[i] = (byte)(i / 3 % side * 255 / side / 2 + noise.Next(64));
-        var builder = new PdfDocumentBuilder();
-        builder.AddPage(300, 300, new PdfContentStreamBuilder().DrawImage(PdfImage.FromRgb(side, side, rgb, CompressionLevel.NoCompression), 0, 0, 300, 300));
-        byte[] big = builder.Build();
-
-        var (small, _) = PdfRewriter.ReduceSize(PdfDocument.Open(big), new PdfImageDownsampleOptions(true, 72, 60));
-        Assert.True(small.Length < big.Length / 20, $"{small.Length} of {big.Length} bytes");
-        // Drawn 300 points wide at 72 pixels per inch: 300 pixels.
-        var document = PdfDocument.Open(small);
-        var image = Assert.Single(Enumerable.Range(1, 20).Select(document.Resolve).OfType<PdfStream>(), stream =>
-            stream.Dictionary.TryGetValue(new PdfName("Subtype"u8), out var subtype) && ((PdfName)subtype).ValueAsLatin1() == "Image");
-        Assert.Equal(300, ((PdfInteger)image.Dictionary[new PdfName("Width"u8)]).Value);
-        using var reader = DocLib.Instance.GetDocReader(small, new PageDimensions(1.0));
-        using var page = reader.GetPageReader(0);
-        byte[] pixels = page.GetImage();
-        int middle = (150 * 300 + 150) * 4;
-        Assert.InRange(pixels[middle + 2], 40, 140);
     }
 
     [Theory]

@@ -158,6 +158,29 @@ public class MacroTests
     }
 
     [Fact]
+    public void StoredMacroListsByNameAndRunsOnAFileUnderItsPlannedNames()
+    {
+        // The store keeps its files under the tests' own settings folder (see UpdateServiceTests).
+        var store = new PdfMacroStore();
+        PdfMacroStep Export(string format) => new(PdfMacroOperation.ExportStructuredData, new Dictionary<string, string> { ["format"] = format });
+        store.Save(new PdfMacro("Text: export/all?", [new(PdfMacroOperation.Compress), Export("Csv"), Export("PlainText")]));
+        store.Save(new PdfMacro("alpha", [new(PdfMacroOperation.Compress)]));
+        File.WriteAllText(Path.Combine(AppDataPaths.MacrosDirectory, "damaged.json"), "{");
+        store.Remove("alpha");
+        var macro = Assert.Single(store.LoadAll());
+        Assert.Equal("Text: export/all?", macro.Name);
+
+        string source = Path.Combine(Path.GetTempPath(), "scan.pdf");
+        var planned = PdfMacroExportFiles.Plan(macro, [source]);
+        Assert.Equal([source, Path.ChangeExtension(source, null) + "-export-1.csv", Path.ChangeExtension(source, null) + "-export-2.txt"], planned);
+        var files = PdfMacroExportFiles.Expand(new PdfMacroDispatcher([]).Run(macro, Labelled(1), "scan.pdf"));
+        Assert.Equal(planned.Select(Path.GetFileName), files.Select(file => file.OutputFileName));
+        Assert.StartsWith("P1", Encoding.UTF8.GetString(files[2].Data.Span));
+        // A planned name may not replace a source.
+        Assert.Throws<ArgumentException>(() => PdfMacroExportFiles.Plan(macro, [source], [planned[1]]));
+    }
+
+    [Fact]
     public void WordExportHoldsThePageTextAndSpreadsDivideIntoHalves()
     {
         var step = new PdfMacroStep(PdfMacroOperation.ExportDocuments, new Dictionary<string, string> { ["format"] = "WordDocument", ["range"] = "2" });

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using KillerPDF.Services;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
@@ -41,6 +42,27 @@ public class RenderingTests
         Assert.Throws<NotSupportedException>(() => renderer.Render(0, new PdfRenderOptions(40, 20) { Proof = new(true, null, null, false) }));
         Assert.Throws<ArgumentOutOfRangeException>(() => renderer.Render(0, new PdfRenderOptions(400, 200, false, true, true, 1000)));
         Assert.Throws<ArgumentOutOfRangeException>(() => renderer.Render(1, new PdfRenderOptions(40, 20)));
+    }
+
+    [Fact]
+    public void ShownBitmapTurnsClockwiseWithThePageAndDarkModeKeepsItsPictures()
+    {
+        // 3 by 2 pixels whose blue bytes number them: 0 1 2 over 3 4 5.
+        byte[] pixels = [.. Enumerable.Range(0, 6).SelectMany(blue => new byte[] { (byte)blue, 10, 20, 255 })];
+        static int[] Blues(byte[] bgra) => [.. bgra.Where((_, index) => index % 4 == 0).Select(blue => (int)blue)];
+        foreach (var (rotation, size, order) in new[] { (90, (2, 3), new[] { 3, 0, 4, 1, 5, 2 }), (450, (2, 3), [3, 0, 4, 1, 5, 2]),
+            (180, (3, 2), [5, 4, 3, 2, 1, 0]), (-90, (2, 3), [2, 5, 1, 4, 0, 3]) })
+        {
+            var (turned, width, height) = BitmapHelpers.RotateBitmap(pixels, 3, 2, rotation);
+            Assert.Equal(size, (width, height));
+            Assert.Equal(order, Blues(turned));
+        }
+        Assert.Same(pixels, BitmapHelpers.RotateBitmap(pixels, 3, 2, 360).Pixels);
+
+        // A kept area widens to whole pixels: 0.3..0.4 of three is 0.9..1.2, so the first two stay. Alpha stays.
+        BitmapHelpers.InvertBgraInPlaceExcept(pixels, 3, 2, [new(0.3, 0.2, 0.4, 0.4)]);
+        Assert.Equal([0, 1, 253, 252, 251, 250], Blues(pixels));
+        Assert.Equal(new byte[] { 253, 245, 235, 255 }, pixels[8..12]);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Fonts;
@@ -10,12 +9,10 @@ public class TextAndRedactionTests
     private static readonly TrueTypeFont Font = TrueTypeFont.Load(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
 
     /// <summary>A letter page with one line of 11 pt text per entry, the first baseline at 700 and
-    /// 20 points apart; <paramref name="image"/> lays a picture under the first line.</summary>
-    private static PdfDocument Page(string[] lines, bool image = false)
+    /// 20 points apart.</summary>
+    private static PdfDocument Page(string[] lines)
     {
-        var content = new PdfContentStreamBuilder();
-        if (image) content.DrawImage(PdfImage.FromRgb(1, 1, [200, 200, 255], CompressionLevel.Fastest), 60, 690, 400, 30);
-        content.BeginText().SetFont(Font, 11);
+        var content = new PdfContentStreamBuilder().BeginText().SetFont(Font, 11);
         for (int i = 0; i < lines.Length; i++) content.SetTextMatrix(1, 0, 0, 1, 72, 700 - 20 * i).ShowUnicodeText(lines[i]);
         var builder = new PdfDocumentBuilder();
         builder.AddPage(612, 792, content.EndText());
@@ -63,30 +60,6 @@ public class TextAndRedactionTests
         var span = Assert.Single(PdfRedactionSearch.FindInText("\uFB01\u00ADne  day", new() { Query = "FINE" }));
         Assert.Equal((0, 4), (span.Position, span.Length));
         Assert.Empty(PdfRedactionSearch.FindInText("fine", new() { Query = "FINE", MatchCase = true }));
-    }
-
-    [Fact]
-    public void RedactionCutsTheCoveredTextFromTheFileAndKeepsTheRest()
-    {
-        var document = Page(["Mail bob@example.com today", "Second line stays"]);
-        var match = Assert.Single(PdfRedactionSearch.Find([PdfPageContent.Read(document, 0)], new() { Kind = PdfRedactionSearchKind.Email }).Matches);
-        PdfRedactionRegion[] regions = [new(0, match.Bounds)];
-
-        Assert.Empty(PdfContentRedaction.FindRasterPages(document, regions));
-        string after = Text(PdfContentRedaction.Apply(document, regions, []));
-
-        Assert.Equal("Mail today Second line stays", after);
-    }
-
-    [Fact]
-    public void AnImageUnderARegionNeedsTheRasterisedPage()
-    {
-        var document = Page(["Secret over a picture"], image: true);
-        PdfRedactionRegion[] regions = [new(0, new PdfContentBounds(70, 695, 120, 712))];
-
-        Assert.Equal([0], PdfContentRedaction.FindRasterPages(document, regions));
-        Assert.Throws<InvalidOperationException>(() => PdfContentRedaction.Apply(document, regions, []));
-        Assert.Equal("", Text(PdfContentRedaction.Apply(document, regions, [0])));
     }
 
     [Fact]

@@ -1,0 +1,17 @@
+namespace KillerPDF.Services;
+
+// Test build only: the program declares these enums in Services/IWindowsBoundaries.cs among COM
+// interfaces and WPF types that do not build here; the values are the same.
+
+internal enum PageSplitMode
+{
+    EveryPage,
+    EveryN
+}
+
+internal enum DeletePagesProblem
+{
+    None,
+    InvalidRange,
+    KeepOnePage
+}
