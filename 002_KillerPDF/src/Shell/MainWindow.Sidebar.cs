@@ -10,7 +10,7 @@ namespace KillerPDF.Shell;
 
 /// <summary>
 /// The sidebar: the front document's page thumbnails, rendered in the background as they scroll
-/// into view, and its bookmarks; both go to the page they show.
+/// into view, and its bookmarks; both go to the page they show. Its signatures have a pane too.
 /// </summary>
 internal sealed partial class MainWindow
 {
@@ -23,7 +23,7 @@ internal sealed partial class MainWindow
     {
         ScrollViewer.SetHorizontalScrollBarVisibility(_pages, ScrollBarVisibility.Disabled);
         VirtualizingPanel.SetScrollUnit(_pages, ScrollUnit.Pixel);
-        foreach (var list in new Control[] { _pages, _outline })
+        foreach (var list in new Control[] { _pages, _outline, _signatures })
         {
             list.Background = Brushes.Transparent;
             list.BorderThickness = new Thickness(0);
@@ -52,6 +52,7 @@ internal sealed partial class MainWindow
         var lists = new Grid();
         lists.Children.Add(_pages);
         lists.Children.Add(_outline);
+        lists.Children.Add(SignaturesPane());
         sidebar.Children.Add(lists);
         ShowPanel(SidebarPanel.Pages);
         return sidebar;
@@ -61,6 +62,8 @@ internal sealed partial class MainWindow
     {
         _pages.Visibility = panel == SidebarPanel.Pages ? Visibility.Visible : Visibility.Collapsed;
         _outline.Visibility = panel == SidebarPanel.Outlines ? Visibility.Visible : Visibility.Collapsed;
+        _signaturesPane.Visibility = panel == SidebarPanel.Signatures ? Visibility.Visible : Visibility.Collapsed;
+        if (panel == SidebarPanel.Signatures) FillSignatures();
     }
 
     /// <summary>Refills the sidebar for another document or revision, and follows the current page.</summary>
@@ -77,6 +80,7 @@ internal sealed partial class MainWindow
             _pages.Items.Clear();
             _outline.Items.Clear();
             if (session is not null) Fill(session);
+            if (_signaturesPane.Visibility == Visibility.Visible) FillSignatures();
         }
         _syncing = true;
         _pages.SelectedIndex = session?.Page ?? -1;

@@ -165,6 +165,17 @@ public static class PdfContentRedaction
                 annotation.Elements["/P"] = page.Reference;
                 if (mark.FillColor is { } fill) annotation.Elements["/IC"] = Reals(sharp, fill.Red, fill.Green, fill.Blue);
                 if (mark.OverlayText is { } overlay) annotation.Elements["/OverlayText"] = new PdfString(overlay);
+                // A mark not yet applied shows as its appearance: a red outline, inside its box.
+                var look = new SharpDictionary(sharp);
+                look.Elements["/Type"] = new PdfName("/XObject");
+                look.Elements["/Subtype"] = new PdfName("/Form");
+                look.Elements["/BBox"] = Reals(sharp, left, bottom, right, top);
+                look.CreateStream(Encoding.ASCII.GetBytes(string.Create(CultureInfo.InvariantCulture,
+                    $"1 0 0 RG 1 w {left + 0.5:0.##} {bottom + 0.5:0.##} {right - left - 1:0.##} {top - bottom - 1:0.##} re S")));
+                sharp.Internals.AddObject(look);
+                var appearance = new SharpDictionary(sharp);
+                appearance.Elements["/N"] = look.Reference;
+                annotation.Elements["/AP"] = appearance;
                 sharp.Internals.AddObject(annotation);
                 annotations.Elements.Add(annotation.Reference!);
             }
