@@ -42,6 +42,7 @@ internal static class MacroStepEditor
         PdfMacroOperation.ExportDocuments => "Str_ExportDoc_Suffix",
         PdfMacroOperation.EditAttachments => "Str_DocumentTools_EditAttachments",
         PdfMacroOperation.Save => "Str_Btn_Save",
+        PdfMacroOperation.DocumentNumberOverlay => "Str_Production_Bates",
         _ => ProductionLayoutDialog.TitleKey(operation)
     };
 

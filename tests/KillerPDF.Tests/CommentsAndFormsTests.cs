@@ -152,6 +152,34 @@ public class CommentsAndFormsTests
     }
 
     [Fact]
+    public void AFieldBorderIsStoredAndDrawnAsChosen()
+    {
+        byte[] pdf = Raw(
+            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R 5 0 R] /DA (/Helv 0 Tf 0 g) >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 300] /Annots [4 0 R 5 0 R] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /V (Ada) /Rect [20 250 220 280] /MK << /BG [1] >> >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Btn /T (agree) /Rect [20 170 30 180] >>");
+        var red = new PdfRgbColor(1, 0, 0);
+        (string Style, string Drawn) Border(byte[] file)
+        {
+            var widget = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(file), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import)
+                .Pages[0].Elements.GetArray("/Annots")!.Elements.GetDictionary(0)!;
+            return (widget.Elements.GetDictionary("/BS")!.Elements.GetName("/S"),
+                Encoding.Latin1.GetString(widget.Elements.GetDictionary("/AP")!.Elements.GetDictionary("/N")!.Stream.UnfilteredValue));
+        }
+
+        var dashed = Border(PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", red, 2, PdfFormFieldBorderStyle.Dashed));
+        Assert.Equal("/D", dashed.Style);
+        Assert.Contains("1 g 0 0 200 30 re f\n[3] 0 d 2 w 1 0 0 RG 1 1 198 28 re S", dashed.Drawn);
+        Assert.Contains("(Ada) Tj", dashed.Drawn);
+        Assert.Contains("2 w 1 0 0 RG 0 1 m 200 1 l S", Border(PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", red, 2, PdfFormFieldBorderStyle.Underline)).Drawn);
+        Assert.DoesNotContain(" RG", Border(PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", null, 0, PdfFormFieldBorderStyle.Solid)).Drawn);
+        // A check box has no drawn text appearance to redraw.
+        Assert.Throws<InvalidOperationException>(() => PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "agree", red, 1, PdfFormFieldBorderStyle.Solid));
+    }
+
+    [Fact]
     public void RecognisedBlanksAreNamedAfterTheirLabelsAndAnAcceptedOneBecomesAField()
     {
         const string content = "BT /F1 12 Tf 50 500 Td (Name: __________) Tj ET "

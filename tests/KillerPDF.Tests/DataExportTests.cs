@@ -41,8 +41,15 @@ public class DataExportTests
         sharp.Save(saved);
         var template = PdfDocument.Open(saved.ToArray());
 
-        IReadOnlyList<IReadOnlyDictionary<string, string>> records =
-            [new Dictionary<string, string> { ["Name"] = "Ada", ["City"] = "Oslo" }, new Dictionary<string, string> { ["Name"] = "Bo", ["City"] = "Rome" }];
+        // The records come from a data file as the program reads it: CSV with a header row, quoted
+        // fields and a blank row, or JSON objects.
+        string data = Path.GetTempFileName();
+        File.WriteAllText(data, "Name,City\r\nAda,Oslo\r\n\r\n\"Bo\",\"Ro\"\"me\"\n");
+        var records = PdfDataMergeWorkflow.ReadRecords(data);
+        File.Move(data, data += ".json");
+        File.WriteAllText(data, """[{"Name": "Ada", "City": "Oslo"}, {"Name": "Bo", "City": "Ro\"me"}]""");
+        Assert.Equal(records, PdfDataMergeWorkflow.ReadRecords(data));
+        File.Delete(data);
         // Without a profile the column "Name" fills the field "name", and files are numbered after the output name.
         var plan = PdfDataMergeWorkflow.CreatePlan(template, records, "letter.pdf");
         Assert.Equal(["letter-1.pdf", "letter-2.pdf"], plan.OutputFileNames);
@@ -61,7 +68,7 @@ public class DataExportTests
             var report = PdfDataMergeWorkflow.Run(new(plan, [.. plan.OutputFileNames.Select(name => Path.Combine(folder, name))]),
                 template, PdfDataMergeOutputMode.Fields);
             Assert.Equal((2, 2), (report.TotalRecords, report.SucceededRecords));
-            foreach (var (name, city) in new[] { ("Ada", "Oslo"), ("Bo", "Rome") })
+            foreach (var (name, city) in new[] { ("Ada", "Oslo"), ("Bo", "Ro\"me") })
             {
                 byte[] merged = File.ReadAllBytes(Path.Combine(folder, name + " letter.pdf"));
                 Assert.Equal(name, Assert.Single(PdfFormDataExporter.Export(PdfDocument.Open(merged)).Fields).Value);

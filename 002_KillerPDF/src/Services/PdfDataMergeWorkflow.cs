@@ -1,3 +1,5 @@
+using System.Text;
+using System.Text.Json;
 using KillerPdf.Engine.Documents;
 
 namespace KillerPDF.Services;
@@ -38,6 +40,53 @@ internal static class PdfDataMergeWorkflow
         List<IReadOnlyDictionary<string, string>> named = [.. records.Select((record, index) =>
             new Dictionary<string, string>(record) { [OutputNameColumn] = $"{stem}-{index + 1}" })];
         return new(profile, named, profile.OutputFileNames(named), matched);
+    }
+
+    /// <summary>
+    /// The records of a data file: a JSON array of objects, each member a column, or CSV whose first
+    /// row names the columns (fields quoted with '"' may hold commas, quotes doubled and line
+    /// breaks; blank rows are passed over).
+    /// </summary>
+    /// <exception cref="JsonException">A .json file that is no array of objects.</exception>
+    internal static IReadOnlyList<IReadOnlyDictionary<string, string>> ReadRecords(string path)
+    {
+        string text = File.ReadAllText(path);
+        if (Path.GetExtension(path).Equals(".json", StringComparison.OrdinalIgnoreCase))
+            return [.. (JsonSerializer.Deserialize<List<Dictionary<string, JsonElement>>>(text) ?? []).Select(record => record.ToDictionary(pair => pair.Key,
+                pair => pair.Value.ValueKind switch { JsonValueKind.String => pair.Value.GetString()!, JsonValueKind.Null => "", _ => pair.Value.GetRawText() }))];
+        var rows = new List<List<string>>();
+        var row = new List<string>();
+        var cell = new StringBuilder();
+        bool quoted = false;
+        for (int i = 0; i <= text.Length; i++)
+        {
+            char c = i < text.Length ? text[i] : '\n';
+            if (quoted)
+            {
+                if (c != '"') cell.Append(c);
+                else if (i + 1 < text.Length && text[i + 1] == '"') cell.Append(text[++i]);
+                else quoted = false;
+            }
+            else if (c == '"') quoted = true;
+            else if (c is not (',' or '\r' or '\n')) cell.Append(c);
+            else
+            {
+                row.Add(cell.ToString());
+                cell.Clear();
+                if (c == ',') continue;
+                if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
+                rows.Add(row);
+                row = [];
+            }
+        }
+        var records = new List<IReadOnlyDictionary<string, string>>();
+        foreach (var values in rows.Skip(1).Where(values => values.Any(value => value.Length > 0)))
+        {
+            var record = new Dictionary<string, string>();
+            for (int column = 0; column < rows[0].Count; column++) record[rows[0][column]] = column < values.Count ? values[column] : "";
+            records.Add(record);
+        }
+        return records;
     }
 
     /// <summary>Writes each record's file to its path (a file already there is replaced) and

@@ -81,7 +81,7 @@ internal sealed partial class MainWindow
         new("Str_Protect_Name", 0xE72E, null, "protect"),
         new("Str_ExportDoc_Suffix", 0xEDE1, null, "export"),
         new("Str_RedactFind_Title", 0xE8D3, null, "redact"),
-        new("Str_Production_Bates", 0xE8EF, null, "bates"),
+        new("Str_Production_Bates", 0xE8EF, BatesNumbers, "bates"),
         new("Str_Scan_Title", 0xE8FE, null, "scan"),
         new("Str_MeasureReport_Title", 0xE9F9, null),
         new("Str_TableExport_Title", 0xE80A, null),
@@ -111,11 +111,17 @@ internal sealed partial class MainWindow
         Tool("Str_DocumentTools_InitialView"),
         Tool("Str_DocumentTools_InsertToc"),
         Tool("Str_Guided_Title"),
-        Tool("Str_DocumentTools_Macros"),
-        Tool("Str_DocumentTools_DataMerge"),
+        Tool("Str_DocumentTools_Macros", ShowMacros),
+        Tool("Str_DocumentTools_DataMerge", ShowDataMerge),
         Tool("Str_DocumentTools_FormData"),
         Tool("Str_DocumentTools_BookmarkData"),
-        Tool("Str_DocumentTools_ProductionLayouts"),
+        Tool("Str_DocumentTools_ProductionLayouts", ShowProductionLayouts),
+
+        // Form and paragraph commands, from the palette.
+        new("Str_FormTools_Recognize", CommandLauncher.CodePointFor("Str_FormTools_Recognize"), RecognizeFormFields),
+        new("Str_FieldBorder_Title", 0xE739, PickFieldBorder),
+        new("Str_FieldPreset_Title", 0xE762, () => ManageTextFieldPresets()),
+        new("Str_Paragraph_Title", 0xE8D2, () => EditParagraph(CurrentPageIndex)),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using KillerPdf.Engine.Authoring;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -70,6 +71,36 @@ public static class PdfFormFiller
             // Letters the standard encoding lacks were drawn as '?': let viewers that can do better redraw.
             if (writer.Approximated) form.Elements.SetBoolean("/NeedAppearances", true);
         }
+        return FormWriter.Save(writer.Sharp);
+    }
+
+    /// <summary>
+    /// Gives each widget of the text or choice field called <paramref name="fieldName"/> the border
+    /// (none when <paramref name="color"/> is null or <paramref name="width"/> is 0) in its /MK and
+    /// /BS, draws it again and returns the whole saved file. Dashed and underlined borders are drawn
+    /// so; beveled and inset ones are drawn solid, their /S kept for viewers that draw their own.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">No text or choice field has that name, the document
+    /// is locked, or only its user password is known.</exception>
+    public static byte[] SetBorder(PdfDocument document, string fieldName, PdfRgbColor? color, double width, PdfFormFieldBorderStyle style)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        var writer = new FormWriter(document.OpenSharp(PdfDocumentOpenMode.Modify));
+        var field = writer.Fields().FirstOrDefault(field => field.Name == fieldName && (FormWriter.Inherited(field.Node, "/FT") as PdfName)?.Value is "/Tx" or "/Ch")
+            ?? throw new InvalidOperationException($"The form has no text or choice field named \"{fieldName}\".");
+        bool none = color is null || width <= 0;
+        foreach (var widget in field.Widgets)
+        {
+            if (widget.Elements.GetDictionary("/MK") is not { } mk) widget.Elements["/MK"] = mk = new SharpDictionary(writer.Sharp);
+            if (none) mk.Elements.Remove("/BC");
+            else mk.Elements["/BC"] = new SharpArray(writer.Sharp, new PdfReal(color!.Red), new PdfReal(color.Green), new PdfReal(color.Blue));
+            var bs = new SharpDictionary(writer.Sharp);
+            bs.Elements.SetReal("/W", none ? 0 : width);
+            bs.Elements.SetName("/S", "/" + "SDBIU"[(int)style]);
+            if (style == PdfFormFieldBorderStyle.Dashed) bs.Elements["/D"] = new SharpArray(writer.Sharp, new PdfInteger(3));
+            widget.Elements["/BS"] = bs;
+        }
+        writer.Redraw(field);
         return FormWriter.Save(writer.Sharp);
     }
 }
@@ -261,7 +292,9 @@ internal sealed class FormWriter(SharpDocument sharp)
 
         var content = new StringBuilder();
         if (fill is not null) content.Append($"{fill} 0 0 {N(w)} {N(h)} re f\n");
-        if (border > 0) content.Append($"{N(border)} w {stroke} {N(border / 2)} {N(border / 2)} {N(w - border)} {N(h - border)} re S\n");
+        string? edge = bs?.Elements.GetName("/S");
+        if (border > 0) content.Append(edge == "/U" ? $"{N(border)} w {stroke} 0 {N(border / 2)} m {N(w)} {N(border / 2)} l S\n"
+            : $"{(edge == "/D" ? "[3] 0 d " : "")}{N(border)} w {stroke} {N(border / 2)} {N(border / 2)} {N(w - border)} {N(h - border)} re S\n");
         content.Append($"/Tx BMC\nq\n{N(pad)} {N(pad)} {N(inner)} {N(Math.Max(0, h - 2 * pad))} re W n\n");
         double Width(string text) => Encode(text).Sum(b => widths[b]) / 1000.0;
         bool multiline = (flags & Multiline) != 0;
