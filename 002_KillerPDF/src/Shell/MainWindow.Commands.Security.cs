@@ -200,7 +200,7 @@ internal sealed partial class MainWindow
         if (_viewer.Active is not { } session) return;
         var (report, failure) = InspectSignatures(session);
         if (report is null) KillerDialog.Show(this, failure!, Program.AppName, icon: MessageBoxImage.Warning);
-        else ShowReport("Str_DocumentTools_Signatures", LocalizedReports.Signatures(report, Loc));
+        else ShowRunReport(Loc("Str_DocumentTools_Signatures"), LocalizedReports.Signatures(report, Loc));
     }
 
     /// <summary>The trusted-certificate catalog; a change to it changes the signatures' verdicts.</summary>
