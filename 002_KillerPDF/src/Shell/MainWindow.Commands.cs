@@ -82,7 +82,7 @@ internal sealed partial class MainWindow
         new("Str_ExportDoc_Suffix", 0xEDE1, null, "export"),
         new("Str_RedactFind_Title", 0xE8D3, null, "redact"),
         new("Str_Production_Bates", 0xE8EF, null, "bates"),
-        new("Str_Scan_Title", 0xE8FE, null, "scan"),
+        new("Str_Scan_Title", 0xE8FE, Scan, "scan"),
         new("Str_MeasureReport_Title", 0xE9F9, null),
         new("Str_TableExport_Title", 0xE80A, null),
         new("Str_Divide_Title", 0xE8A1, null),
@@ -116,6 +116,14 @@ internal sealed partial class MainWindow
         Tool("Str_DocumentTools_FormData"),
         Tool("Str_DocumentTools_BookmarkData"),
         Tool("Str_DocumentTools_ProductionLayouts"),
+
+        // OCR of the front document (Commands.Ocr); with a reading selection on the page, its area alone.
+        new("Str_Ctx_OcrPage", 0xE8C8, () => Ocr(Features.OcrCommand.PageToClipboard)),
+        new("Str_Ocr_SearchablePdf", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdf)),
+        new("Str_Ocr_SearchablePdfA2b", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2B)),
+        new("Str_Ocr_SearchablePdfA2u", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2U)),
+        new("Str_ScanReview_Title", 0xE70F, () => Ocr(Features.OcrCommand.ScanToText)),
+        new("Str_Ocr_ExtractAllText", 0xE8A4, () => Ocr(Features.OcrCommand.ExtractAllText)),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);

@@ -23,13 +23,15 @@ internal sealed partial class MainWindow
     private const int RecentLimit = 10;
 
     /// <summary>Opens a document in this window; one already open comes to the front instead.
-    /// Pictures become a new PDF, one page each.</summary>
+    /// Pictures become a new PDF, one page each; Word, Excel, EPUB and DjVu files a new PDF converted from them.</summary>
     internal void OpenDocument(string path) => Open(path);
 
     private DocumentSession? Open(string path)
     {
         path = Path.GetFullPath(path);
         if (ImagesToPdfPlan.IsPicture(path)) return OpenPictures([path]);
+        if (OfficeConversion.IsSupported(path)) return OpenMade(path, pdf => File.WriteAllBytes(pdf, OfficeConversion.ToPdf(path)));
+        if (IsNative(path)) return OpenMade(path, pdf => ConvertNative(path, pdf));
         if (_viewer.Sessions.FirstOrDefault(open => string.Equals(open.OriginalFile, path, StringComparison.OrdinalIgnoreCase)) is { } known)
         {
             _viewer.Activate(known);
@@ -72,22 +74,29 @@ internal sealed partial class MainWindow
 
     /// <summary>The pictures as a new PDF, one page each, opened as an unsaved document named
     /// after the first.</summary>
-    private DocumentSession? OpenPictures(IReadOnlyList<string> pictures)
+    private DocumentSession? OpenPictures(IReadOnlyList<string> pictures) =>
+        OpenMade(pictures[0], pdf => File.WriteAllBytes(pdf, ImagesToPdfPlan.Build(pictures.Select(Picture))));
+
+    /// <summary>A PDF that <paramref name="write"/> makes from <paramref name="source"/>, opened as
+    /// an unsaved document named after it.</summary>
+    private DocumentSession? OpenMade(string source, Action<string> write)
     {
-        string pdf = App.MakeTempFile("pictures");
+        string pdf = App.MakeTempFile("made");
         try
         {
-            File.WriteAllBytes(pdf, ImagesToPdfPlan.Build(pictures.Select(Picture)));
-            var session = new DocumentSession(Path.ChangeExtension(pictures[0], ".pdf"), OpenedProtection.Capture(pdf, null),
+            write(pdf);
+            var session = new DocumentSession(Path.ChangeExtension(source, ".pdf"), OpenedProtection.Capture(pdf, null),
                 PdfAccess.Unrestricted, untitled: true) { Dirty = true };
             session.Load(pdf);
             _viewer.Add(session);
             return session;
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException
-            or NotSupportedException or FileFormatException)
+            or NotSupportedException or FormatException or InvalidOperationException or TimeoutException
+            or System.Runtime.InteropServices.ExternalException)
         {
-            KillerDialog.Show(this, string.Format(Loc("Str_Open_Failed"), Path.GetFileName(pictures[0]), failure.Message),
+            string reason = failure is OfficeNotInstalledException office ? string.Format(Loc("Str_Office_NotInstalled"), office.Application) : failure.Message;
+            KillerDialog.Show(this, string.Format(Loc("Str_Open_Failed"), Path.GetFileName(source), reason),
                 Program.AppName, icon: MessageBoxImage.Warning);
             return null;
         }
@@ -129,7 +138,7 @@ internal sealed partial class MainWindow
         var picker = new FileDialog(FileDialogMode.Open)
         {
             Title = Loc("Str_Btn_Open"),
-            Filter = Loc("Str_Open_Filter") + "|*.pdf;" + string.Join(";", ImagesToPdfPlan.Extensions.Select(extension => "*" + extension)),
+            Filter = Loc("Str_Open_Filter") + "|*.pdf;" + string.Join(";", ImagesToPdfPlan.Extensions.Concat(OfficeConversion.Extensions).Concat(NativeExtensions).Select(extension => "*" + extension)),
             Multiselect = true,
         };
         if (picker.ShowDialog(this) == true) foreach (string path in picker.FileNames) Open(path);

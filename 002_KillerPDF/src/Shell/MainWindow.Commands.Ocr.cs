@@ -1,0 +1,192 @@
+using System.Globalization;
+using System.Text;
+using System.Windows;
+using System.Windows.Interop;
+using KillerPDF.Controls;
+using KillerPDF.Features;
+using KillerPDF.Services;
+using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Fonts;
+using KillerPdf.Engine.Formats.Epub;
+using DocumentSession = KillerPDF.Controls.PdfViewer.DocumentSession;
+
+namespace KillerPDF.Shell;
+
+/// <summary>
+/// OCR (<see cref="OcrController"/>: the page's or the selection's text to the clipboard, a
+/// searchable PDF, plain or PDF/A-2b or 2u, the scan-to-text review, all text to a file),
+/// scanning, whose pages open as a new document, and the books the viewer cannot show, converted
+/// to a PDF when opened.
+/// </summary>
+internal sealed partial class MainWindow
+{
+    // Interface font of the converted books' text, as OCR's text layer.
+    private const string BookFamily = "Segoe UI";
+
+    private string? _lastScanner;
+    private bool _scanShowSettings;
+
+    /// <summary>The OCR model of the interface language (<see cref="OcrCatalog.LocaleToCode"/>):
+    /// its own culture's, else its language's, else English.</summary>
+    private static string OcrLanguage
+    {
+        get
+        {
+            var culture = CultureInfo.CurrentUICulture;
+            return OcrCatalog.LocaleToCode.Where(pair => pair.Locale.Split('-')[0] == culture.TwoLetterISOLanguageName)
+                .OrderByDescending(pair => pair.Locale == culture.Name).Select(pair => pair.Code).FirstOrDefault() ?? "eng";
+        }
+    }
+
+    /// <summary>
+    /// Runs an OCR command on the front document once <see cref="OcrCommandGate"/> lets it start.
+    /// The engine reads its own parse of the document off the UI thread while the footer counts
+    /// the pages; a file the command writes is named before the work starts.
+    /// </summary>
+    private async void Ocr(OcrCommand command)
+    {
+        if (_viewer.Active is not { } session || !OcrCommandGate.MayStart(command, MayWrite)) return;
+        var region = command == OcrCommand.PageToClipboard ? SelectedRegion(session) : null;
+        if (region is not null) command = OcrCommand.RegionToClipboard;
+        var suggestion = OcrPdfOutputSuggestion.Create(session.OriginalFile, session.Path);
+        string? output = command switch
+        {
+            OcrCommand.SearchablePdf or OcrCommand.SearchablePdfA2B or OcrCommand.SearchablePdfA2U =>
+                PickOutput(Path.Combine(suggestion.InitialDirectory, suggestion.FileName), "PDF|*.pdf", ".pdf"),
+            OcrCommand.ExtractAllText => PickOutput(Path.ChangeExtension(session.Title, ".txt"), "Text|*.txt", ".txt"),
+            _ => "",
+        };
+        if (output is null) return;
+        int page = session.Page;
+        string language = OcrLanguage, done = "";
+        void Progress(int read, int total) => Dispatcher.InvokeAsync(() => _status.Text = string.Format(Loc("Str_Busy_Ocr"), read, total));
+        Progress(0, command is OcrCommand.PageToClipboard or OcrCommand.RegionToClipboard ? 1 : session.Pages.Count);
+        try
+        {
+            var document = PdfEngineIntegration.OpenForReading(session.Bytes, session.Protection);
+            switch (command)
+            {
+                case OcrCommand.PageToClipboard or OcrCommand.RegionToClipboard:
+                    Clipboard.SetText(await Task.Run(() => region is null
+                        ? OcrController.PageText(document, page, language, default)
+                        : OcrController.RegionText(document, page, region, language, default)));
+                    done = Loc("Str_DocumentTools_Copied");
+                    break;
+                case OcrCommand.ExtractAllText:
+                    string text = await Task.Run(() => OcrController.ExtractAllText(document, Progress, language, false, default));
+                    AtomicFileOutput.Write(output, Encoding.UTF8.GetBytes(text));
+                    done = string.Format(Loc("Str_MeasureReport_Saved"), Path.GetFileName(output));
+                    break;
+                case OcrCommand.ScanToText:
+                    // The reviewed words replace the front document's pages, as a change it can undo.
+                    var words = await Task.Run(() => OcrController.ScanToText(document, language, Progress, default));
+                    if (new ScanTextReviewDialog(this, words).ShowDialog() != true || !_viewer.Sessions.Contains(session)) break;
+                    _viewer.Activate(session);
+                    SaveTempAndReload(false, true, path => OcrController.WriteScanText(document, path, words, default));
+                    break;
+                default:
+                    string input = App.MakeTempFile("ocr");
+                    session.Document.SavePlainThrowawayCopy(input);
+                    await Task.Run(() => OcrController.BuildSearchablePdf(input, output, Progress, language, false, default, command));
+                    Open(output);
+                    break;
+            }
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+        {
+            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+        }
+        SyncState();
+        if (done.Length > 0) _status.Text = done;
+
+        bool MayWrite(PdfOutput kind)
+        {
+            if (session.Access.Allows(kind)) return true;
+            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            return false;
+        }
+    }
+
+    /// <summary>The box round the reading selection's characters on the current page (page space);
+    /// null when none of them is on it.</summary>
+    private PdfContentBounds? SelectedRegion(DocumentSession session)
+    {
+        if (((IDocumentReadingSource)_viewer).Selection is not { } selection || session.Page < selection.StartPage || session.Page > selection.EndPage) return null;
+        var chars = session.Text(session.Page).Runs.Chars;
+        int first = session.Page == selection.StartPage ? selection.StartCaret : 0;
+        int last = Math.Min(session.Page == selection.EndPage ? selection.EndCaret : int.MaxValue, chars.Count);
+        if (first >= last) return null;
+        var glyphs = chars.GetRange(first, last - first);
+        // The characters count from the page's visible box, the region from user space.
+        var info = session.Pages[session.Page];
+        return new(glyphs.Min(glyph => glyph.Left) + info.Left, glyphs.Min(glyph => glyph.Bottom) + info.Bottom,
+            glyphs.Max(glyph => glyph.Right) + info.Left, glyphs.Max(glyph => glyph.Top) + info.Bottom);
+    }
+
+    /// <summary>The file a command writes, asked for under the suggested name; null when cancelled.</summary>
+    private string? PickOutput(string suggested, string filter, string extension)
+    {
+        var picker = new FileDialog(FileDialogMode.Save) { Title = Loc("Str_Cmd_SaveAs"), Filter = filter, DefaultExt = extension, FileName = suggested };
+        return picker.ShowDialog(this) == true ? SaveFileNamePolicy.ApplyExtension(picker.FileName, extension, true, true) : null;
+    }
+
+    /// <summary>Scans with the scanner chosen in <see cref="ScanDialog"/> (<see cref="TwainScan"/>);
+    /// the pages it delivered open as a new document, also when the scan ended with an error.</summary>
+    private async void Scan()
+    {
+        try
+        {
+            if (!TwainScan.ManagerInstalled) throw new InvalidOperationException(Loc("Str_Scan_NotStarted"));
+            using var twain = TwainScan.Open(new WindowInteropHelper(this).Handle);
+            var sources = twain.Sources;
+            var dialog = new ScanDialog(this, [.. sources.Select(source => source.Name)], _lastScanner, _scanShowSettings);
+            dialog.ShowDialog();
+            if (!dialog.Confirmed || dialog.SelectedIndex < 0) return;
+            (_lastScanner, _scanShowSettings) = (sources[dialog.SelectedIndex].Name, dialog.ShowSettings);
+            var result = await twain.ScanAsync(sources[dialog.SelectedIndex], dialog.ShowSettings, App.MakeImportDirectory());
+            if (result.Pages.Count > 0) OpenPictures(result.Pages);
+            if (result.Errors.FirstOrDefault() is { } error)
+                KillerDialog.Show(this, error is ScannerStatusException status ? Loc(status.Key) : error.Message, Program.AppName, icon: MessageBoxImage.Warning);
+        }
+        catch (InvalidOperationException failure)
+        {
+            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>The book formats the program opens (its file types less PDF).</summary>
+    private static IEnumerable<string> NativeExtensions =>
+        FileAssociationRegistry.Types.Select(type => type.Extension).Where(extension => extension != ".pdf");
+
+    private static bool IsNative(string path) => NativeExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// An EPUB or DjVu file written as a PDF (<see cref="NativePdfConversion"/>): the viewer shows
+    /// PDFs only, so a book is converted when it opens. What the conversion left out is told.
+    /// </summary>
+    private void ConvertNative(string path, string pdf)
+    {
+        string? note;
+        if (NativeOpen.IsEpubPath(path))
+        {
+            var font = new[] { BookFamily }.Concat(InstalledFontCatalog.Families).Select(family => Face(family, false, false)).OfType<TrueTypeFont>().FirstOrDefault()
+                ?? throw new InvalidOperationException("No installed TrueType font may be embedded in the PDF.");
+            EpubFontFaceResult? Resolve(EpubFontFaceRequest request) => Face(request.Family, request.Bold, request.Italic) is { } face ? new(face) : null;
+            using var book = NativeOpen.Open(path, new EpubLayoutOptions(font) { FontFaceResolver = Resolve });
+            NativePdfConversion.WriteNewEpub(book, path, pdf, NativePdfConversion.EpubOptions(font, Resolve, NativePdfConversion.MillimetersToPoints(210),
+                NativePdfConversion.MillimetersToPoints(297), NativePdfConversion.MillimetersToPoints(20), Loc("Str_NativePdf_ChapterUnavailable"), BookFamily));
+            note = book.HasOmissions ? NativeDocumentDiagnostics.Report(NativeDocumentDiagnostics.Build(book, Loc)) : null;
+        }
+        else
+        {
+            // A DjVu open takes no layout options.
+            using var book = NativeOpen.Open(path, null!);
+            note = NativePdfConversion.DjvuConversionNote(NativePdfConversion.WriteNewDjvu(book, path, pdf), Loc);
+        }
+        var wording = NativeDocumentDiagnostics.WordingFor(NativeOpen.IsEpubPath(path) ? PdfDocumentFormat.Epub : PdfDocumentFormat.Djvu);
+        if (note is not null) KillerDialog.Show(this, Loc(wording.Intro) + "\n\n" + note, Loc(wording.Title), icon: MessageBoxImage.Information);
+
+        static TrueTypeFont? Face(string family, bool bold, bool italic) =>
+            InstalledFontCatalog.FaceBytes(family, bold, italic) is { } bytes && TrueTypeFont.Load(bytes) is { EmbeddingAllowed: true } face ? face : null;
+    }
+}
