@@ -18,7 +18,7 @@ internal sealed class ImportReviewDialog : Window
         Window owner,
         string title,
         string report,
-        string optionLabel,
+        string? optionLabel,
         string? actionLabel = null)
     {
         Title = "KillerPDF - " + title;

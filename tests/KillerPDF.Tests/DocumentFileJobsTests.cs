@@ -12,7 +12,7 @@ using KillerPDF.Services;
 namespace KillerPDF.Tests;
 
 /// <summary>Whole-file jobs as the program runs them: split, reduce, protected save, merge arrangement,
-/// form values, redaction, comments.</summary>
+/// ZIP export, form values, redaction, comments.</summary>
 public sealed class DocumentFileJobsTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("kpdf-jobs").FullName;
@@ -128,6 +128,23 @@ public sealed class DocumentFileJobsTests : IDisposable
         MergePageArrangement.Apply(merged, plan);
 
         Assert.Equal([(120, 0), (110, 0)], Pages(merged));
+    }
+
+    [Fact]
+    public void ZipExportHoldsTheFileUnderItsOwnNameAndNeverReplacesIt()
+    {
+        string source = Made("report.pdf", 100), archive = Path.Combine(_folder, "report.zip");
+        PdfZipExport.Write(source, archive);
+
+        using (var zip = ZipFile.OpenRead(archive))
+        {
+            var entry = Assert.Single(zip.Entries);
+            Assert.Equal("report.pdf", entry.FullName);
+            using var copy = new MemoryStream();
+            entry.Open().CopyTo(copy);
+            Assert.Equal(File.ReadAllBytes(source), copy.ToArray());
+        }
+        Assert.Throws<ArgumentException>(() => PdfZipExport.Write(source, Path.Combine(_folder, ".", "report.pdf")));
     }
 
     [Fact]

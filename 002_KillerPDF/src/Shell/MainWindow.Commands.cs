@@ -74,18 +74,21 @@ internal sealed partial class MainWindow
         new("Str_TT_About", 0xE946, () => About.Show()),
 
         // The document commands: each opens its dialog and applies the result to the front document.
-        new("Str_MergeFiles_Title", 0xE8F1, null, "merge"),
-        new("Str_Lbl_Delete", 0xE74D, null, "delete"),
-        new("Str_InsertPages_Title", 0xE8A5, null, "insert"),
-        new("Str_Reduce_Title", 0xE8C6, null, "reduce"),
+        new("Str_MergeFiles_Title", 0xE8F1, MergeFiles, "merge"),
+        new("Str_Lbl_Delete", 0xE74D, DeletePages, "delete"),
+        new("Str_InsertPages_Title", 0xE8A5, InsertPages, "insert"),
+        new("Str_Reduce_Title", 0xE8C6, ReduceSize, "reduce"),
         new("Str_Protect_Name", 0xE72E, null, "protect"),
-        new("Str_ExportDoc_Suffix", 0xEDE1, null, "export"),
+        new("Str_ExportDoc_Suffix", 0xEDE1, ExportDocument, "export"),
         new("Str_RedactFind_Title", 0xE8D3, null, "redact"),
         new("Str_Production_Bates", 0xE8EF, null, "bates"),
         new("Str_Scan_Title", 0xE8FE, null, "scan"),
         new("Str_MeasureReport_Title", 0xE9F9, null),
-        new("Str_TableExport_Title", 0xE80A, null),
-        new("Str_Divide_Title", 0xE8A1, null),
+        new("Str_TableExport_Title", 0xE80A, ExportTable),
+        new("Str_Divide_Title", 0xE8A1, DivideSpreads),
+        new("Str_Split_Title", 0xE8C8, SplitPages, "extract"),
+        new("Str_Raster_Title", 0xE8B9, RasterizeRegion),
+        new("Str_Cmd_ExportZip", 0xF012, ExportZip),
 
         // The document tools (Ctrl+Shift+D), laid out by DocumentToolsLayout's sections.
         Tool("Str_DocumentTools_Preflight"),

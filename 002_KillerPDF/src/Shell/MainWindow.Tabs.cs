@@ -360,24 +360,26 @@ internal sealed partial class MainWindow
 
     /// <summary>
     /// Dropped files, folders and ZIPs, within the drop limits: one PDF opens; pictures alone become
-    /// one new PDF; anything more is offered for merging or for opening separately. Files taken out
-    /// of a folder or ZIP stay in the process's temporary folder while their tabs show them.
+    /// one new PDF; anything more is offered for merging or for opening separately. What a folder or
+    /// ZIP held is listed for review first. Files taken out of a ZIP stay in the process's temporary
+    /// folder while their tabs show them; the merge dialog names them as the ZIP did.
     /// </summary>
     private void OnDrop(object sender, DragEventArgs e)
     {
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } dropped) return;
         e.Handled = true;
-        List<string> files;
+        DropImportBatch batch;
         try
         {
-            files = [.. DropImport.Prepare(dropped, App.MakeImportDirectory()).Files.Select(file => file.Path)];
+            batch = DropImport.Prepare(dropped, App.MakeImportDirectory());
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException or DropImportException)
         {
             KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
         }
-        if (files.Count == 0) return;
+        if (batch.Files.Count == 0 || batch.IncludedContainer && !ReviewImport(batch.Files)) return;
+        List<string> files = [.. batch.Files.Select(file => file.Path)];
         if (files.All(ImagesToPdfPlan.IsPicture))
         {
             OpenPictures(files);
@@ -388,7 +390,7 @@ internal sealed partial class MainWindow
             Open(files[0]);
             return;
         }
-        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true);
+        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true, batch.Files.Where(file => file.TemporarySnapshot).ToDictionary(file => file.Path, file => file.Name));
         if (merge.ShowDialog() != true) return;
         if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path);
         else ApplyMerge(merge);
