@@ -52,8 +52,8 @@ internal sealed partial class MainWindow
         string? output = command switch
         {
             OcrCommand.SearchablePdf or OcrCommand.SearchablePdfA2B or OcrCommand.SearchablePdfA2U =>
-                PickOutput(Path.Combine(suggestion.InitialDirectory, suggestion.FileName), "PDF|*.pdf", ".pdf"),
-            OcrCommand.ExtractAllText => PickOutput(Path.ChangeExtension(session.Title, ".txt"), "Text|*.txt", ".txt"),
+                PickOutput("Str_Cmd_SaveAs", "PDF|*.pdf", Path.Combine(suggestion.InitialDirectory, suggestion.FileName)),
+            OcrCommand.ExtractAllText => PickOutput("Str_Cmd_SaveAs", "Text|*.txt", Path.ChangeExtension(session.Title, ".txt")),
             _ => "",
         };
         if (output is null) return;
@@ -121,13 +121,6 @@ internal sealed partial class MainWindow
         var info = session.Pages[session.Page];
         return new(glyphs.Min(glyph => glyph.Left) + info.Left, glyphs.Min(glyph => glyph.Bottom) + info.Bottom,
             glyphs.Max(glyph => glyph.Right) + info.Left, glyphs.Max(glyph => glyph.Top) + info.Bottom);
-    }
-
-    /// <summary>The file a command writes, asked for under the suggested name; null when cancelled.</summary>
-    private string? PickOutput(string suggested, string filter, string extension)
-    {
-        var picker = new FileDialog(FileDialogMode.Save) { Title = Loc("Str_Cmd_SaveAs"), Filter = filter, DefaultExt = extension, FileName = suggested };
-        return picker.ShowDialog(this) == true ? SaveFileNamePolicy.ApplyExtension(picker.FileName, extension, true, true) : null;
     }
 
     /// <summary>Scans with the scanner chosen in <see cref="ScanDialog"/> (<see cref="TwainScan"/>);
