@@ -29,8 +29,8 @@ internal sealed class AccessibilityReviewDialog : Window
     private byte[] _source;
     private PdfAccessibilityReport _report;
     private readonly bool _canRepair;
-    private readonly Func<byte[], byte[]> _applyFix;
-    private readonly Func<byte[]> _undoFix;
+    private readonly Func<byte[], byte[]?> _applyFix;
+    private readonly Func<byte[]?> _undoFix;
     private readonly Func<bool> _sourceCurrent;
     private readonly IReadOnlyDictionary<int, int> _rotations;
     private readonly OpenedProtection _protection;
@@ -65,7 +65,7 @@ internal sealed class AccessibilityReviewDialog : Window
     internal string? RequestedTool { get; private set; }
 
     internal AccessibilityReviewDialog(Window owner, byte[] source, double scale, bool canRepair,
-        Func<byte[], byte[]> apply, Func<byte[]> undo, Func<bool> sourceCurrent,
+        Func<byte[], byte[]?> apply, Func<byte[]?> undo, Func<bool> sourceCurrent,
         IReadOnlyDictionary<int, int>? rotations = null, OpenedProtection? protection = null)
     {
         _source = source; _canRepair = canRepair;

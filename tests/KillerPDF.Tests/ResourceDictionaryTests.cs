@@ -74,7 +74,7 @@ public class ResourceDictionaryTests
         Regex.Replace(Regex.Match(source, "enum " + enumName + "\\s*\\{([^}]*)\\}").Groups[1].Value, "//.*", "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-    private static string RepoRoot()
+    internal static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "KillerPDF.slnx"))) dir = dir.Parent!;

@@ -41,6 +41,14 @@ internal sealed partial class PdfViewer
         };
     }
 
+    /// <summary>Renders the front tab's pages again, after a change to how pages are drawn (the
+    /// working CMYK profile).</summary>
+    internal void Rerender()
+    {
+        _shown = default;
+        if (Active is { } session) KeepPageInView(session);
+    }
+
     /// <summary>Places the pages of the front tab for its zoom and view mode.</summary>
     private void Relayout()
     {
