@@ -3,31 +3,33 @@ using System.Windows.Controls;
 
 namespace KillerPDF.Shell;
 
-/// <summary>The window the reports without a dialog of their own are read in.</summary>
+/// <summary>
+/// The one plain report window: the text a report of <see cref="Services.LocalizedReports"/> made,
+/// read-only, for the reports that have no dialog of their own.
+/// </summary>
 internal sealed partial class MainWindow
 {
-    /// <summary>Shows a report's text (<see cref="Services.LocalizedReports"/>) in a plain read-only
-    /// window titled by <paramref name="titleKey"/>; the text can be selected and copied.</summary>
     internal void ShowReport(string titleKey, string text)
     {
-        var window = new Window { Title = Program.AppName + " - " + Loc(titleKey), Width = 640, Height = 520, MinWidth = 360, MinHeight = 240 };
-        DialogFrame.Configure(window, this, resizable: true);
-        var report = new TextBox
-        {
-            Text = text, IsReadOnly = true, FontFamily = UiKit.MonoFont, VerticalContentAlignment = VerticalAlignment.Top,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        };
-        System.Windows.Automation.AutomationProperties.SetName(report, Loc(titleKey));
-        var close = UiKit.Make(Loc("Str_DocumentTools_Close"), accent: true);
+        var dialog = new Window { Title = Program.AppName + " - " + Loc(titleKey), Width = 640, Height = 560 };
+        DialogFrame.Configure(dialog, this, resizable: true);
+        var report = UiKit.Field();
+        report.Text = text;
+        report.IsReadOnly = true;
+        report.FontFamily = UiKit.MonoFont;
+        report.TextWrapping = TextWrapping.Wrap;
+        report.VerticalContentAlignment = VerticalAlignment.Top;
+        report.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        var close = UiKit.Make(Loc("Str_DocumentTools_Close"), primary: true);
         close.IsCancel = true;
-        close.Click += (_, _) => window.Close();
+        close.Click += (_, _) => dialog.Close();
+        var body = new DockPanel { Margin = new Thickness(20, 6, 20, 16) };
         var footer = DialogParts.Footer(close);
         DockPanel.SetDock(footer, Dock.Bottom);
-        var body = new DockPanel { Margin = new Thickness(20, 6, 20, 16) };
         body.Children.Add(footer);
         body.Children.Add(DialogParts.Well(report));
-        window.Content = DialogFrame.Frame(window, this, window.Title, window.Close, body);
-        window.Loaded += (_, _) => report.Focus();
-        window.ShowDialog();
+        dialog.Content = DialogFrame.Frame(dialog, this, dialog.Title, dialog.Close, body);
+        dialog.Loaded += (_, _) => report.Focus();
+        dialog.ShowDialog();
     }
 }
