@@ -212,7 +212,7 @@ internal sealed partial class MainWindow
             work();
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException
-            or InvalidDataException or ArgumentException or JsonException)
+            or InvalidDataException or ArgumentException or JsonException or FormatException or NotSupportedException)
         {
             KillerDialog.Show(this, Loc("Str_DocumentTools_Failed") + "\n" + failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
         }

@@ -55,7 +55,7 @@ internal sealed partial class MainWindow
             var preview = PdfSeparationPreview.Read(session.Parsed);
             return new SeparationPreviewDialog(this, session.Path, session.Protection, session.Pages.Count, session.Page,
                 [.. preview.Plates.Select(plate => new SeparationPreviewDialog.Plate(plate.Name, plate.PageIndexes))],
-                () => ShowReport("Str_DocumentTools_Separations", LocalizedReports.SeparationPreview(preview)));
+                () => ShowRunReport(Loc("Str_DocumentTools_Separations"), LocalizedReports.SeparationPreview(preview)));
         })?.ShowDialog();
 
     /// <summary>
@@ -105,7 +105,7 @@ internal sealed partial class MainWindow
     {
         var picker = new FileDialog(FileDialogMode.Open) { Title = Loc("Str_CM_ImportProfile"), Filter = "ICC|*.icc;*.icm" };
         if (picker.ShowDialog(this) != true) return;
-        TryReportStep(() => new ProofProfileLibrary().Import(Path.GetFileNameWithoutExtension(picker.FileName), File.ReadAllBytes(picker.FileName)));
+        AttemptCommand(() => new ProofProfileLibrary().Import(Path.GetFileNameWithoutExtension(picker.FileName), File.ReadAllBytes(picker.FileName)));
     }
 
     private void ChooseWorkingCmyk()
@@ -117,16 +117,19 @@ internal sealed partial class MainWindow
         {
             SelectedIndex = 1 + profiles.FindIndex(profile => profile.ContentSha256 == current),
         };
-        if (dialog.ShowDialog() != true
-            || !TryReportStep(() => library.SetWorkingCmykProfile(dialog.SelectedIndex == 0 ? null : profiles[dialog.SelectedIndex - 1].ContentSha256))) return;
-        WorkingCmykProfiles.Invalidate();
-        _viewer.Rerender();
+        if (dialog.ShowDialog() != true) return;
+        AttemptCommand(() =>
+        {
+            library.SetWorkingCmykProfile(dialog.SelectedIndex == 0 ? null : profiles[dialog.SelectedIndex - 1].ContentSha256);
+            WorkingCmykProfiles.Invalidate();
+            _viewer.Rerender();
+        });
     }
 
     /// <summary>Reads a report off the front document and shows its text.</summary>
     private void ShowDocumentReport(string titleKey, Func<PdfDocument, string> format)
     {
-        if (ReadFrontDocument(session => format(session.Parsed)) is { } text) ShowReport(titleKey, text);
+        if (ReadFrontDocument(session => format(session.Parsed)) is { } text) ShowRunReport(Loc(titleKey), text);
     }
 
     /// <summary>What <paramref name="read"/> makes of the front document; null when there is none
@@ -134,21 +137,7 @@ internal sealed partial class MainWindow
     private T? ReadFrontDocument<T>(Func<DocumentSession, T> read) where T : class
     {
         T? value = null;
-        return _viewer.Active is { } session && TryReportStep(() => value = read(session)) ? value : null;
-    }
-
-    private bool TryReportStep(Action action)
-    {
-        try
-        {
-            action();
-            return true;
-        }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException
-            or InvalidDataException or FormatException or NotSupportedException or ArgumentException)
-        {
-            KillerDialog.Show(this, Loc("Str_DocumentTools_Failed") + "\n" + failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
-            return false;
-        }
+        if (_viewer.Active is { } session) AttemptCommand(() => value = read(session));
+        return value;
     }
 }
