@@ -84,7 +84,7 @@ internal sealed partial class MainWindow
         new("Str_RedactProps_Title", 0xE713, RedactionProperties),
         new("Str_RedactFinish_Title", 0xE73E, FinishRedaction),
         new("Str_Production_Bates", 0xE8EF, BatesNumbers, "bates"),
-        new("Str_Scan_Title", 0xE8FE, null, "scan"),
+        new("Str_Scan_Title", 0xE8FE, Scan, "scan"),
         new("Str_MeasureReport_Title", 0xE9F9, null),
         new("Str_TableExport_Title", 0xE80A, null),
         new("Str_Divide_Title", 0xE8A1, null),
@@ -124,6 +124,14 @@ internal sealed partial class MainWindow
         new("Str_FieldBorder_Title", 0xE739, PickFieldBorder),
         new("Str_FieldPreset_Title", 0xE762, () => ManageTextFieldPresets()),
         new("Str_Paragraph_Title", 0xE8D2, () => EditParagraph(CurrentPageIndex)),
+
+        // OCR of the front document (Commands.Ocr); with a reading selection on the page, its area alone.
+        new("Str_Ctx_OcrPage", 0xE8C8, () => Ocr(Features.OcrCommand.PageToClipboard)),
+        new("Str_Ocr_SearchablePdf", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdf)),
+        new("Str_Ocr_SearchablePdfA2b", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2B)),
+        new("Str_Ocr_SearchablePdfA2u", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2U)),
+        new("Str_ScanReview_Title", 0xE70F, () => Ocr(Features.OcrCommand.ScanToText)),
+        new("Str_Ocr_ExtractAllText", 0xE8A4, () => Ocr(Features.OcrCommand.ExtractAllText)),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);
