@@ -1,4 +1,5 @@
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Writing;
 using PdfStringEncoding = PdfSharp.Pdf.PdfStringEncoding;
 using PdfSharp.Pdf.IO;
 using static KillerPdf.Engine.Diagnostics.SharpRead;
@@ -89,7 +90,7 @@ public static class PdfAccessibilityRepair
         var target = copy.Internals.GetAllObjects().OfType<SharpDictionary>().FirstOrDefault(item => item.Reference?.ObjectNumber == plan.ObjectNumber)
             ?? throw new NotSupportedException($"Object {plan.ObjectNumber} is not in the document.");
         target.Elements[plan.Entry] = plan.Value.All(c => c < 128) ? new SharpString(plan.Value) : new SharpString(plan.Value, PdfStringEncoding.Unicode);
-        return new PdfAccessibilityRepairResult(IncrementalUpdate.Append(document, [target]));
+        return new PdfAccessibilityRepairResult(PdfIncrementalUpdateBuilder.Append(document, [target]));
     }
 }
 

@@ -1,4 +1,5 @@
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Writing;
 using PdfSharp.Pdf.IO;
 using static KillerPdf.Engine.Diagnostics.SharpRead;
 using PdfItem = PdfSharp.Pdf.PdfItem;
@@ -61,12 +62,35 @@ public static class PdfNavigationAudit
     {
         ArgumentNullException.ThrowIfNull(document);
         var copy = document.OpenSharp(PdfDocumentOpenMode.Import);
-        var owners = IncrementalUpdate.Owners(copy);
+        var owners = Owners(copy);
         var changed = new List<PdfSharp.Pdf.PdfObject>();
         foreach (var (finding, holder, key) in Scan(copy))
             if (codes.Contains(finding.Code) && holder.Elements.Remove(key) && owners.TryGetValue(holder, out var owner))
                 changed.Add(owner);
-        return IncrementalUpdate.Append(document, changed);
+        return PdfIncrementalUpdateBuilder.Append(document, changed);
+    }
+
+    /// <summary>Each dictionary of a parse with the indirect object it is written in: itself when
+    /// indirect, otherwise the object that holds it directly.</summary>
+    private static Dictionary<SharpDictionary, PdfSharp.Pdf.PdfObject> Owners(SharpDocument document)
+    {
+        var owners = new Dictionary<SharpDictionary, PdfSharp.Pdf.PdfObject>(ReferenceEqualityComparer.Instance);
+        foreach (var item in document.Internals.GetAllObjects())
+            if (item.Reference is not null) Visit(item, item, 0);
+        return owners;
+
+        void Visit(PdfItem value, PdfSharp.Pdf.PdfObject owner, int depth)
+        {
+            if (depth > 32) return;
+            IEnumerable<PdfItem?> children = value switch
+            {
+                SharpDictionary dictionary when owners.TryAdd(dictionary, owner) => dictionary.Elements.Values,
+                SharpArray array => array.Elements.Items,
+                _ => [],
+            };
+            foreach (var child in children)
+                if (child is not (null or PdfSharp.Pdf.Advanced.PdfReference)) Visit(child, owner, depth + 1);
+        }
     }
 
     /// <summary>Every finding with the entry whose removal takes its destination or action away.</summary>

@@ -1,5 +1,3 @@
-using Docnet.Core;
-using Docnet.Core.Models;
 using KillerPdf.Engine.Documents;
 using static KillerPdf.Engine.Diagnostics.SharpRead;
 
@@ -63,16 +61,7 @@ public sealed record PdfStructuralComparison(bool HasChanges, IReadOnlyList<PdfS
         {
             var sharp = document.Sharp;
             var sizes = PdfPageInformation.Read(document);
-            var text = new List<string>();
-            lock (Rendering.Pdfium.Gate)
-            {
-                using var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(1.0));
-                for (int page = 0; page < reader.GetPageCount(); page++)
-                {
-                    using var pageReader = reader.GetPageReader(page);
-                    text.Add(pageReader.GetText());
-                }
-            }
+            var text = Rendering.Pdfium.Pages(document.Source, page => page.GetText(), password: document.Password);
             var pages = new List<Pages>();
             for (int page = 0; page < sizes.Count; page++)
             {

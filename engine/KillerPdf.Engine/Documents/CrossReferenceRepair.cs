@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
-using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
+using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Objects;
 
 namespace KillerPdf.Engine.Documents;
@@ -106,7 +106,8 @@ internal static partial class CrossReferenceRepair
 
     private static bool IsType(PdfDictionary dictionary, string type) => dictionary.Get("Type") is PdfName name && name.ValueAsLatin1() == type;
 
-    private static void Row(Span<byte> row, byte type, long field2, int field3)
+    /// <summary>One row of a cross-reference stream whose /W is [1 4 2].</summary>
+    internal static void Row(Span<byte> row, byte type, long field2, int field3)
     {
         row[0] = type;
         BinaryPrimitives.WriteUInt32BigEndian(row[1..], checked((uint)field2));
@@ -128,14 +129,9 @@ internal static partial class CrossReferenceRepair
             int end = source.AsSpan(start).IndexOf("endstream"u8);
             if (end < 0) return;
             byte[] data = source.AsSpan(start, end).ToArray();
+            // The data runs to "endstream", so trailing line ends may follow the deflate stream.
             if (dictionary.Get("Filter") is PdfName { } filter && filter.ValueAsLatin1() == "FlateDecode")
-            {
-                using var inflater = new ZLibStream(new MemoryStream(data), CompressionMode.Decompress);
-                var inflated = new MemoryStream();
-                // The data runs to "endstream", so trailing line ends may follow the deflate stream.
-                try { inflater.CopyTo(inflated); } catch (InvalidDataException) when (inflated.Length > 0) { }
-                data = inflated.ToArray();
-            }
+                data = PdfObjectWriter.Inflate(data);
             else if (dictionary.ContainsKey(new PdfName("Filter"u8))) return;
             int position = 0;
             for (int index = 0; index < count.Value && position < first.Value; index++)

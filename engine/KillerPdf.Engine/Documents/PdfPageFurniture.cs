@@ -1,9 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using Docnet.Core;
-using Docnet.Core.Models;
-using Docnet.Core.Readers;
 using PdfSharp.Pdf.IO;
 using SharpDictionary = PdfSharp.Pdf.PdfDictionary;
 using SharpName = PdfSharp.Pdf.PdfName;
@@ -76,7 +73,7 @@ public static class PdfPageFurnitureMacro
             throw new ArgumentOutOfRangeException(nameof(step), "The digit count or the font size is out of range.");
         long number = values.TryGetValue(NextNumber, out var next) ? long.Parse(next, CultureInfo.InvariantCulture) : options.StartNumber;
         var document = PdfReader.Open(new MemoryStream(source.ToArray()), PdfDocumentOpenMode.Modify);
-        var text = options.AllowCollisions ? null : PdfiumPages.Read(source, page => page.GetCharacters().Where(c => !char.IsWhiteSpace(c.Char)).Select(c => c.Box).ToArray());
+        var text = options.AllowCollisions ? null : Rendering.Pdfium.Pages(source, page => page.GetCharacters().Where(c => !char.IsWhiteSpace(c.Char)).Select(c => c.Box).ToArray());
         for (int index = 0; index < document.PageCount; index++, number++)
         {
             token.ThrowIfCancellationRequested();
@@ -176,24 +173,4 @@ internal static class PageStamp
     private static PdfSharp.Pdf.PdfRectangle Crop(SharpPage page) => page.EffectiveCropBoxReadOnly is { IsZero: false } crop ? crop : page.MediaBox;
 
     private static int Rotation(SharpPage page) => (page.Rotate % 360 + 360) % 360;
-}
-
-/// <summary>Reads each page through PDFium, by default at 1 pixel a point; calls are serialised on
-/// the one library instance.</summary>
-internal static class PdfiumPages
-{
-    internal static List<T> Read<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read, double scale = 1)
-    {
-        lock (Rendering.Pdfium.Gate)
-        {
-            using var document = DocLib.Instance.GetDocReader(source.ToArray(), new PageDimensions(scale));
-            var pages = new List<T>();
-            for (int index = 0; index < document.GetPageCount(); index++)
-            {
-                using var page = document.GetPageReader(index);
-                pages.Add(read(page));
-            }
-            return pages;
-        }
-    }
 }

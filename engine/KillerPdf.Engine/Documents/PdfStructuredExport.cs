@@ -52,7 +52,7 @@ public static class PdfStructuredExportMacro
     {
         ArgumentNullException.ThrowIfNull(step);
         var format = ReadFormat(step);
-        var text = PdfiumPages.Read(source, page => page.GetText().Split(["\r\n", "\n", "\r"], StringSplitOptions.None).Select(line => line.TrimEnd()).ToArray());
+        var text = Rendering.Pdfium.Pages(source, page => page.GetText().Split(["\r\n", "\n", "\r"], StringSplitOptions.None).Select(line => line.TrimEnd()).ToArray());
         var chosen = Range(step.Setting("range"), text.Count).ToList();
         var pages = chosen.Select(index => (Page: index + 1, Lines: text[index])).ToList();
         token.ThrowIfCancellationRequested();
@@ -60,7 +60,7 @@ public static class PdfStructuredExportMacro
         if (format is PdfStructuredExportFormat.WordDocument or PdfStructuredExportFormat.ExcelWorkbook
             && Enum.Parse<PdfOfficeExportMode>(step.Setting("mode") ?? "Editable", true) == PdfOfficeExportMode.PageImages)
         {
-            var rendered = PdfiumPages.Read(source, page => chosen.Contains(page.PageIndex) ? Picture(page) : default, 150 / 72.0);
+            var rendered = Rendering.Pdfium.Pages(source, page => chosen.Contains(page.PageIndex) ? Picture(page) : default, 150 / 72.0);
             pictures = [.. chosen.Select(index => rendered[index])];
         }
         byte[] data = format switch

@@ -1,4 +1,3 @@
-using Docnet.Core;
 using Docnet.Core.Models;
 
 namespace KillerPdf.Engine.Documents;
@@ -6,7 +5,7 @@ namespace KillerPdf.Engine.Documents;
 /// <summary>
 /// PDFium through Docnet: the characters of a page with their boxes, and a page drawn to pixels.
 /// Docnet's DocLib is one per process and PDFium is not thread-safe, so every use goes through
-/// the engine's one lock, <see cref="Rendering.Pdfium.Gate"/>. Results are turned back from PDFium's rotated view to the page as it is
+/// <see cref="Rendering.Pdfium"/>, which holds the engine's one lock. Results are turned back from PDFium's rotated view to the page as it is
 /// stored, relative to the lower-left corner of its visible box.
 /// </summary>
 internal static class PdfiumText
@@ -22,22 +21,15 @@ internal static class PdfiumText
     internal static IReadOnlyList<Glyph> ReadCharacters(PdfDocument document, int pageIndex)
     {
         var page = PageOf(document, pageIndex);
-        var glyphs = new List<Glyph>();
-        using (Rendering.Pdfium.Gate.EnterScope())
-        using (var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(CharacterScale)))
-        using (var pageReader = reader.GetPageReader(pageIndex))
+        return Rendering.Pdfium.Page(document.Source, document.Password, pageIndex, new PageDimensions(CharacterScale), reader => reader.GetCharacters().Select(character =>
         {
-            foreach (var character in pageReader.GetCharacters())
-            {
-                var box = character.Box;
-                var (x1, y1) = Unrotate(page, box.Left / CharacterScale, box.Top / CharacterScale);
-                var (x2, y2) = Unrotate(page, box.Right / CharacterScale, box.Bottom / CharacterScale);
-                glyphs.Add(new Glyph(character.Char,
-                    new PdfContentBounds(Math.Min(x1, x2), Math.Min(y1, y2), Math.Max(x1, x2), Math.Max(y1, y2)),
-                    character.FontSize, character.Angle));
-            }
-        }
-        return glyphs;
+            var box = character.Box;
+            var (x1, y1) = Unrotate(page, box.Left / CharacterScale, box.Top / CharacterScale);
+            var (x2, y2) = Unrotate(page, box.Right / CharacterScale, box.Bottom / CharacterScale);
+            return new Glyph(character.Char,
+                new PdfContentBounds(Math.Min(x1, x2), Math.Min(y1, y2), Math.Max(x1, x2), Math.Max(y1, y2)),
+                character.FontSize, character.Angle);
+        }).ToList());
     }
 
     /// <summary>The page as stored (unrotated) at <paramref name="scale"/> pixels per point, on
@@ -45,15 +37,8 @@ internal static class PdfiumText
     internal static (byte[] Rgb, int Width, int Height) Render(PdfDocument document, int pageIndex, double scale)
     {
         var page = PageOf(document, pageIndex);
-        byte[] bgra;
-        int viewWidth, viewHeight;
-        using (Rendering.Pdfium.Gate.EnterScope())
-        using (var reader = DocLib.Instance.GetDocReader(document.Source, document.Password, new PageDimensions(scale)))
-        using (var pageReader = reader.GetPageReader(pageIndex))
-        {
-            bgra = pageReader.GetImage();
-            (viewWidth, viewHeight) = (pageReader.GetPageWidth(), pageReader.GetPageHeight());
-        }
+        var (bgra, viewWidth, viewHeight) = Rendering.Pdfium.Page(document.Source, document.Password, pageIndex, new PageDimensions(scale),
+            reader => (reader.GetImage(), reader.GetPageWidth(), reader.GetPageHeight()));
         bool turned = page.Rotation is 90 or 270;
         int width = turned ? viewHeight : viewWidth, height = turned ? viewWidth : viewHeight;
         var rgb = new byte[width * height * 3];

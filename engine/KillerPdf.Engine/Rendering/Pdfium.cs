@@ -1,6 +1,7 @@
 using Docnet.Core;
 using Docnet.Core.Exceptions;
 using Docnet.Core.Models;
+using Docnet.Core.Readers;
 using KillerPdf.Engine.Documents;
 
 namespace KillerPdf.Engine.Rendering;
@@ -31,25 +32,44 @@ internal static class Pdfium
     {
         byte[] pixels;
         int renderedWidth, renderedHeight;
-        using (Gate.EnterScope())
+        try
         {
-            try
-            {
-                // Docnet fits the page inside the two sides, smaller one first, and truncates the
-                // scaled size, so a side can come out a pixel short; it is stretched below.
-                using var reader = DocLib.Instance.GetDocReader(source, password, new PageDimensions(Math.Min(width, height), Math.Max(width, height)));
-                using var page = reader.GetPageReader(pageIndex);
-                (renderedWidth, renderedHeight) = (page.GetPageWidth(), page.GetPageHeight());
-                pixels = page.GetImage(flags);
-            }
-            catch (DocnetException error)
-            {
-                failure = error.Message;
-                return null;
-            }
+            // Docnet fits the page inside the two sides, smaller one first, and truncates the
+            // scaled size, so a side can come out a pixel short; it is stretched below.
+            (renderedWidth, renderedHeight, pixels) = Page(source, password, pageIndex, new PageDimensions(Math.Min(width, height), Math.Max(width, height)),
+                page => (page.GetPageWidth(), page.GetPageHeight(), page.GetImage(flags)));
+        }
+        catch (DocnetException error)
+        {
+            failure = error.Message;
+            return null;
         }
         failure = null;
         return renderedWidth == width && renderedHeight == height ? pixels : Stretch(pixels, renderedWidth, renderedHeight, width, height);
+    }
+
+    /// <summary>What <paramref name="read"/> takes from one page laid out at <paramref name="dimensions"/>.</summary>
+    internal static T Page<T>(byte[] source, string? password, int pageIndex, PageDimensions dimensions, Func<IPageReader, T> read)
+    {
+        using var _ = Gate.EnterScope();
+        using var reader = DocLib.Instance.GetDocReader(source, password, dimensions);
+        using var page = reader.GetPageReader(pageIndex);
+        return read(page);
+    }
+
+    /// <summary>What <paramref name="read"/> takes from each page in turn, by default at 1 pixel a
+    /// point (device pixels from the top-left corner of the page as shown).</summary>
+    internal static List<T> Pages<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read, double scale = 1, string? password = null)
+    {
+        using var _ = Gate.EnterScope();
+        using var document = DocLib.Instance.GetDocReader(source.ToArray(), password, new PageDimensions(scale));
+        var pages = new List<T>();
+        for (int index = 0; index < document.GetPageCount(); index++)
+        {
+            using var page = document.GetPageReader(index);
+            pages.Add(read(page));
+        }
+        return pages;
     }
 
     /// <summary>Nearest-pixel resampling to the asked size.</summary>

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 using KillerPdf.Engine.Authoring;
@@ -70,6 +69,19 @@ public sealed class PdfIncrementalUpdateBuilder
         return Append(_document.Source, _document.CrossReferences, replaced, Writer);
     }
 
+    /// <summary>The file with the new versions of <paramref name="changed"/> (indirect objects of a
+    /// PDFsharp parse of the same file) appended; the file as it is when nothing changed.</summary>
+    /// <exception cref="NotSupportedException">The file is encrypted, or its last cross-reference section is unknown.</exception>
+    internal static byte[] Append(PdfDocument document, IReadOnlyCollection<PdfSharp.Pdf.PdfObject> changed)
+    {
+        var update = new PdfIncrementalUpdateBuilder(document);
+        // Without a /Prev the update would hide every object it does not list.
+        if (document.CrossReferences.StartXref < 0) throw new NotSupportedException("The file's cross-reference section cannot be found.");
+        if (changed.Count == 0) return [.. document.Source];
+        foreach (var item in changed) update.ReplaceObject(item.Reference!.ObjectNumber, SharpObjects.Convert(item));
+        return update.Build();
+    }
+
     /// <summary>
     /// <paramref name="source"/> with an update section appended: the objects <paramref name="replaced"/>
     /// under their own numbers, those <paramref name="added"/> holds, and a cross-reference section
@@ -106,13 +118,7 @@ public sealed class PdfIncrementalUpdateBuilder
             entries[self] = (start, 0);
             var rows = new byte[entries.Count * 7];
             int row = 0;
-            foreach (var (_, (offset, generation)) in entries)
-            {
-                rows[row * 7] = 1;
-                BinaryPrimitives.WriteUInt32BigEndian(rows.AsSpan(row * 7 + 1), checked((uint)offset));
-                BinaryPrimitives.WriteUInt16BigEndian(rows.AsSpan(row * 7 + 5), (ushort)generation);
-                row++;
-            }
+            foreach (var (_, (offset, generation)) in entries) CrossReferenceRepair.Row(rows.AsSpan(row++ * 7, 7), 1, offset, generation);
             trailer.InsertRange(0,
             [
                 new(Name("Type"), Name("XRef")),
