@@ -69,6 +69,7 @@ internal sealed partial class PdfViewer : IDocumentReadingSource
                 Add(mark, Box(glyph.Left, glyph.Bottom, glyph.Right, glyph.Top));
             }
         }
+        PaintMarkup(session, page, view);
 
         void Add(FrameworkElement mark, Rect box)
         {

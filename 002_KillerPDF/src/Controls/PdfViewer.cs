@@ -57,6 +57,7 @@ internal sealed partial class PdfViewer : UserControl
         root.Children.Add(pages);
         Content = root;
         InitializeRendering();
+        InitializeTools();
         Refresh();
     }
 
@@ -232,7 +233,7 @@ internal sealed partial class PdfViewer : UserControl
     /// working copy once it was changed), the protection it was opened with, and where the user
     /// left it.
     /// </summary>
-    internal sealed class DocumentSession
+    internal sealed partial class DocumentSession
     {
         private static long s_revisions;
         private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
@@ -288,9 +289,11 @@ internal sealed partial class PdfViewer : UserControl
         /// <summary>A parse of the bytes shown, for reading text and links.</summary>
         internal PdfDocument Parsed { get; private set; } = null!;
 
-        /// <summary>Opens <paramref name="path"/> as what this tab shows, replacing what it showed.</summary>
-        internal void Load(string path)
+        /// <summary>Opens <paramref name="path"/> as what this tab shows, replacing what it showed; the
+        /// markup the file carries comes out of it (all of it after an edit, <paramref name="carried"/>).</summary>
+        internal void Load(string path, bool carried = false)
         {
+            path = LiftMarkup(path, carried);
             var document = PdfWorkingDocument.Open(path, Protection, !Access.MayModify);
             try
             {

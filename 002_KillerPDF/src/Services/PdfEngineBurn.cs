@@ -215,7 +215,7 @@ internal static partial class PdfEngineBurn
     }
 
     /// <summary>The canvas area a mark covers, its pen width included; empty for a mark that draws nothing.</summary>
-    private static Rect Area(PageAnnotation item)
+    internal static Rect Area(PageAnnotation item)
     {
         static Rect Around(IEnumerable<Point> points, double pen)
         {

@@ -47,7 +47,7 @@ internal static class ThumbnailOverlay
     /// Annotation kinds not matched below draw nothing; the order of the cases matters where one
     /// kind derives from another.
     /// </summary>
-    private static void Draw(DrawingContext context, PageAnnotation item, Func<PlacedAnnotation, BitmapSource?> picture)
+    internal static void Draw(DrawingContext context, PageAnnotation item, Func<PlacedAnnotation, BitmapSource?> picture)
     {
         switch (item)
         {

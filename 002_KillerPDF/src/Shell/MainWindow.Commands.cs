@@ -116,6 +116,23 @@ internal sealed partial class MainWindow
         Tool("Str_DocumentTools_FormData"),
         Tool("Str_DocumentTools_BookmarkData"),
         Tool("Str_DocumentTools_ProductionLayouts"),
+
+        // The edit tools (MainWindow.Tools.cs): each chooses its tool on the viewer, or puts it down.
+        new("Str_Annot_TextBox", 0xE8D2, () => SetTool(EditTool.Text), "text"),
+        new("Str_Annot_Highlight", 0xE7E6, () => SetTool(EditTool.Highlight), "highlight"),
+        new("Str_Annot_Underline", 0xE8DC, () => SetTool(EditTool.Underline), "underline"),
+        new("Str_Annot_Strikethrough", 0xEDE0, () => SetTool(EditTool.Strikethrough), "strikethrough"),
+        new("Str_Tool_Squiggly", 0xE8DC, () => SetTool(EditTool.Squiggly), "squiggly"),
+        new("Str_Annot_Drawing", 0xEE56, () => SetTool(EditTool.Draw), "draw"),
+        new("Str_Tool_Line", 0xE738, () => SetTool(EditTool.Line), "line"),
+        new("Str_Tool_Shape", 0xE739, () => SetTool(EditTool.Shape), "shape"),
+        new("Str_Tool_Measure", 0xE1D9, () => SetTool(EditTool.Measure), "measure"),
+        new("Str_MeasureScale_Title", 0xE9F9, () => _viewer.ShowScale()),
+        new("Str_Tool_Crop", 0xE7A8, () => SetTool(EditTool.Crop), "crop"),
+        new("Str_Lbl_Redact", 0xE8D3, () => SetTool(EditTool.Redact), "redactmark"),
+        new("Str_Tool_Picture", 0xEB9F, PlacePicture, "picture"),
+        new("Str_Tool_Signature", 0xEC5A, () => _viewer.ShowSignatures(), "signature"),
+        new("Str_Tool_Replace", 0xE8AB, ShowReplace, "replace"),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);

@@ -163,10 +163,11 @@ internal sealed partial class MainWindow
     {
         try
         {
-            if (!string.Equals(Path.GetFullPath(session.Path), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
+            string source = session.WithMarkup();
+            if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
             {
-                if (PdfRestrictions.HasEncryption(session.Path)) PdfEngineIntegration.ReplaceFileAtomically(session.Path, destination);
-                else ProtectedDocumentFiles.Publish(session.Path, destination, session.Protection);
+                if (PdfRestrictions.HasEncryption(source)) PdfEngineIntegration.ReplaceFileAtomically(source, destination);
+                else ProtectedDocumentFiles.Publish(source, destination, session.Protection);
             }
             session.Dirty = false;
             _viewer.Refresh();
@@ -221,7 +222,7 @@ internal sealed partial class MainWindow
             : null;
         try
         {
-            App.PrintPages(session.Path, session.Access.Print, session.Protection, dialog.PrintQueue, dialog.PrintTicket, pages);
+            App.PrintPages(session.WithMarkup(), session.Access.Print, session.Protection, dialog.PrintQueue, dialog.PrintTicket, pages);
         }
         catch (Exception failure) when (failure is IOException or InvalidOperationException or System.Printing.PrintSystemException)
         {
@@ -232,9 +233,12 @@ internal sealed partial class MainWindow
     /// <summary>
     /// The pipeline of the commands that change a document: the front document is written to a new
     /// plain working copy, <paramref name="finalizeSavedFile"/> changes that copy, and the tab shows
-    /// it, marked changed, with the state before kept for undo. Markups, rotations and kept rasters
-    /// (<paramref name="keepAnnotations"/>, <paramref name="remapRotations"/>,
-    /// <paramref name="preserveRenderedPages"/>) belong to the markup layer, which carries its own.
+    /// it, marked changed, with the state before kept for undo. The markup and typed form values
+    /// ride in the copy through the change, so they follow their pages, and come back out of it;
+    /// <paramref name="remapRotations"/> fills in the quarter turns the change gives pages (page
+    /// index to degrees), which turn their marks along. <paramref name="keepAnnotations"/> asks
+    /// nothing more, as the markup always rides along; <paramref name="preserveRenderedPages"/>
+    /// belongs to a render cache this viewer does not keep.
     /// </summary>
     internal void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
         Action<string>? finalizeSavedFile = null, Action<Dictionary<int, int>>? remapRotations = null,
@@ -251,8 +255,9 @@ internal sealed partial class MainWindow
         {
             var undo = documentUndo ?? Checkpoint(session);
             session.Document.SavePlainThrowawayCopy(working);
+            session.CarryMarkup(working, remapRotations);
             finalizeSavedFile?.Invoke(working);
-            session.Load(working);
+            session.Load(working, carried: true);
             UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
             session.Redo.Clear();
         }
@@ -274,7 +279,7 @@ internal sealed partial class MainWindow
     {
         string copy = App.MakeTempFile("undo");
         File.Copy(session.Path, copy);
-        return new UndoEntry(copy, session.Page);
+        return new UndoEntry(copy, session.Page, session.Snapshot());
     }
 
     /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other history.</summary>
@@ -288,6 +293,7 @@ internal sealed partial class MainWindow
             {
                 var current = Checkpoint(session);
                 session.Load(entry.File);
+                session.Restore(entry.Markup);
                 to.Push(current);
                 session.Page = entry.PageIndex;
                 return true;

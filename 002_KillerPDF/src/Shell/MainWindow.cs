@@ -63,8 +63,9 @@ internal sealed partial class MainWindow : Window, IShellServices
         splitter.SetResourceReference(BackgroundProperty, "PaneBorderBrush");
         Grid.SetColumn(splitter, 1);
         body.Children.Add(splitter);
-        Grid.SetColumn(_viewer, 2);
-        body.Children.Add(_viewer);
+        InitializeTools();
+        Grid.SetColumn(_toolDock, 2);
+        body.Children.Add(_toolDock);
         AddRow(body, 2);
         AddRow(BuildFooter(), 3);
         var grain = new Border { IsHitTestVisible = false };

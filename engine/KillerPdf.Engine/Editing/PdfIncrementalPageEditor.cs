@@ -83,6 +83,11 @@ public sealed class PdfIncrementalPageEditor(PdfDocument document)
     public PdfIncrementalPageEditor SetRotation(int pageIndex, int degrees)
         => Change(pageIndex, page => page.With("Rotate", new PdfInteger((degrees % 360 + 360) % 360)));
 
+    /// <summary>Sets the page's /CropBox to the rectangle (<paramref name="left"/>, <paramref name="bottom"/>,
+    /// <paramref name="right"/>, <paramref name="top"/>) of its user space.</summary>
+    public PdfIncrementalPageEditor SetCropBox(int pageIndex, double left, double bottom, double right, double top)
+        => Change(pageIndex, page => page.With("CropBox", new PdfArray([new PdfReal(left), new PdfReal(bottom), new PdfReal(right), new PdfReal(top)])));
+
     public byte[] Build() => _update.Build();
 
     private PdfIncrementalPageEditor Change(int pageIndex, Func<PdfDictionary, PdfDictionary> change)
