@@ -52,6 +52,7 @@ internal sealed partial class PdfViewer
             _canvas.Children.Clear();
             _views.Clear();
             _selection = null;
+            DropGestures();
             _shown = (session, session?.Revision ?? 0);
         }
         _slots.Clear();

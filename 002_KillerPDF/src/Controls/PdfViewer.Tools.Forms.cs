@@ -56,7 +56,7 @@ internal sealed partial class PdfViewer
             if (e.Key is Key.Enter or Key.Escape)
             {
                 CloseField(e.Key == Key.Enter);
-                Focus();
+                _surface.Focus();
                 e.Handled = true;
             }
         };
@@ -86,7 +86,7 @@ internal sealed partial class PdfViewer
     /// <summary>A typed character on a picked field opens its editor with that character.</summary>
     private void OnFieldTypeAhead(object sender, TextCompositionEventArgs e)
     {
-        if (_field is null || _fieldBox is not null || Active is not { } session || e.Text.Length == 0
+        if (_field is null || _fieldBox is not null || Active is not { } session || e.Text.Length == 0 || Keyboard.FocusedElement is TextBox
             || !FormFieldTypeAhead.StartsEditing(_lastKey, Keyboard.Modifiers, e.Text[0])) return;
         EditField(session, e.Text);
         e.Handled = true;

@@ -179,7 +179,7 @@ internal sealed partial class PdfViewer
                 ? [.. TextReplacePlanner.GroupLines([.. crossed.Select(word => new ReplaceWord(word.Text, word.Bounds))]).Select(line => Union(line.Select(i => crossed[i].Bounds)))]
                 : !follows || TextMarkupToolPolicy.DrawsBoxOffText(tool) ? [band] : [];
         }
-        AddMarks(session, page, [.. boxes.Select(box => Markup(box, tool))]);
+        AddMarks(session, page, [.. boxes.Where(box => box.Width > 0 && box.Height > 0).Select(box => Markup(box, tool))]);
     }
 
     /// <summary>The reading selection, marked with the tool just chosen.</summary>
@@ -190,8 +190,11 @@ internal sealed partial class PdfViewer
         {
             var chars = session.Text(page).Runs.Chars;
             int first = page == selection.StartPage ? selection.StartCaret : 0, last = page == selection.EndPage ? selection.EndCaret : chars.Count;
-            var words = session.Words(page);
-            var picked = chars.Take(Math.Min(last, chars.Count)).Skip(first).Select(glyph => glyph.Word).Distinct().Select(word => words[word]).ToList();
+            var info = session.Pages[page];
+            var canvas = session.Canvas(page);
+            var glyphs = chars.Take(Math.Min(last, chars.Count)).Skip(first).Select(glyph => RedactionGeometry.PageToCanvas(glyph.Left, glyph.Bottom, glyph.Right, glyph.Top,
+                info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation)).ToList();
+            var picked = session.Words(page).Where(word => glyphs.Any(glyph => word.Bounds.Contains(new Point(glyph.X + glyph.Width / 2, glyph.Y + glyph.Height / 2)))).ToList();
             AddMarks(session, page, [.. TextReplacePlanner.GroupLines([.. picked.Select(word => new ReplaceWord(word.Text, word.Bounds))])
                 .Select(line => Markup(Union(line.Select(i => picked[i].Bounds)), tool))]);
         }
@@ -372,17 +375,14 @@ internal sealed partial class PdfViewer
         {
             string pair = Guid.NewGuid().ToString("N");
             double size = Math.Max(4, line.Bounds.Height / 1.15);
-            session.Markup(page).AddRange(
-            [
-                new CoverAnnotation { PageIndex = page, Bounds = Rect.Inflate(line.Bounds, 1, 1), PairId = pair, PairLinked = true },
-                Styled(new TextAnnotation
-                {
-                    PageIndex = page, Position = line.Bounds.TopLeft, Content = line.NewText, PairId = pair, PairLinked = true,
-                    Width = line.Bounds.Width * Math.Max(1, (double)line.NewText.Length / Math.Max(1, line.OriginalText.Length)) + size,
-                    Height = line.Bounds.Height * 1.5,
-                }),
-            ]);
-            ((TextAnnotation)session.Markup(page)[^1]).FontSize = size;
+            var text = Styled(new TextAnnotation
+            {
+                PageIndex = page, Position = line.Bounds.TopLeft, Content = line.NewText, PairId = pair, PairLinked = true,
+                Width = line.Bounds.Width * Math.Max(1, (double)line.NewText.Length / Math.Max(1, line.OriginalText.Length)) + size,
+                Height = line.Bounds.Height * 1.5,
+            });
+            text.FontSize = size;
+            session.Markup(page).AddRange([new CoverAnnotation { PageIndex = page, Bounds = Rect.Inflate(line.Bounds, 1, 1), PairId = pair, PairLinked = true }, text]);
         }
         session.Dirty = true;
         MarkupChanged();
@@ -401,18 +401,17 @@ internal sealed partial class PdfViewer
     {
         private readonly Dictionary<int, List<TextLineGathering.Candidate>> _words = [];
 
-        /// <summary>A page's words in its canvas, by their index in the page's reading text.</summary>
+        /// <summary>A page's words in its canvas, in reading order.</summary>
         internal List<TextLineGathering.Candidate> Words(int page)
         {
             if (_words.TryGetValue(page, out var known)) return known;
             var info = Pages[page];
             var canvas = Canvas(page);
             var words = new List<TextLineGathering.Candidate>();
-            foreach (var glyphs in Text(page).Runs.Chars.GroupBy(glyph => glyph.Word).OrderBy(word => word.Key))
+            foreach (var glyphs in Text(page).Runs.Chars.GroupBy(glyph => glyph.Word))
             {
                 var box = glyphs.Select(glyph => RedactionGeometry.PageToCanvas(glyph.Left, glyph.Bottom, glyph.Right, glyph.Top,
                     info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation)).Aggregate(Rect.Empty, Rect.Union);
-                while (words.Count < glyphs.Key) words.Add(new("", Rect.Empty, 0));
                 words.Add(new(string.Concat(glyphs.Select(glyph => glyph.Value)), box, box.Height));
             }
             return _words[page] = words;

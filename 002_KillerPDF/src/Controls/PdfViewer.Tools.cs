@@ -95,8 +95,15 @@ internal sealed partial class PdfViewer
     {
         if (Active is not { } session || At(e) is not { } at) return;
         var (page, view, point) = at;
-        if (_text is { } open && !TextEnterKeys.PressLeavesEdit(open.Box.IsMouseOver, false, false, false, false, false)) return;
-        CommitText();
+        if (_text is { } open)
+        {
+            // A press off the open text box applies it, and does nothing more.
+            if (!TextEnterKeys.PressLeavesEdit(open.Box.IsMouseOver, false, false, false, false, false)) return;
+            CommitText();
+            e.Handled = true;
+            return;
+        }
+        if (_fieldBox is { IsMouseOver: true }) return;
         CloseField();
         if (!session.Access.MayModify) return;
         if (_placing is not null)
@@ -114,7 +121,10 @@ internal sealed partial class PdfViewer
             else if (OpenField(session, page, view, point)) { }
             else
             {
-                if (_selected.Count > 0) Deselect();
+                // Nothing picked here: links and the page's text keep the press.
+                _field = null;
+                if (_selected.Count == 0) return;
+                Deselect();
                 RepaintMarks();
                 return;
             }
@@ -476,6 +486,16 @@ internal sealed partial class PdfViewer
         StateChanged?.Invoke();
     }
 
+    /// <summary>Another document, or the document reloaded: what was picked or half drawn is gone,
+    /// and so are open editors.</summary>
+    private void DropGestures()
+    {
+        foreach (var editor in new FrameworkElement?[] { _text?.Box, _fieldBox }) (editor?.Parent as Panel)?.Children.Remove(editor);
+        (_text, _fieldBox, _field, _press, _crop, _hover) = (null, null, null, null, null, null);
+        _points.Clear();
+        Deselect();
+    }
+
     /// <summary>Redraws one page's markup only, as a gesture goes on.</summary>
     private void InvalidateMarkup(int page)
     {
@@ -515,7 +535,7 @@ internal sealed partial class PdfViewer
             context.DrawRectangle(new SolidColorBrush(Color.FromArgb(48, 0, 0, 0)), red, RedactionGeometry.PageToCanvas(mark.Left, mark.Bottom, mark.Right, mark.Top,
                 info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation));
         double dip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        foreach (var item in session.Markup(page).Where(item => item.IsVisible))
+        foreach (var item in session.Markup(page).Where(item => item.IsVisible && item != _text?.Editing))
         {
             ThumbnailOverlay.Draw(context, item, Picture);
             if (item is MeasurementAnnotation { IsVisibleOnScreen: true } measurement && MeasurementGeometry.IsUsable(measurement))
@@ -661,12 +681,19 @@ internal sealed partial class PdfViewer
         }
 
         /// <summary>
-        /// The file to save or print: the file shown when nothing was marked or typed, otherwise a
-        /// plain copy with the form values and the markup written in.
+        /// The file to save (to <paramref name="destination"/>) or print: the file shown when nothing
+        /// was marked or typed, otherwise a plain copy with the form values and the markup written in.
         /// </summary>
-        internal string WithMarkup()
+        internal string WithMarkup(string? destination = null)
         {
             if (!HasMarkup) return Path;
+            if (destination is not null && string.Equals(System.IO.Path.GetFullPath(Path), System.IO.Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
+            {
+                // The tab goes on showing the file without its markup, which the save writes over.
+                string shown = App.MakeTempFile("open");
+                File.Copy(Path, shown);
+                Path = shown;
+            }
             string copy = App.MakeTempFile("save");
             Document.SavePlainThrowawayCopy(copy);
             WriteMarkup(copy, Annotations, FormValues);
@@ -685,8 +712,13 @@ internal sealed partial class PdfViewer
             var marks = Copy(Annotations);
             foreach (var (page, turn) in turns)
                 if (marks.TryGetValue(page, out var items)) AnnotationRotate.Remap(items, turn, Canvas(page).Width, Canvas(page).Height);
+            // Measurements have no editable form in a file: they stay here, on their page numbers.
+            _riding = [.. marks.Values.SelectMany(items => items.OfType<MeasurementAnnotation>())];
+            foreach (var items in marks.Values) items.RemoveAll(item => item is MeasurementAnnotation);
             WriteMarkup(path, marks, FormValues, turns);
         }
+
+        private List<MeasurementAnnotation> _riding = [];
 
         /// <summary>
         /// The form values, then each visible mark as an annotation of its own drawn as it shows
@@ -697,7 +729,10 @@ internal sealed partial class PdfViewer
             IReadOnlyDictionary<int, int>? turns = null)
         {
             if (values.Count > 0) PdfEngineIntegration.ApplyFormValues(path, new(new(values), [], [], [], [], [], null));
-            var shown = marks.Where(pair => pair.Value.Any(item => item.IsVisible)).ToDictionary(pair => pair.Key, pair => pair.Value);
+            // Measurements go first on their page: they are written without an editing model, and
+            // the editable marks are the ones at the end of a page's annotations.
+            var shown = marks.Where(pair => pair.Key < Pages.Count && pair.Value.Any(item => item.IsVisible))
+                .ToDictionary(pair => pair.Key, pair => pair.Value.OrderBy(item => item is MeasurementAnnotation ? 0 : 1).ToList());
             if (shown.Count == 0) return;
             var before = PdfCommentReader.ReadPageAnnotationCounts(PdfDocument.Open(File.ReadAllBytes(path)));
             int Turn(int page) => (Pages[page].Rotation + (turns?.GetValueOrDefault(page) ?? 0)) % 360;
@@ -729,6 +764,8 @@ internal sealed partial class PdfViewer
             (_fieldValues, _fieldLimits) = (null, null);
             var tail = PdfOverlayAnnotations.TakeEditableTail(File.ReadAllBytes(path));
             if (carried) (Annotations, FormValues) = ([], []);
+            if (carried) foreach (var measurement in _riding) Markup(measurement.PageIndex).Add(measurement);
+            _riding = [];
             if (tail.Records.Count == 0) return path;
             string stripped = App.MakeTempFile("open");
             AtomicFileOutput.Write(stripped, tail.Bytes);

@@ -86,6 +86,8 @@ internal sealed partial class PdfViewer : UserControl
 
     internal void Activate(DocumentSession session)
     {
+        CommitText();
+        CloseField();
         Active = session;
         int page = session.Page;
         _textChanged?.Invoke();

@@ -163,7 +163,7 @@ internal sealed partial class MainWindow
     {
         try
         {
-            string source = session.WithMarkup();
+            string source = session.WithMarkup(destination);
             if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
             {
                 if (PdfRestrictions.HasEncryption(source)) PdfEngineIntegration.ReplaceFileAtomically(source, destination);
