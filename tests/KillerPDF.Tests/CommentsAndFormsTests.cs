@@ -95,7 +95,7 @@ public class CommentsAndFormsTests
             [new PdfLinkInfo(1, 30, 50, 60, 70), new PdfLinkInfo(4, 0, 0, 5, 5) { PageIndex = 0 }, new PdfLinkInfo(5, 0, 0, 5, 5) { Uri = "https://example.org/" }],
             PdfLinkReader.ReadPage(document, 0));
         Assert.Equal(
-            [new PdfFormWidgetInfo("addr.zip", 9, 2, 40, 100, 140, 120), new PdfFormWidgetInfo("addr.zip", 5, 3, 40, 130, 140, 150)],
+            [new PdfFormWidgetInfo("addr.zip", 9, 2, 40, 100, 140, 120) { FieldType = "Tx" }, new PdfFormWidgetInfo("addr.zip", 5, 3, 40, 130, 140, 150) { FieldType = "Tx" }],
             PdfFormWidgetReader.ReadPage(document, 0));
         Assert.Equal(5, FormTextLimit.SmallestByName(document)["addr.zip"]);
         // The push button holds no value, so data merge cannot target it.
@@ -121,6 +121,9 @@ public class CommentsAndFormsTests
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
             Stream("0 0 0 rg 0 0 10 10 re f", "/Type /XObject /Subtype /Form /BBox [0 0 10 10]"));
         var document = PdfDocument.Open(pdf);
+        // The field kinds, inherited from the parent where the widget states none, and the comb flag.
+        Assert.Equal([("Tx", false), ("Tx", true), ("Btn", false), ("Btn", false)],
+            PdfFormWidgetReader.ReadPage(document, 0).Take(4).Select(widget => (widget.FieldType, widget.Comb)));
         Assert.Equal(0, DarkPixels(pdf, 20, 250, 220, 280));
         byte[] filled = PdfFormFiller.Fill(document,
             new Dictionary<string, string> { ["name"] = "Zoë Kraus", ["code"] = "AB12", ["nobody"] = "ignored" },

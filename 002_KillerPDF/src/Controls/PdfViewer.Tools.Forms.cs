@@ -8,21 +8,23 @@ using KillerPdf.Engine.Documents;
 namespace KillerPDF.Controls;
 
 /// <summary>
-/// Form fields filled in place: a click on a field (with no tool chosen) opens an editor over it,
-/// held to the field's length limit; typing on a picked field starts editing it. The values are
+/// Form text fields filled in place: a click on a field (with no tool chosen) opens an editor over
+/// it, held to the field's length limit, in cells for a comb field; typing on a picked field starts
+/// editing it. The values are
 /// kept with the document's markup and written into the fields when it is saved or printed.
 /// </summary>
 internal sealed partial class PdfViewer
 {
-    private (int Page, Rect Box, string Name)? _field;
+    private (int Page, Rect Box, string Name, bool Comb)? _field;
     private TextBox? _fieldBox;
+    private FrameworkElement? _fieldHost;
     private Key _lastKey;
 
     /// <summary>Opens the editor of the field under a point; false when there is none.</summary>
     private bool OpenField(DocumentSession session, int page, PageView view, Point point)
     {
-        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0 } hit) return false;
-        _field = (page, hit.Box, hit.Name);
+        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0, Type: "Tx" } hit) return false;
+        _field = (page, hit.Box, hit.Name, hit.Comb);
         EditField(session, session.FieldValue(hit.Name));
         return true;
     }
@@ -62,6 +64,7 @@ internal sealed partial class PdfViewer
         };
         box.LostKeyboardFocus += (_, _) => Dispatcher.BeginInvoke(() => { if (_fieldBox == box) CloseField(); });
         _fieldBox = box;
+        _fieldHost = field.Comb && limit > 0 ? new CombTextBox(box, limit, box.FontSize) : box;
         RepaintMarks();
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () => box.Focus());
     }
@@ -72,7 +75,7 @@ internal sealed partial class PdfViewer
     {
         if (_fieldBox is not { } box || _field is not { } field || Active is not { } session) return;
         _fieldBox = null;
-        (box.Parent as Panel)?.Children.Remove(box);
+        (_fieldHost?.Parent as Panel)?.Children.Remove(_fieldHost);
         if (keep && box.Text != session.FieldValue(field.Name))
         {
             MarkupChanging?.Invoke(session);
@@ -98,7 +101,7 @@ internal sealed partial class PdfViewer
     {
         if (session.FormValues.Count == 0 && _fieldBox is null) return;
         var canvas = session.Canvas(page);
-        foreach (var (box, name) in session.Fields(page))
+        foreach (var (box, name, _, _) in session.Fields(page))
         {
             if (_fieldBox is not null && _field?.Page == page && _field?.Name == name || !session.FormValues.TryGetValue(name, out var value)) continue;
             PlaceEditor(view, new TextBlock
@@ -107,7 +110,7 @@ internal sealed partial class PdfViewer
                 Background = Brushes.White, Foreground = Brushes.Black, IsHitTestVisible = false,
             }, box.TopLeft, canvas);
         }
-        if (_fieldBox is { } editor && _field is { } field && field.Page == page) PlaceEditor(view, editor, field.Box.TopLeft, canvas);
+        if (_fieldHost is { } editor && _fieldBox is not null && _field is { } field && field.Page == page) PlaceEditor(view, editor, field.Box.TopLeft, canvas);
     }
 
     /// <summary>
@@ -116,7 +119,7 @@ internal sealed partial class PdfViewer
     /// </summary>
     private bool FieldMenu(DocumentSession session, int page, Point point)
     {
-        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0 } hit) return false;
+        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0, Type: "Tx" } hit) return false;
         var used = session.Words(page).Where(word => !word.Bounds.IsEmpty && hit.Box.Contains(word.Bounds)).Select(word => word.Bounds.Bottom - hit.Box.Top).DefaultIfEmpty(0).Max();
         if (FieldZMark.Points(hit.Box, used, 1) is not { } outline) return false;
         var strike = new MenuItem { Header = L("Str_Tool_ZMark") };
@@ -131,19 +134,19 @@ internal sealed partial class PdfViewer
 
     internal sealed partial class DocumentSession
     {
-        private readonly Dictionary<int, List<(Rect Box, string Name)>> _widgets = [];
+        private readonly Dictionary<int, List<(Rect Box, string Name, string? Type, bool Comb)>> _widgets = [];
         private IReadOnlyDictionary<string, string?>? _fieldValues;
         private IReadOnlyDictionary<string, int>? _fieldLimits;
 
-        /// <summary>A page's form fields: their boxes in the page's canvas and their full names.</summary>
-        internal List<(Rect Box, string Name)> Fields(int page)
+        /// <summary>A page's form fields: their boxes in the page's canvas, full names and kinds.</summary>
+        internal List<(Rect Box, string Name, string? Type, bool Comb)> Fields(int page)
         {
             if (_widgets.TryGetValue(page, out var known)) return known;
             var info = Pages[page];
             var canvas = Canvas(page);
             return _widgets[page] = [.. new PdfFormWidgetReader(Parsed).Read(page).Select(widget => (RedactionGeometry.PageToCanvas(
                 widget.Left - info.Left, widget.Bottom - info.Bottom, widget.Right - info.Left, widget.Top - info.Bottom,
-                info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation), widget.FieldName))];
+                info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation), widget.FieldName, widget.FieldType, widget.Comb))];
         }
 
         /// <summary>What a field holds: what was typed into it, else what the file stores.</summary>

@@ -115,6 +115,7 @@ internal sealed partial class PdfViewer
             if (HitTest(session, page, point) is { } hit)
             {
                 Select(page, hit, Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
+                _surface.Focus();
                 if (e.ClickCount == 2 && hit is TextAnnotation text) OpenText(session, page, point, text);
                 else _press = new(page, point, PointToScreen(e.GetPosition(this))) { Moving = true };
             }
@@ -172,8 +173,8 @@ internal sealed partial class PdfViewer
         e.Handled = true;
         if (press.Moving)
         {
-            if (press.Started) StateChanged?.Invoke();
-            RepaintMarks();
+            if (press.Started) MarkupChanged();
+            else RepaintMarks();
             return;
         }
         var box = new Rect(press.Start, press.Last);
@@ -344,7 +345,7 @@ internal sealed partial class PdfViewer
         }
     }
 
-    /// <summary>Adds marks to a page as one undoable change; the last one added is picked.</summary>
+    /// <summary>Adds marks to a page as one undoable change.</summary>
     private void AddMarks(DocumentSession session, int page, IReadOnlyList<PageAnnotation> items)
     {
         if (items.Count == 0) return;
@@ -352,9 +353,8 @@ internal sealed partial class PdfViewer
         foreach (var item in items) item.PageIndex = page;
         session.Markup(page).AddRange(items);
         session.Dirty = true;
-        _selected.Clear();
-        RepaintMarks();
-        StateChanged?.Invoke();
+        Deselect();
+        MarkupChanged();
     }
 
     private void RemoveSelected()
@@ -364,8 +364,7 @@ internal sealed partial class PdfViewer
         session.Markup(_selected[0].PageIndex).RemoveAll(_selected.Contains);
         session.Dirty = true;
         Deselect();
-        RepaintMarks();
-        StateChanged?.Invoke();
+        MarkupChanged();
     }
 
     /// <summary>Copies the picked marks (a replacement half brings its pair) to the private
@@ -428,7 +427,7 @@ internal sealed partial class PdfViewer
                 MarkupChanging?.Invoke(session);
                 foreach (var item in members) Move(item, by);
                 session.Dirty = true;
-                StateChanged?.Invoke();
+                MarkupChanged();
                 break;
             default:
                 return;
@@ -482,15 +481,14 @@ internal sealed partial class PdfViewer
         MarkupChanging?.Invoke(session);
         change();
         session.Dirty = true;
-        RepaintMarks();
-        StateChanged?.Invoke();
+        MarkupChanged();
     }
 
     /// <summary>Another document, or the document reloaded: what was picked or half drawn is gone,
     /// and so are open editors.</summary>
     private void DropGestures()
     {
-        foreach (var editor in new FrameworkElement?[] { _text?.Box, _fieldBox }) (editor?.Parent as Panel)?.Children.Remove(editor);
+        foreach (var editor in new FrameworkElement?[] { _text?.Box, _fieldHost }) (editor?.Parent as Panel)?.Children.Remove(editor);
         (_text, _fieldBox, _field, _press, _crop, _hover) = (null, null, null, null, null, null);
         _points.Clear();
         Deselect();
@@ -701,14 +699,22 @@ internal sealed partial class PdfViewer
         }
 
         /// <summary>
-        /// Writes the markup into the plain working copy of an edit, so it follows its pages
-        /// through the edit and comes back out when the result is loaded. The edit's quarter turns
-        /// by page, which <paramref name="remapRotations"/> fills in, turn the marks along.
+        /// Takes the markup through an edit of the plain working copy: it stays here when the edit
+        /// leaves the pages where they are (<paramref name="keep"/>), otherwise it is written into
+        /// the copy, so it follows its pages through the edit and comes back out when the result is
+        /// loaded. The edit's quarter turns by page, which <paramref name="remapRotations"/> fills
+        /// in, turn the marks along.
         /// </summary>
-        internal void CarryMarkup(string path, Action<Dictionary<int, int>>? remapRotations)
+        internal void CarryMarkup(string path, Action<Dictionary<int, int>>? remapRotations, bool keep)
         {
             var turns = new Dictionary<int, int>();
             remapRotations?.Invoke(turns);
+            if (keep)
+            {
+                foreach (var (page, turn) in turns)
+                    if (Annotations.TryGetValue(page, out var kept)) AnnotationRotate.Remap(kept, turn, Canvas(page).Width, Canvas(page).Height);
+                return;
+            }
             var marks = Copy(Annotations);
             foreach (var (page, turn) in turns)
                 if (marks.TryGetValue(page, out var items)) AnnotationRotate.Remap(items, turn, Canvas(page).Width, Canvas(page).Height);

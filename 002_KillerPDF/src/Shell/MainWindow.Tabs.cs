@@ -233,12 +233,12 @@ internal sealed partial class MainWindow
     /// <summary>
     /// The pipeline of the commands that change a document: the front document is written to a new
     /// plain working copy, <paramref name="finalizeSavedFile"/> changes that copy, and the tab shows
-    /// it, marked changed, with the state before kept for undo. The markup and typed form values
-    /// ride in the copy through the change, so they follow their pages, and come back out of it;
-    /// <paramref name="remapRotations"/> fills in the quarter turns the change gives pages (page
-    /// index to degrees), which turn their marks along. <paramref name="keepAnnotations"/> asks
-    /// nothing more, as the markup always rides along; <paramref name="preserveRenderedPages"/>
-    /// belongs to a render cache this viewer does not keep.
+    /// it, marked changed, with the state before kept for undo. With <paramref name="keepAnnotations"/>
+    /// the change leaves the pages where they are and the markup stays as it is; otherwise the
+    /// markup and typed form values ride in the copy through the change, so they follow their
+    /// pages, and come back out of it. <paramref name="remapRotations"/> fills in the quarter turns
+    /// the change gives pages (page index to degrees), which turn their marks along.
+    /// <paramref name="preserveRenderedPages"/> belongs to a render cache this viewer does not keep.
     /// </summary>
     internal void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
         Action<string>? finalizeSavedFile = null, Action<Dictionary<int, int>>? remapRotations = null,
@@ -255,9 +255,9 @@ internal sealed partial class MainWindow
         {
             var undo = documentUndo ?? Checkpoint(session);
             session.Document.SavePlainThrowawayCopy(working);
-            session.CarryMarkup(working, remapRotations);
+            session.CarryMarkup(working, remapRotations, keepAnnotations);
             finalizeSavedFile?.Invoke(working);
-            session.Load(working, carried: true);
+            session.Load(working, carried: !keepAnnotations);
             UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
             session.Redo.Clear();
         }

@@ -7,7 +7,14 @@ namespace KillerPdf.Engine.Documents;
 /// dots), its /MaxLen (0 when it has none), its place in the page's /Annots and its /Rect in the
 /// page's user space.
 /// </summary>
-public sealed record PdfFormWidgetInfo(string FieldName, int MaximumLength, int AnnotationIndex, double Left, double Bottom, double Right, double Top);
+public sealed record PdfFormWidgetInfo(string FieldName, int MaximumLength, int AnnotationIndex, double Left, double Bottom, double Right, double Top)
+{
+    /// <summary>The field's /FT (Tx, Btn, Ch, Sig), inherited; null when no level states it.</summary>
+    public string? FieldType { get; init; }
+
+    /// <summary>A text field whose /Ff asks for one character a cell (the comb flag).</summary>
+    public bool Comb { get; init; }
+}
 
 /// <summary>Reads the form widgets of a document's pages; one reader serves every page.</summary>
 public sealed class PdfFormWidgetReader(PdfDocument document)
@@ -25,14 +32,22 @@ public sealed class PdfFormWidgetReader(PdfDocument document)
             var names = new List<string>();
             int maximum = 0;
             bool limited = false;
-            // /MaxLen is inherited: the nearest level that states it wins.
+            string? type = null;
+            long? flags = null;
+            // /MaxLen, /FT and /Ff are inherited: the nearest level that states one wins.
             for (var (node, depth) = (annotation, 0); node is not null && depth < 64; node = _pages.Deref(node.Get("Parent")) as PdfDictionary, depth++)
             {
                 if (_pages.Text(node, "T") is { } name) names.Insert(0, name);
                 if (!limited && _pages.Deref(node.Get("MaxLen")) is PdfInteger length)
                     (maximum, limited) = ((int)Math.Clamp(length.Value, 0, int.MaxValue), true);
+                type ??= (_pages.Deref(node.Get("FT")) as PdfName)?.ValueAsLatin1();
+                flags ??= (_pages.Deref(node.Get("Ff")) as PdfInteger)?.Value;
             }
-            yield return new(string.Join('.', names), maximum, index, rect.Left, rect.Bottom, rect.Right, rect.Top);
+            yield return new(string.Join('.', names), maximum, index, rect.Left, rect.Bottom, rect.Right, rect.Top)
+            {
+                FieldType = type,
+                Comb = type == "Tx" && ((flags ?? 0) & (1 << 24)) != 0,
+            };
         }
     }
 
