@@ -292,7 +292,7 @@ internal sealed partial class PdfViewer
                     break;
             }
         session.Dirty = true;
-        RepaintMarks();
+        MarkupChanged();
     }
 
     /// <summary>Moves a mark by a vector, every point of it.</summary>
@@ -735,10 +735,10 @@ internal sealed partial class PdfViewer
             IReadOnlyDictionary<int, int>? turns = null)
         {
             if (values.Count > 0) PdfEngineIntegration.ApplyFormValues(path, new(new(values), [], [], [], [], [], null));
-            // Measurements go first on their page: they are written without an editing model, and
-            // the editable marks are the ones at the end of a page's annotations.
+            // Marks without an editing model the file can hold (measurements, a picture past its
+            // size) go first on their page: the editable marks are the ones at its end.
             var shown = marks.Where(pair => pair.Key < Pages.Count && pair.Value.Any(item => item.IsVisible))
-                .ToDictionary(pair => pair.Key, pair => pair.Value.OrderBy(item => item is MeasurementAnnotation ? 0 : 1).ToList());
+                .ToDictionary(pair => pair.Key, pair => pair.Value.OrderBy(item => PdfOverlayAnnotations.BatchFits([item]) ? 1 : 0).ToList());
             if (shown.Count == 0) return;
             var before = PdfCommentReader.ReadPageAnnotationCounts(PdfDocument.Open(File.ReadAllBytes(path)));
             int Turn(int page) => (Pages[page].Rotation + (turns?.GetValueOrDefault(page) ?? 0)) % 360;
