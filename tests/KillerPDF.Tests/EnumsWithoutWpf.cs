@@ -15,3 +15,11 @@ internal enum DeletePagesProblem
     InvalidRange,
     KeepOnePage
 }
+
+// Declared in Services/IVisualSupport.cs beside the viewer's render interfaces.
+public enum DocumentProofMatch
+{
+    NotFound,
+    Matched,
+    DifferentContent
+}

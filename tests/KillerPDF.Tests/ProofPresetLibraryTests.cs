@@ -37,4 +37,36 @@ public class ProofPresetLibraryTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    [Fact]
+    public void AProofKeptForADocumentComesBackForItsContentWithItsProfileOrANoticeWhereTheProfileIsGone()
+    {
+        string folder = Directory.CreateTempSubdirectory("kpdf-proof").FullName;
+        try
+        {
+            var icc = new byte[132];
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(icc, 132);
+            icc[8] = 4;
+            "prtrCMYKLab "u8.CopyTo(icc.AsSpan(12));
+            "acsp"u8.CopyTo(icc.AsSpan(36));
+            var profiles = new ProofProfileLibrary(Path.Combine(folder, "profiles"));
+            var printer = profiles.LoadProfile(profiles.Import("Press", icc).ContentSha256);
+            var store = new DocumentProofStore(Path.Combine(folder, "documents"));
+            string document = Path.Combine(folder, "a.pdf"), content = new string('A', 64);
+            store.Save(document, content, new PdfDocumentProofSettings(true, printer, null, false));
+
+            // The path's letter case does not matter; the content does.
+            var restored = store.Restore(document.ToUpperInvariant(), content, profiles);
+            Assert.Equal((DocumentProofMatch.Matched, ProofProfileResolutionKind.Matched, null), (restored.Match, restored.ProfileKind, restored.ProfileNoticeKey));
+            Assert.Equal(printer!.ContentSha256, restored.Settings.PrinterProfile!.ContentSha256);
+            var changed = store.Restore(document, new string('B', 64), profiles);
+            Assert.Equal(DocumentProofMatch.DifferentContent, changed.Match);
+            Assert.Equal([content], changed.PreviousForReview!.Select(review => review.SourceSha256));
+            Assert.Equal(DocumentProofMatch.NotFound, store.Restore(Path.Combine(folder, "b.pdf"), content, profiles).Match);
+
+            var gone = store.Restore(document, content, new ProofProfileLibrary(Path.Combine(folder, "elsewhere")));
+            Assert.Equal(("Str_CM_ProfileMissing", true, null), (gone.ProfileNoticeKey, gone.Settings.Enabled, gone.Settings.PrinterProfile));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }

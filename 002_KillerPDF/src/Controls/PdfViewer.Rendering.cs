@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using KillerPDF.Presentation;
 using KillerPDF.Services;
 using KillerPDF.ViewModels;
 using KillerPdf.Engine.Documents;
@@ -42,7 +43,7 @@ internal sealed partial class PdfViewer
     }
 
     /// <summary>Renders the front tab's pages again, after a change to how pages are drawn (the
-    /// working CMYK profile).</summary>
+    /// working CMYK profile, the proof).</summary>
     internal void Rerender()
     {
         _shown = default;
@@ -167,7 +168,8 @@ internal sealed partial class PdfViewer
     /// <summary>
     /// Renders a page at the size its place asks for: the current page through the primary session
     /// at the viewer's full resolution, the others through the background cache at the continuous
-    /// width. A page already rendered (or asked for) at that size is left alone.
+    /// width. A page already rendered (or asked for) at that size is left alone. While the tab is
+    /// proofed every page goes through the cache, whose frames take the proof.
     /// </summary>
     private async void Render(DocumentSession session, int page, PageView view, int priority)
     {
@@ -184,18 +186,24 @@ internal sealed partial class PdfViewer
         long revision = session.Revision;
         var protection = session.Protection;
         var request = _cache.Capture(path, revision, protection);
+        var proof = session.Proof is { Enabled: true } on ? on : null;
+        bool refused = false;
         try
         {
             var bitmap = await _queue.Enqueue((session, page), priority, 4L * width * height, token =>
             {
-                if (primary) return Frozen(_primary.Render(path, protection, revision, page, width));
+                if (primary && proof is null) return Frozen(_primary.Render(path, protection, revision, page, width));
                 using var lease = request.Rent(token);
-                return Frozen(lease.Render(page, width, height, token));
+                var viewing = PdfViewingFrameConversion.Render(requested => lease.RenderFrame(page, width, height, token, requested),
+                    () => lease.Render(page, width, height, token), proof!, null!, token);
+                refused = viewing.ProofUnavailable;
+                return Frozen(new PdfRenderedPage(viewing.Width, viewing.Height, viewing.Pixels));
             });
             if (!_views.TryGetValue(page, out var current) || current != view || Active != session || session.Revision != revision) return;
             view.Raster.Source = bitmap;
             if (primary)
             {
+                if (proof is not null) ProofShown(session, refused);
                 _settle.Stop();
                 _settle.Start();
             }
@@ -233,7 +241,7 @@ internal sealed partial class PdfViewer
                 Math.Max(1, 4L * (long)(seen.Width * dpi.DpiScaleX) * (long)(seen.Height * dpi.DpiScaleY)),
                 token => VisibleDetail.TryRender(request, page, deviceWidth, deviceHeight, baseWidth, baseHeight, 0,
                     seen.Left / view.Width, seen.Top / view.Height, seen.Right / view.Width, seen.Bottom / view.Height,
-                    null, null!, null, token));
+                    session.Proof, null!, null, token));
             if (tile is not { } sharp || Active != session || session.Revision != revision
                 || !_views.TryGetValue(page, out var current) || current != view) return;
             var origin = view.TranslatePoint(default, this);
@@ -243,11 +251,22 @@ internal sealed partial class PdfViewer
             view.Detail.Margin = new Thickness(box.X, box.Y, 0, 0);
             view.Detail.Width = box.Width;
             view.Detail.Height = box.Height;
+            if (session.Proof is { Enabled: true }) ProofShown(session, sharp.Viewing.ProofUnavailable);
         }
         catch (Exception failure) when (failure is OperationCanceledException or InvalidOperationException or IOException)
         {
             // The raster alone stays.
         }
+    }
+
+    /// <summary>Turns whether the proof could be drawn for the page in view into the tab's proof
+    /// notice.</summary>
+    private void ProofShown(DocumentSession session, bool refused)
+    {
+        string? shown = session.ProofNotice;
+        (session.ProofNotice, session.ProofCue) = PdfViewingFrameConversion.ProofNoticeKeys(
+            true, session.Proof?.PrinterProfile is not null, refused, session.ProofCue!);
+        if (session.ProofNotice != shown) StateChanged?.Invoke();
     }
 
     internal static BitmapSource Frozen(PdfRenderedPage page)

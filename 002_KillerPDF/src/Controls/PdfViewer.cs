@@ -3,8 +3,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using KillerPDF.Features;
+using KillerPDF.Presentation;
 using KillerPDF.Services;
 using KillerPDF.ViewModels;
+using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Documents;
 
 namespace KillerPDF.Controls;
@@ -159,6 +161,28 @@ internal sealed partial class PdfViewer : UserControl
         KeepPageInView(session);
     }
 
+    /// <summary>
+    /// The front tab's view, as the other pane of a comparison follows it: its view mode, its zoom
+    /// (given as a fixed zoom, so both documents show at one scale), its page and scroll offsets. A
+    /// zoom the user set is recorded as actual size; this viewer has no page grid to come back from.
+    /// </summary>
+    internal ComparisonViewState? ViewState
+    {
+        get => Active is { } session
+            ? new(session.Mode, session.Fit ?? FitMode.ActualSize, session.Zoom, session.Page, _scroller.HorizontalOffset, _scroller.VerticalOffset, null, null)
+            : null;
+        set
+        {
+            if (Active is not { } session || value is not { } state) return;
+            (session.Mode, session.Fit, session.Zoom) = (state.View, null, state.Zoom);
+            session.Page = Math.Clamp(state.Page, 0, Math.Max(0, session.Pages.Count - 1));
+            Relayout();
+            _scroller.ScrollToHorizontalOffset(state.HorizontalOffset);
+            _scroller.ScrollToVerticalOffset(state.VerticalOffset);
+            StateChanged?.Invoke();
+        }
+    }
+
     /// <summary>The zoom steps of the zoom buttons: a quarter more or less.</summary>
     internal void StepZoom(bool larger)
     {
@@ -278,6 +302,16 @@ internal sealed partial class PdfViewer : UserControl
         internal FitMode? Fit { get; set; } = FitMode.FitWidth;
 
         internal ViewMode Mode { get; set; } = ViewMode.Continuous;
+
+        /// <summary>How the tab is soft-proofed; null or disabled for plain renders.</summary>
+        internal PdfDocumentProofSettings? Proof { get; set; }
+
+        /// <summary>Why the page in view is not proofed (a string key), for the status line.</summary>
+        internal string? ProofNotice { get; set; }
+
+        /// <summary>The restored proof's profile problem (a string key), kept until a proofed render
+        /// tells it (<see cref="PdfViewingFrameConversion.ProofNoticeKeys"/>).</summary>
+        internal string? ProofCue { get; set; }
 
         internal Stack<UndoEntry> Undo { get; } = new();
 

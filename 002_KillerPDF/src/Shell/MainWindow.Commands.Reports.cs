@@ -1,6 +1,8 @@
+using System.Security.Cryptography;
 using System.Windows;
 using KillerPDF.Controls;
 using KillerPDF.Services;
+using KillerPdf.Engine.ColorManagement;
 using KillerPdf.Engine.Diagnostics;
 using KillerPdf.Engine.Documents;
 using DocumentSession = KillerPDF.Controls.PdfViewer.DocumentSession;
@@ -38,14 +40,33 @@ internal sealed partial class MainWindow
         ShowDocumentReport("Str_DocumentTools_Preflight", document => LocalizedReports.Preflight(PdfPreflightReport.Run(document, profile)));
     }
 
-    /// <summary>Compares the front document (before) with a file the user picks (after).</summary>
+    /// <summary>Shows the front document (before) beside a file the user picks (after), in a window
+    /// of their own (<see cref="ComparisonView"/>) with their structural comparison.</summary>
     private void CompareStructure()
     {
-        if (_viewer.Active is null) return;
+        if (_viewer.Active is not { } front) return;
         var picker = new FileDialog(FileDialogMode.Open) { Title = Loc("Str_DocumentTools_StructuralComparison"), Filter = "PDF|*.pdf" };
-        if (picker.ShowDialog(this) != true) return;
-        ShowDocumentReport("Str_DocumentTools_StructuralComparison", document => LocalizedReports.StructuralComparison(
-            PdfStructuralComparison.Compare(document, PdfEngineIntegration.OpenForReading(File.ReadAllBytes(picker.FileName)))));
+        if (picker.ShowDialog(this) != true || OpenSession(Path.GetFullPath(picker.FileName)) is not { } after) return;
+        // The front tab keeps its own page and zoom: the pane shows what it shows in a session of its own.
+        var before = new DocumentSession(front.OriginalFile, front.Protection, front.Access);
+        bool shown = false;
+        AttemptCommand(() =>
+        {
+            before.Load(front.Path);
+            var window = new Window { Title = $"{Program.AppName} - {Loc("Str_DocumentTools_StructuralComparison")}", Width = 1200, Height = 800 };
+            DialogFrame.Configure(window, this, resizable: true, modeless: true);
+            window.Content = DialogFrame.Frame(window, this, window.Title, window.Close, new ComparisonView(before, after));
+            window.Closed += (_, _) => Release();
+            window.Show();
+            shown = true;
+        });
+        if (!shown) Release();
+
+        void Release()
+        {
+            before.Close();
+            after.Close();
+        }
     }
 
     /// <summary>The ink plates the front document prints with, one at a time, and their report.</summary>
@@ -91,13 +112,18 @@ internal sealed partial class MainWindow
         }
     }
 
-    /// <summary>Colour management: import ICC profiles into the app's library, and choose the working
-    /// CMYK profile rendering and printing open CMYK with.</summary>
+    /// <summary>Colour management: import ICC profiles into the app's library, choose the working
+    /// CMYK profile rendering and printing open CMYK with, and soft-proof the front document through a
+    /// printer profile (kept as a proof preset) or a preset saved before.</summary>
     private void ManageColour()
     {
         var dialog = new DocumentCommandDialog(this, Loc("Str_CM_Title"),
             ("Str_CM_ImportProfile", Loc("Str_CM_ImportProfile"), ImportColourProfile),
-            ("Str_CM_WorkingCmyk", Loc("Str_CM_WorkingCmyk"), ChooseWorkingCmyk));
+            ("Str_CM_WorkingCmyk", Loc("Str_CM_WorkingCmyk"), ChooseWorkingCmyk),
+            ("Str_CM_PrinterProfile", Loc("Str_CM_PrinterProfile"), ChoosePrinterProfile),
+            ("Str_CM_ProofPreset", Loc("Str_CM_ProofPreset"), ChooseProofPreset),
+            ("Str_CM_ProofToggle", Loc("Str_CM_ProofToggle"), ToggleProof),
+            ("Str_CM_RestorePresets", Loc("Str_CM_RestorePresets"), () => AttemptCommand(() => new ProofPresetLibrary().RestorePrevious())));
         if (dialog.ShowDialog() == true) dialog.Command?.Invoke();
     }
 
@@ -125,6 +151,66 @@ internal sealed partial class MainWindow
             _viewer.Rerender();
         });
     }
+
+    /// <summary>A printer profile of the library to proof with: it is kept as a proof preset under its
+    /// name and the front document is proofed with it.</summary>
+    private void ChoosePrinterProfile()
+    {
+        var library = new ProofProfileLibrary();
+        var profiles = library.GetCmykProfiles().Concat(library.GetRgbPrinterProfiles()).ToList();
+        var dialog = new DocumentListDialog(this, Loc("Str_CM_PrinterProfile"), profiles.Select(profile => profile.Name));
+        if (dialog.ShowDialog() != true) return;
+        var profile = profiles[dialog.SelectedIndex];
+        AttemptCommand(() =>
+        {
+            var settings = new PdfDocumentProofSettings(true, library.LoadProfile(profile.ContentSha256), null, false);
+            new ProofPresetLibrary().Save(PdfProofPreset.Capture(profile.Name, settings), replaceExisting: true);
+            ApplyProof(settings);
+        });
+    }
+
+    private void ChooseProofPreset() => AttemptCommand(() =>
+    {
+        var presets = new ProofPresetLibrary().GetPresets();
+        var dialog = new DocumentListDialog(this, Loc("Str_CM_ProofPreset"), presets.Select(preset => preset.Name));
+        if (dialog.ShowDialog() == true) ApplyProof(new ProofProfileLibrary().Resolve(presets[dialog.SelectedIndex]).Settings);
+    });
+
+    /// <summary>Turns the front document's proof on or off; without a preset it proofs with no
+    /// printer profile, which the viewer reports as unavailable.</summary>
+    private void ToggleProof()
+    {
+        if (_viewer.Active is not { } session) return;
+        var proof = session.Proof ?? new PdfDocumentProofSettings(false, null, null, false);
+        AttemptCommand(() => ApplyProof(proof with { Enabled = !proof.Enabled }));
+    }
+
+    /// <summary>Proofs the front document with <paramref name="settings"/>, keeps them for its content
+    /// (<see cref="DocumentProofStore"/>) and renders it again.</summary>
+    private void ApplyProof(PdfDocumentProofSettings? settings)
+    {
+        if (_viewer.Active is not { } session || settings is null) return;
+        new DocumentProofStore().Save(session.OriginalFile, ProofIdentity(session), settings);
+        (session.Proof, session.ProofNotice, session.ProofCue) = (settings, null, null);
+        _viewer.Rerender();
+    }
+
+    /// <summary>Puts back the proof the document's content was last shown with. A store that cannot
+    /// be read leaves the proof off: the document opens all the same.</summary>
+    private static void RestoreProof(DocumentSession session)
+    {
+        try
+        {
+            var restored = new DocumentProofStore().Restore(session.OriginalFile, ProofIdentity(session), new ProofProfileLibrary());
+            (session.Proof, session.ProofCue) = (restored.Settings, restored.ProfileNoticeKey);
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or FormatException or NotSupportedException)
+        {
+        }
+    }
+
+    /// <summary>The content a document's proof is kept for: the bytes its tab shows.</summary>
+    private static string ProofIdentity(DocumentSession session) => Convert.ToHexString(SHA256.HashData(session.Bytes));
 
     /// <summary>Reads a report off the front document and shows its text.</summary>
     private void ShowDocumentReport(string titleKey, Func<PdfDocument, string> format)

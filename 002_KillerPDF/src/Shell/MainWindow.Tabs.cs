@@ -37,6 +37,17 @@ internal sealed partial class MainWindow
             _viewer.Activate(known);
             return known;
         }
+        if (OpenSession(path) is not { } session) return null;
+        RestoreProof(session);
+        _viewer.Add(session);
+        Remember(path);
+        return session;
+    }
+
+    /// <summary>A tab for the PDF at <paramref name="path"/>, not shown yet: a locked file asks for
+    /// its password. Null when it does not open, which the user is told.</summary>
+    private DocumentSession? OpenSession(string path)
+    {
         try
         {
             string? password = null;
@@ -59,8 +70,6 @@ internal sealed partial class MainWindow
             }
             var session = new DocumentSession(path, protection, access);
             session.Load(shown);
-            _viewer.Add(session);
-            Remember(path);
             return session;
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidDataException

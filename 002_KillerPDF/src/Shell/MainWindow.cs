@@ -223,7 +223,8 @@ internal sealed partial class MainWindow : Window, IShellServices
             _ => Math.Round(session?.Zoom * 100 ?? 0) + "%",
         };
         _zoom.SelectedItem = _zoom.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == tag);
-        _status.Text = session is null ? "" : Math.Round(session.Zoom * 100) + "%" + (session.Access.MayModify ? "" : "  " + Loc("Str_Status_ReadOnly"));
+        _status.Text = session is null ? "" : Math.Round(session.Zoom * 100) + "%" + (session.Access.MayModify ? "" : "  " + Loc("Str_Status_ReadOnly"))
+            + (session.ProofNotice is { } proof ? "  " + Loc(proof) : "");
         _syncing = false;
         SyncSidebar();
         SyncToolbar();
