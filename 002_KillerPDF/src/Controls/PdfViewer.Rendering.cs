@@ -25,6 +25,7 @@ internal sealed partial class PdfViewer
     private readonly List<Rect> _slots = [];
     private readonly DispatcherTimer _settle = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(150) };
     private (DocumentSession? Session, long Revision) _shown;
+    private (long Revision, ViewerStampBurn Burn)? _stampPreview;
 
     private void InitializeRendering()
     {
@@ -48,6 +49,24 @@ internal sealed partial class PdfViewer
         _shown = default;
         if (Active is { } session) KeepPageInView(session);
     }
+
+    /// <summary>
+    /// A watermark and page numbers shown on the pages of the document revision they were burned
+    /// for (a copy of it, ViewerStampBurn), before they are applied; null for none. The pages in
+    /// reach render again, each keeping its raster until the new one comes.
+    /// </summary>
+    internal (long Revision, ViewerStampBurn Burn)? StampPreview
+    {
+        get => _stampPreview;
+        set
+        {
+            _stampPreview = value;
+            foreach (var view in _views.Values) view.Box = default;
+            ViewportMoved();
+        }
+    }
+
+    private ViewerStampBurn? Stamps(DocumentSession session) => _stampPreview is { } preview && preview.Revision == session.Revision ? preview.Burn : null;
 
     /// <summary>Places the pages of the front tab for its zoom and view mode.</summary>
     private void Relayout()
@@ -167,7 +186,8 @@ internal sealed partial class PdfViewer
     /// <summary>
     /// Renders a page at the size its place asks for: the current page through the primary session
     /// at the viewer's full resolution, the others through the background cache at the continuous
-    /// width. A page already rendered (or asked for) at that size is left alone.
+    /// width. A page already rendered (or asked for) at that size is left alone. A page the stamp
+    /// preview covers comes from its stamped copy, through the background cache.
     /// </summary>
     private async void Render(DocumentSession session, int page, PageView view, int priority)
     {
@@ -183,16 +203,17 @@ internal sealed partial class PdfViewer
         string path = session.Path;
         long revision = session.Revision;
         var protection = session.Protection;
-        var request = _cache.Capture(path, revision, protection);
+        var request = _cache.Capture(path, revision, protection, Stamps(session)?.ForRender(false));
         try
         {
             var bitmap = await _queue.Enqueue((session, page), priority, 4L * width * height, token =>
             {
-                if (primary) return Frozen(_primary.Render(path, protection, revision, page, width));
+                if (primary && !request.StampsInPage(page)) return Frozen(_primary.Render(path, protection, revision, page, width));
                 using var lease = request.Rent(token);
                 return Frozen(lease.Render(page, width, height, token));
             });
             if (!_views.TryGetValue(page, out var current) || current != view || Active != session || session.Revision != revision) return;
+            StampedPageBitmaps.Note(request, page, bitmap);
             view.Raster.Source = bitmap;
             if (primary)
             {
@@ -226,7 +247,10 @@ internal sealed partial class PdfViewer
         double deviceWidth = view.Width * dpi.DpiScaleX, deviceHeight = view.Height * dpi.DpiScaleY;
         int page = session.Page, baseWidth = raster.PixelWidth, baseHeight = raster.PixelHeight;
         long revision = session.Revision;
-        var request = _cache.Capture(session.Path, revision, session.Protection);
+        // A stamp that float frames leave out (a picture watermark) keeps the stamped raster whole.
+        var stamps = Stamps(session)?.ForRender(true);
+        if (stamps is null && StampedPageBitmaps.IsStamped(raster)) return;
+        var request = _cache.Capture(session.Path, revision, session.Protection, stamps);
         try
         {
             var tile = await _queue.Enqueue(("detail", session), -1,

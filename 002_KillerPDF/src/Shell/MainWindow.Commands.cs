@@ -151,6 +151,7 @@ internal sealed partial class MainWindow
         new("Str_Tool_Picture", 0xEB9F, PlacePicture, "picture"),
         new("Str_Tool_Signature", 0xEC5A, () => _viewer.ShowSignatures(), "signature"),
         new("Str_Tool_Replace", 0xE8AB, ShowReplace, "replace"),
+        new("Str_Stamp_Title", 0xE8EC, ShowStamps, "stamps"),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);
