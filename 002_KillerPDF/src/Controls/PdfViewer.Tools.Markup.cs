@@ -31,6 +31,10 @@ internal sealed partial class PdfViewer
     private (int Page, Rect Box)? _crop;
     private bool _ellipse;
     private Color? _shapeFill;
+    private bool _erasing;
+
+    /// <summary>The eraser's radius, in canvas points.</summary>
+    private const double EraserRadius = 8;
 
     /// <summary>The open text box: its page, its top-left corner in the page's canvas, and the mark it edits.</summary>
     private sealed record TextEdit(int Page, Point At, TextBox Box, TextAnnotation? Editing);
@@ -218,6 +222,17 @@ internal sealed partial class PdfViewer
     }
 
     private static Rect Union(IEnumerable<Rect> boxes) => boxes.Aggregate(Rect.Empty, Rect.Union);
+
+    /// <summary>The highlight tool's eraser: a stroke taken out of each highlight it reaches, as
+    /// one undoable change.</summary>
+    private void Erase(DocumentSession session, int page, List<Point> stroke)
+    {
+        var reach = Rect.Inflate(Union(stroke.Select(point => new Rect(point, point))), EraserRadius, EraserRadius);
+        var reached = session.Markup(page).OfType<HighlightAnnotation>()
+            .Where(highlight => highlight is not CoverAnnotation && highlight.Style == HighlightStyle.Highlight && highlight.Bounds.IntersectsWith(reach)).ToList();
+        if (reached.Count > 0)
+            Change(session, () => reached.ForEach(highlight => (highlight.Erases ??= []).Add(new HighlightErase { Radius = EraserRadius, Points = [.. stroke] })));
+    }
 
     /// <summary>Ink from the draw tool, or a line or shape (square ends, filled when the bar says so).</summary>
     private void AddInk(DocumentSession session, int page, List<Point> points, bool shape)

@@ -91,6 +91,8 @@ internal sealed partial class PdfViewer
             bar.Add("fill", Row([ToolOptionsControls.NoFill(_shapeFill is null, L("Str_Tool_NoFill"), () => { _shapeFill = null; ToolChanged?.Invoke(); }),
                 .. Palette.Select(fill => ToolOptionsControls.Swatch(fill, _shapeFill == fill, L(ToolOptionsControls.ColorNameKey(fill) ?? ""), () => { _shapeFill = fill; ToolChanged?.Invoke(); }))]));
         }
+        if (tool == EditTool.Highlight && _tool == tool)
+            bar.Add("eraser", ToolOptionsControls.IconToggle(Glyph(0xE75C), _erasing, L("Str_Tool_Eraser"), () => { _erasing = !_erasing; ToolChanged?.Invoke(); }));
         if (tool == EditTool.Measure)
         {
             bar.Add("variants", Row([.. Enum.GetValues<MeasurementKind>().Select(kind => ToolOptionsControls.IconToggle(

@@ -55,6 +55,7 @@ internal sealed partial class PdfViewer
         _tool = tool;
         _press = null;
         _crop = null;
+        _erasing = false;
         _points.Clear();
         _placing = null;
         Deselect();
@@ -159,7 +160,7 @@ internal sealed partial class PdfViewer
             press.Last += by;
             session.Dirty = true;
         }
-        else if (_tool is EditTool.Draw) press.Points.Add(point);
+        else if (_tool is EditTool.Draw || _erasing) press.Points.Add(point);
         else press.Last = point;
         InvalidateMarkup(press.Page);
     }
@@ -180,6 +181,9 @@ internal sealed partial class PdfViewer
         var box = new Rect(press.Start, press.Last);
         switch (_tool)
         {
+            case EditTool.Highlight when _erasing:
+                Erase(session, press.Page, press.Points);
+                break;
             case EditTool.Highlight or EditTool.Underline or EditTool.Strikethrough or EditTool.Squiggly:
                 MarkText(session, press.Page, press.Start, press.Last, _tool.Value);
                 break;
@@ -546,9 +550,10 @@ internal sealed partial class PdfViewer
         var look = new Pen(new SolidColorBrush(ToolColor()), Math.Max(hairline, Look.Width));
         if (_press is { Moving: false } press && press.Page == page)
         {
-            if (_tool is EditTool.Draw or EditTool.Line or EditTool.Measure)
+            if (_tool is EditTool.Draw or EditTool.Line or EditTool.Measure || _erasing)
             {
-                var line = _tool == EditTool.Draw ? press.Points : [press.Start, press.Last];
+                var line = _tool == EditTool.Draw || _erasing ? press.Points : [press.Start, press.Last];
+                if (_erasing) look = new Pen(new SolidColorBrush(Color.FromArgb(96, 128, 128, 128)), 2 * EraserRadius) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                 for (int i = 1; i < line.Count; i++) context.DrawLine(look, line[i - 1], line[i]);
             }
             else context.DrawRectangle(null, _tool == EditTool.Redact ? red : accent, new Rect(press.Start, press.Last));

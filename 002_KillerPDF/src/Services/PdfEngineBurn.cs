@@ -102,10 +102,20 @@ internal static partial class PdfEngineBurn
         switch (item)
         {
             case HighlightAnnotation highlight:
-                Rect box = highlight.DrawRect();
                 content.SetOpacity(highlight.ColorA / 255.0, 1, !baseColors && PdfBurn.IsHighlighterMark(highlight))
-                    .SetFillRgb(highlight.ColorR / 255.0, highlight.ColorG / 255.0, highlight.ColorB / 255.0)
-                    .Rectangle(box.X, box.Y, box.Width, box.Height).Fill();
+                    .SetFillRgb(highlight.ColorR / 255.0, highlight.ColorG / 255.0, highlight.ColorB / 255.0);
+                // The painted area as the screen draws it: the box less what the eraser took out.
+                foreach (var figure in ThumbnailOverlay.Shape(highlight).GetFlattenedPathGeometry().Figures)
+                {
+                    Path(content, [figure.StartPoint, .. figure.Segments.SelectMany(segment => segment switch
+                    {
+                        PolyLineSegment line => line.Points,
+                        LineSegment line => [line.Point],
+                        _ => [],
+                    })]);
+                    content.ClosePath();
+                }
+                content.FillEvenOdd();
                 break;
             case InkAnnotation { Points.Count: > 1 } ink:
                 content.SetOpacity(ink.FillA / 255.0, ink.ColorA / 255.0).SetLineWidth(Math.Max(1, ink.StrokeWidth))

@@ -52,7 +52,7 @@ internal static class ThumbnailOverlay
         switch (item)
         {
             case HighlightAnnotation highlight:
-                context.DrawRectangle(new SolidColorBrush(highlight.GetColor()), null, highlight.DrawRect());
+                context.DrawGeometry(new SolidColorBrush(highlight.GetColor()), null, Shape(highlight));
                 break;
             // A single point makes no line, so ink needs at least two points; one-point ink is
             // skipped.
@@ -107,6 +107,21 @@ internal static class ThumbnailOverlay
                 break;
             }
         }
+    }
+
+    /// <summary>The area a highlight paints, less the eraser strokes taken out of it (round ended,
+    /// as wide as twice their radius).</summary>
+    internal static Geometry Shape(HighlightAnnotation highlight)
+    {
+        Geometry shape = new RectangleGeometry(highlight.DrawRect());
+        foreach (var erase in highlight.Erases ?? [])
+        {
+            if (erase.Points.Count == 0) continue;
+            var stroke = new PathGeometry([new PathFigure(erase.Points[0], [new PolyLineSegment(erase.Points.Skip(1).DefaultIfEmpty(erase.Points[0]), true)], false)]);
+            var pen = new Pen(Brushes.Black, 2 * erase.Radius) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+            shape = Geometry.Combine(shape, stroke.GetWidenedPathGeometry(pen), GeometryCombineMode.Exclude, null);
+        }
+        return shape;
     }
 
     /// <summary>A point stored in an annotation's own frame, in page (canvas-pixel) coordinates.</summary>

@@ -62,6 +62,9 @@ public sealed class PdfContentStreamBuilder
 
     public PdfContentStreamBuilder Fill() => Operator("f");
 
+    /// <summary>Fills the path by the even-odd rule, so a figure inside another is a hole.</summary>
+    public PdfContentStreamBuilder FillEvenOdd() => Operator("f*");
+
     public PdfContentStreamBuilder Stroke() => Operator("S");
 
     public PdfContentStreamBuilder ClosePath() => Operator("h");
