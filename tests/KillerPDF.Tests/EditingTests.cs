@@ -43,6 +43,30 @@ public class EditingTests
     }
 
     [Fact]
+    public void PicturesAreFoundWhereDrawnRenderedAloneAndTakenOutOfThePage()
+    {
+        var red = PdfImage.FromRgb(4, 2, [.. Enumerable.Repeat<byte[]>([255, 0, 0], 8).SelectMany(pixel => pixel)], System.IO.Compression.CompressionLevel.Fastest);
+        double turn = Math.PI / 6;
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(400, 500, new PdfContentStreamBuilder().DrawImage(red, 100, 200, 80, 40)
+            .SaveState().Transform(Math.Cos(turn), Math.Sin(turn), -Math.Sin(turn), Math.Cos(turn), 300, 300).DrawImage(red, 0, 0, 40, 20).RestoreState());
+        var document = PdfDocument.Open(builder.Build());
+
+        var pictures = PdfPagePictures.Find(document, 0);
+        Assert.Equal(2, pictures.Count);
+        Assert.Equal(new PdfContentBounds(100, 200, 180, 240), pictures[0].Bounds);
+        Assert.Equal((4, 2, null), (pictures[0].PixelWidth, pictures[0].PixelHeight, pictures[0].Reason));
+        Assert.Equal("NonAxisAlignedPlacement", pictures[1].Reason);
+        Assert.Throws<InvalidOperationException>(() => PdfPagePictures.Render(document, pictures[1]));
+
+        var alone = PdfPagePictures.Render(document, pictures[0]);
+        Assert.Equal((4, 2), (alone.Width, alone.Height));
+        Assert.Equal([0, 0, 255, 255], alone.Pixels.Slice(4 * 5, 4).ToArray());
+        // Taken out, the page draws the turned picture alone.
+        Assert.Equal(["NonAxisAlignedPlacement"], PdfPagePictures.Find(PdfDocument.Open(PdfPagePictures.Remove(document, pictures[0])), 0).Select(picture => picture.Reason));
+    }
+
+    [Fact]
     public void UpdateKeepsTheOriginalBytesAndAppendsAStreamSectionAfterAStream()
     {
         // Recovery appends a cross-reference stream, so the update must append one too.

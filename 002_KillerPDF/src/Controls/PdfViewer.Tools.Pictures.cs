@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using KillerPDF.Services;
+using KillerPdf.Engine.Documents;
 
 namespace KillerPDF.Controls;
 
@@ -36,6 +37,40 @@ internal sealed partial class PdfViewer
         };
         AddMarks(session, session.Page, [picture]);
         Select(session.Page, picture, false);
+    }
+
+    /// <summary>
+    /// The menu of a picture the page draws: lift it out of the page, as a picture mark in its
+    /// place that moves, turns and scales like any other; a picture that cannot be lifted says
+    /// why. False when no picture is under the point.
+    /// </summary>
+    private bool PictureMenu(DocumentSession session, int page, Point point)
+    {
+        var (info, canvas) = (session.Pages[page], session.Canvas(page));
+        Rect Place(PdfContentBounds box) => RedactionGeometry.PageToCanvas(box.Left - info.Left, box.Bottom - info.Bottom, box.Right - info.Left, box.Top - info.Bottom,
+            info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation);
+        if (PdfPagePictures.Find(session.Parsed, page).LastOrDefault(picture => Place(picture.Bounds).Contains(point)) is not { } hit) return false;
+        var lift = new MenuItem { Header = L(hit.Reason is null ? "Str_Tool_LiftPicture" : SourceImageDiagnosis.ReasonKey(hit.Reason)), IsEnabled = hit.Reason is null };
+        lift.Click += (_, _) => EditFile?.Invoke(path => LiftPicture(session, path, hit, Place(hit.Bounds)));
+        new ContextMenu { Items = { lift } }.IsOpen = true;
+        return true;
+    }
+
+    /// <summary>
+    /// Takes the picture out of the page's content in the working copy and adds it back as a
+    /// picture mark marked as the document's own (SourcePdfImage): its pixels as the page drew
+    /// them, upright on the unturned page, turned with the page as shown.
+    /// </summary>
+    private static void LiftPicture(DocumentSession session, string path, PdfPagePicture shown, Rect box)
+    {
+        var document = PdfDocument.Open(File.ReadAllBytes(path));
+        var picture = PdfPagePictures.Find(document, shown.PageIndex).Single(found => found.Operation == shown.Operation && found.Name == shown.Name);
+        var frame = PdfPagePictures.Render(document, picture);
+        var pixels = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Pbgra32, null, frame.Pixels.ToArray(), frame.Width * 4);
+        AtomicFileOutput.Write(path, PdfPagePictures.Remove(document, picture));
+        var lifted = LiftedPicture.Copy(picture.PageIndex, box, session.Pages[picture.PageIndex].Rotation);
+        lifted.ImageData = Convert.ToBase64String(SignatureInk.EncodePng(pixels));
+        session.Markup(picture.PageIndex).Add(lifted);
     }
 
     /// <summary>A PDF's first page as a PNG.</summary>

@@ -445,7 +445,7 @@ internal sealed partial class PdfViewer
     private void OnContext(object sender, MouseButtonEventArgs e)
     {
         if (Active is not { } session || At(e) is not { } at || !session.Access.MayModify) return;
-        if (_tool is null && _selected.Count == 0 && FieldMenu(session, at.Page, at.At))
+        if (_tool is null && _selected.Count == 0 && (FieldMenu(session, at.Page, at.At) || PictureMenu(session, at.Page, at.At)))
         {
             e.Handled = true;
             return;
