@@ -95,7 +95,7 @@ public class CommentsAndFormsTests
             [new PdfLinkInfo(1, 30, 50, 60, 70), new PdfLinkInfo(4, 0, 0, 5, 5) { PageIndex = 0 }, new PdfLinkInfo(5, 0, 0, 5, 5) { Uri = "https://example.org/" }],
             PdfLinkReader.ReadPage(document, 0));
         Assert.Equal(
-            [new PdfFormWidgetInfo("addr.zip", 9, 2, 40, 100, 140, 120) { FieldType = "Tx" }, new PdfFormWidgetInfo("addr.zip", 5, 3, 40, 130, 140, 150) { FieldType = "Tx" }],
+            [new PdfFormWidgetInfo("addr.zip", 9, 2, 40, 100, 140, 120) { FieldType = "Tx", ObjectNumber = 7 }, new PdfFormWidgetInfo("addr.zip", 5, 3, 40, 130, 140, 150) { FieldType = "Tx", ObjectNumber = 8 }],
             PdfFormWidgetReader.ReadPage(document, 0));
         Assert.Equal(5, FormTextLimit.SmallestByName(document)["addr.zip"]);
         // The push button holds no value, so data merge cannot target it.
@@ -172,8 +172,12 @@ public class CommentsAndFormsTests
                 Encoding.Latin1.GetString(widget.Elements.GetDictionary("/AP")!.Elements.GetDictionary("/N")!.Stream.UnfilteredValue));
         }
 
-        var dashed = Border(PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", red, 2, PdfFormFieldBorderStyle.Dashed));
+        byte[] bordered = PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", red, 2, PdfFormFieldBorderStyle.Dashed);
+        var dashed = Border(bordered);
         Assert.Equal("/D", dashed.Style);
+        // The look the field's menu keeps as a preset reads back, a gray background as RGB.
+        var look = PdfFormWidgetReader.ReadPage(PdfDocument.Open(bordered), 0)[0];
+        Assert.Equal(("D", 2.0, red, new PdfRgbColor(1, 1, 1)), (look.BorderStyle, look.BorderWidth, look.BorderColor, look.FillColor));
         Assert.Contains("1 g 0 0 200 30 re f\n[3] 0 d 2 w 1 0 0 RG 1 1 198 28 re S", dashed.Drawn);
         Assert.Contains("(Ada) Tj", dashed.Drawn);
         Assert.Contains("2 w 1 0 0 RG 0 1 m 200 1 l S", Border(PdfFormFiller.SetBorder(PdfDocument.Open(pdf), "name", red, 2, PdfFormFieldBorderStyle.Underline)).Drawn);

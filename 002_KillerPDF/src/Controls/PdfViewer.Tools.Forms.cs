@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using KillerPDF.Services;
+using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 
 namespace KillerPDF.Controls;
@@ -19,6 +20,12 @@ internal sealed partial class PdfViewer
     private TextBox? _fieldBox;
     private FrameworkElement? _fieldHost;
     private Key _lastKey;
+
+    /// <summary>The host's field commands from a field's menu: the border of the named field, and a
+    /// field's look kept as a text-field preset.</summary>
+    internal Action<string>? FieldBorder { get; set; }
+
+    internal Action<PdfTextFieldPreset>? FieldPreset { get; set; }
 
     /// <summary>Opens the editor of the field under a point; false when there is none.</summary>
     private bool OpenField(DocumentSession session, int page, PageView view, Point point)
@@ -101,7 +108,7 @@ internal sealed partial class PdfViewer
     {
         if (session.FormValues.Count == 0 && _fieldBox is null) return;
         var canvas = session.Canvas(page);
-        foreach (var (box, name, _, _) in session.Fields(page))
+        foreach (var (box, name, _, _, _) in session.Fields(page))
         {
             if (_fieldBox is not null && _field?.Page == page && _field?.Name == name || !session.FormValues.TryGetValue(name, out var value)) continue;
             PlaceEditor(view, new TextBlock
@@ -114,39 +121,59 @@ internal sealed partial class PdfViewer
     }
 
     /// <summary>
-    /// A field's menu: strike out its unused space with a Z mark, drawn below any text the field
-    /// already shows.
+    /// A field's menu: a signature field signed or initialled; a text or choice field's border; a
+    /// text field's look (size, text size and ink, border, background) kept as a preset, and its
+    /// unused space struck out with a Z mark, drawn below any text the field already shows.
     /// </summary>
     private bool FieldMenu(DocumentSession session, int page, Point point)
     {
-        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0, Type: "Tx" } hit) return false;
-        var used = session.Words(page).Where(word => !word.Bounds.IsEmpty && hit.Box.Contains(word.Bounds)).Select(word => word.Bounds.Bottom - hit.Box.Top).DefaultIfEmpty(0).Max();
-        if (FieldZMark.Points(hit.Box, used, 1) is not { } outline) return false;
-        var strike = new MenuItem { Header = L("Str_Tool_ZMark") };
-        strike.Click += (_, _) => AddMarks(session, page,
-        [
-            new InkAnnotation { Points = [.. outline], StrokeWidth = FieldZMark.StrokePoints, HasFill = true, SquareEnds = true },
-        ]);
-        var menu = new ContextMenu { Items = { strike } };
+        if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0 } hit) return false;
+        var menu = new ContextMenu();
+        void Add(string key, Action act)
+        {
+            var item = new MenuItem { Header = L(key) };
+            item.Click += (_, _) => act();
+            menu.Items.Add(item);
+        }
+        var widget = hit.Widget;
+        if (hit.Type == "Sig" && widget.ObjectNumber is { } number)
+        {
+            Add("Str_Tool_Signature", () => FillSignField(false, number, page, hit.Box));
+            Add("Str_Tool_Initials", () => FillSignField(true, number, page, hit.Box));
+        }
+        if (hit.Type is "Tx" or "Ch") Add("Str_FieldBorder_Title", () => FieldBorder?.Invoke(hit.Name));
+        if (hit.Type == "Tx")
+        {
+            var (size, ink) = TextFieldPresetCapture.ParseDefaultAppearance(widget.DefaultAppearance);
+            Add("Str_FieldPreset_SaveTitle", () => FieldPreset?.Invoke(new PdfTextFieldPreset("", widget.Right - widget.Left, widget.Top - widget.Bottom, size,
+                new PdfTextFieldAppearanceStyle(ink, TextFieldPresetCapture.BorderStyleFromName(widget.BorderStyle), widget.BorderWidth ?? 1, widget.BorderColor, widget.FillColor))));
+            var used = session.Words(page).Where(word => !word.Bounds.IsEmpty && hit.Box.Contains(word.Bounds)).Select(word => word.Bounds.Bottom - hit.Box.Top).DefaultIfEmpty(0).Max();
+            if (FieldZMark.Points(hit.Box, used, 1) is { } outline)
+                Add("Str_Tool_ZMark", () => AddMarks(session, page,
+                [
+                    new InkAnnotation { Points = [.. outline], StrokeWidth = FieldZMark.StrokePoints, HasFill = true, SquareEnds = true },
+                ]));
+        }
+        if (menu.Items.Count == 0) return false;
         menu.IsOpen = true;
         return true;
     }
 
     internal sealed partial class DocumentSession
     {
-        private readonly Dictionary<int, List<(Rect Box, string Name, string? Type, bool Comb)>> _widgets = [];
+        private readonly Dictionary<int, List<(Rect Box, string Name, string? Type, bool Comb, PdfFormWidgetInfo Widget)>> _widgets = [];
         private IReadOnlyDictionary<string, string?>? _fieldValues;
         private IReadOnlyDictionary<string, int>? _fieldLimits;
 
-        /// <summary>A page's form fields: their boxes in the page's canvas, full names and kinds.</summary>
-        internal List<(Rect Box, string Name, string? Type, bool Comb)> Fields(int page)
+        /// <summary>A page's form fields: their boxes in the page's canvas, full names, kinds and widgets.</summary>
+        internal List<(Rect Box, string Name, string? Type, bool Comb, PdfFormWidgetInfo Widget)> Fields(int page)
         {
             if (_widgets.TryGetValue(page, out var known)) return known;
             var info = Pages[page];
             var canvas = Canvas(page);
             return _widgets[page] = [.. new PdfFormWidgetReader(Parsed).Read(page).Select(widget => (RedactionGeometry.PageToCanvas(
                 widget.Left - info.Left, widget.Bottom - info.Bottom, widget.Right - info.Left, widget.Top - info.Bottom,
-                info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation), widget.FieldName, widget.FieldType, widget.Comb))];
+                info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation), widget.FieldName, widget.FieldType, widget.Comb, widget))];
         }
 
         /// <summary>What a field holds: what was typed into it, else what the file stores.</summary>

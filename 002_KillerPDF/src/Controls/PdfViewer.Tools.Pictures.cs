@@ -99,6 +99,26 @@ internal sealed partial class PdfViewer
         AddMarks(session, page, [placed]);
     }
 
+    /// <summary>
+    /// Signs a signature field: a signature (or initials) from the dialog, fitted into the field's
+    /// box and tied to its widget, in place of the one placed there before.
+    /// </summary>
+    private void FillSignField(bool initials, int objectNumber, int pageIndex, Rect field)
+    {
+        if (Active is not { } session || Window.GetWindow(this) is not { } owner || PickSignature(owner, initials) is not { } saved) return;
+        var signature = ToAnnotation(saved);
+        signature.FieldObjectNumber = objectNumber;
+        signature.PageIndex = pageIndex;
+        signature.Scale = Math.Min(field.Width / signature.SourceWidth, field.Height / signature.SourceHeight);
+        signature.Position = new Point(field.X + (field.Width - signature.SourceWidth * signature.Scale) / 2, field.Y + (field.Height - signature.SourceHeight * signature.Scale) / 2);
+        var marks = session.Markup(pageIndex);
+        Change(session, () =>
+        {
+            if (SignatureAnnotation.ForField(marks, objectNumber) is { } earlier) marks.Remove(earlier);
+            marks.Add(signature);
+        });
+    }
+
     /// <summary>The wheel scales the stamp while it shows on a page.</summary>
     private void OnPlacingWheel(object sender, MouseWheelEventArgs e)
     {
@@ -145,9 +165,10 @@ internal sealed partial class PdfViewer
     /// <summary>
     /// The signature dialog: the signatures kept in the library, a pad to draw one, SVG and
     /// scanned-picture import, initials, and keeping a new one in the library. Null when cancelled
-    /// or nothing was drawn.
+    /// or nothing was drawn. For a field (<paramref name="forInitials"/> given) the library shows
+    /// the kind it asks for, and a new one is of that kind.
     /// </summary>
-    private static SavedSignature? PickSignature(Window owner)
+    private static SavedSignature? PickSignature(Window owner, bool? forInitials = null)
     {
         const double PadWidth = 400, PadHeight = 150;
         var store = new SignatureStore();
@@ -158,7 +179,7 @@ internal sealed partial class PdfViewer
         var body = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
 
         var library = new WrapPanel();
-        foreach (var saved in store.Signatures)
+        foreach (var saved in store.Signatures.Where(saved => forInitials is null || (saved.Kind == SignatureKind.Initials) == forInitials))
         {
             var use = new SavedSignatureButton(saved.Name, _ =>
             {
@@ -249,6 +270,7 @@ internal sealed partial class PdfViewer
             pad.Children.Add(new Image { Source = ink, Width = size.Width, Height = size.Height });
         };
         var initials = UiKit.CheckBox(L("Str_Tool_Initials"));
+        initials.IsChecked = forInitials == true;
         var keep = UiKit.CheckBox(L("Str_Tool_KeepSignature"));
         keep.IsChecked = true;
         body.Children.Add(new WrapPanel { Margin = new Thickness(0, 8, 0, 0), Children = { clear, svg, picture } });

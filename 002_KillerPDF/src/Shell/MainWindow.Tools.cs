@@ -28,6 +28,8 @@ internal sealed partial class MainWindow
         };
         _viewer.EditFile = edit => SaveTempAndReload(true, true, edit);
         _viewer.RunCommand = Run;
+        _viewer.FieldBorder = EditFieldBorder;
+        _viewer.FieldPreset = preset => ManageTextFieldPresets(preset);
         _viewer.ToolChanged += () => _toolDock.Bar = _viewer.OptionsBar(Loc("Str_CustomizeToolbar_More"))!;
     }
 

@@ -1,3 +1,4 @@
+using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Objects;
 
 namespace KillerPdf.Engine.Documents;
@@ -14,6 +15,22 @@ public sealed record PdfFormWidgetInfo(string FieldName, int MaximumLength, int 
 
     /// <summary>A text field whose /Ff asks for one character a cell (the comb flag).</summary>
     public bool Comb { get; init; }
+
+    /// <summary>The widget's object number; null when /Annots holds it directly.</summary>
+    public int? ObjectNumber { get; init; }
+
+    /// <summary>The field's /DA, inherited; null when no level states one.</summary>
+    public string? DefaultAppearance { get; init; }
+
+    /// <summary>The widget's border: its /BS /S name (without the slash) and /W, null where unstated.</summary>
+    public string? BorderStyle { get; init; }
+
+    public double? BorderWidth { get; init; }
+
+    /// <summary>The widget's /MK border (/BC) and background (/BG) colours; null where unstated or empty.</summary>
+    public PdfRgbColor? BorderColor { get; init; }
+
+    public PdfRgbColor? FillColor { get; init; }
 }
 
 /// <summary>Reads the form widgets of a document's pages; one reader serves every page.</summary>
@@ -24,7 +41,7 @@ public sealed class PdfFormWidgetReader(PdfDocument document)
     /// <summary>The page's widgets that have a /Rect, in /Annots order; none when its /Annots cannot be read.</summary>
     public IEnumerable<PdfFormWidgetInfo> Read(int pageIndex)
     {
-        foreach (var (index, _, annotation) in _pages.Read(pageIndex) ?? [])
+        foreach (var (index, number, annotation) in _pages.Read(pageIndex) ?? [])
         {
             if (annotation is null || _pages.Deref(annotation.Get("Subtype")) is not PdfName subtype
                 || subtype.ValueAsLatin1() != "Widget" || _pages.Rect(annotation) is not { } rect)
@@ -32,7 +49,7 @@ public sealed class PdfFormWidgetReader(PdfDocument document)
             var names = new List<string>();
             int maximum = 0;
             bool limited = false;
-            string? type = null;
+            string? type = null, appearance = null;
             long? flags = null;
             // /MaxLen, /FT and /Ff are inherited: the nearest level that states one wins.
             for (var (node, depth) = (annotation, 0); node is not null && depth < 64; node = _pages.Deref(node.Get("Parent")) as PdfDictionary, depth++)
@@ -42,14 +59,41 @@ public sealed class PdfFormWidgetReader(PdfDocument document)
                     (maximum, limited) = ((int)Math.Clamp(length.Value, 0, int.MaxValue), true);
                 type ??= (_pages.Deref(node.Get("FT")) as PdfName)?.ValueAsLatin1();
                 flags ??= (_pages.Deref(node.Get("Ff")) as PdfInteger)?.Value;
+                appearance ??= _pages.Text(node, "DA");
             }
+            var border = _pages.Deref(annotation.Get("BS")) as PdfDictionary;
+            var look = _pages.Deref(annotation.Get("MK")) as PdfDictionary;
             yield return new(string.Join('.', names), maximum, index, rect.Left, rect.Bottom, rect.Right, rect.Top)
             {
                 FieldType = type,
                 Comb = type == "Tx" && ((flags ?? 0) & (1 << 24)) != 0,
+                ObjectNumber = number,
+                DefaultAppearance = appearance,
+                BorderStyle = (_pages.Deref(border?.Get("S")) as PdfName)?.ValueAsLatin1(),
+                BorderWidth = Number(border?.Get("W")),
+                BorderColor = Color(look?.Get("BC")),
+                FillColor = Color(look?.Get("BG")),
             };
         }
     }
+
+    private double? Number(PdfObject? value) => _pages.Deref(value) switch
+    {
+        PdfInteger integer => integer.Value,
+        PdfReal real => real.Value,
+        _ => null,
+    };
+
+    /// <summary>A gray, RGB or CMYK colour array as RGB (CMYK by the simple subtraction).</summary>
+    private PdfRgbColor? Color(PdfObject? value) => _pages.Deref(value) is PdfArray array && array.Select(item => Number(item) ?? 0).ToArray() is var c
+        ? c.Length switch
+        {
+            1 => new(c[0], c[0], c[0]),
+            3 => new(c[0], c[1], c[2]),
+            4 => new((1 - c[0]) * (1 - c[3]), (1 - c[1]) * (1 - c[3]), (1 - c[2]) * (1 - c[3])),
+            _ => null,
+        }
+        : null;
 
     /// <inheritdoc cref="Read"/>
     /// <exception cref="InvalidOperationException">The document is still locked.</exception>
