@@ -59,10 +59,10 @@ internal sealed class StampDialog : Window
             Field("Str_Lbl_Text", Spec.WmText),
             Labeled("Str_Tool_Picture", new DockPanel { Children = { Docked(browse), Box(Spec.WmImagePath, "picture") } }),
             Field("Str_Stamp_Scale", Number(Spec.WmImageScale)),
-            Field("Str_Stamp_FontSize", Number(Spec.WmFontSize), "wm"),
+            Field("Str_Stamp_FontSize", Number(Spec.WmFontSize), "wmFontSize"),
             Field("Str_Stamp_Angle", Number(Spec.WmAngle)),
             Field("Str_Stamp_Opacity", Number(Spec.WmOpacity)),
-            Field("Str_ExportDoc_Range", Spec.WmRange, "wm")));
+            Field("Str_ExportDoc_Range", Spec.WmRange, "wmRange")));
 
         _numbers.IsChecked = Spec.NumbersEnabled;
         _numbers.FontWeight = FontWeights.SemiBold;
@@ -73,10 +73,10 @@ internal sealed class StampDialog : Window
         body.Children.Add(Fields(
             Field("Str_Stamp_Format", Spec.NumFormat),
             Field("Str_Stamp_StartAt", Spec.NumStart.ToString(CultureInfo.CurrentCulture)),
-            Field("Str_Stamp_FontSize", Number(Spec.NumFontSize), "num"),
+            Field("Str_Stamp_FontSize", Number(Spec.NumFontSize), "numFontSize"),
             Field("Str_Print_Margins", Number(Spec.NumMargin)),
             Labeled("Str_Stamp_Position", _position),
-            Field("Str_ExportDoc_Range", Spec.NumRange, "num")));
+            Field("Str_ExportDoc_Range", Spec.NumRange, "numRange")));
 
         foreach (var box in new ToggleButton[] { _watermark, _numbers, _text, _picture }) box.Click += (_, _) => Changed();
         _position.SelectionChanged += (_, _) => Changed();
@@ -99,16 +99,16 @@ internal sealed class StampDialog : Window
         Spec.WmIsImage = _picture.IsChecked == true;
         Spec.WmText = _fields["Str_Lbl_Text"].Text;
         Spec.WmImagePath = _fields["picture"].Text;
-        Spec.WmRange = _fields["Str_ExportDoc_Rangewm"].Text;
+        Spec.WmRange = _fields["wmRange"].Text;
         Spec.WmImageScale = Read("Str_Stamp_Scale", Spec.WmImageScale);
-        Spec.WmFontSize = Read("Str_Stamp_FontSizewm", Spec.WmFontSize);
+        Spec.WmFontSize = Read("wmFontSize", Spec.WmFontSize);
         Spec.WmAngle = Read("Str_Stamp_Angle", Spec.WmAngle);
         Spec.WmOpacity = Math.Clamp(Read("Str_Stamp_Opacity", Spec.WmOpacity), 0, 1);
         Spec.NumbersEnabled = _numbers.IsChecked == true;
         Spec.NumFormat = _fields["Str_Stamp_Format"].Text;
-        Spec.NumRange = _fields["Str_ExportDoc_Rangenum"].Text;
+        Spec.NumRange = _fields["numRange"].Text;
         Spec.NumStart = (int)Read("Str_Stamp_StartAt", Spec.NumStart);
-        Spec.NumFontSize = Read("Str_Stamp_FontSizenum", Spec.NumFontSize);
+        Spec.NumFontSize = Read("numFontSize", Spec.NumFontSize);
         Spec.NumMargin = Read("Str_Print_Margins", Spec.NumMargin);
         (Spec.NumEdge, Spec.NumAlignment, _) = Positions[Math.Max(0, _position.SelectedIndex)];
         var shown = Spec.Clone();
@@ -132,8 +132,8 @@ internal sealed class StampDialog : Window
         _fields["picture"].Text = picker.FileNames[0];
     }
 
-    /// <summary>A text field under its label; <paramref name="tag"/> tells apart two fields of one label.</summary>
-    private FrameworkElement Field(string key, string text, string tag = "") => Labeled(key, Box(text, key + tag));
+    /// <summary>A text field under its label, known by <paramref name="name"/> where two fields share a label.</summary>
+    private FrameworkElement Field(string key, string text, string? name = null) => Labeled(key, Box(text, name ?? key));
 
     private TextBox Box(string text, string name)
     {
