@@ -102,7 +102,7 @@ internal sealed class StampDialog : Window
         Spec.WmRange = _fields["wmRange"].Text;
         Spec.WmImageScale = Read("Str_Stamp_Scale", Spec.WmImageScale);
         Spec.WmFontSize = Read("wmFontSize", Spec.WmFontSize);
-        Spec.WmAngle = Read("Str_Stamp_Angle", Spec.WmAngle);
+        Spec.WmAngle = Read("Str_Stamp_Angle", Spec.WmAngle, -360);
         Spec.WmOpacity = Math.Clamp(Read("Str_Stamp_Opacity", Spec.WmOpacity), 0, 1);
         Spec.NumbersEnabled = _numbers.IsChecked == true;
         Spec.NumFormat = _fields["Str_Stamp_Format"].Text;
@@ -117,8 +117,8 @@ internal sealed class StampDialog : Window
         _preview(shown);
     }
 
-    private double Read(string key, double current) =>
-        double.TryParse(_fields[key].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value) && double.IsFinite(value) && value >= 0 ? value : current;
+    private double Read(string key, double current, double least = 0) =>
+        double.TryParse(_fields[key].Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value) && double.IsFinite(value) && value >= least ? value : current;
 
     private void PickPicture()
     {
