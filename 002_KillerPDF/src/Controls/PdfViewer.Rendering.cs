@@ -26,6 +26,7 @@ internal sealed partial class PdfViewer
     private readonly List<Rect> _slots = [];
     private readonly DispatcherTimer _settle = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(150) };
     private (DocumentSession? Session, long Revision) _shown;
+    private (long Revision, ViewerStampBurn Burn)? _stampPreview;
 
     private void InitializeRendering()
     {
@@ -49,6 +50,24 @@ internal sealed partial class PdfViewer
         _shown = default;
         if (Active is { } session) KeepPageInView(session);
     }
+
+    /// <summary>
+    /// A watermark and page numbers shown on the pages of the document revision they were burned
+    /// for (a copy of it, ViewerStampBurn), before they are applied; null for none. The pages in
+    /// reach render again, each keeping its raster until the new one comes.
+    /// </summary>
+    internal (long Revision, ViewerStampBurn Burn)? StampPreview
+    {
+        get => _stampPreview;
+        set
+        {
+            _stampPreview = value;
+            foreach (var view in _views.Values) view.Box = default;
+            ViewportMoved();
+        }
+    }
+
+    private ViewerStampBurn? Stamps(DocumentSession session) => _stampPreview is { } preview && preview.Revision == session.Revision ? preview.Burn : null;
 
     /// <summary>Places the pages of the front tab for its zoom and view mode.</summary>
     private void Relayout()
@@ -169,7 +188,8 @@ internal sealed partial class PdfViewer
     /// Renders a page at the size its place asks for: the current page through the primary session
     /// at the viewer's full resolution, the others through the background cache at the continuous
     /// width. A page already rendered (or asked for) at that size is left alone. While the tab is
-    /// proofed every page goes through the cache, whose frames take the proof.
+    /// proofed every page goes through the cache, whose frames take the proof. A page the stamp
+    /// preview covers comes from its stamped copy, through the background cache.
     /// </summary>
     private async void Render(DocumentSession session, int page, PageView view, int priority)
     {
@@ -185,14 +205,14 @@ internal sealed partial class PdfViewer
         string path = session.Path;
         long revision = session.Revision;
         var protection = session.Protection;
-        var request = _cache.Capture(path, revision, protection);
+        var request = _cache.Capture(path, revision, protection, Stamps(session)?.ForRender(false));
         var proof = session.Proof is { Enabled: true } on ? on : null;
         bool refused = false;
         try
         {
             var bitmap = await _queue.Enqueue((session, page), priority, 4L * width * height, token =>
             {
-                if (primary && proof is null) return Frozen(_primary.Render(path, protection, revision, page, width));
+                if (primary && proof is null && !request.StampsInPage(page)) return Frozen(_primary.Render(path, protection, revision, page, width));
                 using var lease = request.Rent(token);
                 var viewing = PdfViewingFrameConversion.Render(requested => lease.RenderFrame(page, width, height, token, requested),
                     () => lease.Render(page, width, height, token), proof!, null!, token);
@@ -200,6 +220,7 @@ internal sealed partial class PdfViewer
                 return Frozen(new PdfRenderedPage(viewing.Width, viewing.Height, viewing.Pixels));
             });
             if (!_views.TryGetValue(page, out var current) || current != view || Active != session || session.Revision != revision) return;
+            StampedPageBitmaps.Note(request, page, bitmap);
             view.Raster.Source = bitmap;
             if (primary)
             {
@@ -234,7 +255,10 @@ internal sealed partial class PdfViewer
         double deviceWidth = view.Width * dpi.DpiScaleX, deviceHeight = view.Height * dpi.DpiScaleY;
         int page = session.Page, baseWidth = raster.PixelWidth, baseHeight = raster.PixelHeight;
         long revision = session.Revision;
-        var request = _cache.Capture(session.Path, revision, session.Protection);
+        // A stamp that float frames leave out (a picture watermark) keeps the stamped raster whole.
+        var stamps = Stamps(session)?.ForRender(true);
+        if (stamps is null && StampedPageBitmaps.IsStamped(raster)) return;
+        var request = _cache.Capture(session.Path, revision, session.Protection, stamps);
         try
         {
             var tile = await _queue.Enqueue(("detail", session), -1,

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using KillerPDF.Services;
+using KillerPdf.Engine.Documents;
 
 namespace KillerPDF.Controls;
 
@@ -38,6 +39,40 @@ internal sealed partial class PdfViewer
         Select(session.Page, picture, false);
     }
 
+    /// <summary>
+    /// The menu of a picture the page draws: lift it out of the page, as a picture mark in its
+    /// place that moves, turns and scales like any other; a picture that cannot be lifted says
+    /// why. False when no picture is under the point.
+    /// </summary>
+    private bool PictureMenu(DocumentSession session, int page, Point point)
+    {
+        var (info, canvas) = (session.Pages[page], session.Canvas(page));
+        Rect Place(PdfContentBounds box) => RedactionGeometry.PageToCanvas(box.Left - info.Left, box.Bottom - info.Bottom, box.Right - info.Left, box.Top - info.Bottom,
+            info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation);
+        if (PdfPagePictures.Find(session.Parsed, page).LastOrDefault(picture => Place(picture.Bounds).Contains(point)) is not { } hit) return false;
+        var lift = new MenuItem { Header = L(hit.Reason is null ? "Str_Tool_LiftPicture" : SourceImageDiagnosis.ReasonKey(hit.Reason)), IsEnabled = hit.Reason is null };
+        lift.Click += (_, _) => EditFile?.Invoke(path => LiftPicture(session, path, hit, Place(hit.Bounds)));
+        new ContextMenu { Items = { lift } }.IsOpen = true;
+        return true;
+    }
+
+    /// <summary>
+    /// Takes the picture out of the page's content in the working copy and adds it back as a
+    /// picture mark marked as the document's own (SourcePdfImage): its pixels as the page drew
+    /// them, upright on the unturned page, turned with the page as shown.
+    /// </summary>
+    private static void LiftPicture(DocumentSession session, string path, PdfPagePicture shown, Rect box)
+    {
+        var document = PdfDocument.Open(File.ReadAllBytes(path));
+        var picture = PdfPagePictures.Find(document, shown.PageIndex).Single(found => found.Operation == shown.Operation && found.Name == shown.Name);
+        var frame = PdfPagePictures.Render(document, picture);
+        var pixels = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Pbgra32, null, frame.Pixels.ToArray(), frame.Width * 4);
+        AtomicFileOutput.Write(path, PdfPagePictures.Remove(document, picture));
+        var lifted = LiftedPicture.Copy(picture.PageIndex, box, session.Pages[picture.PageIndex].Rotation);
+        lifted.ImageData = Convert.ToBase64String(SignatureInk.EncodePng(pixels));
+        session.Markup(picture.PageIndex).Add(lifted);
+    }
+
     /// <summary>A PDF's first page as a PNG.</summary>
     private static byte[] RenderPdfToPng(byte[] pdf)
     {
@@ -62,6 +97,26 @@ internal sealed partial class PdfViewer
         (_placing, _hover) = (null, null);
         _canvas.Cursor = _tool is null ? null : Cursors.Cross;
         AddMarks(session, page, [placed]);
+    }
+
+    /// <summary>
+    /// Signs a signature field: a signature (or initials) from the dialog, fitted into the field's
+    /// box and tied to its widget, in place of the one placed there before.
+    /// </summary>
+    private void FillSignField(bool initials, int objectNumber, int pageIndex, Rect field)
+    {
+        if (Active is not { } session || Window.GetWindow(this) is not { } owner || PickSignature(owner, initials) is not { } saved) return;
+        var signature = ToAnnotation(saved);
+        signature.FieldObjectNumber = objectNumber;
+        signature.PageIndex = pageIndex;
+        signature.Scale = Math.Min(field.Width / signature.SourceWidth, field.Height / signature.SourceHeight);
+        signature.Position = new Point(field.X + (field.Width - signature.SourceWidth * signature.Scale) / 2, field.Y + (field.Height - signature.SourceHeight * signature.Scale) / 2);
+        var marks = session.Markup(pageIndex);
+        Change(session, () =>
+        {
+            if (SignatureAnnotation.ForField(marks, objectNumber) is { } earlier) marks.Remove(earlier);
+            marks.Add(signature);
+        });
     }
 
     /// <summary>The wheel scales the stamp while it shows on a page.</summary>
@@ -110,9 +165,10 @@ internal sealed partial class PdfViewer
     /// <summary>
     /// The signature dialog: the signatures kept in the library, a pad to draw one, SVG and
     /// scanned-picture import, initials, and keeping a new one in the library. Null when cancelled
-    /// or nothing was drawn.
+    /// or nothing was drawn. For a field (<paramref name="forInitials"/> given) the library shows
+    /// the kind it asks for, and a new one is of that kind.
     /// </summary>
-    private static SavedSignature? PickSignature(Window owner)
+    private static SavedSignature? PickSignature(Window owner, bool? forInitials = null)
     {
         const double PadWidth = 400, PadHeight = 150;
         var store = new SignatureStore();
@@ -123,7 +179,7 @@ internal sealed partial class PdfViewer
         var body = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
 
         var library = new WrapPanel();
-        foreach (var saved in store.Signatures)
+        foreach (var saved in store.Signatures.Where(saved => forInitials is null || (saved.Kind == SignatureKind.Initials) == forInitials))
         {
             var use = new SavedSignatureButton(saved.Name, _ =>
             {
@@ -214,6 +270,7 @@ internal sealed partial class PdfViewer
             pad.Children.Add(new Image { Source = ink, Width = size.Width, Height = size.Height });
         };
         var initials = UiKit.CheckBox(L("Str_Tool_Initials"));
+        initials.IsChecked = forInitials == true;
         var keep = UiKit.CheckBox(L("Str_Tool_KeepSignature"));
         keep.IsChecked = true;
         body.Children.Add(new WrapPanel { Margin = new Thickness(0, 8, 0, 0), Children = { clear, svg, picture } });

@@ -85,7 +85,7 @@ internal sealed partial class MainWindow
         new("Str_RedactFinish_Title", 0xE73E, FinishRedaction),
         new("Str_Production_Bates", 0xE8EF, BatesNumbers, "bates"),
         new("Str_Scan_Title", 0xE8FE, Scan, "scan"),
-        new("Str_MeasureReport_Title", 0xE9F9, null),
+        new("Str_MeasureReport_Title", 0xE9F9, ShowMeasurements),
         new("Str_TableExport_Title", 0xE80A, ExportTable),
         new("Str_Divide_Title", 0xE8A1, DivideSpreads),
         new("Str_Split_Title", 0xE8C8, SplitPages, "extract"),
@@ -102,7 +102,7 @@ internal sealed partial class MainWindow
         Tool("Str_CertCatalog_Title", ShowCertificates),
         Tool("Str_DocumentTools_Layers", ShowLayers),
         Tool("Str_DocumentTools_Portfolio", ShowPortfolio),
-        Tool("Str_DocumentTools_Measurements"),
+        Tool("Str_DocumentTools_Measurements", ShowMeasurements),
         Tool("Str_DocumentTools_NavigationAudit", ShowNavigationAudit),
         Tool("Str_DocumentTools_StructuralComparison", CompareStructure),
         Tool("Str_NativePdf_Convert"),
@@ -151,6 +151,7 @@ internal sealed partial class MainWindow
         new("Str_Tool_Picture", 0xEB9F, PlacePicture, "picture"),
         new("Str_Tool_Signature", 0xEC5A, () => _viewer.ShowSignatures(), "signature"),
         new("Str_Tool_Replace", 0xE8AB, ShowReplace, "replace"),
+        new("Str_Stamp_Title", 0xE8EC, ShowStamps, "stamps"),
     ];
 
     private static Command Tool(string key, Action? run = null) => new(key, CommandLauncher.CodePointFor(key), run, Tool: true);
