@@ -115,7 +115,6 @@ public partial class App : Application
         IReadOnlyList<RecoveredDocument> recovered = recovery is null ? [] : RenderFailureRecovery.ReadManifest(recovery);
         foreach (var (key, value) in RenderFailureRecovery.SessionSettingsWithout(ThemeManager.GetSetting, recovered))
             ThemeManager.SetSetting(key, value ?? "");
-        documents.AddRange(recovered.Where(document => File.Exists(document.RecoveredPath)).Select(document => document.RecoveredPath));
 
         var saved = SessionStore.Load(SessionStore.DefaultFile);
         var session = SessionStore.WithoutMissing(saved ?? SessionStore.FromLegacy(ThemeManager.GetSetting)!, File.Exists).Kept;
@@ -130,13 +129,15 @@ public partial class App : Application
         // Shown first: a document's password prompt takes the window as its owner.
         window.Show();
         documents.ForEach(window.OpenDocument);
+        // The copies a failed process left open as their documents, not as files of their own.
+        var reopened = recovered.Where(document => File.Exists(document.RecoveredPath) && window.Reopen(document)).ToList();
         if (action == SessionRestoreAction.Silent || action == SessionRestoreAction.Ask && KillerDialog.Show(window,
                 string.Format(L("Str_Session_RestoreAsk"), session.FileCount), Program.AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
         {
             for (var i = 0; i < session.Windows.Count; i++) (i == 0 ? window : Shown(new ShellMain())).Restore(session.Windows[i]);
         }
         var notes = recovered.Select(document => RenderFailureRecovery.RestartLine(document, L("Str_Recovery_Pictures"),
-            File.Exists(document.RecoveredPath), null)).OfType<string>().ToList();
+            reopened.Contains(document), null)).OfType<string>().ToList();
         if (notes.Count > 0)
             KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
         if (primary) app.Listen(channel);

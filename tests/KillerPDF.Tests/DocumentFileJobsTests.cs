@@ -112,6 +112,53 @@ public sealed class DocumentFileJobsTests : IDisposable
     }
 
     [Fact]
+    public void RenderRecoveryWritesEachCopyAsItsRouteSaysAndReadsBackOnlyItsOwn()
+    {
+        // The render thread's failure is found however deeply it is wrapped, and nothing else is.
+        Assert.True(RenderFailureRecovery.IsRenderThreadFailure(new AggregateException(new InvalidOperationException("",
+            new System.Runtime.InteropServices.COMException("", RenderFailureRecovery.RenderThreadFailureHResult)))));
+        Assert.False(RenderFailureRecovery.IsRenderThreadFailure(new System.Runtime.InteropServices.COMException("", 1)));
+        string Protected(string name, bool user)
+        {
+            var made = PdfSharp.Pdf.IO.PdfReader.Open(Made(name, 120), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+            if (user) made.SecuritySettings.UserPassword = "user";
+            else made.SecuritySettings.OwnerPassword = "owner";
+            made.Save(Path.Combine(_folder, name));
+            return Path.Combine(_folder, name);
+        }
+        string plain = Made("plain.pdf", 100), owner = Protected("owner.pdf", false), working = Path.Combine(_folder, "working.pdf");
+        var none = OpenedProtection.Capture(plain, null);
+        var held = ProtectedDocumentFiles.PrepareWorkingCopy(owner, working, (_, _) => false).Protection;
+
+        // Read-only is never written; a plain copy of an encrypted original only under its encryption.
+        Assert.Equal(RecoveryRoute.NotWritten, RenderFailureRecovery.Route(true, true, held));
+        Assert.Equal(RecoveryRoute.NotWritten, RenderFailureRecovery.Route(false, true, OpenedProtection.Capture(Protected("user.pdf", true), null)));
+        Assert.Equal(RecoveryRoute.Plain, RenderFailureRecovery.Route(false, false, none));
+        var route = RenderFailureRecovery.Route(false, true, held);
+        Assert.Equal(RecoveryRoute.UnderItsEncryption, route);
+
+        string folder = RenderFailureRecovery.CreateFolder(_folder);
+        string first = RenderFailureRecovery.CopyPath(folder, "plain.pdf", 0), second = RenderFailureRecovery.CopyPath(folder, "owner.pdf", 1);
+        RenderFailureRecovery.WriteCopy(plain, first, RecoveryRoute.Plain, none);
+        RenderFailureRecovery.WriteCopy(working, second, route, held);
+        Assert.Throws<IOException>(() => RenderFailureRecovery.WriteCopy(plain, first, RecoveryRoute.Plain, none));
+        var sealedCopy = PdfDocument.Open(File.ReadAllBytes(second));
+        Assert.True(sealedCopy.IsEncrypted && sealedCopy.CanReadPageContent);
+        Assert.True(RenderFailureRecovery.MayReturnHome(new(owner, second, "owner.pdf", Protected: true), OpenedProtection.Capture(second, null)));
+
+        // The restart reads back the copies in the manifest's folder that exist or whose loss it records.
+        string manifest = RenderFailureRecovery.WriteManifest(folder, [
+            new(plain, first, "plain.pdf"), new(owner, second, "owner.pdf", Protected: true),
+            new(null, Path.Combine(folder, "03-made.pdf"), "made.pdf", RecoveryError: "not sealed"),
+            new(null, Path.Combine(folder, "04-gone.pdf"), "gone.pdf"), new(plain, plain, "outside.pdf")]);
+        var read = RenderFailureRecovery.ReadManifest(manifest);
+        Assert.Equal(["plain.pdf", "owner.pdf", "made.pdf"], read.Select(document => document.SuggestedName));
+        Assert.Equal([null, "made.pdf: not sealed"], read.Select(document => RenderFailureRecovery.RestartLine(document, "{0}", document.RecoveryError is null, null)).Skip(1));
+        File.WriteAllText(manifest, "[");
+        Assert.Empty(RenderFailureRecovery.ReadManifest(manifest));
+    }
+
+    [Fact]
     public void MergeArrangementAppliedToTheMergedFileKeepsTheArrangedPagesInOrder()
     {
         string first = Made("a.pdf", 100, 110), second = Made("b.pdf", 120);

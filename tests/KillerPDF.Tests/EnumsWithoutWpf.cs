@@ -9,6 +9,13 @@ internal enum PageSplitMode
     EveryN
 }
 
+internal enum RecoveryRoute
+{
+    Plain,
+    UnderItsEncryption,
+    NotWritten
+}
+
 internal enum DeletePagesProblem
 {
     None,

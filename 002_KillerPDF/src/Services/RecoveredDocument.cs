@@ -5,7 +5,7 @@ namespace KillerPDF.Services;
 /// file.
 /// </summary>
 sealed record RecoveredDocument(
-    string OriginalPath,
+    string? OriginalPath,
     string RecoveredPath,
     string SuggestedName,
     FileRevision? LoadedRevision = null,

@@ -38,6 +38,10 @@ internal sealed partial class MainWindow
             return known;
         }
         if (OpenSession(path) is not { } session) return null;
+        // A copy recovery wrote holds changes its original lacks: it goes back under the original's
+        // path, or is a made document again, while its seal can still be applied.
+        if (_recovering.Take(path) is { } recovered && RenderFailureRecovery.MayReturnHome(recovered, session.Protection))
+            (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
         RestoreProof(session);
         _viewer.Add(session);
         Remember(path);

@@ -26,6 +26,7 @@ internal sealed partial class MainWindow : Window, IShellServices
     private readonly TextBlock _pageTotal = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 12, 0) };
     private readonly ComboBox _zoom = UiKit.Combo();
     private readonly TextBlock _status = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+    private readonly ProtectedRecoveryList _recovering = new();
     private bool _syncing;
 
     public MainWindow()
@@ -131,28 +132,44 @@ internal sealed partial class MainWindow : Window, IShellServices
     }
 
     /// <summary>
-    /// Copies of this window's documents as they show now, for the process that takes over after
-    /// the render thread failed (<see cref="RenderFailureRecovery"/>), numbered from
-    /// <paramref name="first"/>. A changed document shows a plain working copy: it goes back under
-    /// its original's encryption, or is left out when that cannot be applied.
+    /// Copies of this window's documents as they show now, unsaved changes, marks and typed values
+    /// in, for the process that takes over after the render thread failed
+    /// (<see cref="RenderFailureRecovery"/>), numbered from <paramref name="first"/>. As a save does,
+    /// a plain copy of an encrypted original goes back under its encryption, or is left out when
+    /// that cannot be applied. A document made here has no original to go back to.
     /// </summary>
     internal List<RecoveredDocument> Recover(string folder, int first) =>
         _viewer.Sessions.Select((session, index) =>
         {
             var copy = RenderFailureRecovery.CopyPath(folder, session.Title, first + index);
-            bool plainCopy = session.Path != session.OriginalFile && session.Protection.KeepsEncryption;
-            var route = RenderFailureRecovery.Route(false, plainCopy, session.Protection);
+            string? original = session.Untitled ? null : session.OriginalFile;
             try
             {
+                string source = session.WithMarkup();
+                bool plainCopy = session.Protection.KeepsEncryption && !PdfRestrictions.HasEncryption(source);
+                var route = RenderFailureRecovery.Route(false, plainCopy, session.Protection);
                 if (route == RecoveryRoute.NotWritten) throw new IOException(Loc("Str_Recovery_NotSealed"));
-                RenderFailureRecovery.WriteCopy(session.Path, copy, route, session.Protection);
-                return new RecoveredDocument(session.OriginalFile, copy, session.Title, Protected: session.Protection.KeepsEncryption);
+                RenderFailureRecovery.WriteCopy(source, copy, route, session.Protection);
+                return new RecoveredDocument(original, copy, session.Title, Protected: session.Protection.KeepsEncryption);
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
             {
-                return new RecoveredDocument(session.OriginalFile, copy, session.Title, RecoveryError: exception.Message);
+                return new RecoveredDocument(original, copy, session.Title, RecoveryError: exception.Message);
             }
         }).ToList();
+
+    /// <summary>
+    /// Opens a copy a failed process left (<see cref="Recover"/>) as its document again, back under
+    /// its original's path and seal (<see cref="Open"/> takes it off the list); false when it did
+    /// not open.
+    /// </summary>
+    internal bool Reopen(RecoveredDocument document)
+    {
+        _recovering.Expect(document);
+        OpenDocument(document.RecoveredPath);
+        // The tab opens before OpenDocument returns, so nothing is still loading.
+        return _recovering.Settle(document.RecoveredPath, new TabOpen(false, false)) == ProtectedReopen.Reopened;
+    }
 
     private void AddRow(UIElement element, int row)
     {
