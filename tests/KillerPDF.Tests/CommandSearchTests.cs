@@ -1,4 +1,3 @@
-using KillerPDF;
 
 namespace KillerPDF.Tests;
 

@@ -2,7 +2,6 @@ using System.Text;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Objects;
 using KillerPdf.Engine.Security;
-using PdfSharp.Pdf.Advanced;
 using Sharp = PdfSharp.Pdf;
 
 namespace KillerPDF.Tests;

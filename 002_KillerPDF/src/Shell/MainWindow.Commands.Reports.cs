@@ -1,4 +1,3 @@
-using System.Windows;
 using KillerPDF.Controls;
 using KillerPDF.Services;
 using KillerPdf.Engine.Diagnostics;

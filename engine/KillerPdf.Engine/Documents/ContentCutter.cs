@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using PdfSharp.Pdf;
 using SharpArray = PdfSharp.Pdf.PdfArray;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using KillerPdf.Engine.Authoring;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using SharpArray = PdfSharp.Pdf.PdfArray;
 using SharpDictionary = PdfSharp.Pdf.PdfDictionary;

@@ -1,10 +1,8 @@
 using System.Globalization;
 using System.Text;
-using Docnet.Core.Models;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
 using KillerPdf.Engine.Objects;
-using KillerPdf.Engine.Rendering;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 
