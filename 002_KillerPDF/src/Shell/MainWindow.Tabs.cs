@@ -296,7 +296,7 @@ internal sealed partial class MainWindow
     {
         if (_viewer.Active is not { } session) return;
         var (from, to) = back ? (session.Undo, session.Redo) : (session.Redo, session.Undo);
-        UndoHistoryBudget.TryApply(from, entry =>
+        if (!UndoHistoryBudget.TryApply(from, entry =>
         {
             try
             {
@@ -312,7 +312,7 @@ internal sealed partial class MainWindow
                 KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
                 return false;
             }
-        });
+        })) return;
         session.Dirty = true;
         _viewer.Refresh();
         _viewer.GoToPage(session.Page);
