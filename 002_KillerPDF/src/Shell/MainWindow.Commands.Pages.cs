@@ -101,7 +101,7 @@ internal sealed partial class MainWindow
             return;
         }
         var rotations = session.Pages.Select((info, index) => (info.Rotation, index)).ToDictionary(pair => pair.index, pair => pair.Rotation);
-        Attempt(() =>
+        AttemptCommand(() =>
         {
             int written = PageSplit.Write(PlainCopy(session), folder, parts, rotations, overwrite: true);
             // One file extracted opens; many are only counted.
@@ -152,7 +152,7 @@ internal sealed partial class MainWindow
         var dialog = new ReduceSizeDialog(this);
         dialog.ShowDialog();
         if (!dialog.Confirmed || PickOutput("Str_Reduce_Title", "PDF|*.pdf", session.OriginalFile) is not { } file) return;
-        Attempt(() =>
+        AttemptCommand(() =>
         {
             var result = ProtectedDocumentFiles.ReduceSize(PlainCopy(session), file, App.MakeTempFile("reduce"),
                 new PdfImageDownsampleOptions(dialog.Downsample, dialog.Dpi, dialog.Quality), CancellationToken.None, session.Protection);
@@ -238,7 +238,7 @@ internal sealed partial class MainWindow
         string planned = PdfMacroExportFiles.Plan(new PdfMacro(session.Title, [step]), [session.OriginalFile])[1];
         string extension = PdfStructuredExportMacro.Extension(dialog.Format);
         if (PickOutput("Str_ExportDoc_Suffix", extension[1..].ToUpperInvariant() + "|*" + extension, planned) is not { } file) return;
-        Attempt(() => AtomicFileOutput.Write(file, PdfStructuredExportMacro.Execute(step, File.ReadAllBytes(PlainCopy(session)),
+        AttemptCommand(() => AtomicFileOutput.Write(file, PdfStructuredExportMacro.Execute(step, File.ReadAllBytes(PlainCopy(session)),
             new Dictionary<string, string>(), CancellationToken.None).Export!.Data.ToArray()));
     }
 
@@ -252,7 +252,7 @@ internal sealed partial class MainWindow
         string extension = dialog.Format == PdfTableExportFormat.Csv ? ".csv" : ".xlsx";
         if (PickOutput("Str_TableExport_Title", extension[1..].ToUpperInvariant() + "|*" + extension,
                 Path.ChangeExtension(session.OriginalFile, extension)) is { } file)
-            Attempt(() => AtomicFileOutput.Write(file, PdfTableExport.Write(table, dialog.Format)));
+            AttemptCommand(() => AtomicFileOutput.Write(file, PdfTableExport.Write(table, dialog.Format)));
     }
 
     /// <summary>The document as saving would write it (under its own encryption), alone in a ZIP.</summary>
@@ -260,7 +260,7 @@ internal sealed partial class MainWindow
     {
         if (_viewer.Active is not { } session
             || PickOutput("Str_Cmd_ExportZip", "ZIP|*.zip", Path.ChangeExtension(session.OriginalFile, ".zip")) is not { } file) return;
-        Attempt(() =>
+        AttemptCommand(() =>
         {
             // The archive names its member after the file it reads, so the copy takes the document's name.
             string finished = Path.Combine(Directory.CreateDirectory(App.MakeImportDirectory()).FullName, session.Title);
@@ -309,19 +309,5 @@ internal sealed partial class MainWindow
     {
         var picker = new FileDialog(FileDialogMode.Save) { Title = Loc(titleKey), Filter = filter, FileName = fileName, RequireFilterExtension = true };
         return picker.ShowDialog(this) == true && OutputOverwrite.Confirm(this, picker.FileName, out _) ? picker.FileName : null;
-    }
-
-    /// <summary>Runs a write, telling the user when it fails.</summary>
-    private void Attempt(Action write)
-    {
-        try
-        {
-            write();
-        }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException
-            or InvalidDataException or ArgumentException or NotSupportedException)
-        {
-            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
-        }
     }
 }
