@@ -36,23 +36,7 @@ internal sealed partial class MainWindow
             KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
             return;
         }
-        if (PlainCopy(session, "protect") is { } plain) new ProtectDocumentDialog(this, plain, session.OriginalFile).ShowDialog();
-    }
-
-    /// <summary>A plain copy of what the tab shows; null, once the user was told why, when it cannot be written.</summary>
-    private string? PlainCopy(DocumentSession session, string tag)
-    {
-        try
-        {
-            string plain = App.MakeTempFile(tag);
-            session.Document.SavePlainThrowawayCopy(plain);
-            return plain;
-        }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
-        {
-            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
-            return null;
-        }
+        if (ReadFrontDocument(PlainCopy) is { } plain) new ProtectDocumentDialog(this, plain, session.OriginalFile).ShowDialog();
     }
 
     /// <summary>The redaction marks of the document: its /Redact annotations, read through the façade.</summary>
@@ -217,7 +201,7 @@ internal sealed partial class MainWindow
     /// </summary>
     private void ShowComments()
     {
-        if (_viewer.Active is not { } session || PlainCopy(session, "comments") is not { } plain) return;
+        if (_viewer.Active is not { } session || ReadFrontDocument(PlainCopy) is not { } plain) return;
         // Comments on a page whose annotations cannot all be read are listed as far as they can be.
         var threads = PdfCommentThread.Group(PdfCommentReader.Read(PdfEngineIntegration.OpenForReading(File.ReadAllBytes(plain)), true, new List<int>()));
         var dialog = new CommentsDialog(this, threads, session.Page, Environment.UserName, _viewer.GoToPage);
