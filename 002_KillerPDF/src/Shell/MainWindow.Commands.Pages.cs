@@ -264,8 +264,9 @@ internal sealed partial class MainWindow
         {
             // The archive names its member after the file it reads, so the copy takes the document's name.
             string finished = Path.Combine(Directory.CreateDirectory(App.MakeImportDirectory()).FullName, session.Title);
-            if (PdfRestrictions.HasEncryption(session.Path)) File.Copy(session.Path, finished);
-            else ProtectedDocumentFiles.Publish(session.Path, finished, session.Protection);
+            string source = session.WithMarkup();
+            if (PdfRestrictions.HasEncryption(source)) File.Copy(source, finished);
+            else ProtectedDocumentFiles.Publish(source, finished, session.Protection);
             PdfZipExport.Write(finished, file);
         });
     }
