@@ -103,9 +103,6 @@ internal sealed partial class MainWindow : Window, IShellServices
     /// <summary>The 256×256 grain the window and its dialogs tile under their surfaces.</summary>
     internal ImageSource? GrainTextureSource => Grain.Value;
 
-    /// <summary>The full paths of the open documents, in tab order.</summary>
-    internal IReadOnlyList<string> Documents => [.. _viewer.Sessions.Select(session => session.OriginalFile)];
-
     public Window Window => this;
 
     public int CurrentPageIndex => _viewer.Active?.Page ?? 0;
