@@ -247,7 +247,7 @@ public partial class App : Application
         foreach (var window in Windows.OfType<ShellMain>()) documents.AddRange(window.Recover(folder, documents.Count));
         string manifest = RenderFailureRecovery.WriteManifest(folder, documents);
         if (TempFiles.IsValueCreated) TempFiles.Value.RetainForRecovery(manifest);
-        Process.Start(Environment.ProcessPath!, [RenderFailureRecovery.RecoverySwitch, manifest]);
+        Process.Start(Environment.ProcessPath!, [RenderFailureRecovery.RecoverySwitch, manifest]).Dispose();
         e.Handled = true;
         Shutdown();
     }

@@ -252,7 +252,7 @@ internal sealed partial class PreviewPane : IDisposable
             if (parts.Length < 3) return;
             var copy = Path.Combine(Directory.CreateTempSubdirectory("KillerPDF-preview-").FullName, _name);
             File.WriteAllBytes(copy, _data);
-            Process.Start(new ProcessStartInfo(parts[1], parts[2].Trim().Replace("%1", copy)) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(parts[1], parts[2].Trim().Replace("%1", copy)) { UseShellExecute = false })?.Dispose();
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or Win32Exception or SecurityException)
         {
