@@ -19,7 +19,7 @@ namespace KillerPDF;
 /// The window side of the start: one instance a user session, the launch's documents, the saved
 /// session, the first window, and the process that takes over when the render thread fails.
 /// </summary>
-public partial class App : Application
+internal sealed class App : Application
 {
     /// <summary>Every temporary file of this process, in one leased folder.</summary>
     private static readonly Lazy<ProcessTempFiles> TempFiles = new(() =>
