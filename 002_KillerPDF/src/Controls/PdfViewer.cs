@@ -237,7 +237,7 @@ internal sealed partial class PdfViewer : UserControl
     /// </summary>
     internal sealed partial class DocumentSession
     {
-        private static long s_revisions;
+        private static long _revisions;
         private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
 
         internal DocumentSession(string originalFile, OpenedProtection protection, PdfAccess access, bool untitled = false)
@@ -312,7 +312,7 @@ internal sealed partial class PdfViewer : UserControl
                 document.Close();
                 throw;
             }
-            Revision = Interlocked.Increment(ref s_revisions);
+            Revision = Interlocked.Increment(ref _revisions);
             _text.Clear();
             Page = Math.Clamp(Page, 0, Math.Max(0, Pages.Count - 1));
         }
