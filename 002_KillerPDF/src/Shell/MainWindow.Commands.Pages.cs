@@ -28,7 +28,7 @@ internal sealed partial class MainWindow
             string.Join(" / ", undo.Select(cap => ShortcutCustomizeDialog.ChordLabel(Shortcuts.Current.Effective(cap)))));
         if (dialog.ShowDialog() != true) return;
         var pages = dialog.Pages;
-        SaveTempAndReload(true, true, path => PdfEngineIntegration.RemovePages(path, pages));
+        SaveTempAndReload(false, true, path => PdfEngineIntegration.RemovePages(path, pages));
     }
 
     /// <summary>Pages of an open tab (all of them, or a range) or whole files, put in at the place the dialog names.</summary>
@@ -52,7 +52,7 @@ internal sealed partial class MainWindow
             // The tab is copied when the edit runs, where a failure is reported as the edit's.
             sources.Add((() => PlainCopy(tab), dialog.AllPages ? null : [.. Enumerable.Range(dialog.FirstPage - 1, dialog.LastPage - dialog.FirstPage + 1)]));
         }
-        SaveTempAndReload(true, true, path =>
+        SaveTempAndReload(false, true, path =>
         {
             var editor = new PdfIncrementalPageEditor(PdfDocument.Open(File.ReadAllBytes(path)));
             int at = dialog.InsertAt;
@@ -174,7 +174,7 @@ internal sealed partial class MainWindow
             SpreadDivideDialog.DivideScope.SelectedPages => selected,
             _ => [session.Page],
         };
-        SaveTempAndReload(true, true, path => AtomicFileOutput.Write(path,
+        SaveTempAndReload(false, true, path => AtomicFileOutput.Write(path,
             PdfSpreadDivision.Divide(File.ReadAllBytes(path), dialog.Direction, dialog.Position, pages)));
     }
 
