@@ -82,7 +82,7 @@ internal sealed partial class MainWindow
                     var words = await Task.Run(() => OcrController.ScanToText(document, language, Progress, default));
                     if (new ScanTextReviewDialog(this, words).ShowDialog() != true || !_viewer.Sessions.Contains(session)) break;
                     _viewer.Activate(session);
-                    SaveTempAndReload(false, true, path => OcrController.WriteScanText(document, path, words, default));
+                    SaveTempAndReload(true, true, path => OcrController.WriteScanText(document, path, words, default));
                     break;
                 default:
                     string input = App.MakeTempFile("ocr");
