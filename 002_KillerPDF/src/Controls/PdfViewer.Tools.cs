@@ -704,10 +704,10 @@ internal sealed partial class PdfViewer
         }
 
         /// <summary>
-        /// Takes the markup through an edit of the plain working copy: it stays here when the edit
-        /// leaves the pages where they are (<paramref name="keep"/>), otherwise it is written into
-        /// the copy, so it follows its pages through the edit and comes back out when the result is
-        /// loaded. The edit's quarter turns by page, which <paramref name="remapRotations"/> fills
+        /// Takes the markup through an edit of the plain working copy: it stays here with
+        /// <paramref name="keep"/> (moved by the edit when pages move), otherwise it is written into
+        /// the copy and comes back out when the result is loaded, where its page kept its place and
+        /// frame. The edit's quarter turns by page, which <paramref name="remapRotations"/> fills
         /// in, turn the marks along.
         /// </summary>
         internal void CarryMarkup(string path, Action<Dictionary<int, int>>? remapRotations, bool keep)
@@ -730,6 +730,24 @@ internal sealed partial class PdfViewer
         }
 
         private List<MeasurementAnnotation> _riding = [];
+
+        /// <summary>
+        /// Moves the markup along with an edit that moves pages (kept here through it, as the
+        /// file's records hold their page and frame): <paramref name="map"/> gives a mark's new
+        /// page and the shift it takes there, or null when its page is gone.
+        /// </summary>
+        internal void MoveMarkup(Func<PageAnnotation, (int Page, Vector Shift)?> map)
+        {
+            var marks = Annotations.Values.SelectMany(items => items).ToList();
+            Annotations = [];
+            foreach (var item in marks)
+                if (map(item) is (var page, var shift))
+                {
+                    Move(item, shift);
+                    item.PageIndex = page;
+                    Markup(page).Add(item);
+                }
+        }
 
         /// <summary>
         /// The form values, then each visible mark as an annotation of its own drawn as it shows
@@ -765,7 +783,8 @@ internal sealed partial class PdfViewer
         /// <summary>
         /// Takes the editable markup a file carries (saved here, or carried through an edit) out of
         /// it: the marks come back into each page's canvas and the rest of the file is what the
-        /// tab shows. After an edit (<paramref name="carried"/>) the markup is what came back.
+        /// tab shows. After an edit (<paramref name="carried"/>) the markup is what came back;
+        /// otherwise what comes back joins the markup here (pages put in from a file with its own).
         /// </summary>
         private string LiftMarkup(string path, bool carried)
         {
@@ -781,7 +800,6 @@ internal sealed partial class PdfViewer
             string stripped = App.MakeTempFile("open");
             AtomicFileOutput.Write(stripped, tail.Bytes);
             var pages = PdfPageInformation.Read(PdfDocument.Open(tail.Bytes));
-            if (!carried) Annotations = [];
             foreach (var record in tail.Records)
             {
                 var item = record.Annotation;

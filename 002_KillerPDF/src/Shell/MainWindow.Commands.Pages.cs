@@ -28,7 +28,11 @@ internal sealed partial class MainWindow
             string.Join(" / ", undo.Select(cap => ShortcutCustomizeDialog.ChordLabel(Shortcuts.Current.Effective(cap)))));
         if (dialog.ShowDialog() != true) return;
         var pages = dialog.Pages;
-        SaveTempAndReload(false, true, path => PdfEngineIntegration.RemovePages(path, pages));
+        SaveTempAndReload(true, true, path =>
+        {
+            PdfEngineIntegration.RemovePages(path, pages);
+            session.MoveMarkup(item => pages.Contains(item.PageIndex) ? null : (item.PageIndex - pages.Count(page => page < item.PageIndex), default));
+        });
     }
 
     /// <summary>Pages of an open tab (all of them, or a range) or whole files, put in at the place the dialog names.</summary>
@@ -52,7 +56,7 @@ internal sealed partial class MainWindow
             // The tab is copied when the edit runs, where a failure is reported as the edit's.
             sources.Add((() => PlainCopy(tab), dialog.AllPages ? null : [.. Enumerable.Range(dialog.FirstPage - 1, dialog.LastPage - dialog.FirstPage + 1)]));
         }
-        SaveTempAndReload(false, true, path =>
+        SaveTempAndReload(true, true, path =>
         {
             var editor = new PdfIncrementalPageEditor(PdfDocument.Open(File.ReadAllBytes(path)));
             int at = dialog.InsertAt;
@@ -64,6 +68,7 @@ internal sealed partial class MainWindow
                 at += pages.Count;
             }
             AtomicFileOutput.Write(path, editor.Build());
+            target.MoveMarkup(item => (item.PageIndex < dialog.InsertAt ? item.PageIndex : item.PageIndex + at - dialog.InsertAt, default));
         }, selectedPageAfterReload: dialog.InsertAt);
     }
 
@@ -174,8 +179,21 @@ internal sealed partial class MainWindow
             SpreadDivideDialog.DivideScope.SelectedPages => selected,
             _ => [session.Page],
         };
-        SaveTempAndReload(false, true, path => AtomicFileOutput.Write(path,
-            PdfSpreadDivision.Divide(File.ReadAllBytes(path), dialog.Direction, dialog.Position, pages)));
+        bool Divided(int page) => pages is null || pages.Contains(page);
+        SaveTempAndReload(true, true, path =>
+        {
+            AtomicFileOutput.Write(path, PdfSpreadDivision.Divide(File.ReadAllBytes(path), dialog.Direction, dialog.Position, pages));
+            // A divided page's mark goes to the part its middle lies in, moved as that part's corner is.
+            session.MoveMarkup(item =>
+            {
+                int at = item.PageIndex + Enumerable.Range(0, item.PageIndex).Count(Divided);
+                var size = session.Canvas(item.PageIndex);
+                var line = dialog.Direction == PdfSpreadDivisionDirection.LeftRight ? new Vector(size.Width * dialog.Position, 0) : new Vector(0, size.Height * dialog.Position);
+                var box = PdfViewer.Bounds(item);
+                bool second = Divided(item.PageIndex) && (Vector)(box.TopLeft + (Vector)box.Size / 2) * line > line.LengthSquared;
+                return second ? (at + 1, -line) : (at, default);
+            });
+        });
     }
 
     /// <summary>

@@ -256,9 +256,10 @@ internal sealed partial class MainWindow
     /// The pipeline of the commands that change a document: the front document is written to a new
     /// plain working copy, <paramref name="finalizeSavedFile"/> changes that copy, and the tab shows
     /// it, marked changed, with the state before kept for undo. With <paramref name="keepAnnotations"/>
-    /// the change leaves the pages where they are and the markup stays as it is; otherwise the
-    /// markup and typed form values ride in the copy through the change, so they follow their
-    /// pages, and come back out of it. <paramref name="remapRotations"/> fills in the quarter turns
+    /// the markup stays in the tab, as it is or as the change moves it along with the pages
+    /// (<see cref="DocumentSession.MoveMarkup"/>); otherwise the markup and typed form values ride
+    /// in the copy through the change and come back out of it where their pages kept their place
+    /// and frame. <paramref name="remapRotations"/> fills in the quarter turns
     /// the change gives pages (page index to degrees), which turn their marks along.
     /// <paramref name="preserveRenderedPages"/> belongs to a render cache this viewer does not keep.
     /// </summary>
