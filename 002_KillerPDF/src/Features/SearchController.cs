@@ -46,7 +46,9 @@ internal sealed class SearchController(ISearchHost host)
             return;
         }
         if (result is null) return;
-        result.Hits.RemoveAll(hit => !hit.HasGeometry || host.IsCovered(hit.page, hit.left, hit.bottom, hit.right, hit.top));
+        // A cover hides the page's text, not a text box laid over it (a replacement's new line).
+        result.Hits.RemoveAll(hit => !hit.HasGeometry
+            || (hit.Source?.AnnotationId ?? Guid.Empty) == Guid.Empty && host.IsCovered(hit.page, hit.left, hit.bottom, hit.right, hit.top));
         // Page order, then top to bottom, so stepping reads the document in order.
         result.Hits.Sort((a, b) => a.page != b.page ? a.page.CompareTo(b.page) : b.top.CompareTo(a.top));
         _result = result;

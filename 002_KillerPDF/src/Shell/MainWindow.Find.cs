@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using KillerPDF.Controls;
 using KillerPDF.Features;
 using KillerPDF.Services;
 using KillerPdf.Engine.Documents;
@@ -62,8 +63,24 @@ internal sealed partial class MainWindow : ISearchHost
 
     public long SearchRevision => _viewer.Active?.Revision ?? 0;
 
-    public CurrentSearchSnapshot CaptureSearchSnapshot() => _searchSnapshot =
-        new CurrentSearchSnapshot(_viewer.Active!.Bytes, []) { Protection = _viewer.Active.Protection };
+    /// <summary>The front document, with its typed text boxes searched too and its covers hiding
+    /// the page's text under them.</summary>
+    public CurrentSearchSnapshot CaptureSearchSnapshot()
+    {
+        var session = _viewer.Active!;
+        var marks = session.Annotations.Values.SelectMany(items => items).Where(item => item.PageIndex < session.Pages.Count).ToList();
+        SearchTextSource Source(PageAnnotation item, string content)
+        {
+            var (info, canvas) = (session.Pages[item.PageIndex], session.Canvas(item.PageIndex));
+            var (left, bottom, right, top) = RedactionGeometry.CanvasToPage(PdfViewer.Bounds(item), info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation);
+            return new(item.PageIndex, left, bottom, right, top, content, item.HistoryId) { Findable = ReplacementLayers.IsVisible(item) };
+        }
+        return _searchSnapshot = new CurrentSearchSnapshot(session.Bytes, [.. marks.OfType<TextAnnotation>().Select(text => Source(text, text.Content))])
+        {
+            Protection = session.Protection,
+            Covers = [.. marks.OfType<CoverAnnotation>().Where(ReplacementLayers.IsVisible).Select(cover => Source(cover, ""))],
+        };
+    }
 
     public void GoToPage(int pageIdx) => _viewer.GoToPage(pageIdx);
 
