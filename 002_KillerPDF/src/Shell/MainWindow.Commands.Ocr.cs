@@ -46,8 +46,6 @@ internal sealed partial class MainWindow
     private async void Ocr(OcrCommand command)
     {
         if (_viewer.Active is not { } session || !OcrCommandGate.MayStart(command, MayWrite)) return;
-        var region = command == OcrCommand.PageToClipboard ? SelectedRegion(session) : null;
-        if (region is not null) command = OcrCommand.RegionToClipboard;
         var suggestion = OcrPdfOutputSuggestion.Create(session.OriginalFile, session.Path);
         string? output = command switch
         {
@@ -63,6 +61,8 @@ internal sealed partial class MainWindow
         Progress(0, command is OcrCommand.PageToClipboard or OcrCommand.RegionToClipboard ? 1 : session.Pages.Count);
         try
         {
+            var region = command == OcrCommand.PageToClipboard ? SelectedRegion(session) : null;
+            if (region is not null) command = OcrCommand.RegionToClipboard;
             var document = PdfEngineIntegration.OpenForReading(session.Bytes, session.Protection);
             switch (command)
             {
