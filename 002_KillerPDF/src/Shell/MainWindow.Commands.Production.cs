@@ -96,8 +96,10 @@ internal sealed partial class MainWindow
             if (index < 0) return;
             if (index > macro.Steps.Count) break;
             int added = index < macro.Steps.Count ? -1 : PickFromList(Loc("Str_Macro_AddStep"), [.. operations.Select(Title)]);
-            var edited = index < macro.Steps.Count ? MacroStepEditor.Edit(this, macro.Steps[index])
-                : added >= 0 ? MacroStepEditor.Edit(this, new PdfMacroStep(operations[added])) : null;
+            // A stored setting the editor cannot read is told, not thrown.
+            PdfMacroStep? edited = null;
+            AttemptCommand(() => edited = index < macro.Steps.Count ? MacroStepEditor.Edit(this, macro.Steps[index])
+                : added >= 0 ? MacroStepEditor.Edit(this, new PdfMacroStep(operations[added])) : null);
             if (edited is null) continue;
             macro = macro with { Steps = [.. macro.Steps.Take(index), edited, .. macro.Steps.Skip(index + 1)] };
             AttemptCommand(() => store.Save(macro));
