@@ -107,6 +107,8 @@ internal sealed partial class MainWindow
                     return true;
                 }, AskRaster, CancellationToken.None);
                 PdfEngineIntegration.ApplySanitize(path, finish.Choices);
+                // The tab's markup is saved as comments, so it goes with them.
+                if (finish.Choices.RemoveComments) session.MoveMarkup(_ => null);
             }, onPublished: finish.SaveCopy ? () => SaveCopy(session, copy) : null);
         }
         catch (OperationCanceledException)
