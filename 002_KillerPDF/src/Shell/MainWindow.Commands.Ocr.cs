@@ -78,9 +78,16 @@ internal sealed partial class MainWindow
                     done = string.Format(Loc("Str_MeasureReport_Saved"), Path.GetFileName(output));
                     break;
                 case OcrCommand.ScanToText:
-                    // The reviewed words replace the front document's pages, as a change it can undo.
+                    // The reviewed words replace the front document's pages, as a change it can undo,
+                    // unless the pages were changed while they were read.
+                    long revision = session.Revision;
                     var words = await Task.Run(() => OcrController.ScanToText(document, language, Progress, default));
                     if (new ScanTextReviewDialog(this, words).ShowDialog() != true || !_viewer.Sessions.Contains(session)) break;
+                    if (session.Revision != revision)
+                    {
+                        KillerDialog.Show(this, Loc("Str_Ocr_Changed"), Program.AppName, icon: MessageBoxImage.Information);
+                        break;
+                    }
                     _viewer.Activate(session);
                     SaveTempAndReload(true, true, path => OcrController.WriteScanText(document, path, words, default));
                     break;
