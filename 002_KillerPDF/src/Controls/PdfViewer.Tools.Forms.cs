@@ -28,7 +28,7 @@ internal sealed partial class PdfViewer
     internal Action<PdfTextFieldPreset>? FieldPreset { get; set; }
 
     /// <summary>Opens the editor of the field under a point; false when there is none.</summary>
-    private bool OpenField(DocumentSession session, int page, PageView view, Point point)
+    private bool OpenField(DocumentSession session, int page, Point point)
     {
         if (session.Fields(page).FirstOrDefault(field => field.Box.Contains(point)) is not { Name.Length: > 0, Type: "Tx" } hit) return false;
         _field = (page, hit.Box, hit.Name, hit.Comb);

@@ -120,7 +120,7 @@ internal sealed partial class PdfViewer
                 if (e.ClickCount == 2 && hit is TextAnnotation text) OpenText(session, page, point, text);
                 else _press = new(page, point, PointToScreen(e.GetPosition(this))) { Moving = true };
             }
-            else if (OpenField(session, page, view, point)) { }
+            else if (OpenField(session, page, point)) { }
             else
             {
                 // Nothing picked here: links and the page's text keep the press.

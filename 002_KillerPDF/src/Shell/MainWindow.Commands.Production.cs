@@ -204,7 +204,7 @@ internal sealed partial class MainWindow
 
     /// <summary>A run's report, read only.</summary>
     private void ShowRunReport(string title, string report) =>
-        new ImportReviewDialog(this, title, report, null!, Loc("Str_DocumentTools_Close")).ShowDialog();
+        new ImportReviewDialog(this, title, report, null, Loc("Str_DocumentTools_Close")).ShowDialog();
 
     /// <summary>Runs <paramref name="work"/>; what stops it is told in a message.</summary>
     private void AttemptCommand(Action work)
