@@ -6,6 +6,7 @@ using Docnet.Core.Models;
 using KillerPDF.Services;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Editing;
 using KillerPdf.Engine.Fonts;
 using PdfSharp.Pdf.IO;
 
@@ -90,6 +91,16 @@ public class MacroTests
             PdfImpositionMacro.NUpStep(TwoUp with { Margin = 500 }),
         })
             Assert.False(dispatcher.Run(new PdfMacro("m", [step]), Labelled(2), "in.pdf").Succeeded);
+    }
+
+    [Fact]
+    public void NUpKeepsTheMarksOfItsPages()
+    {
+        // A mark low on page 1, written as the program writes the user's marks before a layout.
+        var editor = new PdfIncrementalAnnotationEditor(PdfDocument.Open(Labelled(2)));
+        editor.AddAnnotation(0, "Stamp", new PdfContentStreamBuilder().BeginText().SetFont(Font, 20)
+            .SetTextMatrix(1, 0, 0, 1, 20, 30).ShowUnicodeText("P7").EndText(), 15, 20, 80, 60, 0);
+        Assert.Equal("P1 P2 P7", Labels(Run(PdfImpositionMacro.NUpStep(TwoUp), editor.Build()).Data.ToArray()));
     }
 
     [Fact]

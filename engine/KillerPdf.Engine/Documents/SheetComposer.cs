@@ -1,5 +1,8 @@
+using KillerPdf.Engine.Writing;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
+using static KillerPdf.Engine.Diagnostics.SharpRead;
+using SharpDictionary = PdfSharp.Pdf.PdfDictionary;
 using SharpDocument = PdfSharp.Pdf.PdfDocument;
 using SharpPage = PdfSharp.Pdf.PdfPage;
 
@@ -28,9 +31,15 @@ internal sealed class SheetComposer : IDisposable
         var read = PdfReader.Open(new MemoryStream(source.ToArray(), false), PdfDocumentOpenMode.Import);
         _pages = [.. read.Pages.Cast<SharpPage>().Select(page => (Box(page, preset.SourceBox), (page.Rotate % 360 + 360) % 360))];
         // PDFsharp turns a form by its page's /Rotate but still sizes and flips it unturned, so the
-        // forms come from upright copies of the pages and Draw does the turning.
+        // forms come from upright copies of the pages and Draw does the turning. A form carries only
+        // the page's content, so the annotations a printed page shows are drawn into the copies.
         var upright = new SharpDocument();
-        foreach (SharpPage page in read.Pages) upright.AddPage(page).Rotate = 0;
+        foreach (SharpPage page in read.Pages)
+        {
+            var added = upright.AddPage(page);
+            added.Rotate = 0;
+            PdfSanitizer.Paint(upright, added, Entries(Get(added, "/Annots")).Select(Value).OfType<SharpDictionary>(), printed: true);
+        }
         var copy = new MemoryStream();
         upright.Save(copy);
         copy.Position = 0;

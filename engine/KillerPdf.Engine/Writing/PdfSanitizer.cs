@@ -47,7 +47,7 @@ public static class PdfSanitizer
                 PdfContentRedaction.SetContent(sharp, page, shown);
             if (Array(page, "/Annots") is not { } annotations) continue;
             var kept = new List<PdfItem>();
-            var drawing = new StringBuilder();
+            var flat = new List<SharpDictionary>();
             foreach (var entry in annotations.Elements)
             {
                 var annotation = Value(entry) as SharpDictionary;
@@ -55,14 +55,12 @@ public static class PdfSanitizer
                 if (hidden is not null && Hidden(Get(annotation, "/OC"), hidden) || removeComments && Markup.Contains(subtype)
                     || removeAttachments && subtype == "FileAttachment" || removeLinks && subtype == "Link")
                     continue;
-                if (flattenForms && subtype == "Widget") drawing.Append(Draw(page, annotation!));
+                if (flattenForms && subtype == "Widget") flat.Add(annotation!);
                 else kept.Add(entry);
             }
             annotations.Elements.Clear();
             foreach (var entry in kept) annotations.Elements.Add(entry);
-            // The page's own drawing is closed in a state of its own, so the widgets land where they lay.
-            if (drawing.Length > 0)
-                PdfContentRedaction.SetContent(sharp, page, [.. "q\n"u8, .. ContentStream.Decode(page).Data, .. Encoding.Latin1.GetBytes("Q\n" + drawing)]);
+            Paint(sharp, page, flat);
         }
         if (hidden is not null)
             foreach (var form in sharp.Internals.GetAllObjects().OfType<SharpDictionary>().Where(item => item.Stream is not null && Name(item, "/Subtype") == "Form"))
@@ -156,15 +154,28 @@ public static class PdfSanitizer
     }
 
     /// <summary>
-    /// Paints a widget's normal appearance (for a button, the state its /AS names) into its /Rect
-    /// as a viewer places it: the appearance's /BBox, taken through its /Matrix, fitted to the
-    /// rectangle. A hidden widget, or one without an appearance, paints nothing.
+    /// Draws the annotations' appearances into the page after its own drawing, which is closed in
+    /// a state of its own, so they land where they lay. <paramref name="printed"/> draws only those
+    /// a printed page shows: with the Print flag and without NoView.
     /// </summary>
-    private static string Draw(PdfPage page, SharpDictionary widget)
+    internal static void Paint(SharpDocument sharp, PdfPage page, IEnumerable<SharpDictionary> annotations, bool printed = false)
     {
+        string drawing = string.Concat(annotations.Select(annotation => Draw(page, annotation, printed)));
+        if (drawing.Length > 0)
+            PdfContentRedaction.SetContent(sharp, page, [.. "q\n"u8, .. ContentStream.Decode(page).Data, .. Encoding.Latin1.GetBytes("Q\n" + drawing)]);
+    }
+
+    /// <summary>
+    /// Paints an annotation's normal appearance (for a button, the state its /AS names) into its /Rect
+    /// as a viewer places it: the appearance's /BBox, taken through its /Matrix, fitted to the
+    /// rectangle. A hidden annotation, or one without an appearance, paints nothing.
+    /// </summary>
+    private static string Draw(PdfPage page, SharpDictionary widget, bool printed)
+    {
+        int flags = (int)(Number(widget, "/F") ?? 0);
         var normal = Get(Dict(widget, "/AP"), "/N");
         if (normal is SharpDictionary { Stream: null } states) normal = Get(states, "/" + Name(widget, "/AS"));
-        if (((int)(Number(widget, "/F") ?? 0) & 2) != 0 || normal is not SharpDictionary { Stream: not null, Reference: not null } form
+        if ((flags & 2) != 0 || printed && (flags & 36) != 4 || normal is not SharpDictionary { Stream: not null, Reference: not null } form
             || Numbers(widget, "/Rect") is not [var x1, var y1, var x2, var y2] || Numbers(form, "/BBox") is not [var bx1, var by1, var bx2, var by2])
             return "";
         double[] m = Numbers(form, "/Matrix") is { Length: 6 } given ? given : [1, 0, 0, 1, 0, 0];
