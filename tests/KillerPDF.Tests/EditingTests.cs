@@ -64,6 +64,15 @@ public class EditingTests
         Assert.Equal([0, 0, 255, 255], alone.Pixels.Slice(4 * 5, 4).ToArray());
         // Taken out, the page draws the turned picture alone.
         Assert.Equal(["NonAxisAlignedPlacement"], PdfPagePictures.Find(PdfDocument.Open(PdfPagePictures.Remove(document, pictures[0])), 0).Select(picture => picture.Reason));
+
+        // A soft mask in the graphics state is a dictionary: the picture stays, with its reason.
+        var masked = new PdfDocumentBuilder();
+        masked.AddPage(400, 500, new PdfContentStreamBuilder().SetOpacity(1, 0.5).DrawImage(red, 100, 200, 80, 40));
+        var sharp = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(masked.Build()), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        sharp.Pages[0].Resources.Elements.GetDictionary("/ExtGState")!.Elements.GetDictionary("/GS1")!.Elements["/SMask"] = new PdfSharp.Pdf.PdfDictionary(sharp);
+        var output = new MemoryStream();
+        sharp.Save(output);
+        Assert.Equal("ComplexPageState", PdfPagePictures.Find(PdfDocument.Open(output.ToArray()), 0)[0].Reason);
     }
 
     [Fact]

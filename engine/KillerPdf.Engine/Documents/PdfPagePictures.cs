@@ -1,4 +1,5 @@
 using System.Text;
+using KillerPdf.Engine.Diagnostics;
 using KillerPdf.Engine.Editing;
 using KillerPdf.Engine.Rendering;
 using PdfSharp.Pdf;
@@ -56,8 +57,9 @@ public static class PdfPagePictures
                 case "Q": if (saved.Count > 0) state = saved.Pop(); break;
                 case "cm": state = state with { Ctm = new Matrix(N(0), N(1), N(2), N(3), N(4), N(5)).Times(state.Ctm) }; break;
                 case "gs" when operands is [ContentName name] && ContentStream.Deref(states?.Elements["/" + name.Value]) is SharpDictionary look:
-                    // A soft mask, a blend or an alpha below one would not come along with the picture.
-                    if (look.Elements.GetName("/SMask") is { Length: > 0 } mask && mask != "/None" || look.Elements.GetName("/BM") is { Length: > 0 } blend && blend is not ("/Normal" or "/Compatible")
+                    // A soft mask (mostly a dictionary), a blend (a name or an array) or an alpha below one
+                    // would not come along with the picture.
+                    if (SharpRead.Get(look, "/SMask") is { } mask && SharpRead.Name(mask) != "None" || SharpRead.Get(look, "/BM") is { } blend && SharpRead.Name(blend) is not ("Normal" or "Compatible")
                         || (ContentCutter.NumberOf(look.Elements["/ca"]) ?? 1) < 1)
                         state = state with { Complex = true };
                     break;
