@@ -1,5 +1,4 @@
 using System.Text;
-using Docnet.Core.Exceptions;
 using KillerPdf.Engine.Documents;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
@@ -133,7 +132,7 @@ public sealed class PdfFormRecognitionReview
                     .Select(c => new Letter(c.Value, pages[i].Left + c.Box.Left, pages[i].Bottom + c.Box.Bottom,
                         pages[i].Left + c.Box.Right, pages[i].Bottom + c.Box.Top, Math.Clamp(c.FontSize, 6, 36)))];
             }
-            catch (DocnetException)
+            catch (InvalidDataException)
             {
             }
         }

@@ -16,11 +16,19 @@ internal static class Pdfium
 
     /// <summary>A copy of the document without its encryption, for rewriting with PDFsharp
     /// whichever of its passwords opened it.</summary>
+    /// <exception cref="InvalidDataException">PDFium could not read the document.</exception>
     internal static byte[] Unlocked(PdfDocument document)
     {
         if (!document.IsEncrypted) return document.Source;
         using var _ = Gate.EnterScope();
-        return DocLib.Instance.Unlock(document.Source, document.Password ?? string.Empty);
+        try
+        {
+            return DocLib.Instance.Unlock(document.Source, document.Password ?? string.Empty);
+        }
+        catch (DocnetException error)
+        {
+            throw Unreadable(error);
+        }
     }
 
     /// <summary>
@@ -39,7 +47,7 @@ internal static class Pdfium
             (renderedWidth, renderedHeight, pixels) = Page(source, password, pageIndex, new PageDimensions(Math.Min(width, height), Math.Max(width, height)),
                 page => (page.GetPageWidth(), page.GetPageHeight(), page.GetImage(flags)));
         }
-        catch (DocnetException error)
+        catch (InvalidDataException error)
         {
             failure = error.Message;
             return null;
@@ -49,12 +57,20 @@ internal static class Pdfium
     }
 
     /// <summary>What <paramref name="read"/> takes from one page laid out at <paramref name="dimensions"/>.</summary>
+    /// <exception cref="InvalidDataException">PDFium could not read the document or the page.</exception>
     internal static T Page<T>(byte[] source, string? password, int pageIndex, PageDimensions dimensions, Func<IPageReader, T> read)
     {
         using var _ = Gate.EnterScope();
-        using var reader = DocLib.Instance.GetDocReader(source, password, dimensions);
-        using var page = reader.GetPageReader(pageIndex);
-        return read(page);
+        try
+        {
+            using var reader = DocLib.Instance.GetDocReader(source, password, dimensions);
+            using var page = reader.GetPageReader(pageIndex);
+            return read(page);
+        }
+        catch (DocnetException error)
+        {
+            throw Unreadable(error);
+        }
     }
 
     /// <summary>What <paramref name="read"/> takes from each page in turn, by default at 1 pixel a
@@ -62,15 +78,25 @@ internal static class Pdfium
     internal static List<T> Pages<T>(ReadOnlyMemory<byte> source, Func<IPageReader, T> read, double scale = 1, string? password = null)
     {
         using var _ = Gate.EnterScope();
-        using var document = DocLib.Instance.GetDocReader(source.ToArray(), password, new PageDimensions(scale));
-        var pages = new List<T>();
-        for (int index = 0; index < document.GetPageCount(); index++)
+        try
         {
-            using var page = document.GetPageReader(index);
-            pages.Add(read(page));
+            using var document = DocLib.Instance.GetDocReader(source.ToArray(), password, new PageDimensions(scale));
+            var pages = new List<T>();
+            for (int index = 0; index < document.GetPageCount(); index++)
+            {
+                using var page = document.GetPageReader(index);
+                pages.Add(read(page));
+            }
+            return pages;
         }
-        return pages;
+        catch (DocnetException error)
+        {
+            throw Unreadable(error);
+        }
     }
+
+    /// <summary>Docnet's failure as the engine's read error, which the callers catch.</summary>
+    private static InvalidDataException Unreadable(DocnetException error) => new(error.Message, error);
 
     /// <summary>Nearest-pixel resampling to the asked size.</summary>
     private static byte[] Stretch(byte[] pixels, int fromWidth, int fromHeight, int width, int height)
