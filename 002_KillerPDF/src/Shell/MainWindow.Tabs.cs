@@ -284,7 +284,8 @@ internal sealed partial class MainWindow
             UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
             session.Redo.Clear();
         }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException
+            or ArgumentException or FormatException or NotSupportedException)
         {
             KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
