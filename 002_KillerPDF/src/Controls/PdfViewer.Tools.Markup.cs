@@ -349,12 +349,20 @@ internal sealed partial class PdfViewer
         if (CropMath.SelectPages(all, range, session.Pages.Count, CropMath.BoxPage(crop.Page, session.Page)) is not { Length: > 0 } pages) return;
         var boxes = pages.Select(page => (page, Box: CropMath.ToCropBox(crop.Box, reference.Width, reference.Height, canvas.Width, canvas.Height,
             reference.Rotation, session.Pages[page].Left, session.Pages[page].Bottom, session.Pages[page].Width, session.Pages[page].Height))).ToList();
+        // A page's canvas starts at its visible box's corner, so its marks move back by where the new box's corner shows.
+        var shifts = boxes.ToDictionary(box => box.page, box =>
+        {
+            var (info, size, (x, y, w, h)) = (session.Pages[box.page], session.Canvas(box.page), box.Box);
+            return -(Vector)RedactionGeometry.PageToCanvas(x - info.Left, y - info.Bottom, x + w - info.Left, y + h - info.Bottom,
+                info.Width, info.Height, size.Width, size.Height, info.Rotation).TopLeft;
+        });
         _crop = null;
         EditFile?.Invoke(path =>
         {
             var editor = new PdfIncrementalPageEditor(PdfDocument.Open(File.ReadAllBytes(path)));
             foreach (var (page, (x, y, w, h)) in boxes) editor.SetCropBox(page, x, y, x + w, y + h);
             AtomicFileOutput.Write(path, editor.Build());
+            session.MoveMarkup(item => (item.PageIndex, shifts.GetValueOrDefault(item.PageIndex)));
         });
     }
 
