@@ -150,17 +150,16 @@ internal sealed partial class PdfViewer
     internal void SetTextStyle(Action<TextAnnotation> change)
     {
         change(_textStyle);
-        if (_text is { } open)
+        // The text box being edited (picked too, when a double click opened it) changes once, in the undo step.
+        var picked = _selected.OfType<TextAnnotation>().Append(_text?.Editing).OfType<TextAnnotation>().Distinct().ToList();
+        if (picked.Count > 0 && Active is { } session)
         {
-            if (open.Editing is { } editing) change(editing);
-            StyleBox(open.Box, open.Editing ?? _textStyle);
+            MarkupChanging?.Invoke(session);
+            picked.ForEach(change);
+            session.Dirty = true;
+            MarkupChanged();
         }
-        var picked = _selected.OfType<TextAnnotation>().ToList();
-        if (picked.Count == 0 || Active is not { } session) return;
-        MarkupChanging?.Invoke(session);
-        picked.ForEach(change);
-        session.Dirty = true;
-        MarkupChanged();
+        if (_text is { } open) StyleBox(open.Box, open.Editing ?? _textStyle);
     }
 
     /// <summary>
