@@ -189,6 +189,7 @@ internal sealed partial class PdfViewer
     private void MarkSelection(EditTool tool)
     {
         if (Active is not { } session || _selection is not { } selection) return;
+        var marks = new List<HighlightAnnotation>();
         for (int page = selection.StartPage; page <= selection.EndPage; page++)
         {
             var chars = session.Text(page).Runs.Chars;
@@ -198,17 +199,19 @@ internal sealed partial class PdfViewer
             var glyphs = chars.Take(Math.Min(last, chars.Count)).Skip(first).Select(glyph => RedactionGeometry.PageToCanvas(glyph.Left, glyph.Bottom, glyph.Right, glyph.Top,
                 info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation)).ToList();
             var picked = session.Words(page).Where(word => glyphs.Any(glyph => word.Bounds.Contains(new Point(glyph.X + glyph.Width / 2, glyph.Y + glyph.Height / 2)))).ToList();
-            AddMarks(session, page, [.. TextReplacePlanner.GroupLines([.. picked.Select(word => new ReplaceWord(word.Text, word.Bounds))])
-                .Select(line => Markup(Union(line.Select(i => picked[i].Bounds)), tool))]);
+            foreach (var line in TextReplacePlanner.GroupLines([.. picked.Select(word => new ReplaceWord(word.Text, word.Bounds))]))
+                marks.Add(Markup(Union(line.Select(i => picked[i].Bounds)), tool, page));
         }
+        // A selection over several pages is marked as one undoable change.
+        if (marks.Count > 0) Change(session, () => marks.ForEach(mark => session.Markup(mark.PageIndex).Add(mark)));
     }
 
-    private HighlightAnnotation Markup(Rect box, EditTool tool)
+    private HighlightAnnotation Markup(Rect box, EditTool tool, int page = 0)
     {
         var color = ToolColor();
         return new HighlightAnnotation
         {
-            Bounds = box,
+            PageIndex = page, Bounds = box,
             Style = tool switch
             {
                 EditTool.Underline => HighlightStyle.Underline,
