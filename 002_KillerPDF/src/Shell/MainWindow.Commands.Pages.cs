@@ -108,7 +108,7 @@ internal sealed partial class MainWindow
         var rotations = session.Pages.Select((info, index) => (info.Rotation, index)).ToDictionary(pair => pair.index, pair => pair.Rotation);
         AttemptCommand(() =>
         {
-            int written = PageSplit.Write(PlainCopy(session), folder, parts, rotations, overwrite: true);
+            int written = PageSplit.Write(MarkedCopy(session), folder, parts, rotations, overwrite: true);
             // One file extracted opens; many are only counted.
             if (written == 1) Open(Path.Combine(folder, parts[0].FileName));
             else KillerDialog.Show(this, string.Format(Loc("Str_Split_Written"), written, folder), Program.AppName, icon: MessageBoxImage.Information);
@@ -159,7 +159,7 @@ internal sealed partial class MainWindow
         if (!dialog.Confirmed || PickOutput("Str_Reduce_Title", "PDF|*.pdf", session.OriginalFile) is not { } file) return;
         AttemptCommand(() =>
         {
-            var result = ProtectedDocumentFiles.ReduceSize(PlainCopy(session), file, App.MakeTempFile("reduce"),
+            var result = ProtectedDocumentFiles.ReduceSize(MarkedCopy(session), file, App.MakeTempFile("reduce"),
                 new PdfImageDownsampleOptions(dialog.Downsample, dialog.Dpi, dialog.Quality), CancellationToken.None, session.Protection);
             KillerDialog.Show(this, string.Format(Loc("Str_Reduce_Done"), ByteSizeText.Format(result.Before), ByteSizeText.Format(result.After))
                 + (result.Repaired > 0 ? "\n\n" + Loc("Str_Save_ReferenceRepairs") : ""), Program.AppName, icon: MessageBoxImage.Information);
@@ -314,6 +314,9 @@ internal sealed partial class MainWindow
         session.Document.SavePlainThrowawayCopy(copy);
         return copy;
     }
+
+    /// <summary>A plain copy of what the tab shows with its marks and typed values written in, as a save writes them.</summary>
+    private static string MarkedCopy(DocumentSession session) => session.HasMarkup ? session.WithMarkup() : PlainCopy(session);
 
     /// <summary>Whether the document's permissions let its content go to another file; the user is told when not.</summary>
     private bool MayExport(DocumentSession session)

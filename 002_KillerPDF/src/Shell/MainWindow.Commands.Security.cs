@@ -26,7 +26,7 @@ internal sealed partial class MainWindow
     private string? _redactionOverlay;
 
     /// <summary>The dialog writes the protected copy itself; it reads a plain copy of what the tab
-    /// shows, so a document opened with its password is protected as it shows.</summary>
+    /// shows, marks in, so a document opened with its password is protected as it shows.</summary>
     private void Protect()
     {
         if (_viewer.Active is not { } session) return;
@@ -36,7 +36,7 @@ internal sealed partial class MainWindow
             KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
             return;
         }
-        if (ReadFrontDocument(PlainCopy) is { } plain) new ProtectDocumentDialog(this, plain, session.OriginalFile).ShowDialog();
+        if (ReadFrontDocument(MarkedCopy) is { } plain) new ProtectDocumentDialog(this, plain, session.OriginalFile).ShowDialog();
     }
 
     /// <summary>The redaction marks of the document: its /Redact annotations, read through the façade.</summary>
