@@ -288,8 +288,7 @@ internal static class OcrController
     /// own family or a fallback of it, else any installed family.</summary>
     private static Lazy<TrueTypeFont> LayerFont(IEnumerable<OcrWord> words) => new(() =>
         new[] { FontCoverage.PickFamily("Segoe UI", string.Concat(words.Select(word => word.Text))) }.Concat(InstalledFontCatalog.Families)
-            .Select(family => InstalledFontCatalog.FaceBytes(family, false, false)).OfType<byte[]>()
-            .Select(TrueTypeFont.Load).FirstOrDefault(font => font.EmbeddingAllowed)
+            .Select(family => InstalledFontCatalog.EmbeddableFace(family, false, false)).OfType<TrueTypeFont>().FirstOrDefault()
         ?? throw new InvalidOperationException("No installed TrueType font may be embedded for the OCR text."));
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using KillerPdf.Engine.Fonts;
 
 namespace KillerPDF.Services;
 
@@ -30,6 +31,11 @@ internal static class InstalledFontCatalog
         try { return File.ReadAllBytes(face.Path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
+
+    /// <summary>The family's face as <see cref="FaceBytes"/> finds it, loaded, when the PDF writer may
+    /// embed it; null otherwise.</summary>
+    internal static TrueTypeFont? EmbeddableFace(string family, bool bold, bool italic) =>
+        FaceBytes(family, bold, italic) is { } bytes && TrueTypeFont.Load(bytes) is { EmbeddingAllowed: true } face ? face : null;
 
     private static Dictionary<string, List<Face>> Scan()
     {

@@ -169,9 +169,9 @@ internal sealed partial class MainWindow
         string? note;
         if (NativeOpen.IsEpubPath(path))
         {
-            var font = new[] { BookFamily }.Concat(InstalledFontCatalog.Families).Select(family => Face(family, false, false)).OfType<TrueTypeFont>().FirstOrDefault()
+            var font = new[] { BookFamily }.Concat(InstalledFontCatalog.Families).Select(family => InstalledFontCatalog.EmbeddableFace(family, false, false)).OfType<TrueTypeFont>().FirstOrDefault()
                 ?? throw new InvalidOperationException("No installed TrueType font may be embedded in the PDF.");
-            EpubFontFaceResult? Resolve(EpubFontFaceRequest request) => Face(request.Family, request.Bold, request.Italic) is { } face ? new(face) : null;
+            EpubFontFaceResult? Resolve(EpubFontFaceRequest request) => InstalledFontCatalog.EmbeddableFace(request.Family, request.Bold, request.Italic) is { } face ? new(face) : null;
             using var book = NativeOpen.Open(path, new EpubLayoutOptions(font) { FontFaceResolver = Resolve });
             NativePdfConversion.WriteNewEpub(book, path, pdf, NativePdfConversion.EpubOptions(font, Resolve, NativePdfConversion.MillimetersToPoints(210),
                 NativePdfConversion.MillimetersToPoints(297), NativePdfConversion.MillimetersToPoints(20), Loc("Str_NativePdf_ChapterUnavailable"), BookFamily));
@@ -185,8 +185,5 @@ internal sealed partial class MainWindow
         }
         var wording = NativeDocumentDiagnostics.WordingFor(NativeOpen.IsEpubPath(path) ? PdfDocumentFormat.Epub : PdfDocumentFormat.Djvu);
         if (note is not null) KillerDialog.Show(this, Loc(wording.Intro) + "\n\n" + note, Loc(wording.Title), icon: MessageBoxImage.Information);
-
-        static TrueTypeFont? Face(string family, bool bold, bool italic) =>
-            InstalledFontCatalog.FaceBytes(family, bold, italic) is { } bytes && TrueTypeFont.Load(bytes) is { EmbeddingAllowed: true } face ? face : null;
     }
 }
