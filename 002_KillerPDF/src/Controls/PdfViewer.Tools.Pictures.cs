@@ -260,14 +260,21 @@ internal sealed partial class PdfViewer
                 Title = L("Str_Tool_ImportPicture"), Filter = L("Str_Tool_ImportPicture") + "|" + string.Join(";", ImagesToPdfPlan.Extensions.Select(extension => "*" + extension)),
             };
             if (picker.ShowDialog(dialog) != true) return;
-            // A scan becomes ink: light paper goes clear, the strokes dark.
-            var frame = BitmapFrame.Create(new Uri(picker.FileNames[0]), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            var pixels = SignatureInk.ReadPixels(frame, out int width, out int height);
-            var ink = SignatureInk.ToBitmap(SignatureInk.Process(pixels, width, height, new SignatureLook(SignatureInk.DefaultSensitivity, true, 0, 0, null), 1), width, height);
-            Clear();
-            double fit = Math.Min(PadWidth / width, PadHeight / height);
-            (scan, size) = (Convert.ToBase64String(SignatureInk.EncodePng(ink)), new Size(width * fit, height * fit));
-            pad.Children.Add(new Image { Source = ink, Width = size.Width, Height = size.Height });
+            try
+            {
+                // A scan becomes ink: light paper goes clear, the strokes dark.
+                var frame = BitmapFrame.Create(new Uri(picker.FileNames[0]), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                var pixels = SignatureInk.ReadPixels(frame, out int width, out int height);
+                var ink = SignatureInk.ToBitmap(SignatureInk.Process(pixels, width, height, new SignatureLook(SignatureInk.DefaultSensitivity, true, 0, 0, null), 1), width, height);
+                Clear();
+                double fit = Math.Min(PadWidth / width, PadHeight / height);
+                (scan, size) = (Convert.ToBase64String(SignatureInk.EncodePng(ink)), new Size(width * fit, height * fit));
+                pad.Children.Add(new Image { Source = ink, Width = size.Width, Height = size.Height });
+            }
+            catch (Exception failure) when (failure is IOException or FormatException or NotSupportedException or UnauthorizedAccessException)
+            {
+                KillerDialog.Show(dialog, failure.Message, "KillerPDF", icon: MessageBoxImage.Warning);
+            }
         };
         var initials = UiKit.CheckBox(L("Str_Tool_Initials"));
         initials.IsChecked = forInitials == true;
