@@ -274,9 +274,11 @@ internal sealed partial class MainWindow
             return;
         }
         string working = App.MakeTempFile("edit");
+        UndoEntry? undo = null;
+        long revision = session.Revision;
         try
         {
-            var undo = documentUndo ?? Checkpoint(session);
+            undo = documentUndo ?? Checkpoint(session);
             session.Document.SavePlainThrowawayCopy(working);
             session.CarryMarkup(working, remapRotations, keepAnnotations);
             finalizeSavedFile?.Invoke(working);
@@ -287,6 +289,8 @@ internal sealed partial class MainWindow
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException
             or ArgumentException or FormatException or NotSupportedException)
         {
+            // Unless the result was loaded, the markup the change had moved, turned or taken out is as it was.
+            if (session.Revision == revision) session.Restore(undo?.Markup);
             KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
         }
