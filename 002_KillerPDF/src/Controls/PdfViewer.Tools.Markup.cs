@@ -129,6 +129,13 @@ internal sealed partial class PdfViewer
         MarkupChanged();
     }
 
+    /// <summary>Applies the open text box and field editor, for a command run while one of them has the keyboard.</summary>
+    internal void CommitEdits()
+    {
+        CommitText();
+        CloseField();
+    }
+
     private void CancelText()
     {
         if (_text is not { } open) return;

@@ -69,7 +69,10 @@ internal sealed partial class MainWindow
             || Keyboard.FocusedElement is DocumentSurface && DocumentSurface.IsReadingNavigation(key, Keyboard.Modifiers)) return;
         if (Shortcuts.Current.Translate(layer, id) is not { } chord) return;
         var binding = ShortcutTable.KsAll.FirstOrDefault(row => row.Caps.Any(cap => cap.Layer == chord.Layer && cap.Id == chord.Id));
-        if (binding.LabelKey is { } label) e.Handled = Run(label);
+        if (binding.LabelKey is not { } label) return;
+        // Saving, printing or closing reads the markup: what is being typed into a text box or field goes in first.
+        _viewer.CommitEdits();
+        e.Handled = Run(label);
     }
 
     private FrameworkElement BuildShortcutsCard()
