@@ -249,6 +249,7 @@ internal sealed partial class MainWindow : Window, IShellServices
     private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         if (_tray.HideInstead(e)) return;
+        _viewer.CommitEdits();
         if (_viewer.Sessions.Any(session => session.Dirty && !ConfirmDiscard(session)))
         {
             e.Cancel = true;
