@@ -99,7 +99,8 @@ internal sealed partial class MainWindow
                     break;
             }
         }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException
+            or System.Runtime.InteropServices.ExternalException)
         {
             KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
         }
