@@ -707,8 +707,9 @@ internal sealed partial class PdfViewer
         /// Takes the markup through an edit of the plain working copy: it stays here with
         /// <paramref name="keep"/> (moved by the edit when pages move), otherwise it is written into
         /// the copy and comes back out when the result is loaded, where its page kept its place and
-        /// frame. The edit's quarter turns by page, which <paramref name="remapRotations"/> fills
-        /// in, turn the marks along.
+        /// frame; measurements, which have no editable form in a file, stay in it as the plain
+        /// annotations save writes for them, on the pages the edit gives them. The edit's quarter
+        /// turns by page, which <paramref name="remapRotations"/> fills in, turn the marks along.
         /// </summary>
         internal void CarryMarkup(string path, Action<Dictionary<int, int>>? remapRotations, bool keep)
         {
@@ -723,13 +724,8 @@ internal sealed partial class PdfViewer
             var marks = Copy(Annotations);
             foreach (var (page, turn) in turns)
                 if (marks.TryGetValue(page, out var items)) AnnotationRotate.Remap(items, turn, Canvas(page).Width, Canvas(page).Height);
-            // Measurements have no editable form in a file: they stay here, on their page numbers.
-            _riding = [.. marks.Values.SelectMany(items => items.OfType<MeasurementAnnotation>())];
-            foreach (var items in marks.Values) items.RemoveAll(item => item is MeasurementAnnotation);
             WriteMarkup(path, marks, FormValues, turns);
         }
-
-        private List<MeasurementAnnotation> _riding = [];
 
         /// <summary>
         /// Moves the markup along with an edit that moves pages (kept here through it, as the
@@ -794,8 +790,6 @@ internal sealed partial class PdfViewer
             (_fieldValues, _fieldLimits) = (null, null);
             var tail = PdfOverlayAnnotations.TakeEditableTail(File.ReadAllBytes(path));
             if (carried) (Annotations, FormValues) = ([], []);
-            if (carried) foreach (var measurement in _riding) Markup(measurement.PageIndex).Add(measurement);
-            _riding = [];
             if (tail.Records.Count == 0) return path;
             string stripped = App.MakeTempFile("open");
             AtomicFileOutput.Write(stripped, tail.Bytes);
