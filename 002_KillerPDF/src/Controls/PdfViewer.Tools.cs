@@ -633,8 +633,9 @@ internal sealed partial class PdfViewer
         }
     }
 
-    /// <summary>The markup and typed form values of a document, as undo keeps them.</summary>
-    internal sealed record MarkupSnapshot(Dictionary<int, List<PageAnnotation>> Annotations, Dictionary<string, string> FormValues);
+    /// <summary>The markup, typed form values and measuring scales of a document, as undo keeps them.</summary>
+    internal sealed record MarkupSnapshot(Dictionary<int, List<PageAnnotation>> Annotations, Dictionary<string, string> FormValues,
+        Dictionary<int, PdfMeasurementProfile> Scales);
 
     internal sealed partial class DocumentSession
     {
@@ -648,7 +649,7 @@ internal sealed partial class PdfViewer
         internal Dictionary<string, string> FormValues { get; private set; } = [];
 
         /// <summary>The measuring scale of each page that has one.</summary>
-        internal Dictionary<int, PdfMeasurementProfile> Scales { get; } = [];
+        internal Dictionary<int, PdfMeasurementProfile> Scales { get; private set; } = [];
 
         /// <summary>The redaction marks the document carries, read once a revision.</summary>
         internal IReadOnlyList<PdfEngineIntegration.RedactionMarkData> RedactionMarks => _redactionMarks ??= [.. PdfEngineIntegration.ReadRedactionMarks(Parsed)];
@@ -663,13 +664,14 @@ internal sealed partial class PdfViewer
 
         internal List<PageAnnotation> Markup(int page) => Annotations.TryGetValue(page, out var items) ? items : Annotations[page] = [];
 
-        internal MarkupSnapshot Snapshot() => new(Copy(Annotations), new(FormValues));
+        internal MarkupSnapshot Snapshot() => new(Copy(Annotations), new(FormValues), new(Scales));
 
         internal void Restore(MarkupSnapshot? snapshot)
         {
             if (snapshot is null) return;
             Annotations = Copy(snapshot.Annotations);
             FormValues = new(snapshot.FormValues);
+            Scales = new(snapshot.Scales);
         }
 
         private static Dictionary<int, List<PageAnnotation>> Copy(Dictionary<int, List<PageAnnotation>> annotations) =>
