@@ -44,7 +44,7 @@ internal sealed partial class MainWindow
             (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
         RestoreProof(session);
         _viewer.Add(session);
-        Remember(path);
+        if (!session.Untitled) Remember(session.OriginalFile);
         return session;
     }
 
