@@ -163,7 +163,8 @@ internal sealed class App : Application
 
     /// <summary>
     /// Prints the pages (zero-based; null for all) of a document on a queue, rendered at the
-    /// resolution its permissions allow, the ticket's orientation following the pages.
+    /// resolution its permissions allow, with the copies, sides and colour the ticket carries (as
+    /// the print dialog left it), the ticket's orientation following the pages.
     /// </summary>
     internal static void PrintPages(string path, PrintAllowance allowance, OpenedProtection protection,
         PrintQueue queue, PrintTicket ticket, IEnumerable<int>? pageIndexes)
@@ -175,8 +176,15 @@ internal sealed class App : Application
             var page = session.RenderPage(i, keepAnnotations: true, pageContentOnly: false, requireComplete: true);
             pages.Add(BitmapSource.Create(page.Width, page.Height, 96, 96, PixelFormats.Bgra32, null, page.Pixels, page.Width * 4));
         }
-        ticket = PrintJobTicket.Apply(ticket, new PrintJobTicket.Settings(pages.Landscape, false, false, null, null), 1, false);
-        pages.PageSize = new Size(ticket.PageMediaSize?.Width ?? 816, ticket.PageMediaSize?.Height ?? 1056);
+        // The printer makes the copies (the raster document holds one), so a two-sided copy starts
+        // on a sheet of its own.
+        var chosen = PrintJobTicket.Read(ticket);
+        ticket = PrintJobTicket.Apply(ticket, new PrintJobTicket.Settings(pages.Landscape, chosen.TwoSided == true,
+            chosen.Grayscale == true, null, null, chosen.ShortEdge == true), chosen.Copies ?? 1, fromDriverDialog: true);
+        // The page is as wide as the ticket turns the sheet, so a wide page on a landscape ticket is
+        // turned once, by the printer, not a second time by the raster document to fit a tall sheet.
+        double width = ticket.PageMediaSize?.Width ?? 816, height = ticket.PageMediaSize?.Height ?? 1056;
+        pages.PageSize = pages.Landscape == width > height ? new Size(width, height) : new Size(height, width);
         PrintQueue.CreateXpsDocumentWriter(queue).Write(pages, ticket);
     }
 
