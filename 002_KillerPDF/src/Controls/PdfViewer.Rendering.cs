@@ -126,7 +126,7 @@ internal sealed partial class PdfViewer
     }
 
     /// <summary>A page's size as shown, in points: turned by its /Rotate and scaled by its user unit.</summary>
-    private static Size DisplaySize(PdfPageInformation page) => page.Rotation is 90 or 270
+    internal static Size DisplaySize(PdfPageInformation page) => page.Rotation is 90 or 270
         ? new Size(page.Height * page.UserUnit, page.Width * page.UserUnit)
         : new Size(page.Width * page.UserUnit, page.Height * page.UserUnit);
 

@@ -228,7 +228,8 @@ internal sealed partial class MainWindow
         if (ClosedTabs.Take() is { } path) Open(path);
     }
 
-    /// <summary>Prints the front document, on the printer and pages the print dialog chose.</summary>
+    /// <summary>Prints the front document: the print window previews it and takes the pages,
+    /// copies, sides and colour, the print dialog the printer.</summary>
     private void Print()
     {
         if (_viewer.Active is not { } session) return;
@@ -237,14 +238,21 @@ internal sealed partial class MainWindow
             KillerDialog.Show(this, Loc("Str_Print_Refused"), Program.AppName, icon: MessageBoxImage.Information);
             return;
         }
-        var dialog = new PrintDialog { UserPageRangeEnabled = true, MinPage = 1, MaxPage = (uint)session.Pages.Count, PageRange = new PageRange(1, session.Pages.Count) };
-        if (dialog.ShowDialog() != true) return;
-        var pages = dialog.PageRangeSelection == PageRangeSelection.UserPages
-            ? Enumerable.Range(dialog.PageRange.PageFrom - 1, dialog.PageRange.PageTo - dialog.PageRange.PageFrom + 1)
-            : null;
         try
         {
-            App.PrintPages(session.WithMarkup(), session.Access.Print, session.Protection, dialog.PrintQueue, dialog.PrintTicket, pages);
+            string path = session.WithMarkup();
+            var window = new PrintWindow(this, path, session.Protection, session.Pages, session.Page,
+                PreviewSpreads.FromViewer(session.Mode is ViewMode.TwoPage or ViewMode.BookMode, session.Mode == ViewMode.BookMode));
+            if (window.ShowDialog() != true) return;
+            // The system dialog opens on the window's choices, for the printer; what it hands back
+            // (the same choices unless changed there) is printed.
+            var shown = session.Pages.Select(PdfViewer.DisplaySize).ToArray();
+            var dialog = new PrintDialog();
+            dialog.PrintTicket = PrintJobTicket.Apply(dialog.PrintTicket, new PrintJobTicket.Settings(
+                PrintOrientationPolicy.IsLandscape([.. shown.Select(size => size.Width)], [.. shown.Select(size => size.Height)], session.Page),
+                window.TwoSided, window.Grayscale, null, null), window.Copies, fromDriverDialog: false);
+            if (dialog.ShowDialog() != true) return;
+            App.PrintPages(path, session.Access.Print, session.Protection, dialog.PrintQueue, dialog.PrintTicket, window.Pages);
         }
         catch (Exception failure) when (failure is IOException or InvalidOperationException or System.Printing.PrintSystemException)
         {
