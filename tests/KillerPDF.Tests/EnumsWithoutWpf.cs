@@ -16,6 +16,14 @@ internal enum RecoveryRoute
     NotWritten
 }
 
+internal enum BookmarkDropPlace
+{
+    Before,
+    After,
+    Inside,
+    InsideFirst
+}
+
 internal enum DeletePagesProblem
 {
     None,
