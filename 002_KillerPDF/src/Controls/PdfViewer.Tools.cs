@@ -595,7 +595,7 @@ internal sealed partial class PdfViewer
     };
 
     /// <summary>A placed mark's picture, decoded once and turned as the mark is.</summary>
-    private static BitmapSource? Picture(PlacedAnnotation placed)
+    internal static BitmapSource? Picture(PlacedAnnotation placed)
     {
         if (placed.CachedBitmap is { } known) return known;
         string? data = placed is ImageAnnotation image ? image.ImageData : ((SignatureAnnotation)placed).ImageData;

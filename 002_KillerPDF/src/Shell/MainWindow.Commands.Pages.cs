@@ -80,7 +80,8 @@ internal sealed partial class MainWindow
     {
         if (_viewer.Active is not { } session || !MayExport(session)) return;
         string stem = Path.GetFileNameWithoutExtension(session.Title), page = (session.Page + 1).ToString(CultureInfo.CurrentCulture);
-        var dialog = new SplitDialog(this, Loc("Str_Split_Title"), session.Pages.Count, [session.Page + 1], page, stem);
+        int[] selected = [.. SelectedPages().Select(index => index + 1)];
+        var dialog = new SplitDialog(this, Loc("Str_Split_Title"), session.Pages.Count, selected, string.Join(", ", selected), stem);
         if (dialog.ShowDialog() != true) return;
         string folder;
         IReadOnlyList<PageSplitPart> parts;
@@ -169,7 +170,7 @@ internal sealed partial class MainWindow
     private void DivideSpreads()
     {
         if (_viewer.Active is not { } session) return;
-        int[] selected = [.. _pages.SelectedItems.Cast<object>().Select(_pages.Items.IndexOf)];
+        int[] selected = SelectedPages();
         var dialog = new SpreadDivideDialog(this, PagePreview(session, session.Page), selected.Length, session.Pages.Count);
         dialog.ShowDialog();
         if (!dialog.Confirmed) return;

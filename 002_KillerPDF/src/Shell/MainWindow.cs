@@ -56,7 +56,7 @@ internal sealed partial class MainWindow : Window, IShellServices
         AddRow(BuildToolbar(), 0);
         AddRow(BuildFindBar(), 1);
         var body = new Grid();
-        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(SidebarPageWidth.Max(false)), MinWidth = 120 });
+        body.ColumnDefinitions.Add(_sidebarColumn);
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         body.ColumnDefinitions.Add(new ColumnDefinition());
         body.Children.Add(BuildSidebar());
