@@ -102,8 +102,9 @@ internal sealed partial class PdfViewer : IDocumentReadingSource
             GoToPage(page);
             return;
         }
-        if (!ExternalLink.IsAllowed(link.Uri) || !Uri.TryCreate(ExternalLink.Normalize(link.Uri!), UriKind.Absolute, out var target))
-            return;
+        // An address without a scheme (www.example.com) goes to https, as the allow-list judges it.
+        if (ExternalLink.LaunchTarget(link.Uri ?? "") is not { } allowed) return;
+        var target = new Uri(allowed);
         string? trusted = ThemeManager.GetSetting(BrowserHostTrust.Setting);
         if (!BrowserHostTrust.IsTrusted(trusted, target))
         {
