@@ -255,7 +255,8 @@ internal sealed class DocumentSurface : Border
         public ITextRangeProvider? RangeFromPoint(Point screenLocation)
         {
             var source = Surface.Source;
-            var hit = source?.CaretFromScreenPoint(screenLocation);
+            // The source takes points in the surface; UI Automation gives them on the screen.
+            var hit = source?.CaretFromScreenPoint(Surface.PointFromScreen(screenLocation));
             var model = Model;
             // A point that hits no text falls back to the start of the current page.
             var position = hit == null ? new TextPosition(Math.Max(0, source?.CurrentPage ?? 0), 0) :
@@ -376,7 +377,9 @@ internal sealed class DocumentSurface : Border
                 foreach (var seg in text.Segments(page == start.Page ? start.Offset : 0,
                     page == end.Page ? end.Offset : text.Text.Length))
                 {
-                    foreach (var rect in source.ScreenRects(page, seg.Start, seg.End))
+                    // The source gives places in the surface; UI Automation takes them on the screen.
+                    foreach (var rect in source.ScreenRects(page, seg.Start, seg.End).Select(rect =>
+                                 new Rect(peer.Surface.PointToScreen(rect.TopLeft), peer.Surface.PointToScreen(rect.BottomRight))))
                         result.AddRange(new[] { rect.X, rect.Y, rect.Width, rect.Height });
                 }
             }

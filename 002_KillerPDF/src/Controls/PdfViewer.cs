@@ -362,16 +362,27 @@ internal sealed partial class PdfViewer : UserControl
             var words = PdfPageContent.Read(Parsed, page).Words;
             for (int word = 0; word < words.Count; word++)
             {
-                // Words read with one space between them, as search counts them.
-                if (text.Length > 0) text.Append(' ');
+                // Words read with one character between them, as search counts them: a space, or a
+                // line break before a word whose middle is not level with the word before, so the
+                // reading surface moves and reads by the page's lines. The lines keep their glyphs
+                // and box, by which a mark's text is quoted.
+                var bounds = words[word].BoundingBox;
+                double middle = (bounds.Bottom + bounds.Top) / 2;
+                bool level = word > 0 && middle >= words[word - 1].BoundingBox.Bottom && middle <= words[word - 1].BoundingBox.Top;
+                if (text.Length > 0) text.Append(level ? ' ' : '\n');
+                if (!level) runs.Lines.Add(new RunLine { Start = runs.Chars.Count, Left = bounds.Left, Bottom = bounds.Bottom, Right = bounds.Right, Top = bounds.Top });
+                var line = runs.Lines[^1];
                 foreach (var letter in words[word].Letters)
                 {
                     var box = letter.BoundingBox;
                     carets.Add((text.Length, letter.Value.Length));
-                    runs.Chars.Add(new RunChar(letter.Value, box.Left, box.Right, word, 0,
+                    runs.Chars.Add(new RunChar(letter.Value, box.Left, box.Right, word, runs.Lines.Count - 1,
                         bottom: box.Bottom, top: box.Top, sourceStart: text.Length, sourceLength: letter.Value.Length));
                     text.Append(letter.Value);
                 }
+                line.Count = runs.Chars.Count - line.Start;
+                (line.Left, line.Bottom, line.Right, line.Top) = (Math.Min(line.Left, bounds.Left), Math.Min(line.Bottom, bounds.Bottom),
+                    Math.Max(line.Right, bounds.Right), Math.Max(line.Top, bounds.Top));
             }
             runs.NativeSourceText = text.ToString();
             return _text[page] = (new PageReadingText(runs.NativeSourceText, carets), runs);
