@@ -9,7 +9,8 @@ namespace KillerPDF.Controls;
 
 /// <summary>
 /// What sits on the pages besides their pictures: the reading text the document surface gives
-/// screen readers and the keyboard, the links, the search hits and the reading selection.
+/// screen readers and the keyboard, the links, the comments as screen readers read them, the
+/// search hits and the reading selection.
 /// </summary>
 internal sealed partial class PdfViewer : IDocumentReadingSource
 {
@@ -49,6 +50,10 @@ internal sealed partial class PdfViewer : IDocumentReadingSource
             overlay.MouseLeftButtonUp += (_, e) => { e.Handled = true; overlay.Follow(); };
             Add(overlay, box);
         }
+        foreach (var comment in Comments(session, page))
+            if (comment.Bounds is { } bounds)
+                Add(new CommentOverlay(ReadingAnnotationText.Describe(comment, () => session.Text(page).Runs, (info.Left, info.Bottom), L)),
+                    Box(bounds.Left - info.Left, bounds.Bottom - info.Bottom, bounds.Right - info.Left, bounds.Top - info.Bottom));
         foreach (var (hit, current) in Highlights?.Invoke(page) ?? [])
         {
             var mark = new Rectangle { Opacity = current ? 0.45 : 0.25, IsHitTestVisible = false };
@@ -79,6 +84,29 @@ internal sealed partial class PdfViewer : IDocumentReadingSource
             mark.Height = box.Height;
             view.Marks.Children.Add(mark);
         }
+    }
+
+    /// <summary>
+    /// What screen readers are told of on a page: the comments the file carries (less the pop-up
+    /// windows of notes) and the marks made here, each as the comment it is saved as would read.
+    /// </summary>
+    private static IEnumerable<PdfCommentInfo> Comments(DocumentSession session, int page) => session.Comments[page]
+        .Where(comment => comment.Subtype != "Popup")
+        .Concat(session.Markup(page).Where(item => item.IsVisible && item is not CoverAnnotation).Select(item => new PdfCommentInfo(page, -1, null, item switch
+        {
+            HighlightAnnotation { Style: HighlightStyle.Strikethrough } => "StrikeOut",
+            HighlightAnnotation { Style: not HighlightStyle.Surface } highlight => highlight.Style.ToString(),
+            TextAnnotation => "FreeText",
+            PlacedAnnotation => "Stamp",
+            _ => "Ink",
+        }, null, (item as TextAnnotation)?.Content, null, UserBox(session, page, Bounds(item)))));
+
+    /// <summary>A box of a page's canvas in the page's user space, where the file keeps its boxes.</summary>
+    private static PdfContentBounds UserBox(DocumentSession session, int page, Rect box)
+    {
+        var (info, canvas) = (session.Pages[page], session.Canvas(page));
+        var (left, bottom, right, top) = RedactionGeometry.CanvasToPage(box, info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation);
+        return new(left + info.Left, bottom + info.Bottom, right + info.Left, top + info.Bottom);
     }
 
     private static IReadOnlyList<PdfLinkInfo> Links(DocumentSession session, int page)

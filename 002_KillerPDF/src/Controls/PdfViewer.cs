@@ -263,6 +263,7 @@ internal sealed partial class PdfViewer : UserControl
     {
         private static long _revisions;
         private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
+        private ILookup<int, PdfCommentInfo>? _comments;
 
         internal DocumentSession(string originalFile, OpenedProtection protection, PdfAccess access, bool untitled = false)
         {
@@ -348,6 +349,7 @@ internal sealed partial class PdfViewer : UserControl
             }
             Revision = Interlocked.Increment(ref _revisions);
             _text.Clear();
+            _comments = null;
             Page = Math.Clamp(Page, 0, Math.Max(0, Pages.Count - 1));
         }
 
@@ -387,6 +389,10 @@ internal sealed partial class PdfViewer : UserControl
             runs.NativeSourceText = text.ToString();
             return _text[page] = (new PageReadingText(runs.NativeSourceText, carets), runs);
         }
+
+        /// <summary>The comments the file shown carries (the marks made here are not among them), by
+        /// page, read once a revision; a page whose annotations cannot all be read gives those it can.</summary>
+        internal ILookup<int, PdfCommentInfo> Comments => _comments ??= PdfCommentReader.Read(Parsed, true, []).ToLookup(comment => comment.PageIndex);
 
         /// <summary>Frees the document and the render key of its protection.</summary>
         internal void Close() => TabRelease.Release(Document, Protection);
