@@ -39,6 +39,11 @@ internal sealed partial class PdfViewer : UserControl
         _scroller.ScrollChanged += (_, _) => ViewportMoved();
         _scroller.SizeChanged += (_, _) => { if (Active is { } session) KeepPageInView(session); };
         _scroller.PreviewMouseWheel += OnWheel;
+        // Touches on the pages come as a manipulation, so that two fingers zoom (OnPinch).
+        _scroller.IsManipulationEnabled = true;
+        _scroller.ManipulationStarting += (_, e) => (e.ManipulationContainer, e.Mode, _pinched) = (_scroller, ManipulationModes.Scale, false);
+        _scroller.ManipulationDelta += OnPinch;
+        _scroller.ManipulationCompleted += (_, e) => { if (!_pinched) e.Cancel(); };
         // Tabbing into the surface reads the pages with the keyboard and screen readers.
         _surface = new DocumentSurface { Child = _scroller, Source = this };
 
@@ -214,6 +219,33 @@ internal sealed partial class PdfViewer : UserControl
     }
 
     private DeferredManualZoom? _pendingZoom;
+
+    /// <summary>
+    /// Two fingers zoom the pages about the point between them, through the tab's zoom (a fixed
+    /// zoom, as the wheel's). A touch that is no pinch stays the mouse input it was (tools, picking,
+    /// links): a manipulation cancelled before a pinch hands its touches on as mouse input.
+    /// </summary>
+    private void OnPinch(object? sender, ManipulationDeltaEventArgs e)
+    {
+        if (e.IsInertial) e.Complete();
+        else if (Active is null || !_pinched && e.Manipulators.Count() < 2) e.Cancel();
+        else
+        {
+            _pinched = e.Handled = true;
+            var pinch = Pinch(e.DeltaManipulation.Scale.X, e.ManipulationOrigin);
+            ViewState = ViewState!.Value with { Zoom = pinch.Zoom, HorizontalOffset = pinch.HorizontalOffset, VerticalOffset = pinch.VerticalOffset };
+        }
+    }
+
+    /// <summary>Where a pinch's step puts the front tab's view: its zoom scaled within the limits, and
+    /// the scroll offsets that keep the place under <paramref name="origin"/> (in the scroller) there.</summary>
+    private PinchZoomResult Pinch(double scale, Point origin)
+    {
+        double zoom = Math.Clamp(Active!.Zoom * scale, MinZoom, MaxZoom), grown = zoom / Active.Zoom;
+        return new(zoom, (_scroller.HorizontalOffset + origin.X) * grown - origin.X, (_scroller.VerticalOffset + origin.Y) * grown - origin.Y);
+    }
+
+    private bool _pinched;
 
     private void RebuildTabs()
     {
