@@ -37,6 +37,8 @@ internal sealed partial class PdfViewer
         };
         AddMarks(session, session.Page, [picture]);
         Select(session.Page, picture, false);
+        // Delete and the arrows (OnToolKey) act on it at once.
+        _surface.Focus();
     }
 
     /// <summary>
@@ -88,6 +90,8 @@ internal sealed partial class PdfViewer
         CommitText();
         _placing = ToAnnotation(saved);
         _canvas.Cursor = Cursors.Cross;
+        // Escape (OnToolKey) drops the stamp.
+        _surface.Focus();
     }
 
     private void PlaceSignature(DocumentSession session, int page, Point point)

@@ -106,6 +106,8 @@ internal sealed partial class PdfViewer
         }
         if (_fieldBox is { IsMouseOver: true }) return;
         CloseField();
+        // The keys of the tools (OnToolKey) reach the viewer from here on.
+        _surface.Focus();
         if (!session.Access.MayModify) return;
         if (_placing is not null)
         {
