@@ -25,6 +25,7 @@ internal sealed partial class PdfViewer
     private readonly DrawLookLease _lease = new();
     private EditTool? _tool;
     private Press? _press;
+    private Action<int, PdfContentBounds>? _regionPick;
 
     /// <summary>Called before the front document's markup changes, so the host keeps the state for undo.</summary>
     internal Action<DocumentSession>? MarkupChanging { get; set; }
@@ -58,11 +59,25 @@ internal sealed partial class PdfViewer
         _erasing = false;
         _points.Clear();
         _placing = null;
+        _regionPick = null;
         Deselect();
         if (tool is { } chosen && TextMarkupToolPolicy.MarksSelectionOnChoose(chosen, _selection is not null)) MarkSelection(chosen);
         _canvas.Cursor = tool is null ? null : Cursors.Cross;
         RepaintMarks();
         ToolChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// Lets the next drag over a page draw an area, as the crop tool's box, which goes to
+    /// <paramref name="picked"/> with its page, in user space; the tool in hand is put down, and
+    /// Escape or choosing a tool drops the area. Also in a document that may not be changed.
+    /// </summary>
+    internal void PickRegion(Action<int, PdfContentBounds> picked)
+    {
+        ChooseTool(null);
+        _regionPick = picked;
+        _canvas.Cursor = Cursors.Cross;
+        _surface.Focus();
     }
 
     private void InitializeTools()
@@ -108,8 +123,9 @@ internal sealed partial class PdfViewer
         CloseField();
         // The keys of the tools (OnToolKey) reach the viewer from here on.
         _surface.Focus();
-        if (!session.Access.MayModify) return;
-        if (_placing is not null)
+        if (_regionPick is not null) _press = new(page, point, PointToScreen(e.GetPosition(this)));
+        else if (!session.Access.MayModify) return;
+        else if (_placing is not null)
         {
             PlaceSignature(session, page, point);
         }
@@ -181,6 +197,13 @@ internal sealed partial class PdfViewer
             return;
         }
         var box = new Rect(press.Start, press.Last);
+        if (_regionPick is { } picked)
+        {
+            (_regionPick, _canvas.Cursor) = (null, null);
+            RepaintMarks();
+            if (box.Width > 1 && box.Height > 1) picked(press.Page, UserBox(session, press.Page, box));
+            return;
+        }
         switch (_tool)
         {
             case EditTool.Highlight when _erasing:
@@ -407,8 +430,9 @@ internal sealed partial class PdfViewer
         var modifiers = Keyboard.Modifiers;
         switch (e.Key)
         {
-            case Key.Escape when _placing is not null || _points.Count > 0 || _crop is not null:
-                (_placing, _crop) = (null, null);
+            case Key.Escape when _placing is not null || _points.Count > 0 || _crop is not null || _regionPick is not null:
+                (_placing, _crop, _regionPick) = (null, null, null);
+                _canvas.Cursor = _tool is null ? null : Cursors.Cross;
                 _points.Clear();
                 break;
             case Key.Enter when _points.Count > 0:

@@ -41,9 +41,10 @@ internal sealed partial class MainWindow
     /// <summary>
     /// Runs an OCR command on the front document once <see cref="OcrCommandGate"/> lets it start.
     /// The engine reads its own parse of the document off the UI thread while the footer counts
-    /// the pages; a file the command writes is named before the work starts.
+    /// the pages; a file the command writes is named before the work starts. An area drawn on a
+    /// page (<see cref="OcrDrawnRegion"/>) is read in place of the page.
     /// </summary>
-    private async void Ocr(OcrCommand command)
+    private async void Ocr(OcrCommand command, (int Page, PdfContentBounds Box)? drawn = null)
     {
         if (_viewer.Active is not { } session || !OcrCommandGate.MayStart(command, MayWrite)) return;
         var suggestion = OcrPdfOutputSuggestion.Create(session.OriginalFile, session.Path);
@@ -55,13 +56,13 @@ internal sealed partial class MainWindow
             _ => "",
         };
         if (output is null) return;
-        int page = session.Page;
+        int page = drawn?.Page ?? session.Page;
         string language = OcrLanguage, done = "";
         void Progress(int read, int total) => Dispatcher.InvokeAsync(() => _status.Text = string.Format(Loc("Str_Busy_Ocr"), read, total));
         Progress(0, command is OcrCommand.PageToClipboard or OcrCommand.RegionToClipboard ? 1 : session.Pages.Count);
         try
         {
-            var region = command == OcrCommand.PageToClipboard ? SelectedRegion(session) : null;
+            var region = drawn?.Box ?? (command == OcrCommand.PageToClipboard ? SelectedRegion(session) : null);
             if (region is not null) command = OcrCommand.RegionToClipboard;
             var document = PdfEngineIntegration.OpenForReading(session.Bytes, session.Protection);
             switch (command)
@@ -113,6 +114,15 @@ internal sealed partial class MainWindow
             KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
             return false;
         }
+    }
+
+    /// <summary>The text of an area drawn on a page, to the clipboard: a page of pictures has no
+    /// text to select for <see cref="SelectedRegion"/>.</summary>
+    private void OcrDrawnRegion()
+    {
+        if (_viewer.Active is null) return;
+        _viewer.PickRegion((page, box) => Ocr(OcrCommand.RegionToClipboard, (page, box)));
+        _status.Text = Loc("Str_Ocr_RegionHint");
     }
 
     /// <summary>The box round the reading selection's characters on the current page (page space);

@@ -128,8 +128,10 @@ internal sealed partial class MainWindow
         new("Str_FieldPreset_Title", 0xE762, () => ManageTextFieldPresets()),
         new("Str_Paragraph_Title", 0xE8D2, () => EditParagraph(CurrentPageIndex)),
 
-        // OCR of the front document (Commands.Ocr); with a reading selection on the page, its area alone.
+        // OCR of the front document (Commands.Ocr); with a reading selection on the page, its area
+        // alone; or of an area drawn on a page.
         new("Str_Ctx_OcrPage", 0xE8C8, () => Ocr(Features.OcrCommand.PageToClipboard)),
+        new("Str_Ocr_Region", 0xE8C8, OcrDrawnRegion),
         new("Str_Ocr_SearchablePdf", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdf)),
         new("Str_Ocr_SearchablePdfA2b", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2B)),
         new("Str_Ocr_SearchablePdfA2u", 0xE8D2, () => Ocr(Features.OcrCommand.SearchablePdfA2U)),
