@@ -39,6 +39,11 @@ internal sealed partial class PdfViewer : UserControl
         _scroller.ScrollChanged += (_, _) => ViewportMoved();
         _scroller.SizeChanged += (_, _) => { if (Active is { } session) KeepPageInView(session); };
         _scroller.PreviewMouseWheel += OnWheel;
+        // Touches on the pages come as a manipulation, so that two fingers zoom (OnPinch).
+        _scroller.IsManipulationEnabled = true;
+        _scroller.ManipulationStarting += (_, e) => (e.ManipulationContainer, e.Mode, _pinched) = (_scroller, ManipulationModes.Scale, false);
+        _scroller.ManipulationDelta += OnPinch;
+        _scroller.ManipulationCompleted += (_, e) => { if (!_pinched) e.Cancel(); };
         // Tabbing into the surface reads the pages with the keyboard and screen readers.
         _surface = new DocumentSurface { Child = _scroller, Source = this };
 
@@ -215,6 +220,33 @@ internal sealed partial class PdfViewer : UserControl
 
     private DeferredManualZoom? _pendingZoom;
 
+    /// <summary>
+    /// Two fingers zoom the pages about the point between them, through the tab's zoom (a fixed
+    /// zoom, as the wheel's). A touch that is no pinch stays the mouse input it was (tools, picking,
+    /// links): a manipulation cancelled before a pinch hands its touches on as mouse input.
+    /// </summary>
+    private void OnPinch(object? sender, ManipulationDeltaEventArgs e)
+    {
+        if (e.IsInertial) e.Complete();
+        else if (Active is null || !_pinched && e.Manipulators.Count() < 2) e.Cancel();
+        else
+        {
+            _pinched = e.Handled = true;
+            var pinch = Pinch(e.DeltaManipulation.Scale.X, e.ManipulationOrigin);
+            ViewState = ViewState!.Value with { Zoom = pinch.Zoom, HorizontalOffset = pinch.HorizontalOffset, VerticalOffset = pinch.VerticalOffset };
+        }
+    }
+
+    /// <summary>Where a pinch's step puts the front tab's view: its zoom scaled within the limits, and
+    /// the scroll offsets that keep the place under <paramref name="origin"/> (in the scroller) there.</summary>
+    private PinchZoomResult Pinch(double scale, Point origin)
+    {
+        double zoom = Math.Clamp(Active!.Zoom * scale, MinZoom, MaxZoom), grown = zoom / Active.Zoom;
+        return new(zoom, (_scroller.HorizontalOffset + origin.X) * grown - origin.X, (_scroller.VerticalOffset + origin.Y) * grown - origin.Y);
+    }
+
+    private bool _pinched;
+
     private void RebuildTabs()
     {
         _tabs.Children.Clear();
@@ -263,6 +295,7 @@ internal sealed partial class PdfViewer : UserControl
     {
         private static long _revisions;
         private readonly Dictionary<int, (PageReadingText Reading, PageTextRuns Runs)> _text = [];
+        private ILookup<int, PdfCommentInfo>? _comments;
 
         internal DocumentSession(string originalFile, OpenedProtection protection, PdfAccess access, bool untitled = false)
         {
@@ -348,6 +381,7 @@ internal sealed partial class PdfViewer : UserControl
             }
             Revision = Interlocked.Increment(ref _revisions);
             _text.Clear();
+            _comments = null;
             Page = Math.Clamp(Page, 0, Math.Max(0, Pages.Count - 1));
         }
 
@@ -362,20 +396,35 @@ internal sealed partial class PdfViewer : UserControl
             var words = PdfPageContent.Read(Parsed, page).Words;
             for (int word = 0; word < words.Count; word++)
             {
-                // Words read with one space between them, as search counts them.
-                if (text.Length > 0) text.Append(' ');
+                // Words read with one character between them, as search counts them: a space, or a
+                // line break before a word whose middle is not level with the word before, so the
+                // reading surface moves and reads by the page's lines. The lines keep their glyphs
+                // and box, by which a mark's text is quoted.
+                var bounds = words[word].BoundingBox;
+                double middle = (bounds.Bottom + bounds.Top) / 2;
+                bool level = word > 0 && middle >= words[word - 1].BoundingBox.Bottom && middle <= words[word - 1].BoundingBox.Top;
+                if (text.Length > 0) text.Append(level ? ' ' : '\n');
+                if (!level) runs.Lines.Add(new RunLine { Start = runs.Chars.Count, Left = bounds.Left, Bottom = bounds.Bottom, Right = bounds.Right, Top = bounds.Top });
+                var line = runs.Lines[^1];
                 foreach (var letter in words[word].Letters)
                 {
                     var box = letter.BoundingBox;
                     carets.Add((text.Length, letter.Value.Length));
-                    runs.Chars.Add(new RunChar(letter.Value, box.Left, box.Right, word, 0,
+                    runs.Chars.Add(new RunChar(letter.Value, box.Left, box.Right, word, runs.Lines.Count - 1,
                         bottom: box.Bottom, top: box.Top, sourceStart: text.Length, sourceLength: letter.Value.Length));
                     text.Append(letter.Value);
                 }
+                line.Count = runs.Chars.Count - line.Start;
+                (line.Left, line.Bottom, line.Right, line.Top) = (Math.Min(line.Left, bounds.Left), Math.Min(line.Bottom, bounds.Bottom),
+                    Math.Max(line.Right, bounds.Right), Math.Max(line.Top, bounds.Top));
             }
             runs.NativeSourceText = text.ToString();
             return _text[page] = (new PageReadingText(runs.NativeSourceText, carets), runs);
         }
+
+        /// <summary>The comments the file shown carries (the marks made here are not among them), by
+        /// page, read once a revision; a page whose annotations cannot all be read gives those it can.</summary>
+        internal ILookup<int, PdfCommentInfo> Comments => _comments ??= PdfCommentReader.Read(Parsed, true, []).ToLookup(comment => comment.PageIndex);
 
         /// <summary>Frees the document and the render key of its protection.</summary>
         internal void Close() => TabRelease.Release(Document, Protection);
