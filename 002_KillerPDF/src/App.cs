@@ -233,6 +233,10 @@ internal sealed class App : Application
         return window;
     }
 
+    /// <summary>Set once the render thread failed and this process hands its documents to a new
+    /// one: closing then asks about none of them.</summary>
+    internal static bool Recovering { get; private set; }
+
     /// <summary>
     /// The render thread's failure ends this process: its documents are copied to a recovery
     /// folder, and a new process reopens them (<see cref="RenderFailureRecovery.RecoverySwitch"/>).
@@ -250,6 +254,7 @@ internal sealed class App : Application
         if (TempFiles.IsValueCreated) TempFiles.Value.RetainForRecovery(manifest);
         Process.Start(Environment.ProcessPath!, [RenderFailureRecovery.RecoverySwitch, manifest]).Dispose();
         e.Handled = true;
+        Recovering = true;
         Shutdown();
     }
 

@@ -62,6 +62,7 @@ public class ProofPresetLibraryTests
             var changed = store.Restore(document, new string('B', 64), profiles);
             Assert.Equal(DocumentProofMatch.DifferentContent, changed.Match);
             Assert.Equal([content], changed.PreviousForReview!.Select(review => review.SourceSha256));
+            Assert.Equal(printer!.ContentSha256, profiles.Resolve(changed.PreviousForReview![0].Preset).Settings.PrinterProfile?.ContentSha256);
             Assert.Equal(DocumentProofMatch.NotFound, store.Restore(Path.Combine(folder, "b.pdf"), content, profiles).Match);
 
             var gone = store.Restore(document, content, new ProofProfileLibrary(Path.Combine(folder, "elsewhere")));

@@ -69,12 +69,11 @@ public sealed class DocumentProofStore
             // Known proof settings persist under a 128-hex identity. Because the digest
             // boundary cannot be unambiguously reversed from one store entry, the stem
             // prefix (the 64-hex document identity of THIS exact path) is the bounded
-            // secondary discovery key: entries written under this path belong to it.
+            // secondary discovery key: entries written under this path belong to it. Each
+            // keeps its printer profile's digest, so taking it proofs as it did.
             var reviews = records
                 .Where(item => item.Name.StartsWith(key[..64], StringComparison.Ordinal))
-                .Select(item => new DocumentProofReview(
-                    item.Name[64..],
-                    PdfProofPreset.Capture("Previous proof", item.ResolveProfile(null))))
+                .Select(item => new DocumentProofReview(item.Name[64..], item))
                 .ToList().AsReadOnly();
             if (reviews.Count != 0)
                 return new DocumentProofRestore(DocumentProofMatch.DifferentContent,

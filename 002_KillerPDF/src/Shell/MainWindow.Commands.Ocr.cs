@@ -23,6 +23,7 @@ internal sealed partial class MainWindow
     // Interface font of the converted books' text, as OCR's text layer.
     private const string BookFamily = "Segoe UI";
 
+    private readonly SingleFlight _ocrRun = new(), _scanRun = new();
     private string? _lastScanner;
     private bool _scanShowSettings;
 
@@ -41,9 +42,11 @@ internal sealed partial class MainWindow
     /// <summary>
     /// Runs an OCR command on the front document once <see cref="OcrCommandGate"/> lets it start.
     /// The engine reads its own parse of the document off the UI thread while the footer counts
-    /// the pages; a file the command writes is named before the work starts.
+    /// the pages; a file the command writes is named before the work starts. One runs at a time.
     /// </summary>
-    private async void Ocr(OcrCommand command)
+    private async void Ocr(OcrCommand command) => await _ocrRun.RunAsync(() => RunOcr(command));
+
+    private async Task RunOcr(OcrCommand command)
     {
         if (_viewer.Active is not { } session || !OcrCommandGate.MayStart(command, MayWrite)) return;
         var suggestion = OcrPdfOutputSuggestion.Create(session.OriginalFile, session.Path);
@@ -132,8 +135,11 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>Scans with the scanner chosen in <see cref="ScanDialog"/> (<see cref="TwainScan"/>);
-    /// the pages it delivered open as a new document, also when the scan ended with an error.</summary>
-    private async void Scan()
+    /// the pages it delivered open as a new document, also when the scan ended with an error. One
+    /// scan runs at a time.</summary>
+    private async void Scan() => await _scanRun.RunAsync(RunScan);
+
+    private async Task RunScan()
     {
         try
         {

@@ -195,13 +195,22 @@ internal sealed partial class MainWindow
         _viewer.Rerender();
     }
 
-    /// <summary>Puts back the proof the document's content was last shown with. A store that cannot
-    /// be read leaves the proof off: the document opens all the same.</summary>
-    private static void RestoreProof(DocumentSession session)
+    /// <summary>Puts back the proof the document's content was last shown with; one kept for its
+    /// earlier content is offered, and kept for this content when taken. A store that cannot be
+    /// read leaves the proof off: the document opens all the same.</summary>
+    private void RestoreProof(DocumentSession session)
     {
         try
         {
-            var restored = new DocumentProofStore().Restore(session.OriginalFile, ProofIdentity(session), new ProofProfileLibrary());
+            var (store, profiles, identity) = (new DocumentProofStore(), new ProofProfileLibrary(), ProofIdentity(session));
+            var restored = store.Restore(session.OriginalFile, identity, profiles);
+            if (restored.PreviousForReview is [.., var previous] && profiles.Resolve(previous.Preset).Settings is { Enabled: true } kept
+                && KillerDialog.Show(this, string.Format(Loc("Str_CM_PreviousProof"), session.Title), Program.AppName,
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                store.Save(session.OriginalFile, identity, kept);
+                restored = store.Restore(session.OriginalFile, identity, profiles);
+            }
             (session.Proof, session.ProofCue) = (restored.Settings, restored.ProfileNoticeKey);
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or FormatException or NotSupportedException)

@@ -26,7 +26,9 @@ internal sealed partial class MainWindow
     /// Pictures become a new PDF, one page each; Word, Excel, EPUB and DjVu files a new PDF converted from them.</summary>
     internal void OpenDocument(string path) => Open(path);
 
-    private DocumentSession? Open(string path)
+    /// <summary><paramref name="snapshotName"/> names a file taken out of a dropped ZIP into this
+    /// process's temporary folder: it opens untitled under the entry's name, so a save asks where.</summary>
+    private DocumentSession? Open(string path, string? snapshotName = null)
     {
         path = Path.GetFullPath(path);
         if (ImagesToPdfPlan.IsPicture(path)) return OpenPictures([path]);
@@ -42,6 +44,7 @@ internal sealed partial class MainWindow
         // path, or is a made document again, while its seal can still be applied.
         if (_recovering.Take(path) is { } recovered && RenderFailureRecovery.MayReturnHome(recovered, session.Protection))
             (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
+        if (snapshotName is not null) (session.OriginalFile, session.Untitled) = (Path.Combine(Path.GetDirectoryName(path)!, snapshotName), true);
         RestoreProof(session);
         _viewer.Add(session);
         if (!session.Untitled) Remember(session.OriginalFile);
@@ -65,12 +68,18 @@ internal sealed partial class MainWindow
             if (access.Role == PdfAccessRole.Refused) throw new InvalidDataException(access.Refusal);
             var protection = OpenedProtection.Capture(path, password);
             string shown = path;
-            // A file that opens without a password is worked on as a plain copy, sealed again when saved.
+            // An encrypted file is worked on as a plain copy, sealed again when saved: the marks saved
+            // in it come out of a plain file only (PdfOverlayAnnotations.TakeEditableTail).
             if (protection.KeepsEncryption && password is null)
             {
                 string working = App.MakeTempFile("open");
                 var prepared = ProtectedDocumentFiles.PrepareWorkingCopy(path, working, (_, _) => false);
                 if (prepared.Stripped) (shown, protection) = (working, prepared.Protection);
+            }
+            else if (protection.KeepsEncryption && protection.OpenHeld(File.ReadAllBytes(path)) is { } unlocked)
+            {
+                shown = App.MakeTempFile("open");
+                PdfEngineIntegration.WritePlainThrowawayCopy(unlocked, shown);
             }
             var session = new DocumentSession(path, protection, access);
             session.Load(shown);
@@ -396,7 +405,7 @@ internal sealed partial class MainWindow
     /// Dropped files, folders and ZIPs, within the drop limits: one PDF opens; pictures alone become
     /// one new PDF; anything more is offered for merging or for opening separately. What a folder or
     /// ZIP held is listed for review first. Files taken out of a ZIP stay in the process's temporary
-    /// folder while their tabs show them; the merge dialog names them as the ZIP did.
+    /// folder while their tabs show them, untitled; the merge dialog names them as the ZIP did.
     /// </summary>
     private void OnDrop(object sender, DragEventArgs e)
     {
@@ -414,6 +423,7 @@ internal sealed partial class MainWindow
         }
         if (batch.Files.Count == 0 || batch.IncludedContainer && !ReviewImport(batch.Files)) return;
         List<string> files = [.. batch.Files.Select(file => file.Path)];
+        var snapshots = batch.Files.Where(file => file.TemporarySnapshot).ToDictionary(file => file.Path, file => file.Name);
         if (files.All(ImagesToPdfPlan.IsPicture))
         {
             OpenPictures(files);
@@ -421,12 +431,12 @@ internal sealed partial class MainWindow
         }
         if (files.Count == 1)
         {
-            Open(files[0]);
+            Open(files[0], snapshots.GetValueOrDefault(files[0]));
             return;
         }
-        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true, batch.Files.Where(file => file.TemporarySnapshot).ToDictionary(file => file.Path, file => file.Name));
+        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true, snapshots);
         if (merge.ShowDialog() != true) return;
-        if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path);
+        if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path, snapshots.GetValueOrDefault(path));
         else ApplyMerge(merge);
     }
 

@@ -250,7 +250,8 @@ internal sealed partial class MainWindow : Window, IShellServices
     {
         if (_tray.HideInstead(e)) return;
         _viewer.CommitEdits();
-        if (_viewer.Sessions.Any(session => session.Dirty && !ConfirmDiscard(session)))
+        // After a render failure the documents' copies went to the process that took over.
+        if (!App.Recovering && _viewer.Sessions.Any(session => session.Dirty && !ConfirmDiscard(session)))
         {
             e.Cancel = true;
             return;
