@@ -317,6 +317,10 @@ internal sealed partial class PdfViewer : UserControl
 
         internal Stack<UndoEntry> Redo { get; } = new();
 
+        /// <summary>The undo or redo entry that holds what the file has (as opened or last saved)
+        /// while the tab shows something else: stepping back to it leaves the tab unchanged.</summary>
+        internal UndoEntry? Unchanged { get; set; }
+
         internal string Title => System.IO.Path.GetFileName(OriginalFile);
 
         /// <summary>The bytes shown, as the document holds them.</summary>

@@ -319,7 +319,8 @@ internal sealed partial class MainWindow
         return new UndoEntry(copy, session.Page, session.Snapshot());
     }
 
-    /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other history.</summary>
+    /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other
+    /// history. Back at what the file has, the tab is unchanged (<see cref="DocumentSession.Unchanged"/>).</summary>
     private void StepHistory(bool back)
     {
         if (_viewer.Active is not { } session) return;
@@ -332,6 +333,8 @@ internal sealed partial class MainWindow
                 session.Load(entry.File);
                 session.Restore(entry.Markup);
                 to.Push(current);
+                if (!session.Dirty) session.Unchanged = current;
+                session.Dirty = !ReferenceEquals(entry, session.Unchanged);
                 session.Page = entry.PageIndex;
                 return true;
             }
@@ -341,7 +344,6 @@ internal sealed partial class MainWindow
                 return false;
             }
         })) return;
-        session.Dirty = true;
         _viewer.Refresh();
         _viewer.GoToPage(session.Page);
     }

@@ -25,6 +25,7 @@ internal sealed partial class MainWindow
             var entry = session.Path == session.OriginalFile ? Checkpoint(session) : new UndoEntry(session.Path, session.Page, session.Snapshot());
             UndoHistoryBudget.PushBounded(session.Undo, entry, item => new FileInfo(item.File).Length, 50, 1L << 30);
             session.Redo.Clear();
+            if (!session.Dirty) session.Unchanged = entry;
         };
         _viewer.EditFile = edit => SaveTempAndReload(true, true, edit);
         _viewer.RunCommand = Run;
