@@ -108,7 +108,25 @@ public sealed class DocumentFileJobsTests : IDisposable
         var unheld = OpenedProtection.Capture(Path.Combine(_folder, "locked.pdf"), null);
         Assert.Equal((true, false), (unheld.KeepsEncryption, unheld.CanSeal));
         Assert.Throws<InvalidOperationException>(() => ProtectedDocumentFiles.Publish(working, saved, unheld));
-        Assert.True(OpenedProtection.Capture(Path.Combine(_folder, "locked.pdf"), "user").CanSeal);
+        // Opened with its password, it is worked on plain too, and sealed again under that password.
+        var held = OpenedProtection.Capture(Path.Combine(_folder, "locked.pdf"), "user");
+        PdfEngineIntegration.WritePlainThrowawayCopy(held.OpenHeld(File.ReadAllBytes(Path.Combine(_folder, "locked.pdf")))!, working);
+        Assert.False(PdfDocument.Open(File.ReadAllBytes(working)).IsEncrypted);
+        Assert.True(ProtectedDocumentFiles.Publish(working, saved, held));
+        var resealed = PdfDocument.Open(File.ReadAllBytes(saved));
+        Assert.False(resealed.CanReadPageContent);
+        resealed.Authenticate("user");
+        Assert.True(resealed.CanReadPageContent);
+    }
+
+    [Fact]
+    public void TurningAPageAddsTheTurnToItsRotationAndLeavesTheOthers()
+    {
+        string path = Made("turn.pdf", 100, 200);
+        PdfEngineIntegration.TurnPage(path, 1, 90);
+        PdfEngineIntegration.TurnPage(path, 1, 90);
+        PdfEngineIntegration.TurnPage(path, 0, -90);
+        Assert.Equal([(100, 270), (200, 180)], Pages(path));
     }
 
     [Fact]

@@ -283,7 +283,8 @@ internal sealed partial class PdfViewer : UserControl
 
         internal OpenedProtection Protection { get; }
 
-        internal PdfAccess Access { get; }
+        /// <summary>What the passwords given allow; an owner password given later unlocks the rest.</summary>
+        internal PdfAccess Access { get; set; }
 
         internal PdfWorkingDocument Document { get; private set; } = null!;
 

@@ -2,6 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 using KillerPdf.Engine;
 using KillerPdf.Engine.Authoring;
 using KillerPdf.Engine.Documents;
+using KillerPdf.Engine.Editing;
 using KillerPdf.Engine.Security;
 using KillerPdf.Engine.Signing;
 using KillerPdf.Engine.Writing;
@@ -89,6 +90,15 @@ internal static class PdfEngineIntegration
     /// <summary>Removes the pages at <paramref name="pageIndexes"/> (0-based).</summary>
     internal static void RemovePages(string path, IReadOnlyList<int> pageIndexes)
         => AtomicFileOutput.Write(path, PdfRewriter.RemovePages(Open(path), pageIndexes));
+
+    /// <summary>Turns the page at <paramref name="pageIndex"/> by <paramref name="turn"/> degrees more,
+    /// a multiple of 90, clockwise when positive.</summary>
+    internal static void TurnPage(string path, int pageIndex, int turn)
+    {
+        var document = Open(path);
+        AtomicFileOutput.Write(path, new PdfIncrementalPageEditor(document)
+            .SetRotation(pageIndex, PdfPageInformation.Read(document)[pageIndex].Rotation + turn).Build());
+    }
 
     /// <summary>Puts page <c>order[i]</c> at position i.</summary>
     internal static void ReorderPages(string path, IReadOnlyList<int> order)

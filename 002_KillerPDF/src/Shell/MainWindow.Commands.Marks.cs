@@ -35,7 +35,7 @@ internal sealed partial class MainWindow
         if (_viewer.Active is not { } session) return;
         if (!session.Access.MayModify)
         {
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Edit);
             return;
         }
         string plain = App.MakeTempFile("stamp");

@@ -113,7 +113,7 @@ internal sealed partial class MainWindow
         bool MayWrite(PdfOutput kind)
         {
             if (session.Access.Allows(kind)) return true;
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Output);
             return false;
         }
     }

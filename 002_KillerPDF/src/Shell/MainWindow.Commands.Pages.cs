@@ -35,6 +35,16 @@ internal sealed partial class MainWindow
         });
     }
 
+    /// <summary>Turns the current page a quarter (<paramref name="turn"/> degrees, clockwise when
+    /// positive), one undo step; its marks turn with it (<see cref="AnnotationRotate.Remap"/>).</summary>
+    private void RotatePage(int turn)
+    {
+        if (_viewer.Active is not { } session) return;
+        int page = session.Page;
+        SaveTempAndReload(true, true, path => PdfEngineIntegration.TurnPage(path, page, turn),
+            turns => turns[page] = TextTurn.Normalize(turn), selectedPageAfterReload: page);
+    }
+
     /// <summary>Pages of an open tab (all of them, or a range) or whole files, put in at the place the dialog names.</summary>
     private void InsertPages()
     {
@@ -322,7 +332,7 @@ internal sealed partial class MainWindow
     private bool MayExport(DocumentSession session)
     {
         if (session.Access.Allows(PdfOutput.Data)) return true;
-        KillerDialog.Show(this, Loc("Str_Export_Refused"), Program.AppName, icon: MessageBoxImage.Information);
+        UnlockOwnerRestrictions(session, "Str_Export_Refused", UnlockPurpose.Output);
         return false;
     }
 

@@ -33,10 +33,44 @@ internal sealed partial class MainWindow
         // Protecting again replaces the document's own protection: only for those who may remove it.
         if (!session.Access.MayRemoveProtection)
         {
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Edit);
             return;
         }
         if (ReadFrontDocument(MarkedCopy) is { } plain) new ProtectDocumentDialog(this, plain, session.OriginalFile).ShowDialog();
+    }
+
+    /// <summary>
+    /// Tells that the document's permissions refuse what was asked (<paramref name="refusalKey"/>)
+    /// and offers to unlock it: its owner password is asked for until it opens the file as its owner
+    /// (<see cref="PdfRestrictions"/>), and the tab shows the document again with full access, for
+    /// the command to be given again. What the document holds stays as it is.
+    /// </summary>
+    private void UnlockOwnerRestrictions(DocumentSession session, string refusalKey, UnlockPurpose purpose)
+    {
+        if (KillerDialog.Show(this, Loc(refusalKey) + "\n\n" + Loc(purpose == UnlockPurpose.Edit ? "Str_Password_UnlockEdit" : "Str_Password_UnlockOutput"),
+                Program.AppName, MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes) return;
+        for (bool wrong = false; AskPassword(session.Title, wrong, owner: true) is { } password; wrong = true)
+        {
+            var access = PdfRestrictions.Read(session.OriginalFile, password);
+            switch (access.Role == PdfAccessRole.Owner ? UnlockOutcome.Unlocked
+                : access.Refusal is null or PdfRestrictions.WrongPasswordMessage ? UnlockOutcome.WrongPassword : UnlockOutcome.Failed)
+            {
+                case UnlockOutcome.WrongPassword:
+                    continue;
+                case UnlockOutcome.Unlocked:
+                    // The file shown opens again, no longer read-only.
+                    AttemptCommand(() =>
+                    {
+                        session.Access = access;
+                        session.Load(session.Path);
+                    });
+                    _viewer.Refresh();
+                    return;
+                default:
+                    KillerDialog.Show(this, access.Refusal!, Program.AppName, icon: MessageBoxImage.Warning);
+                    return;
+            }
+        }
     }
 
     /// <summary>The redaction marks of the document: its /Redact annotations, read through the façade.</summary>
@@ -96,25 +130,19 @@ internal sealed partial class MainWindow
         if (finish.ShowDialog() != true) return;
         bool AskRaster(IReadOnlyList<int> pages) => KillerDialog.Show(this, string.Format(Loc("Str_Redact_RasterPages"),
             SearchService.SkippedPagesText(pages)), Loc("Str_RedactFinish_Title"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
-        try
+        // A page the user would not have turned into a picture calls the change off: the document stays as it was.
+        SaveTempAndReload(true, true, path =>
         {
-            SaveTempAndReload(true, true, path =>
+            MacroRedactionPass.Run(File.ReadAllBytes(path), [], regions, path, (pages, approved, _) =>
             {
-                MacroRedactionPass.Run(File.ReadAllBytes(path), [], regions, path, (pages, approved, _) =>
-                {
-                    if (!AskRaster(pages)) return false;
-                    approved.AddRange(pages);
-                    return true;
-                }, AskRaster, CancellationToken.None);
-                PdfEngineIntegration.ApplySanitize(path, finish.Choices);
-                // The tab's markup is saved as comments, so it goes with them.
-                if (finish.Choices.RemoveComments) session.MoveMarkup(_ => null);
-            }, onPublished: finish.SaveCopy ? () => SaveCopy(session, copy) : null);
-        }
-        catch (OperationCanceledException)
-        {
-            // A page the user would not have turned into a picture: the document stays as it was.
-        }
+                if (!AskRaster(pages)) return false;
+                approved.AddRange(pages);
+                return true;
+            }, AskRaster, CancellationToken.None);
+            PdfEngineIntegration.ApplySanitize(path, finish.Choices);
+            // The tab's markup is saved as comments, so it goes with them.
+            if (finish.Choices.RemoveComments) session.MoveMarkup(_ => null);
+        }, onPublished: finish.SaveCopy ? () => SaveCopy(session, copy) : null);
     }
 
     private void SaveCopy(DocumentSession session, string copy)

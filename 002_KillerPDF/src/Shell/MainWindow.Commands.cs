@@ -76,6 +76,8 @@ internal sealed partial class MainWindow
         // The document commands: each opens its dialog and applies the result to the front document.
         new("Str_MergeFiles_Title", 0xE8F1, MergeFiles, "merge"),
         new("Str_Lbl_Delete", 0xE74D, DeletePages, "delete"),
+        new("Str_Cmd_RotateLeft", 0xE7AD, () => RotatePage(-90), "rotateleft"),
+        new("Str_Cmd_RotateRight", 0xE7AD, () => RotatePage(90), "rotateright"),
         new("Str_InsertPages_Title", 0xE8A5, InsertPages, "insert"),
         new("Str_Reduce_Title", 0xE8C6, ReduceSize, "reduce"),
         new("Str_Protect_Name", 0xE72E, Protect, "protect"),

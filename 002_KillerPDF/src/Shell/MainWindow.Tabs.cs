@@ -1,8 +1,11 @@
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using KillerPDF.Controls;
 using KillerPDF.Features;
 using KillerPDF.Services;
@@ -136,18 +139,20 @@ internal sealed partial class MainWindow
         return (PdfImage.FromRgba(pixels.PixelWidth, pixels.PixelHeight, rgba, CompressionLevel.Optimal), frame.DpiX, frame.DpiY);
     }
 
-    private string? AskPassword(string name, bool wrong)
+    /// <summary>A password for the file <paramref name="name"/>; with <paramref name="owner"/>, its
+    /// owner password, to unlock what its permissions refuse. Null when the user gives up.</summary>
+    private string? AskPassword(string name, bool wrong, bool owner = false)
     {
         var box = new PasswordBox { Margin = new Thickness(0, 10, 0, 0), MinWidth = 300 };
         var dialog = new Window { Title = Program.AppName + " - " + Loc("Str_Password_Title") };
         DialogFrame.Configure(dialog, this, extendGlass: false, sizeToContent: true);
-        var open = UiKit.Make(Loc("Str_Btn_Open"), primary: true);
+        var open = UiKit.Make(Loc(owner ? "Str_Password_Unlock" : "Str_Btn_Open"), primary: true);
         open.IsDefault = true;
         open.Click += (_, _) => dialog.DialogResult = true;
         var cancel = UiKit.Make(Loc("Str_Btn_Cancel"));
         cancel.IsCancel = true;
         var body = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
-        body.Children.Add(new TextBlock { Text = string.Format(Loc(wrong ? "Str_Password_Wrong" : "Str_Password_Prompt"), name), TextWrapping = TextWrapping.Wrap, MaxWidth = 360 });
+        body.Children.Add(new TextBlock { Text = string.Format(Loc(owner ? (wrong ? "Str_Password_OwnerWrong" : "Str_Password_OwnerPrompt") : wrong ? "Str_Password_Wrong" : "Str_Password_Prompt"), name), TextWrapping = TextWrapping.Wrap, MaxWidth = 360 });
         body.Children.Add(box);
         body.Children.Add(DialogParts.Footer(cancel, open));
         dialog.Content = DialogFrame.Frame(dialog, this, dialog.Title, dialog.Close, body);
@@ -243,7 +248,7 @@ internal sealed partial class MainWindow
         if (_viewer.Active is not { } session) return;
         if (session.Access.Print == PrintAllowance.Forbidden)
         {
-            KillerDialog.Show(this, Loc("Str_Print_Refused"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Print_Refused", UnlockPurpose.Output);
             return;
         }
         var dialog = new PrintDialog { UserPageRangeEnabled = true, MinPage = 1, MaxPage = (uint)session.Pages.Count, PageRange = new PageRange(1, session.Pages.Count) };
@@ -271,15 +276,18 @@ internal sealed partial class MainWindow
     /// and frame. <paramref name="remapRotations"/> fills in the quarter turns
     /// the change gives pages (page index to degrees), which turn their marks along.
     /// <paramref name="preserveRenderedPages"/> belongs to a render cache this viewer does not keep.
+    /// The long steps run once the window shows it is busy (<see cref="BusyCue"/>), so the change
+    /// is done after this returns, except under a modal dialog (below); <paramref name="onPublished"/>
+    /// runs when it is done. A document whose permissions refuse changes is offered for unlocking.
     /// </summary>
-    internal void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
+    internal async void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
         Action<string>? finalizeSavedFile = null, Action<Dictionary<int, int>>? remapRotations = null,
         int? selectedPageAfterReload = null, UndoEntry? documentUndo = null, bool preserveRenderedPages = false, Action? onPublished = null)
     {
         if (_viewer.Active is not { } session) return;
         if (!session.Access.MayModify)
         {
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Edit);
             return;
         }
         string working = App.MakeTempFile("edit");
@@ -287,21 +295,34 @@ internal sealed partial class MainWindow
         long revision = session.Revision;
         try
         {
-            undo = documentUndo ?? Checkpoint(session);
-            session.Document.SavePlainThrowawayCopy(working);
-            session.CarryMarkup(working, remapRotations, keepAnnotations);
-            finalizeSavedFile?.Invoke(working);
-            session.Load(working, carried: !keepAnnotations);
-            UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
+            // A window under a modal dialog (the accessibility review) shows no cue: the steps run
+            // at once there, so the dialog's call finds the change done when it returns.
+            var done = await BusyCue.ThenRun(() => (Cursor, ForceCursor) = (Cursors.Wait, true),
+                async () => { if (!ComponentDispatcher.IsThreadModal) await Dispatcher.Yield(DispatcherPriority.ApplicationIdle); }, () =>
+                {
+                    (undo, revision) = (documentUndo ?? Checkpoint(session), session.Revision);
+                    session.Document.SavePlainThrowawayCopy(working);
+                    session.CarryMarkup(working, remapRotations, keepAnnotations);
+                    finalizeSavedFile?.Invoke(working);
+                    session.Load(working, carried: !keepAnnotations);
+                    return undo;
+                });
+            UndoHistoryBudget.PushBounded(session.Undo, done, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
             session.Redo.Clear();
+            if (!session.Dirty) session.Unchanged = done;
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException
-            or ArgumentException or FormatException or NotSupportedException)
+            or ArgumentException or FormatException or NotSupportedException or OperationCanceledException)
         {
             // Unless the result was loaded, the markup the change had moved, turned or taken out is as it was.
             if (session.Revision == revision) session.Restore(undo?.Markup);
-            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+            // A change the user called off midway (a page they would not have turned into a picture) needs no word.
+            if (failure is not OperationCanceledException) KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
+        }
+        finally
+        {
+            (Cursor, ForceCursor) = (null, false);
         }
         session.Dirty = true;
         if (selectedPageAfterReload is int page) session.Page = page;
