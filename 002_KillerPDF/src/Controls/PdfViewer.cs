@@ -316,7 +316,8 @@ internal sealed partial class PdfViewer : UserControl
 
         internal OpenedProtection Protection { get; }
 
-        internal PdfAccess Access { get; }
+        /// <summary>What the passwords given allow; an owner password given later unlocks the rest.</summary>
+        internal PdfAccess Access { get; set; }
 
         internal PdfWorkingDocument Document { get; private set; } = null!;
 
@@ -349,6 +350,10 @@ internal sealed partial class PdfViewer : UserControl
         internal Stack<UndoEntry> Undo { get; } = new();
 
         internal Stack<UndoEntry> Redo { get; } = new();
+
+        /// <summary>The undo or redo entry that holds what the file has (as opened or last saved)
+        /// while the tab shows something else: stepping back to it leaves the tab unchanged.</summary>
+        internal UndoEntry? Unchanged { get; set; }
 
         internal string Title => System.IO.Path.GetFileName(OriginalFile);
 

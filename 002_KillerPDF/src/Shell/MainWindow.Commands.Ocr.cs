@@ -23,6 +23,7 @@ internal sealed partial class MainWindow
     // Interface font of the converted books' text, as OCR's text layer.
     private const string BookFamily = "Segoe UI";
 
+    private readonly SingleFlight _ocrRun = new(), _scanRun = new();
     private string? _lastScanner;
     private bool _scanShowSettings;
 
@@ -42,9 +43,11 @@ internal sealed partial class MainWindow
     /// Runs an OCR command on the front document once <see cref="OcrCommandGate"/> lets it start.
     /// The engine reads its own parse of the document off the UI thread while the footer counts
     /// the pages; a file the command writes is named before the work starts. An area drawn on a
-    /// page (<see cref="OcrDrawnRegion"/>) is read in place of the page.
+    /// page (<see cref="OcrDrawnRegion"/>) is read in place of the page. One runs at a time.
     /// </summary>
-    private async void Ocr(OcrCommand command, (int Page, PdfContentBounds Box)? drawn = null)
+    private async void Ocr(OcrCommand command, (int Page, PdfContentBounds Box)? drawn = null) => await _ocrRun.RunAsync(() => RunOcr(command, drawn));
+
+    private async Task RunOcr(OcrCommand command, (int Page, PdfContentBounds Box)? drawn)
     {
         if (_viewer.Active is not { } session || !OcrCommandGate.MayStart(command, MayWrite)) return;
         var suggestion = OcrPdfOutputSuggestion.Create(session.OriginalFile, session.Path);
@@ -111,7 +114,7 @@ internal sealed partial class MainWindow
         bool MayWrite(PdfOutput kind)
         {
             if (session.Access.Allows(kind)) return true;
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Output);
             return false;
         }
     }
@@ -142,8 +145,11 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>Scans with the scanner chosen in <see cref="ScanDialog"/> (<see cref="TwainScan"/>);
-    /// the pages it delivered open as a new document, also when the scan ended with an error.</summary>
-    private async void Scan()
+    /// the pages it delivered open as a new document, also when the scan ended with an error. One
+    /// scan runs at a time.</summary>
+    private async void Scan() => await _scanRun.RunAsync(RunScan);
+
+    private async Task RunScan()
     {
         try
         {

@@ -1,8 +1,11 @@
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using KillerPDF.Controls;
 using KillerPDF.Features;
 using KillerPDF.Services;
@@ -26,7 +29,9 @@ internal sealed partial class MainWindow
     /// Pictures become a new PDF, one page each; Word, Excel, EPUB and DjVu files a new PDF converted from them.</summary>
     internal void OpenDocument(string path) => Open(path);
 
-    private DocumentSession? Open(string path)
+    /// <summary><paramref name="snapshotName"/> names a file taken out of a dropped ZIP into this
+    /// process's temporary folder: it opens untitled under the entry's name, so a save asks where.</summary>
+    private DocumentSession? Open(string path, string? snapshotName = null)
     {
         path = Path.GetFullPath(path);
         if (ImagesToPdfPlan.IsPicture(path)) return OpenPictures([path]);
@@ -42,6 +47,7 @@ internal sealed partial class MainWindow
         // path, or is a made document again, while its seal can still be applied.
         if (_recovering.Take(path) is { } recovered && RenderFailureRecovery.MayReturnHome(recovered, session.Protection))
             (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
+        if (snapshotName is not null) (session.OriginalFile, session.Untitled) = (Path.Combine(Path.GetDirectoryName(path)!, snapshotName), true);
         RestoreProof(session);
         _viewer.Add(session);
         if (!session.Untitled) Remember(session.OriginalFile);
@@ -65,12 +71,18 @@ internal sealed partial class MainWindow
             if (access.Role == PdfAccessRole.Refused) throw new InvalidDataException(access.Refusal);
             var protection = OpenedProtection.Capture(path, password);
             string shown = path;
-            // A file that opens without a password is worked on as a plain copy, sealed again when saved.
+            // An encrypted file is worked on as a plain copy, sealed again when saved: the marks saved
+            // in it come out of a plain file only (PdfOverlayAnnotations.TakeEditableTail).
             if (protection.KeepsEncryption && password is null)
             {
                 string working = App.MakeTempFile("open");
                 var prepared = ProtectedDocumentFiles.PrepareWorkingCopy(path, working, (_, _) => false);
                 if (prepared.Stripped) (shown, protection) = (working, prepared.Protection);
+            }
+            else if (protection.KeepsEncryption && protection.OpenHeld(File.ReadAllBytes(path)) is { } unlocked)
+            {
+                shown = App.MakeTempFile("open");
+                PdfEngineIntegration.WritePlainThrowawayCopy(unlocked, shown);
             }
             var session = new DocumentSession(path, protection, access);
             session.Load(shown);
@@ -127,18 +139,20 @@ internal sealed partial class MainWindow
         return (PdfImage.FromRgba(pixels.PixelWidth, pixels.PixelHeight, rgba, CompressionLevel.Optimal), frame.DpiX, frame.DpiY);
     }
 
-    private string? AskPassword(string name, bool wrong)
+    /// <summary>A password for the file <paramref name="name"/>; with <paramref name="owner"/>, its
+    /// owner password, to unlock what its permissions refuse. Null when the user gives up.</summary>
+    private string? AskPassword(string name, bool wrong, bool owner = false)
     {
         var box = new PasswordBox { Margin = new Thickness(0, 10, 0, 0), MinWidth = 300 };
         var dialog = new Window { Title = Program.AppName + " - " + Loc("Str_Password_Title") };
         DialogFrame.Configure(dialog, this, extendGlass: false, sizeToContent: true);
-        var open = UiKit.Make(Loc("Str_Btn_Open"), primary: true);
+        var open = UiKit.Make(Loc(owner ? "Str_Password_Unlock" : "Str_Btn_Open"), primary: true);
         open.IsDefault = true;
         open.Click += (_, _) => dialog.DialogResult = true;
         var cancel = UiKit.Make(Loc("Str_Btn_Cancel"));
         cancel.IsCancel = true;
         var body = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
-        body.Children.Add(new TextBlock { Text = string.Format(Loc(wrong ? "Str_Password_Wrong" : "Str_Password_Prompt"), name), TextWrapping = TextWrapping.Wrap, MaxWidth = 360 });
+        body.Children.Add(new TextBlock { Text = string.Format(Loc(owner ? (wrong ? "Str_Password_OwnerWrong" : "Str_Password_OwnerPrompt") : wrong ? "Str_Password_Wrong" : "Str_Password_Prompt"), name), TextWrapping = TextWrapping.Wrap, MaxWidth = 360 });
         body.Children.Add(box);
         body.Children.Add(DialogParts.Footer(cancel, open));
         dialog.Content = DialogFrame.Frame(dialog, this, dialog.Title, dialog.Close, body);
@@ -235,7 +249,7 @@ internal sealed partial class MainWindow
         if (_viewer.Active is not { } session) return;
         if (session.Access.Print == PrintAllowance.Forbidden)
         {
-            KillerDialog.Show(this, Loc("Str_Print_Refused"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Print_Refused", UnlockPurpose.Output);
             return;
         }
         try
@@ -270,15 +284,18 @@ internal sealed partial class MainWindow
     /// and frame. <paramref name="remapRotations"/> fills in the quarter turns
     /// the change gives pages (page index to degrees), which turn their marks along.
     /// <paramref name="preserveRenderedPages"/> belongs to a render cache this viewer does not keep.
+    /// The long steps run once the window shows it is busy (<see cref="BusyCue"/>), so the change
+    /// is done after this returns, except under a modal dialog (below); <paramref name="onPublished"/>
+    /// runs when it is done. A document whose permissions refuse changes is offered for unlocking.
     /// </summary>
-    internal void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
+    internal async void SaveTempAndReload(bool keepAnnotations, bool preserveZoom,
         Action<string>? finalizeSavedFile = null, Action<Dictionary<int, int>>? remapRotations = null,
         int? selectedPageAfterReload = null, UndoEntry? documentUndo = null, bool preserveRenderedPages = false, Action? onPublished = null)
     {
         if (_viewer.Active is not { } session) return;
         if (!session.Access.MayModify)
         {
-            KillerDialog.Show(this, Loc("Str_Edit_ReadOnly"), Program.AppName, icon: MessageBoxImage.Information);
+            UnlockOwnerRestrictions(session, "Str_Edit_ReadOnly", UnlockPurpose.Edit);
             return;
         }
         string working = App.MakeTempFile("edit");
@@ -286,21 +303,34 @@ internal sealed partial class MainWindow
         long revision = session.Revision;
         try
         {
-            undo = documentUndo ?? Checkpoint(session);
-            session.Document.SavePlainThrowawayCopy(working);
-            session.CarryMarkup(working, remapRotations, keepAnnotations);
-            finalizeSavedFile?.Invoke(working);
-            session.Load(working, carried: !keepAnnotations);
-            UndoHistoryBudget.PushBounded(session.Undo, undo, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
+            // A window under a modal dialog (the accessibility review) shows no cue: the steps run
+            // at once there, so the dialog's call finds the change done when it returns.
+            var done = await BusyCue.ThenRun(() => (Cursor, ForceCursor) = (Cursors.Wait, true),
+                async () => { if (!ComponentDispatcher.IsThreadModal) await Dispatcher.Yield(DispatcherPriority.ApplicationIdle); }, () =>
+                {
+                    (undo, revision) = (documentUndo ?? Checkpoint(session), session.Revision);
+                    session.Document.SavePlainThrowawayCopy(working);
+                    session.CarryMarkup(working, remapRotations, keepAnnotations);
+                    finalizeSavedFile?.Invoke(working);
+                    session.Load(working, carried: !keepAnnotations);
+                    return undo;
+                });
+            UndoHistoryBudget.PushBounded(session.Undo, done, entry => new FileInfo(entry.File).Length, 50, 1L << 30);
             session.Redo.Clear();
+            if (!session.Dirty) session.Unchanged = done;
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException
-            or ArgumentException or FormatException or NotSupportedException)
+            or ArgumentException or FormatException or NotSupportedException or OperationCanceledException)
         {
             // Unless the result was loaded, the markup the change had moved, turned or taken out is as it was.
             if (session.Revision == revision) session.Restore(undo?.Markup);
-            KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
+            // A change the user called off midway (a page they would not have turned into a picture) needs no word.
+            if (failure is not OperationCanceledException) KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
+        }
+        finally
+        {
+            (Cursor, ForceCursor) = (null, false);
         }
         session.Dirty = true;
         if (selectedPageAfterReload is int page) session.Page = page;
@@ -318,7 +348,8 @@ internal sealed partial class MainWindow
         return new UndoEntry(copy, session.Page, session.Snapshot());
     }
 
-    /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other history.</summary>
+    /// <summary>Undo (or redo): the tab shows the checkpoint, and what it showed goes to the other
+    /// history. Back at what the file has, the tab is unchanged (<see cref="DocumentSession.Unchanged"/>).</summary>
     private void StepHistory(bool back)
     {
         if (_viewer.Active is not { } session) return;
@@ -331,6 +362,8 @@ internal sealed partial class MainWindow
                 session.Load(entry.File);
                 session.Restore(entry.Markup);
                 to.Push(current);
+                if (!session.Dirty) session.Unchanged = current;
+                session.Dirty = !ReferenceEquals(entry, session.Unchanged);
                 session.Page = entry.PageIndex;
                 return true;
             }
@@ -340,7 +373,6 @@ internal sealed partial class MainWindow
                 return false;
             }
         })) return;
-        session.Dirty = true;
         _viewer.Refresh();
         _viewer.GoToPage(session.Page);
     }
@@ -404,7 +436,7 @@ internal sealed partial class MainWindow
     /// Dropped files, folders and ZIPs, within the drop limits: one PDF opens; pictures alone become
     /// one new PDF; anything more is offered for merging or for opening separately. What a folder or
     /// ZIP held is listed for review first. Files taken out of a ZIP stay in the process's temporary
-    /// folder while their tabs show them; the merge dialog names them as the ZIP did.
+    /// folder while their tabs show them, untitled; the merge dialog names them as the ZIP did.
     /// </summary>
     private void OnDrop(object sender, DragEventArgs e)
     {
@@ -422,6 +454,7 @@ internal sealed partial class MainWindow
         }
         if (batch.Files.Count == 0 || batch.IncludedContainer && !ReviewImport(batch.Files)) return;
         List<string> files = [.. batch.Files.Select(file => file.Path)];
+        var snapshots = batch.Files.Where(file => file.TemporarySnapshot).ToDictionary(file => file.Path, file => file.Name);
         if (files.All(ImagesToPdfPlan.IsPicture))
         {
             OpenPictures(files);
@@ -429,12 +462,12 @@ internal sealed partial class MainWindow
         }
         if (files.Count == 1)
         {
-            Open(files[0]);
+            Open(files[0], snapshots.GetValueOrDefault(files[0]));
             return;
         }
-        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true, batch.Files.Where(file => file.TemporarySnapshot).ToDictionary(file => file.Path, file => file.Name));
+        var merge = new MergeFilesDialog(this, files, offerOpenSeparately: true, snapshots);
         if (merge.ShowDialog() != true) return;
-        if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path);
+        if (merge.OpenSeparately) foreach (string path in merge.Paths) Open(path, snapshots.GetValueOrDefault(path));
         else ApplyMerge(merge);
     }
 
