@@ -36,7 +36,7 @@ internal sealed partial class PdfViewer
     /// <summary>The eraser's radius, in canvas points.</summary>
     private const double EraserRadius = 8;
 
-    /// <summary>The open text box: its page, its top-left corner in the page's canvas, and the mark it edits.</summary>
+    /// <summary>The open text box: its page, where its text starts in the page's canvas (the mark's position), and the mark it edits.</summary>
     private sealed record TextEdit(int Page, Point At, TextBox Box, TextAnnotation? Editing);
 
     /// <summary>

@@ -509,7 +509,20 @@ internal sealed partial class PdfViewer
     {
         view.Marks.Children.Insert(0, new MarkupLayer(this, session, page) { Width = view.Width, Height = view.Height, IsHitTestVisible = false });
         PaintFields(session, page, view);
-        if (_text is { } open && open.Page == page) PlaceEditor(view, open.Box, open.At, session.Canvas(page));
+        if (_text is { } open && open.Page == page) PlaceEditor(view, open.Box, EditorCorner(open), session.Canvas(page));
+    }
+
+    /// <summary>
+    /// Where the text box editor goes so that its text lies where the mark's does
+    /// (PdfTextEditPlacement): its border and padding stand before and above the text's origin,
+    /// which is what is kept when it is applied.
+    /// </summary>
+    private static Point EditorCorner(TextEdit open)
+    {
+        var (box, at) = (open.Box, open.At);
+        double border = box.BorderThickness.Left, baseline = box.FontFamily.Baseline;
+        return new(PdfTextEditPlacement.LeftFromOrigin(at.X, border, box.Padding.Left, at.X),
+            PdfTextEditPlacement.TopFromBaseline(at.Y + baseline * box.FontSize - box.Padding.Top, baseline, box.FontSize, border, at.Y));
     }
 
     /// <summary>Puts an editor at a point of the page's canvas, scaled with the page.</summary>
