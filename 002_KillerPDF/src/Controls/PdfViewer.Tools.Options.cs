@@ -77,11 +77,12 @@ internal sealed partial class PdfViewer
     {
         var look = Look;
         var color = tool switch { EditTool.Highlight => look.Highlight, EditTool.Draw => look.Draw, _ => look.Line };
+        // The live look: the opacity slider may have changed it since the bar was built.
         bar.Add("color", Swatches(color, chosen => Relook(tool switch
         {
-            EditTool.Highlight => look with { Highlight = Color.FromArgb(look.Highlight.A, chosen.R, chosen.G, chosen.B) },
-            EditTool.Draw => look with { Draw = chosen },
-            _ => look with { Line = chosen },
+            EditTool.Highlight => Look with { Highlight = Color.FromArgb(Look.Highlight.A, chosen.R, chosen.G, chosen.B) },
+            EditTool.Draw => Look with { Draw = chosen },
+            _ => Look with { Line = chosen },
         })));
         if (tool == EditTool.Shape)
         {

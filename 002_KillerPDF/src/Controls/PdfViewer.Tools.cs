@@ -56,6 +56,8 @@ internal sealed partial class PdfViewer
         _press = null;
         _crop = null;
         _erasing = false;
+        // A calibration asked for by the scale dialog ends with its tool.
+        _calibrating = false;
         _points.Clear();
         _placing = null;
         Deselect();
