@@ -148,20 +148,24 @@ internal sealed partial class PdfViewer
     private TextAnnotation Styled(TextAnnotation text)
     {
         (text.FontName, text.FontSize, text.Bold, text.Italic, text.HasFill) = (_textStyle.FontName, _textStyle.FontSize, _textStyle.Bold, _textStyle.Italic, _textStyle.HasFill);
+        (text.LetterSpacing, text.BlurRadius) = (_textStyle.LetterSpacing, _textStyle.BlurRadius);
         (text.ColorR, text.ColorG, text.ColorB, text.ColorA) = (_textStyle.ColorR, _textStyle.ColorG, _textStyle.ColorB, _textStyle.ColorA);
         (text.FillR, text.FillG, text.FillB, text.FillA) = (_textStyle.FillR, _textStyle.FillG, _textStyle.FillB, _textStyle.FillA);
         return text;
     }
 
-    /// <summary>Changes the text look from the options bar: the next box, the open one and the picked text boxes.</summary>
-    internal void SetTextStyle(Action<TextAnnotation> change)
+    /// <summary>
+    /// Changes the text look from the options bar: the next box, the open one and the picked text
+    /// boxes (one undo step for a slider's whole gesture, which <paramref name="newGesture"/> tells).
+    /// </summary>
+    internal void SetTextStyle(Action<TextAnnotation> change, bool newGesture = true)
     {
         change(_textStyle);
         // The text box being edited (picked too, when a double click opened it) changes once, in the undo step.
         var picked = _selected.OfType<TextAnnotation>().Append(_text?.Editing).OfType<TextAnnotation>().Distinct().ToList();
         if (picked.Count > 0 && Active is { } session)
         {
-            MarkupChanging?.Invoke(session);
+            if (newGesture) MarkupChanging?.Invoke(session);
             picked.ForEach(change);
             session.Dirty = true;
             MarkupChanged();

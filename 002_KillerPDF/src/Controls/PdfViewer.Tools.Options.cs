@@ -145,7 +145,20 @@ internal sealed partial class PdfViewer
         bar.Add("fill", Row([ToolOptionsControls.NoFill(!style.HasFill, L("Str_Tool_NoFill"), () => Restyle(text => text.HasFill = false)),
             .. new[] { Colors.White, Color.FromRgb(0xFF, 0xF5, 0x9D) }.Select(fill => ToolOptionsControls.Swatch(fill, style.HasFill && style.GetFill() == fill,
                 L(ToolOptionsControls.ColorNameKey(fill) ?? "Str_Color_Yellow"), () => Restyle(text => (text.HasFill, text.FillR, text.FillG, text.FillB) = (true, fill.R, fill.G, fill.B))))]));
+        bar.Add("opacity", TextSlider(16, 255, style.ColorA, "Str_Tool_Opacity", (text, value) => text.ColorA = (byte)Math.Round(value)));
+        bar.Add("fillopacity", TextSlider(16, 255, style.FillA, "Str_Tool_FillOpacity", (text, value) => text.FillA = (byte)Math.Round(value)));
+        bar.Add("spacing", TextSlider(-2, 20, style.LetterSpacing, "Str_Tool_LetterSpacing", (text, value) => text.LetterSpacing = Math.Round(value, 1)));
+        bar.Add("blur", TextSlider(0, 1, BlurSliderScale.ToSlider(style.BlurRadius), "Str_Tool_Blur", (text, value) => text.BlurRadius = BlurSliderScale.ToPoints(value)));
         bar.Add("paragraph", ToolOptionsControls.Check(L("Str_Tool_EnterCommits"), EnterMode.EnterCommits, L("Str_Tool_EnterCommits"), EnterMode.Set));
+    }
+
+    /// <summary>A slider of the text look: one undo step for its whole gesture, and the bar stays as it is.</summary>
+    private Slider TextSlider(double minimum, double maximum, double value, string key, Action<TextAnnotation, double> set)
+    {
+        var slider = new Slider { Minimum = minimum, Maximum = maximum, Width = 90, ToolTip = L(key), Value = value };
+        var gesture = new SliderGesture(slider);
+        slider.ValueChanged += (_, e) => SetTextStyle(text => set(text, e.NewValue), gesture.Starts());
+        return slider;
     }
 
     /// <summary>A text look change that also shows on the rebuilt bar.</summary>

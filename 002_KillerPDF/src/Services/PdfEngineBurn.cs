@@ -167,8 +167,9 @@ internal static partial class PdfEngineBurn
 
     /// <summary>
     /// The text box as ThumbnailOverlay sets it: turned about the centre of its footprint, filled
-    /// when asked, the text wrapped to the box width from its top-left corner and cut off after
-    /// the last line that fits its height (the first line always shows).
+    /// when asked, the text wrapped to the box width from its top-left corner, spaced by its
+    /// letter spacing and cut off after the last line that fits its height (the first line always
+    /// shows); blurred text is set once for each of ThumbnailOverlay.BlurTaps.
     /// </summary>
     private static void DrawText(PdfContentStreamBuilder content, OfficeFonts fonts, TextAnnotation text)
     {
@@ -185,28 +186,33 @@ internal static partial class PdfEngineBurn
         var style = new OfficeRunStyle(text.FontName, Math.Max(1, text.FontSize), text.Bold, text.Italic);
         var metrics = fonts.Metrics(fonts.Primary(style));
         // From here y runs upward from the frame's top-left corner, so the glyphs stand upright.
-        content.SetOpacity(text.ColorA / 255.0, 1).SetFillRgb(text.ColorR / 255.0, text.ColorG / 255.0, text.ColorB / 255.0)
-            .Transform(1, 0, 0, -1, frame.X, frame.Y);
-        double line = metrics.LineHeight * style.Size, top = 0;
-        foreach (string row in Wrap(fonts, style, text.Content, Math.Max(1, text.Width)))
+        content.SetFillRgb(text.ColorR / 255.0, text.ColorG / 255.0, text.ColorB / 255.0)
+            .Transform(1, 0, 0, -1, frame.X, frame.Y).SetCharacterSpacing(text.LetterSpacing);
+        double line = metrics.LineHeight * style.Size;
+        foreach (var (offset, share) in ThumbnailOverlay.BlurTaps(text.BlurRadius))
         {
-            if (top > 0 && top + line > Math.Max(1, text.Height))
-                break;
-            ShowLine(content, fonts, style, row, 0, -top - metrics.Ascent * style.Size);
-            top += line;
+            content.SetOpacity(text.ColorA / 255.0 * share, 1);
+            double top = 0;
+            foreach (string row in Wrap(text.Content, Math.Max(1, text.Width), row => fonts.Measure(row, style) + text.LetterSpacing * row.EnumerateRunes().Count()))
+            {
+                if (top > 0 && top + line > Math.Max(1, text.Height))
+                    break;
+                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size);
+                top += line;
+            }
         }
     }
 
-    /// <summary>Lines broken at line ends, then after the last space that fits the width; a word wider than the line breaks where it overflows.</summary>
-    private static IEnumerable<string> Wrap(OfficeFonts fonts, OfficeRunStyle style, string text, double width)
+    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows.</summary>
+    internal static IEnumerable<string> Wrap(string text, double width, Func<string, double> measure)
     {
         foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
         {
             string rest = paragraph;
-            while (fonts.Measure(rest, style) > width)
+            while (measure(rest) > width)
             {
                 int fit = 1;
-                while (fit < rest.Length && fonts.Measure(rest[..(fit + 1)], style) <= width)
+                while (fit < rest.Length && measure(rest[..(fit + 1)]) <= width)
                     fit++;
                 int space = rest.LastIndexOf(' ', fit);
                 int cut = space > 0 ? space + 1 : fit;

@@ -129,8 +129,19 @@ internal static class ThumbnailOverlay
         => new(placed.Position.X + source.X * placed.Scale, placed.Position.Y + source.Y * placed.Scale);
 
     /// <summary>
+    /// Where a text box's text is set and at what share of its opacity. Neither a drawing context
+    /// nor a PDF page blurs, so blurred text is set nine times, at its place and around a ring of
+    /// the blur radius, each copy faint: the copies overlap fully inside the glyphs and thin out
+    /// at their edges, as a blur does (readers take such near copies as one text, as they do a
+    /// printer's fake bold).
+    /// </summary>
+    internal static IEnumerable<(Vector Offset, double Share)> BlurTaps(double radius) => radius <= 0 ? [(default, 1)]
+        : [(default, 0.25), .. Enumerable.Range(0, 8).Select(i => (new Vector(radius * Math.Cos(i * Math.PI / 4), radius * Math.Sin(i * Math.PI / 4)), 0.25))];
+
+    /// <summary>
     /// Rotation turns around the centre of the footprint, while the text frame uses the text's own
-    /// width and height centred on that point.
+    /// width and height centred on that point. Blur and letter spacing are set as the burn sets
+    /// them (BlurTaps, PdfEngineBurn.Wrap).
     /// </summary>
     private static void DrawText(DrawingContext context, TextAnnotation text)
     {
@@ -143,16 +154,49 @@ internal static class ThumbnailOverlay
         {
             var typeface = new Typeface(new FontFamily(text.FontName), text.Italic ? FontStyles.Italic : FontStyles.Normal,
                 text.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
-            var layout = new FormattedText(text.Content, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                typeface, Math.Max(1, text.FontSize), new SolidColorBrush(text.GetColor()), 1)
+            foreach (var (offset, share) in BlurTaps(text.BlurRadius))
             {
-                // Both limits are kept at one or more because a zero maximum size is not accepted.
-                MaxTextWidth = Math.Max(1, text.Width),
-                MaxTextHeight = Math.Max(1, text.Height),
-            };
-            context.DrawText(layout, frame.TopLeft);
+                var brush = new SolidColorBrush(text.GetColor()) { Opacity = share };
+                if (text.LetterSpacing != 0)
+                {
+                    DrawSpaced(context, text, typeface, brush, frame.TopLeft + offset);
+                    continue;
+                }
+                var layout = new FormattedText(text.Content, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                    typeface, Math.Max(1, text.FontSize), brush, 1)
+                {
+                    // Both limits are kept at one or more because a zero maximum size is not accepted.
+                    MaxTextWidth = Math.Max(1, text.Width),
+                    MaxTextHeight = Math.Max(1, text.Height),
+                };
+                context.DrawText(layout, frame.TopLeft + offset);
+            }
         }
         // Pops the rotation pushed above, which keeps every push matched with one pop.
         context.Pop();
+    }
+
+    /// <summary>
+    /// Text with letter spacing, which FormattedText does not set: each character on its own, the
+    /// lines broken as the burn breaks them and cut off after the last that fits the box.
+    /// </summary>
+    private static void DrawSpaced(DrawingContext context, TextAnnotation text, Typeface typeface, Brush brush, Point at)
+    {
+        double size = Math.Max(1, text.FontSize), line = typeface.FontFamily.LineSpacing * size, top = 0;
+        FormattedText Set(string piece) => new(piece, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface, size, brush, 1);
+        foreach (string row in PdfEngineBurn.Wrap(text.Content, Math.Max(1, text.Width),
+            row => Set(row).WidthIncludingTrailingWhitespace + text.LetterSpacing * row.EnumerateRunes().Count()))
+        {
+            if (top > 0 && top + line > Math.Max(1, text.Height)) break;
+            double x = 0;
+            var letters = StringInfo.GetTextElementEnumerator(row);
+            while (letters.MoveNext())
+            {
+                var letter = Set(letters.GetTextElement());
+                context.DrawText(letter, new Point(at.X + x, at.Y + top));
+                x += letter.WidthIncludingTrailingWhitespace + text.LetterSpacing;
+            }
+            top += line;
+        }
     }
 }

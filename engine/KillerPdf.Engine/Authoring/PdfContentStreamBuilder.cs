@@ -94,6 +94,9 @@ public sealed class PdfContentStreamBuilder
     /// search over a picture of the page.</summary>
     public PdfContentStreamBuilder SetTextRenderingMode(int mode) => Operator("Tr", mode);
 
+    /// <summary>Space added after each character of the text that follows, in text space units.</summary>
+    public PdfContentStreamBuilder SetCharacterSpacing(double spacing) => Operator("Tc", spacing);
+
     public PdfContentStreamBuilder SetTextMatrix(double a, double b, double c, double d, double e, double f) =>
         Operator("Tm", a, b, c, d, e, f);
 
