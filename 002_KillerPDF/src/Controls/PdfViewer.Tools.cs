@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using KillerPDF.Features;
 using KillerPDF.Services;
 using KillerPdf.Engine.Documents;
 
@@ -227,11 +228,12 @@ internal sealed partial class PdfViewer
 
     private (int Page, Point At)? _hover;
 
-    /// <summary>The topmost mark under a point, picked by the area it draws.</summary>
+    /// <summary>The topmost mark under a point, picked by the area it draws; a hidden replacement
+    /// half is still picked where it lies, so its menu can show it again.</summary>
     private static PageAnnotation? HitTest(DocumentSession session, int page, Point point)
     {
         var slop = new Size(3, 3);
-        return session.Markup(page).LastOrDefault(item => item.IsVisible
+        return session.Markup(page).LastOrDefault(item => (ReplacementLayers.IsVisible(item) || ReplacementLayers.ShowsWhenHidden(item))
             && Rect.Inflate(Bounds(item), slop).Contains(point));
     }
 
@@ -471,6 +473,23 @@ internal sealed partial class PdfViewer
                 for (int i = 0; i < boxes.Length; i++) Fit(_selected[i], boxes[i]);
             })));
         if (arrange.Items.Count > 0) menu.Items.Add(arrange);
+        if (ReplacementLayers.FindPair(hit, session.Markup(at.Page)) is { } pair)
+        {
+            var card = PairCard(session, pair);
+            var layers = new MenuItem { Header = card.Title };
+            foreach (var row in card.Rows)
+            {
+                if (layers.Items.Count > 0) layers.Items.Add(new Separator());
+                foreach (var tile in row)
+                {
+                    var item = new MenuItem { Header = tile.Caption, IsChecked = tile.Checked == true, IsEnabled = tile.Enabled,
+                        Icon = new TextBlock { Text = tile.Glyph, FontFamily = UiKit.IconFont } };
+                    item.Click += (_, _) => tile.Act();
+                    layers.Items.Add(item);
+                }
+            }
+            menu.Items.Add(layers);
+        }
         menu.IsOpen = true;
 
         MenuItem Entry(string key, Action act)
@@ -479,6 +498,34 @@ internal sealed partial class PdfViewer
             item.Click += (_, _) => act();
             return item;
         }
+    }
+
+    /// <summary>
+    /// The layer rows of a replacement pair: the pair, its cover and its text, each shown or
+    /// hidden and held in place or free to move, and the pair linked (moved and picked as one).
+    /// </summary>
+    private ViewerObjectCard PairCard(DocumentSession session, ReplacementPair pair)
+    {
+        ViewerCardTile Toggle(int glyph, string key, ReplacementLayer layer, bool on, Action<bool> set) =>
+            new(char.ConvertFromUtf32(glyph), string.Format(L(key), L("Str_Replace_Layer" + layer)), "", () => Change(session, () => set(!on)), true) { Checked = on };
+        var rows = Enum.GetValues<ReplacementLayer>().Select(layer =>
+        {
+            var (visible, locked) = layer switch
+            {
+                ReplacementLayer.Group => (pair.Text.PairVisible, pair.Text.PairMovementLocked),
+                ReplacementLayer.Cover => (pair.Cover.IsVisible, pair.Cover.IsMovementLocked),
+                _ => (pair.Text.IsVisible, pair.Text.IsMovementLocked),
+            };
+            List<ViewerCardTile> row =
+            [
+                Toggle(0xE7B3, "Str_Replace_Shown", layer, visible, on => ReplacementLayers.SetVisibility(pair, layer, on)),
+                Toggle(0xE72E, "Str_Replace_Locked", layer, locked, on => ReplacementLayers.SetMovementAllowed(pair, layer, !on)),
+            ];
+            if (ReplacementLayers.ShowsLinkToggle(layer))
+                row.Add(Toggle(0xE71B, "Str_Replace_Linked", layer, pair.Text.PairLinked, on => ReplacementLayers.SetLinked(pair, on)));
+            return (IReadOnlyList<ViewerCardTile>)row;
+        }).ToList();
+        return new(pair.Text.PageIndex, L("Str_Replace_Layers"), pair.Text.Content, rows);
     }
 
     /// <summary>One undoable change of the picked marks.</summary>
@@ -552,7 +599,7 @@ internal sealed partial class PdfViewer
             context.DrawRectangle(new SolidColorBrush(Color.FromArgb(48, 0, 0, 0)), red, RedactionGeometry.PageToCanvas(mark.Left, mark.Bottom, mark.Right, mark.Top,
                 info.Width, info.Height, canvas.Width, canvas.Height, info.Rotation));
         double dip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        foreach (var item in session.Markup(page).Where(item => item.IsVisible && item != _text?.Editing))
+        foreach (var item in session.Markup(page).Where(item => ReplacementLayers.IsVisible(item) && item != _text?.Editing))
         {
             ThumbnailOverlay.Draw(context, item, Picture);
             if (item is MeasurementAnnotation { IsVisibleOnScreen: true } measurement && MeasurementGeometry.IsUsable(measurement))
@@ -765,7 +812,8 @@ internal sealed partial class PdfViewer
         /// <summary>
         /// The form values, then each visible mark as an annotation of its own drawn as it shows
         /// (PdfEngineBurn), carrying its editing model (PdfOverlayAnnotations), so it stays
-        /// editable when the file is opened again.
+        /// editable when the file is opened again; a hidden replacement half goes as one that
+        /// draws nothing, so it opens again hidden.
         /// </summary>
         private void WriteMarkup(string path, Dictionary<int, List<PageAnnotation>> marks, Dictionary<string, string> values,
             IReadOnlyDictionary<int, int>? turns = null)
@@ -773,7 +821,7 @@ internal sealed partial class PdfViewer
             if (values.Count > 0) PdfEngineIntegration.ApplyFormValues(path, new(new(values), [], [], [], [], [], null));
             // Marks without an editing model the file can hold (measurements, a picture past its
             // size) go first on their page: the editable marks are the ones at its end.
-            var shown = marks.Where(pair => pair.Key < Pages.Count && pair.Value.Any(item => item.IsVisible))
+            var shown = marks.Where(pair => pair.Key < Pages.Count && pair.Value.Any(item => PdfEngineBurn.Takes(item, true)))
                 .ToDictionary(pair => pair.Key, pair => pair.Value.OrderBy(item => PdfOverlayAnnotations.BatchFits([item]) ? 1 : 0).ToList());
             if (shown.Count == 0) return;
             var before = PdfCommentReader.ReadPageAnnotationCounts(PdfDocument.Open(File.ReadAllBytes(path)));
@@ -787,7 +835,7 @@ internal sealed partial class PdfViewer
             byte[] bytes = File.ReadAllBytes(path);
             var added = PdfCommentReader.Read(PdfDocument.Open(bytes), true, []).Where(comment => comment.AnnotationIndex >= before[comment.PageIndex])
                 .ToLookup(comment => comment.PageIndex);
-            OverlayWriteRecord[] records = [.. shown.SelectMany(pair => pair.Value.Where(item => item.IsVisible && !PdfEngineBurn.Area(item).IsEmpty)
+            OverlayWriteRecord[] records = [.. shown.SelectMany(pair => pair.Value.Where(item => PdfEngineBurn.Takes(item, true) && !PdfEngineBurn.Area(item).IsEmpty)
                 .Zip(added[pair.Key], (item, comment) => new OverlayWriteRecord(item, dims[pair.Key].Item1, dims[pair.Key].Item2, Turn(pair.Key),
                     comment.AnnotationIndex, comment.ObjectNumber ?? 0)))];
             if (records.Length > 0) AtomicFileOutput.Write(path, PdfOverlayAnnotations.AttachAll(bytes, records));

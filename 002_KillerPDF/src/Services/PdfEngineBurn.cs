@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using KillerPdf.Engine.Authoring;
@@ -55,7 +56,7 @@ internal static partial class PdfEngineBurn
         var native = new List<(int Page, string Subtype, PdfContentStreamBuilder Drawing, (double, double, double, double) Area, int Turn, string? Contents)>();
         foreach (var (index, items) in annotations.OrderBy(pair => pair.Key))
         {
-            var visible = items.Where(item => item.IsVisible).ToList();
+            var visible = items.Where(item => Takes(item, marks)).ToList();
             if (onlyPage is { } only && only != index || visible.Count == 0)
                 continue;
             cancellationToken.ThrowIfCancellationRequested();
@@ -75,9 +76,13 @@ internal static partial class PdfEngineBurn
                 Rect area = Area(item);
                 if (area.IsEmpty)
                     continue;
-                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", Draw(Canvas(), fonts, item, baseColors),
+                if (ValueLabel(fonts, item) is { } label)
+                    area.Union(label.Box);
+                // A hidden replacement half draws nothing and says nothing.
+                bool shows = ReplacementLayers.IsVisible(item);
+                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", shows ? Draw(Canvas(), fonts, item, baseColors) : Canvas(),
                     (area.Left * sx, height - area.Bottom * sy, area.Right * sx, height - area.Top * sy), turn,
-                    (item as TextAnnotation)?.Content));
+                    item is TextAnnotation text ? shows ? text.Content : "" : null));
             }
             if (!marks)
                 units.Add(new(index, pages[index].Width, pages[index].Height, content, [], "Markup", turn));
@@ -131,7 +136,20 @@ internal static partial class PdfEngineBurn
                     .SetStrokeRgb(measurement.ColorR / 255.0, measurement.ColorG / 255.0, measurement.ColorB / 255.0);
                 Path(content, measurement.Points);
                 if (measurement.Closed) content.ClosePath();
+                // Its value as the viewer shows it (PdfViewer.DrawLabel): a distance's end ticks, the
+                // label on a pale box.
+                foreach (var (start, end) in MeasurementGeometry.DistanceTicks(measurement, 1))
+                    Path(content, [start, end]);
                 content.Stroke();
+                if (ValueLabel(fonts, measurement) is (var label, var style, var box))
+                {
+                    var metrics = fonts.Metrics(fonts.Primary(style));
+                    double width = fonts.Measure(label, style), line = metrics.LineHeight * style.Size;
+                    content.SetOpacity(220 / 255.0, 1).SetFillRgb(1, 1, 1).Rectangle(box.X, box.Y, box.Width, box.Height).Fill()
+                        .SetOpacity(measurement.ColorA / 255.0, 1).SetFillRgb(measurement.ColorR / 255.0, measurement.ColorG / 255.0, measurement.ColorB / 255.0)
+                        .Transform(1, 0, 0, -1, box.X + (box.Width - width) / 2, box.Y + (box.Height - line) / 2);
+                    ShowLine(content, fonts, style, label, 0, -metrics.Ascent * style.Size);
+                }
                 break;
             case TextAnnotation text:
                 DrawText(content, fonts, text);
@@ -163,6 +181,28 @@ internal static partial class PdfEngineBurn
                 break;
         }
         return content.RestoreState();
+    }
+
+    /// <summary>
+    /// Whether the burn takes a mark: a shown one and, with <paramref name="marks"/>, a hidden
+    /// replacement half too, as an annotation that draws nothing, so the saved file keeps it to be
+    /// shown again.
+    /// </summary>
+    internal static bool Takes(PageAnnotation item, bool marks) =>
+        ReplacementLayers.IsVisible(item) || marks && ReplacementLayers.ShowsWhenHidden(item);
+
+    /// <summary>
+    /// A measurement's value label as the viewer sets it (PdfViewer.DrawLabel): its text, face and
+    /// box in canvas space; null for a mark that shows none.
+    /// </summary>
+    private static (string Text, OfficeRunStyle Style, Rect Box)? ValueLabel(OfficeFonts fonts, PageAnnotation item)
+    {
+        if (item is not MeasurementAnnotation { IsVisibleOnScreen: true } measurement || !MeasurementGeometry.IsUsable(measurement))
+            return null;
+        string text = MeasurementGeometry.Label(measurement, 1, CultureInfo.CurrentCulture);
+        var style = new OfficeRunStyle("Segoe UI", Math.Max(1, measurement.LabelSize), true, false);
+        return (text, style, MeasurementGeometry.LabelBox(measurement.LabelCenter ?? MeasurementGeometry.AutoLabelCenter(measurement),
+            fonts.Measure(text, style), measurement.LabelSize));
     }
 
     /// <summary>

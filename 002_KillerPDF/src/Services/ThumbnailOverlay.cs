@@ -21,7 +21,7 @@ internal static class ThumbnailOverlay
     internal static BitmapSource Compose(BitmapSource page, IReadOnlyList<PageAnnotation> items, Size canvas,
         Func<PlacedAnnotation, BitmapSource?> picture)
     {
-        var visible = items.Where(item => item.IsVisible).ToList();
+        var visible = items.Where(ReplacementLayers.IsVisible).ToList();
         // A zero canvas size would make the scale below divide by zero, so it is rejected here.
         if (visible.Count == 0 || canvas.Width <= 0 || canvas.Height <= 0) return page;
         int width = page.PixelWidth;
