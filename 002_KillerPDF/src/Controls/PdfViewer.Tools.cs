@@ -506,23 +506,23 @@ internal sealed partial class PdfViewer
     /// </summary>
     private ViewerObjectCard PairCard(DocumentSession session, ReplacementPair pair)
     {
-        ViewerCardTile Toggle(int glyph, string key, ReplacementLayer layer, bool on, Action<bool> set) =>
-            new(char.ConvertFromUtf32(glyph), string.Format(L(key), L("Str_Replace_Layer" + layer)), "", () => Change(session, () => set(!on)), true) { Checked = on };
         var rows = Enum.GetValues<ReplacementLayer>().Select(layer =>
         {
-            var (visible, locked) = layer switch
+            var (name, visible, locked) = layer switch
             {
-                ReplacementLayer.Group => (pair.Text.PairVisible, pair.Text.PairMovementLocked),
-                ReplacementLayer.Cover => (pair.Cover.IsVisible, pair.Cover.IsMovementLocked),
-                _ => (pair.Text.IsVisible, pair.Text.IsMovementLocked),
+                ReplacementLayer.Group => (L("Str_Replace_LayerGroup"), pair.Text.PairVisible, pair.Text.PairMovementLocked),
+                ReplacementLayer.Cover => (L("Str_Replace_LayerCover"), pair.Cover.IsVisible, pair.Cover.IsMovementLocked),
+                _ => (L("Str_Replace_LayerText"), pair.Text.IsVisible, pair.Text.IsMovementLocked),
             };
+            ViewerCardTile Toggle(int glyph, string key, bool on, Action<bool> set) =>
+                new(char.ConvertFromUtf32(glyph), string.Format(L(key), name), "", () => Change(session, () => set(!on)), true) { Checked = on };
             List<ViewerCardTile> row =
             [
-                Toggle(0xE7B3, "Str_Replace_Shown", layer, visible, on => ReplacementLayers.SetVisibility(pair, layer, on)),
-                Toggle(0xE72E, "Str_Replace_Locked", layer, locked, on => ReplacementLayers.SetMovementAllowed(pair, layer, !on)),
+                Toggle(0xE7B3, "Str_Replace_Shown", visible, on => ReplacementLayers.SetVisibility(pair, layer, on)),
+                Toggle(0xE72E, "Str_Replace_Locked", locked, on => ReplacementLayers.SetMovementAllowed(pair, layer, !on)),
             ];
             if (ReplacementLayers.ShowsLinkToggle(layer))
-                row.Add(Toggle(0xE71B, "Str_Replace_Linked", layer, pair.Text.PairLinked, on => ReplacementLayers.SetLinked(pair, on)));
+                row.Add(Toggle(0xE71B, "Str_Replace_Linked", pair.Text.PairLinked, on => ReplacementLayers.SetLinked(pair, on)));
             return (IReadOnlyList<ViewerCardTile>)row;
         }).ToList();
         return new(pair.Text.PageIndex, L("Str_Replace_Layers"), pair.Text.Content, rows);

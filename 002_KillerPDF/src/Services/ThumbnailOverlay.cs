@@ -132,8 +132,7 @@ internal static class ThumbnailOverlay
     /// Where a text box's text is set and at what share of its opacity. Neither a drawing context
     /// nor a PDF page blurs, so blurred text is set nine times, at its place and around a ring of
     /// the blur radius, each copy faint: the copies overlap fully inside the glyphs and thin out
-    /// at their edges, as a blur does (readers take such near copies as one text, as they do a
-    /// printer's fake bold).
+    /// at their edges, as a blur does.
     /// </summary>
     internal static IEnumerable<(Vector Offset, double Share)> BlurTaps(double radius) => radius <= 0 ? [(default, 1)]
         : [(default, 0.25), .. Enumerable.Range(0, 8).Select(i => (new Vector(radius * Math.Cos(i * Math.PI / 4), radius * Math.Sin(i * Math.PI / 4)), 0.25))];
