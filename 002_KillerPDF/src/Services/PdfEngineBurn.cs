@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using KillerPdf.Engine.Authoring;
@@ -55,7 +56,7 @@ internal static partial class PdfEngineBurn
         var native = new List<(int Page, string Subtype, PdfContentStreamBuilder Drawing, (double, double, double, double) Area, int Turn, string? Contents)>();
         foreach (var (index, items) in annotations.OrderBy(pair => pair.Key))
         {
-            var visible = items.Where(item => item.IsVisible).ToList();
+            var visible = items.Where(item => Takes(item, marks)).ToList();
             if (onlyPage is { } only && only != index || visible.Count == 0)
                 continue;
             cancellationToken.ThrowIfCancellationRequested();
@@ -75,9 +76,13 @@ internal static partial class PdfEngineBurn
                 Rect area = Area(item);
                 if (area.IsEmpty)
                     continue;
-                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", Draw(Canvas(), fonts, item, baseColors),
+                if (ValueLabel(fonts, item) is { } label)
+                    area.Union(label.Box);
+                // A hidden replacement half draws nothing and says nothing.
+                bool shows = ReplacementLayers.IsVisible(item);
+                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", shows ? Draw(Canvas(), fonts, item, baseColors) : Canvas(),
                     (area.Left * sx, height - area.Bottom * sy, area.Right * sx, height - area.Top * sy), turn,
-                    (item as TextAnnotation)?.Content));
+                    item is TextAnnotation text ? shows ? text.Content : "" : null));
             }
             if (!marks)
                 units.Add(new(index, pages[index].Width, pages[index].Height, content, [], "Markup", turn));
@@ -131,7 +136,20 @@ internal static partial class PdfEngineBurn
                     .SetStrokeRgb(measurement.ColorR / 255.0, measurement.ColorG / 255.0, measurement.ColorB / 255.0);
                 Path(content, measurement.Points);
                 if (measurement.Closed) content.ClosePath();
+                // Its value as the viewer shows it (PdfViewer.DrawLabel): a distance's end ticks, the
+                // label on a pale box.
+                foreach (var (start, end) in MeasurementGeometry.DistanceTicks(measurement, 1))
+                    Path(content, [start, end]);
                 content.Stroke();
+                if (ValueLabel(fonts, measurement) is (var label, var style, var box))
+                {
+                    var metrics = fonts.Metrics(fonts.Primary(style));
+                    double width = fonts.Measure(label, style), line = metrics.LineHeight * style.Size;
+                    content.SetOpacity(220 / 255.0, 1).SetFillRgb(1, 1, 1).Rectangle(box.X, box.Y, box.Width, box.Height).Fill()
+                        .SetOpacity(measurement.ColorA / 255.0, 1).SetFillRgb(measurement.ColorR / 255.0, measurement.ColorG / 255.0, measurement.ColorB / 255.0)
+                        .Transform(1, 0, 0, -1, box.X + (box.Width - width) / 2, box.Y + (box.Height - line) / 2);
+                    ShowLine(content, fonts, style, label, 0, -metrics.Ascent * style.Size);
+                }
                 break;
             case TextAnnotation text:
                 DrawText(content, fonts, text);
@@ -166,9 +184,32 @@ internal static partial class PdfEngineBurn
     }
 
     /// <summary>
+    /// Whether the burn takes a mark: a shown one and, with <paramref name="marks"/>, a hidden
+    /// replacement half too, as an annotation that draws nothing, so the saved file keeps it to be
+    /// shown again.
+    /// </summary>
+    internal static bool Takes(PageAnnotation item, bool marks) =>
+        ReplacementLayers.IsVisible(item) || marks && ReplacementLayers.ShowsWhenHidden(item);
+
+    /// <summary>
+    /// A measurement's value label as the viewer sets it (PdfViewer.DrawLabel): its text, face and
+    /// box in canvas space; null for a mark that shows none.
+    /// </summary>
+    private static (string Text, OfficeRunStyle Style, Rect Box)? ValueLabel(OfficeFonts fonts, PageAnnotation item)
+    {
+        if (item is not MeasurementAnnotation { IsVisibleOnScreen: true } measurement || !MeasurementGeometry.IsUsable(measurement))
+            return null;
+        string text = MeasurementGeometry.Label(measurement, 1, CultureInfo.CurrentCulture);
+        var style = new OfficeRunStyle("Segoe UI", Math.Max(1, measurement.LabelSize), true, false);
+        return (text, style, MeasurementGeometry.LabelBox(measurement.LabelCenter ?? MeasurementGeometry.AutoLabelCenter(measurement),
+            fonts.Measure(text, style), measurement.LabelSize));
+    }
+
+    /// <summary>
     /// The text box as ThumbnailOverlay sets it: turned about the centre of its footprint, filled
-    /// when asked, the text wrapped to the box width from its top-left corner and cut off after
-    /// the last line that fits its height (the first line always shows).
+    /// when asked, the text wrapped to the box width from its top-left corner, spaced by its
+    /// letter spacing and cut off after the last line that fits its height (the first line always
+    /// shows); blurred text is set once for each of ThumbnailOverlay.BlurTaps.
     /// </summary>
     private static void DrawText(PdfContentStreamBuilder content, OfficeFonts fonts, TextAnnotation text)
     {
@@ -185,28 +226,33 @@ internal static partial class PdfEngineBurn
         var style = new OfficeRunStyle(text.FontName, Math.Max(1, text.FontSize), text.Bold, text.Italic);
         var metrics = fonts.Metrics(fonts.Primary(style));
         // From here y runs upward from the frame's top-left corner, so the glyphs stand upright.
-        content.SetOpacity(text.ColorA / 255.0, 1).SetFillRgb(text.ColorR / 255.0, text.ColorG / 255.0, text.ColorB / 255.0)
-            .Transform(1, 0, 0, -1, frame.X, frame.Y);
-        double line = metrics.LineHeight * style.Size, top = 0;
-        foreach (string row in Wrap(fonts, style, text.Content, Math.Max(1, text.Width)))
+        content.SetFillRgb(text.ColorR / 255.0, text.ColorG / 255.0, text.ColorB / 255.0)
+            .Transform(1, 0, 0, -1, frame.X, frame.Y).SetCharacterSpacing(text.LetterSpacing);
+        double line = metrics.LineHeight * style.Size;
+        foreach (var (offset, share) in ThumbnailOverlay.BlurTaps(text.BlurRadius))
         {
-            if (top > 0 && top + line > Math.Max(1, text.Height))
-                break;
-            ShowLine(content, fonts, style, row, 0, -top - metrics.Ascent * style.Size);
-            top += line;
+            content.SetOpacity(text.ColorA / 255.0 * share, 1);
+            double top = 0;
+            foreach (string row in Wrap(text.Content, Math.Max(1, text.Width), row => fonts.Measure(row, style) + text.LetterSpacing * row.EnumerateRunes().Count()))
+            {
+                if (top > 0 && top + line > Math.Max(1, text.Height))
+                    break;
+                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size);
+                top += line;
+            }
         }
     }
 
-    /// <summary>Lines broken at line ends, then after the last space that fits the width; a word wider than the line breaks where it overflows.</summary>
-    private static IEnumerable<string> Wrap(OfficeFonts fonts, OfficeRunStyle style, string text, double width)
+    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows.</summary>
+    internal static IEnumerable<string> Wrap(string text, double width, Func<string, double> measure)
     {
         foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
         {
             string rest = paragraph;
-            while (fonts.Measure(rest, style) > width)
+            while (measure(rest) > width)
             {
                 int fit = 1;
-                while (fit < rest.Length && fonts.Measure(rest[..(fit + 1)], style) <= width)
+                while (fit < rest.Length && measure(rest[..(fit + 1)]) <= width)
                     fit++;
                 int space = rest.LastIndexOf(' ', fit);
                 int cut = space > 0 ? space + 1 : fit;
