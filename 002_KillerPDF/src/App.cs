@@ -140,6 +140,8 @@ internal sealed class App : Application
             reopened.Contains(document), null)).OfType<string>().ToList();
         if (notes.Count > 0)
             KillerDialog.Show(window, L("Str_Recovery_Restarted") + "\n\n" + RenderFailureRecovery.JoinNotes(notes), Program.AppName);
+        // Start with Windows passes --minimized: the window waits in the tray.
+        if (minimized) window.HideToTray();
         if (primary) app.Listen(channel);
         // The watched folder the settings name runs until the program ends.
         using var watched = WatchedFolderService.FromSetting(ThemeManager.GetSetting(WatchedFolderService.Setting), Path.Combine(AppDataPaths.UserRoot, "WatchedFolder"));

@@ -189,6 +189,9 @@ internal sealed partial class MainWindow : IAboutHost, IAboutStartup, IAboutTray
         QuitShortcut.Attach(this, _tray.Exit);
     }
 
+    /// <summary>Starts in the tray (<c>--minimized</c>, which start with Windows passes).</summary>
+    internal void HideToTray() => _tray.HideToTray();
+
     private static Image Mark()
     {
         var mark = new Image();

@@ -278,13 +278,20 @@ internal sealed class CloseToTray : IDisposable
             return false;
 
         e.Cancel = true;
+        HideToTray();
+        return true;
+    }
+
+    /// <summary>Puts the window in the tray, as a close does when the Settings say so; for a
+    /// start in the tray.</summary>
+    internal void HideToTray()
+    {
         ShowIcon();
         // Without an icon the window stays open, so it is never lost.
         if (_iconShown)
             _window.Hide();
         else
             ShowWindow();
-        return true;
     }
 
     /// <summary>Shows a balloon beside the icon. True only while the application is in the tray.</summary>
