@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -51,6 +52,27 @@ public class UpdateServiceTests
         feed = "<html>not a feed</html>";
         Assert.Null(await UpdateService.CheckAsync("1.0.0.0"));
         Assert.Equal($"http://127.0.0.1:{port}/releases/tag/v1.0.0", UpdateService.ReleaseUrl("1.0.0"));
+    }
+
+    [Fact]
+    public async Task DownloadRefusesAPlainHttpAddressBeforeAskingIt()
+    {
+        // The download's redirect handler over one that counts what reaches it; nothing leaves the machine.
+        var inner = new CountingHandler();
+        using var client = new HttpClient(new BrowserRedirects(inner, _ => Task.FromResult(true)));
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("http://127.0.0.1:9/releases/download/v2.0.0/KillerPDF.exe"));
+        Assert.Equal(0, inner.Sent);
+    }
+
+    private sealed class CountingHandler : HttpMessageHandler
+    {
+        internal int Sent;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Sent++;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK));
+        }
     }
 
     [Fact]

@@ -25,6 +25,9 @@ internal sealed class BrowserRedirects(HttpMessageHandler inner,
         HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var current = request.RequestUri ?? throw new InvalidOperationException("The download has no address.");
+        // The first address as well as every hop: a plain-HTTP address is refused before it is asked.
+        if (!IsHttps(current))
+            throw new HttpRequestException("The download address is not HTTPS.");
         for (var hop = 0; ; hop++)
         {
             var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -40,7 +43,7 @@ internal sealed class BrowserRedirects(HttpMessageHandler inner,
 
             var next = location.IsAbsoluteUri ? location : new Uri(current, location);
             // Every hop must be HTTPS, even when the host stays the same.
-            if (!next.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
+            if (!IsHttps(next))
                 throw new HttpRequestException("The download redirected to an address that is not HTTPS.");
             // The host is compared with the previous hop, not the first address. The port is not
             // compared.
@@ -57,6 +60,8 @@ internal sealed class BrowserRedirects(HttpMessageHandler inner,
             current = next;
         }
     }
+
+    private static bool IsHttps(Uri address) => address.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);
 
     private static bool IsRedirect(HttpStatusCode status) =>
         status is HttpStatusCode.Moved or HttpStatusCode.Redirect or HttpStatusCode.RedirectMethod

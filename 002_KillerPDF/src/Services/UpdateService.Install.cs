@@ -35,6 +35,8 @@ internal static partial class UpdateService
                 await using var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 await response.Content.CopyToAsync(file);
             }
+            // Marked as the download it is, so Windows treats the file as it treats any other.
+            MarkOfTheWeb.TryApply(path);
             // Hashing and the chain's revocation lookup stay off the UI thread.
             await Task.Run(() =>
             {
