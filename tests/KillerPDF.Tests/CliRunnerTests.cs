@@ -47,6 +47,24 @@ public class CliRunnerTests
     }
 
     [Fact]
+    public void PdfUaSwitchOpensAProtectedFileWithThePasswordSwitch()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "locked.pdf");
+        var made = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(DiagnosticsTests.Square(tagged: true)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        made.SecuritySettings.UserPassword = "heron";
+        made.Save(path);
+
+        var output = new StringWriter();
+        // Checked: PDFsharp's save writes its own XMP packet, so the verdict itself is not the point.
+        Assert.NotEqual(1, CliRunner.Run(["--pdfua", path, "--password", "heron"], new StringReader(""), output));
+        Assert.Contains(" 0 could not be read.", output.ToString());
+        output = new StringWriter();
+        Assert.Equal(1, CliRunner.Run(["--pdfua", path, "--password", "egret"], new StringReader(""), output));
+        Assert.Contains("Could not check the document: The password does not open this PDF.", output.ToString());
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
     public void SecretsFromStandardInputFillThePasswordOptionsOrStopTheRun()
     {
         var inputs = new List<string>();

@@ -32,7 +32,7 @@ internal static class CliRunner
             output.WriteLine(error);
             return 2;
         }
-        return PdfUaBatch.Run(inputs, options.ContainsKey(JsonSwitch), output);
+        return PdfUaBatch.Run(inputs, options.ContainsKey(JsonSwitch), output, options.GetValueOrDefault("--password"));
     }
 
     /// <summary>

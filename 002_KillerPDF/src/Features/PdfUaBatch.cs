@@ -13,9 +13,10 @@ internal static class PdfUaBatch
 
     /// <summary>
     /// Exit codes are 2 for usage, a missing input or no PDFs found, 1 when any file is unreadable,
-    /// 3 when some file did not pass, and 0 otherwise.
+    /// 3 when some file did not pass, and 0 otherwise. <paramref name="password"/> opens the
+    /// protected files the empty password does not.
     /// </summary>
-    internal static int Run(IReadOnlyList<string> inputs, bool json, TextWriter con)
+    internal static int Run(IReadOnlyList<string> inputs, bool json, TextWriter con, string? password)
     {
         if (inputs.Count == 0)
         {
@@ -57,7 +58,7 @@ internal static class PdfUaBatch
         var results = new List<FileResult>(paths.Count);
         foreach (var path in paths)
         {
-            results.Add(Check(path));
+            results.Add(Check(path, password));
         }
 
         con.WriteLine(json ? ToJson(results) : ToText(results));
@@ -76,13 +77,13 @@ internal static class PdfUaBatch
     /// <summary>
     /// Only the listed exception types become an unreadable result. Any other exception leaves Run.
     /// </summary>
-    private static FileResult Check(string path)
+    private static FileResult Check(string path, string? password)
     {
         try
         {
-            var document = Open(File.ReadAllBytes(path));
-            // An encrypted file that the empty password cannot open is reported without being
-            // validated.
+            var document = Open(File.ReadAllBytes(path), password);
+            // An encrypted file that the empty password cannot open, given no password, is
+            // reported without being validated.
             if (!document.IsDecrypted)
             {
                 return new FileResult(path, null, "The document needs a password to open.");
@@ -99,9 +100,10 @@ internal static class PdfUaBatch
 
     /// <summary>
     /// If the first open finds encryption, it retries with an empty password. When that retry
-    /// throws anything but OutOfMemoryException, it returns the first, still-encrypted document.
+    /// throws anything but OutOfMemoryException, the given password unlocks the first document
+    /// (a wrong one throws UnauthorizedAccessException); without one it stays encrypted.
     /// </summary>
-    private static PdfDocument Open(byte[] source)
+    private static PdfDocument Open(byte[] source, string? password)
     {
         var document = PdfDocument.OpenWithCompatibilityRecovery(source);
         if (!document.IsEncrypted)
@@ -114,6 +116,7 @@ internal static class PdfUaBatch
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
+            if (password is not null) document.Authenticate(password);
             return document;
         }
     }
