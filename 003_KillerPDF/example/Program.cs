@@ -15,6 +15,11 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
+        if (args.Length == 0)
+        {
+            Console.WriteLine("Usage: PreviewExample.exe <file.pdf>");
+            return;
+        }
         var window = new Window { Title = Path.GetFileName(args[0]), Width = 800, Height = 1000 };
         var parent = new WindowInteropHelper(window).EnsureHandle();
         var handler = new PdfPreviewHandler();
