@@ -38,7 +38,8 @@ internal sealed partial class MainWindow : IAboutHost, IAboutStartup, IAboutTray
         facts.ColumnDefinitions.Add(new ColumnDefinition());
         foreach (string key in new[] { "Str_About_Version", "Str_About_Released", "Str_About_Publisher", "Str_About_Alias", "Str_About_Thumbprint", "Str_About_Sha256" })
         {
-            var label = new TextBlock { Text = Loc(key), Margin = new Thickness(0, 2, 12, 2) };
+            var label = new TextBlock { Margin = new Thickness(0, 2, 12, 2) };
+            label.SetResourceReference(TextBlock.TextProperty, key);
             label.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
             var value = _aboutValues[key] = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
             if (key is "Str_About_Thumbprint" or "Str_About_Sha256") value.FontFamily = UiKit.MonoFont;
@@ -50,26 +51,26 @@ internal sealed partial class MainWindow : IAboutHost, IAboutStartup, IAboutTray
             facts.Children.Add(value);
         }
         card.Children.Add(facts);
-        _update.Content = Loc("Str_About_UpdateNow");
+        _update.SetResourceReference(ContentControl.ContentProperty, "Str_About_UpdateNow");
         _update.Margin = new Thickness(12, 0, 0, 0);
         _update.Click += (_, _) => About.Update();
         DockPanel.SetDock(_update, Dock.Right);
         _updateRow.Children.Add(_update);
         _updateRow.Children.Add(_updateText);
         card.Children.Add(_updateRow);
-        _startupCheck.Content = Loc("Str_About_AlwaysCheckOnStartup");
+        _startupCheck.SetResourceReference(ContentControl.ContentProperty, "Str_About_AlwaysCheckOnStartup");
         _startupCheck.Click += (_, _) => About.SetStartupCheck(_startupCheck.IsChecked == true);
-        _startWithWindows.Content = Loc("Str_About_StartWithWindows");
+        _startWithWindows.SetResourceReference(ContentControl.ContentProperty, "Str_About_StartWithWindows");
         _startWithWindows.Click += (_, _) => About.SetStartWithWindows(_startWithWindows.IsChecked == true);
-        _closeToTray.Content = Loc("Str_About_CloseToTray");
+        _closeToTray.SetResourceReference(ContentControl.ContentProperty, "Str_About_CloseToTray");
         _closeToTray.Click += (_, _) => About.SetCloseToTray(_closeToTray.IsChecked == true);
         var choices = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         foreach (var check in new[] { _startupCheck, _startWithWindows, _closeToTray }) choices.Children.Add(check);
         card.Children.Add(choices);
         if (ReleaseNotes.LoadEmbedded(typeof(MainWindow).Assembly, AppInfo.Version) is { } notes) card.Children.Add(WhatsNew(notes));
-        var releaseNotes = UiKit.Make(Loc("Str_About_ReleaseNotes"));
+        var releaseNotes = Labelled("Str_About_ReleaseNotes");
         releaseNotes.Click += (_, _) => About.OpenReleaseNotes();
-        var close = UiKit.Make(Loc("Str_DocumentTools_Close"), primary: true);
+        var close = Labelled("Str_DocumentTools_Close", primary: true);
         close.IsCancel = true;
         close.Click += (_, _) => HideOverlay(_aboutOverlay);
         var footer = DialogParts.Footer([close], releaseNotes);
@@ -85,7 +86,9 @@ internal sealed partial class MainWindow : IAboutHost, IAboutStartup, IAboutTray
         foreach (var section in notes.Sections)
         {
             text.Inlines.Add(new System.Windows.Documents.LineBreak());
-            text.Inlines.Add(new System.Windows.Documents.Bold(new System.Windows.Documents.Run(Loc("Str_WhatsNew_" + section.Heading))));
+            var heading = new System.Windows.Documents.Run();
+            heading.SetResourceReference(System.Windows.Documents.Run.TextProperty, "Str_WhatsNew_" + section.Heading);
+            text.Inlines.Add(new System.Windows.Documents.Bold(heading));
             foreach (string item in section.Items)
             {
                 text.Inlines.Add(new System.Windows.Documents.LineBreak());

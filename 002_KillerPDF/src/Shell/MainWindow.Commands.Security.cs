@@ -146,7 +146,7 @@ internal sealed partial class MainWindow
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 4, 6, 6) };
         foreach (var (key, run) in new (string, Action)[] { ("Str_DocumentTools_Signatures", ShowSignatureReport), ("Str_CertCatalog_Title", ShowCertificates) })
         {
-            var button = UiKit.Make(Loc(key));
+            var button = Labelled(key);
             button.Margin = new Thickness(0, 0, 6, 0);
             button.Click += (_, _) => run();
             actions.Children.Add(button);

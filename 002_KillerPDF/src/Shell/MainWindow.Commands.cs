@@ -216,6 +216,8 @@ internal sealed partial class MainWindow
         var languages = new LanguageMenu(new ContextMenu { PlacementTarget = language }, language, _root, () =>
         {
             FillToolbar();
+            // The start panel is rebuilt as the toolbar is; the cards and sidebar follow their string references.
+            _viewer.Placeholder = BuildStartPanel();
             SyncState();
         });
         language.Click += (_, _) => languages.Open();

@@ -77,7 +77,7 @@ internal sealed partial class MainWindow
 
     private FrameworkElement BuildShortcutsCard()
     {
-        var customize = UiKit.Make(Loc("Str_KS_CustomizeTitle"));
+        var customize = Labelled("Str_KS_CustomizeTitle");
         customize.Click += (_, _) =>
         {
             var dialog = new ShortcutCustomizeDialog(this, Shortcuts.Current);
@@ -85,7 +85,7 @@ internal sealed partial class MainWindow
             if (dialog.Saved) Shortcuts.Save(dialog.Result);
             FillShortcutRows();
         };
-        var close = UiKit.Make(Loc("Str_DocumentTools_Close"), primary: true);
+        var close = Labelled("Str_DocumentTools_Close", primary: true);
         close.Click += (_, _) => HideOverlay(_shortcutsOverlay);
         var footer = DialogParts.Footer([close], customize);
         footer.Margin = new Thickness(0, 12, 0, 0);

@@ -40,7 +40,7 @@ internal sealed partial class MainWindow
         var switcher = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 4, 6, 4) };
         foreach (var (panel, key) in new[] { (SidebarPanel.Pages, "Str_Rail_Pages"), (SidebarPanel.Outlines, "Str_Rail_Outline") })
         {
-            var button = UiKit.Make(Loc(key));
+            var button = Labelled(key);
             button.Margin = new Thickness(0, 0, 6, 0);
             button.Click += (_, _) => ShowPanel(panel);
             switcher.Children.Add(button);

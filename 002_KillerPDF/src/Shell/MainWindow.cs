@@ -110,6 +110,14 @@ internal sealed partial class MainWindow : Window, IShellServices
 
     public string Loc(string key) => TryFindResource(key) as string ?? key;
 
+    /// <summary>A button labelled by reference to its string, so a language switch relabels it.</summary>
+    private static Button Labelled(string key, bool primary = false)
+    {
+        var button = UiKit.Make("", primary);
+        button.SetResourceReference(ContentControl.ContentProperty, key);
+        return button;
+    }
+
     /// <summary>Puts a saved window's tabs back (<see cref="SessionStore"/>), each at its page and
     /// zoom, the front tab in front.</summary>
     internal void Restore(SessionWindow saved)
