@@ -479,6 +479,7 @@ internal sealed partial class ParagraphEditDialog : Window
 	/// The installed face the new text is set in, with the name the dialog shows for it: the
 	/// paragraph's own font when it is installed, may be embedded and has every character (the
 	/// PDF name gives the family, and the style in a suffix such as "-BoldItalic"); else an
+	/// installed family of its kind (<see cref="SourceFontKind.Families"/>) that has them, or any
 	/// installed family that has them, in the same style.
 	/// </summary>
 	private static (string Name, TrueTypeFont Font) ParagraphFont(string pdfName, string text)
@@ -496,6 +497,10 @@ internal sealed partial class ParagraphEditDialog : Window
 		}
 		if (family.Length > 0 && Usable(InstalledPdfFontResolver.Instance.Resolve(family, bold, italic)) is { } own)
 			return (family, own);
+		// Next an installed face of the same kind (serif, sans or mono) before the interface's stack.
+		foreach (string kin in SourceFontKind.Families(pdfName))
+			if (Usable(InstalledFontCatalog.FaceBytes(kin, bold, italic)) is { } near)
+				return (kin, near);
 		string installed = FontCoverage.PickFamily(family, text);
 		return (installed, Usable(InstalledFontCatalog.FaceBytes(installed, bold, italic))
 			?? throw new InvalidOperationException("No installed font can set this text."));
