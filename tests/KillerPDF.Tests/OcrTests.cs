@@ -42,4 +42,26 @@ public class OcrTests
             Directory.Delete(directory, true);
         }
     }
+
+    [Fact]
+    public void ScanToTextWritesATypedCorrectionIntoTheTextLayer()
+    {
+        var font = TrueTypeFont.Load(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
+        var page = new PdfDocumentBuilder();
+        page.AddPage(300, 120, new PdfContentStreamBuilder()
+            .BeginText().SetFont(font, 40).SetTextMatrix(1, 0, 0, 1, 20, 45).ShowUnicodeText("Lantern").EndText());
+        var document = KillerPdf.Engine.Documents.PdfDocument.Open(page.Build());
+        string output = Path.Combine(Directory.CreateTempSubdirectory("ocr").FullName, "out.pdf");
+
+        // The review's typing, as the dialog hands it on, with the scan kept under the text.
+        var words = OcrController.ScanToText(document, "eng", (_, _) => { }, CancellationToken.None);
+        var word = Assert.Single(words, word => word.Word.Word.Text == "Lantern");
+        (word.Typed, word.UseText) = ("Beacon", false);
+        OcrController.WriteScanText(document, output, words, CancellationToken.None);
+
+        using (var reader = DocLib.Instance.GetDocReader(File.ReadAllBytes(output), new PageDimensions(1, 1)))
+        using (var read = reader.GetPageReader(0))
+            Assert.Equal("Beacon", read.GetText().Trim());
+        Directory.Delete(Path.GetDirectoryName(output)!, true);
+    }
 }

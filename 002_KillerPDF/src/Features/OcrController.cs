@@ -39,6 +39,9 @@ internal static class OcrController
         /// <summary>Whether the saved page shows the typed word in place of the scanned pixels.</summary>
         internal bool UseText { get; set; } = true;
 
+        /// <summary>The word as corrected by typing in the review; null keeps the recognised text.</summary>
+        internal string? Typed { get; set; }
+
         internal int PageIndex { get; } = pageIndex;
 
         internal MatchedWord Word { get; } = word;
@@ -150,24 +153,30 @@ internal static class OcrController
     /// <summary>
     /// Writes the scan-to-text result: every page rendered again, the reviewed words that use their
     /// text cleared from the picture and typed over it, the others left as scanned under invisible
-    /// text.
+    /// text; a word corrected by typing is written as corrected.
     /// </summary>
     internal static void WriteScanText(PdfDocument document, string outputPath, IReadOnlyList<ScanTextReviewWord> words, CancellationToken token)
     {
         var session = new Session(document, null);
         var byPage = words.ToLookup(word => word.PageIndex);
-        var font = LayerFont(words.Select(word => word.Word.Word));
+        var font = LayerFont(words.Select(Corrected));
         var builder = new PdfDocumentBuilder();
         for (int index = 0; index < session.Pages.Count; index++)
         {
             var (image, width, height) = session.Render(index, token);
-            var typed = byPage[index].Where(word => word.UseText).Select(word => word.Word.Word).ToHashSet();
-            var page = new ReadPage(image.Width, image.Height, width, height, [.. byPage[index].Select(word => word.Word.Word)]);
+            var typed = byPage[index].Where(word => word.UseText).Select(Corrected).ToHashSet();
+            var page = new ReadPage(image.Width, image.Height, width, height, [.. byPage[index].Select(Corrected)]);
             builder.AddPage(width, height, Layer(page, Picture(image, typed), font, typed.Contains));
         }
         token.ThrowIfCancellationRequested();
         AtomicFileOutput.Write(outputPath, builder.Build(), token);
     }
+
+    /// <summary>The word in its box as the text layer takes it: the recognised text, or the span a
+    /// typed correction changes (<see cref="ScanEditSpan.Diff"/>); an emptied word writes nothing.</summary>
+    private static OcrWord Corrected(ScanTextReviewWord word) =>
+        word.Typed is { } typed && ScanEditSpan.Diff([word.Word.Word.Text], typed) is { } span
+            ? word.Word.Word with { Text = span.Replacement } : word.Word.Word;
 
     /// <summary>A page read by the engine: its render's pixel size, its size in points as shown, its words.</summary>
     private sealed record ReadPage(int PixelWidth, int PixelHeight, double Width, double Height, IReadOnlyList<OcrWord> Words);

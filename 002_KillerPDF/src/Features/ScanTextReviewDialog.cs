@@ -10,7 +10,8 @@ using System.Windows.Media.Imaging;
 namespace KillerPDF.Features;
 
 /// <summary>Applied OCR words beside their crops. Checked rows carry their
-/// current system-font text on save; unchecked rows leave the scanned pixels.</summary>
+/// current system-font text on save; unchecked rows leave the scanned pixels. Each word can be
+/// corrected by typing; the text layer takes the correction either way.</summary>
 internal sealed class ScanTextReviewDialog : Window
 {
     private readonly List<Row> _rows;
@@ -54,11 +55,15 @@ internal sealed class ScanTextReviewDialog : Window
         {
             Width = new GridLength(1, GridUnitType.Star)
         });
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(TypedWidth) });
         var scanHeader = UiKit.GroupLabel(L("Str_ScanReview_Scan"));
         var textHeader = UiKit.GroupLabel(L("Str_ScanReview_Text"));
+        var typedHeader = UiKit.GroupLabel(L("Str_ScanReview_Typed"));
         Grid.SetColumn(textHeader, 1);
+        Grid.SetColumn(typedHeader, 2);
         header.Children.Add(scanHeader);
         header.Children.Add(textHeader);
+        header.Children.Add(typedHeader);
 
         var list = new ListBox
         {
@@ -88,6 +93,7 @@ internal sealed class ScanTextReviewDialog : Window
             foreach (var row in _rows)
             {
                 row.Word.UseText = row.UseText;
+                row.Word.Typed = row.Typed;
             }
 
             DialogResult = true;
@@ -129,9 +135,12 @@ internal sealed class ScanTextReviewDialog : Window
         scan.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
         var available = new FrameworkElementFactory(typeof(ColumnDefinition));
         available.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
+        var typing = new FrameworkElementFactory(typeof(ColumnDefinition));
+        typing.SetValue(ColumnDefinition.WidthProperty, new GridLength(TypedWidth));
         root.AppendChild(check);
         root.AppendChild(scan);
         root.AppendChild(available);
+        root.AppendChild(typing);
 
         var useText = new FrameworkElementFactory(typeof(CheckBox));
         useText.SetValue(Control.TemplateProperty, UiKit.CheckBox("").Template);
@@ -154,6 +163,14 @@ internal sealed class ScanTextReviewDialog : Window
         label.SetBinding(TextBlock.TextProperty, new Binding(nameof(Row.Label)));
         root.AppendChild(label);
 
+        var typed = new FrameworkElementFactory(typeof(TextBox));
+        typed.SetValue(Grid.ColumnProperty, 3);
+        typed.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        typed.SetBinding(TextBox.TextProperty,
+            new Binding(nameof(Row.Typed)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        typed.SetBinding(System.Windows.Automation.AutomationProperties.NameProperty, new Binding(nameof(Row.Label)));
+        root.AppendChild(typed);
+
         return new DataTemplate { VisualTree = root };
     }
 
@@ -175,6 +192,9 @@ internal sealed class ScanTextReviewDialog : Window
         return frame;
     }
 
+    // The width of the column the corrections are typed in.
+    private const double TypedWidth = 140;
+
     private static string L(string key) =>
         Application.Current?.TryFindResource(key) as string ?? key;
 
@@ -188,6 +208,7 @@ internal sealed class ScanTextReviewDialog : Window
         {
             _useText = word.UseText;
             Word = word;
+            Typed = word.Typed ?? word.Word.Word.Text;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -204,6 +225,9 @@ internal sealed class ScanTextReviewDialog : Window
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(UseText)));
             }
         }
+
+        /// <summary>The word as typed; the recognised text until it is corrected.</summary>
+        public string Typed { get; set; }
 
         public BitmapSource ScanImage => _scan ??= Gray(Word.Scan, Word.Width, Word.Height);
         public BitmapSource TextImage => _text ??= Gray(Word.Typeset, Word.Width, Word.Height);
