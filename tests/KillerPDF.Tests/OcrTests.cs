@@ -10,18 +10,24 @@ namespace KillerPDF.Tests;
 
 public class OcrTests
 {
-    [Fact]
-    public void SearchablePdfFindsTheWordOfARenderedPage()
+    /// <summary>One page with the word "Lantern" set large in DejaVu Sans.</summary>
+    private static byte[] Lantern()
     {
         var font = TrueTypeFont.Load(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
         var page = new PdfDocumentBuilder();
         page.AddPage(300, 120, new PdfContentStreamBuilder()
             .BeginText().SetFont(font, 40).SetTextMatrix(1, 0, 0, 1, 20, 45).ShowUnicodeText("Lantern").EndText());
+        return page.Build();
+    }
+
+    [Fact]
+    public void SearchablePdfFindsTheWordOfARenderedPage()
+    {
         string directory = Directory.CreateTempSubdirectory("ocr").FullName;
         try
         {
             string input = Path.Combine(directory, "in.pdf"), output = Path.Combine(directory, "out.pdf");
-            File.WriteAllBytes(input, page.Build());
+            File.WriteAllBytes(input, Lantern());
             var steps = new List<int>();
             OcrController.BuildSearchablePdf(input, output, (done, _) => steps.Add(done), "eng", false, CancellationToken.None, OcrCommand.SearchablePdfA2U);
 
@@ -46,11 +52,7 @@ public class OcrTests
     [Fact]
     public void ScanToTextWritesATypedCorrectionIntoTheTextLayer()
     {
-        var font = TrueTypeFont.Load(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
-        var page = new PdfDocumentBuilder();
-        page.AddPage(300, 120, new PdfContentStreamBuilder()
-            .BeginText().SetFont(font, 40).SetTextMatrix(1, 0, 0, 1, 20, 45).ShowUnicodeText("Lantern").EndText());
-        var document = KillerPdf.Engine.Documents.PdfDocument.Open(page.Build());
+        var document = KillerPdf.Engine.Documents.PdfDocument.Open(Lantern());
         string output = Path.Combine(Directory.CreateTempSubdirectory("ocr").FullName, "out.pdf");
 
         // The review's typing, as the dialog hands it on, with the scan kept under the text.
