@@ -54,6 +54,27 @@ public class UpdateServiceTests
     }
 
     [Fact]
+    public async Task DownloadRefusesAPlainHttpAddressBeforeAskingIt()
+    {
+        // The download's redirect handler over one that counts what reaches it; nothing leaves the machine.
+        var inner = new CountingHandler();
+        using var client = new HttpClient(new BrowserRedirects(inner, _ => Task.FromResult(true)));
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("http://127.0.0.1:9/releases/download/v2.0.0/KillerPDF.exe"));
+        Assert.Equal(0, inner.Sent);
+    }
+
+    private sealed class CountingHandler : HttpMessageHandler
+    {
+        internal int Sent;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Sent++;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK));
+        }
+    }
+
+    [Fact]
     public void HelperCommandLineCarriesTheScriptUnchanged()
     {
         const string script = "$a='it''s \"quoted\"';\nWrite-Output \"Ä $a\" # `n $(1+1)";
