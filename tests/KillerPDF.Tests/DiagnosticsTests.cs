@@ -62,6 +62,16 @@ public class DiagnosticsTests
     }
 
     [Fact]
+    public void BatesNumbersKeepTheFilesOwnXmpMetadata()
+    {
+        var bates = PdfPageFurnitureMacro.BatesBatchStep(new PdfBatesMacroOptions { AllowCollisions = true });
+        var numbered = new PdfMacroDispatcher([]).Run(new PdfMacro("bates", [bates]), Square(tagged: true), "a.pdf");
+        var conditions = PdfUaValidator.Validate(PdfDocument.Open(numbered.Data.ToArray())).Failures.Select(failure => failure.Condition);
+        Assert.DoesNotContain("5-Identification", conditions);
+        Assert.DoesNotContain("7.1-Title", conditions);
+    }
+
+    [Fact]
     public void LanguageRepairClearsTheMissingLanguageFinding()
     {
         var document = PdfDocument.Open(Square(tagged: true, language: null));

@@ -329,10 +329,5 @@ public static class PdfContentRedaction
     private static SharpArray Reals(SharpDocument sharp, params double[] values)
         => new(sharp, [.. values.Select(value => new PdfReal(Math.Round(value, 4)))]);
 
-    internal static byte[] Save(SharpDocument sharp)
-    {
-        using var output = new MemoryStream();
-        sharp.Save(output, false);
-        return output.ToArray();
-    }
+    internal static byte[] Save(SharpDocument sharp) => FormWriter.Save(sharp);
 }

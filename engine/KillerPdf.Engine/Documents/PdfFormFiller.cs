@@ -493,11 +493,36 @@ internal sealed class FormWriter(SharpDocument sharp)
     internal static PdfString TextString(string text) =>
         new(text, text.All(char.IsAscii) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode);
 
+    /// <summary>
+    /// Writes the whole document, keeping the catalog's own XMP metadata (where PDF/UA
+    /// identification and the title are held). PDFsharp points /Metadata at XMP of its own making
+    /// as the last step before writing, after the objects are numbered, so the file's own stream
+    /// is still written: the catalog's reference is turned back to it, padded to the same length
+    /// so that no offset moves. PDFsharp's stream is left unreferenced.
+    /// </summary>
     internal static byte[] Save(SharpDocument sharp)
     {
+        var own = sharp.Internals.Catalog.Elements["/Metadata"] as PdfReference;
         using var output = new MemoryStream();
         sharp.Save(output, false);
-        return output.ToArray();
+        byte[] bytes = output.ToArray();
+        if (own is null || sharp.Internals.Catalog.Elements.GetReference("/Metadata") is not { } made || made == own) return bytes;
+        string from = $"/Metadata {made.ObjectNumber} 0 R";
+        int at = bytes.AsSpan().IndexOf(Encoding.ASCII.GetBytes(from));
+        if (at >= 0) Encoding.ASCII.GetBytes("/Metadata " + $"{own.ObjectNumber} 0 R".PadLeft(from.Length - 10)).CopyTo(bytes, at);
+        return bytes;
+    }
+
+    /// <summary>Gives a document made of <paramref name="source"/>'s pages the source's XMP metadata, for <see cref="Save"/> to keep.</summary>
+    internal static void KeepMetadata(SharpDocument source, SharpDocument made)
+    {
+        if (Resolve(source.Internals.Catalog.Elements["/Metadata"]) is not SharpDictionary { Stream: { } xmp }) return;
+        var copy = new SharpDictionary(made);
+        copy.Elements.SetName("/Type", "/Metadata");
+        copy.Elements.SetName("/Subtype", "/XML");
+        copy.CreateStream(xmp.UnfilteredValue);
+        made.Internals.AddObject(copy);
+        made.Internals.Catalog.Elements.SetReference("/Metadata", copy);
     }
 
     private static string N(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);

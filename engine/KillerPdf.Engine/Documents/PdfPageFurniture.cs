@@ -94,9 +94,7 @@ public static class PdfPageFurnitureMacro
                 throw new InvalidOperationException($"The Bates number on page {index + 1} would cover text on the page.");
             PageStamp.Append(page, label, x, y, size);
         }
-        var output = new MemoryStream();
-        document.Save(output);
-        return new(output.ToArray()) { Values = new Dictionary<string, string> { [NextNumber] = number.ToString(CultureInfo.InvariantCulture) } };
+        return new(FormWriter.Save(document)) { Values = new Dictionary<string, string> { [NextNumber] = number.ToString(CultureInfo.InvariantCulture) } };
     }
 }
 

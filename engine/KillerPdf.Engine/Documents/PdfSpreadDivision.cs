@@ -48,8 +48,7 @@ public static class PdfSpreadDivision
                 part.MediaBox = part.CropBox = new SharpRectangle(new XPoint(Math.Min(x1, x2), Math.Min(y1, y2)), new XPoint(Math.Max(x1, x2), Math.Max(y1, y2)));
             }
         }
-        var stream = new MemoryStream();
-        output.Save(stream);
-        return stream.ToArray();
+        FormWriter.KeepMetadata(input, output);
+        return FormWriter.Save(output);
     }
 }

@@ -29,6 +29,7 @@ internal sealed class SheetComposer : IDisposable
         if (preset.Columns < 1 || preset.Rows < 1 || !(_cellWidth > 0) || !(_cellHeight > 0))
             throw new ArgumentException("The sheet leaves no room for its cells inside the margin and gutters.", nameof(preset));
         var read = PdfReader.Open(new MemoryStream(source.ToArray(), false), PdfDocumentOpenMode.Import);
+        FormWriter.KeepMetadata(read, _output);
         _pages = [.. read.Pages.Cast<SharpPage>().Select(page => (Box(page, preset.SourceBox), (page.Rotate % 360 + 360) % 360))];
         // PDFsharp turns a form by its page's /Rotate but still sizes and flips it unturned, so the
         // forms come from upright copies of the pages and Draw does the turning. A form carries only
@@ -101,12 +102,7 @@ internal sealed class SheetComposer : IDisposable
         }
     }
 
-    internal byte[] Save()
-    {
-        var output = new MemoryStream();
-        _output.Save(output);
-        return output.ToArray();
-    }
+    internal byte[] Save() => FormWriter.Save(_output);
 
     public void Dispose() => _form.Dispose();
 

@@ -32,9 +32,7 @@ public static class PdfProtection
         settings.PermitAnnotations = options.AllowAnnotationModification;
         settings.PermitFormsFill = options.AllowFormFilling;
         settings.PermitAssembleDocument = options.AllowDocumentAssembly;
-        using var output = new MemoryStream();
-        sharp.Save(output, false);
-        return (output.ToArray(), repairs);
+        return (FormWriter.Save(sharp), repairs);
     }
 
     /// <summary>
