@@ -689,9 +689,12 @@ internal sealed partial class PdfViewer
         /// The file to save (to <paramref name="destination"/>) or print: the file shown when nothing
         /// was marked or typed, otherwise a plain copy with the form values and the markup written in.
         /// </summary>
-        internal string WithMarkup(string? destination = null)
+        internal string WithMarkup(string? destination = null) => CopyToSave(destination).Path;
+
+        /// <summary><see cref="WithMarkup"/>, with the pictures the markup could not carry into it.</summary>
+        internal SavedCopy CopyToSave(string? destination = null)
         {
-            if (!HasMarkup) return Path;
+            if (!HasMarkup) return new(Path, 0);
             if (destination is not null && string.Equals(System.IO.Path.GetFullPath(Path), System.IO.Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
             {
                 // The tab goes on showing the file without its markup, which the save writes over.
@@ -701,8 +704,7 @@ internal sealed partial class PdfViewer
             }
             string copy = App.MakeTempFile("save");
             Document.SavePlainThrowawayCopy(copy);
-            WriteMarkup(copy, Annotations, FormValues);
-            return copy;
+            return new(copy, WriteMarkup(copy, Annotations, FormValues));
         }
 
         /// <summary>
@@ -750,9 +752,9 @@ internal sealed partial class PdfViewer
         /// <summary>
         /// The form values, then each visible mark as an annotation of its own drawn as it shows
         /// (PdfEngineBurn), carrying its editing model (PdfOverlayAnnotations), so it stays
-        /// editable when the file is opened again.
+        /// editable when the file is opened again. Returns how many pictures were left out.
         /// </summary>
-        private void WriteMarkup(string path, Dictionary<int, List<PageAnnotation>> marks, Dictionary<string, string> values,
+        private int WriteMarkup(string path, Dictionary<int, List<PageAnnotation>> marks, Dictionary<string, string> values,
             IReadOnlyDictionary<int, int>? turns = null)
         {
             if (values.Count > 0) PdfEngineIntegration.ApplyFormValues(path, new(new(values), [], [], [], [], [], null));
@@ -760,7 +762,7 @@ internal sealed partial class PdfViewer
             // size) go first on their page: the editable marks are the ones at its end.
             var shown = marks.Where(pair => pair.Key < Pages.Count && pair.Value.Any(item => item.IsVisible))
                 .ToDictionary(pair => pair.Key, pair => pair.Value.OrderBy(item => PdfOverlayAnnotations.BatchFits([item]) ? 1 : 0).ToList());
-            if (shown.Count == 0) return;
+            if (shown.Count == 0) return 0;
             var before = PdfCommentReader.ReadPageAnnotationCounts(PdfDocument.Open(File.ReadAllBytes(path)));
             int Turn(int page) => (Pages[page].Rotation + (turns?.GetValueOrDefault(page) ?? 0)) % 360;
             var dims = shown.Keys.ToDictionary(page => page, page =>
@@ -768,7 +770,7 @@ internal sealed partial class PdfViewer
                 var size = Canvas(Pages[page], turns?.GetValueOrDefault(page) ?? 0);
                 return ((int)Math.Round(size.Width), (int)Math.Round(size.Height));
             });
-            PdfEngineBurn.Burn(path, shown, dims, null, null, turns, marks: true, keepForms: true, keepLayers: true);
+            int skipped = PdfEngineBurn.Burn(path, shown, dims, null, null, turns, marks: true, keepForms: true, keepLayers: true);
             byte[] bytes = File.ReadAllBytes(path);
             var added = PdfCommentReader.Read(PdfDocument.Open(bytes), true, []).Where(comment => comment.AnnotationIndex >= before[comment.PageIndex])
                 .ToLookup(comment => comment.PageIndex);
@@ -776,6 +778,7 @@ internal sealed partial class PdfViewer
                 .Zip(added[pair.Key], (item, comment) => new OverlayWriteRecord(item, dims[pair.Key].Item1, dims[pair.Key].Item2, Turn(pair.Key),
                     comment.AnnotationIndex, comment.ObjectNumber ?? 0)))];
             if (records.Length > 0) AtomicFileOutput.Write(path, PdfOverlayAnnotations.AttachAll(bytes, records));
+            return skipped;
         }
 
         /// <summary>

@@ -24,9 +24,9 @@ internal static partial class PdfEngineBurn
     /// <paramref name="onlyPage"/> limits the burn to one page; the document-level passes do not
     /// run then. Those passes also draw the form fields into their pages and flatten the layers
     /// (what is hidden goes), unless <paramref name="keepForms"/> or <paramref name="keepLayers"/>
-    /// holds them back.
+    /// holds them back. Returns how many pictures could not be read and were left out.
     /// </summary>
-    internal static void Burn(string path,
+    internal static int Burn(string path,
         IReadOnlyDictionary<int, List<PageAnnotation>> annotations,
         IReadOnlyDictionary<int, (int W, int H)> renderDims,
         StampSpec? stamps, int? onlyPage,
@@ -53,6 +53,7 @@ internal static partial class PdfEngineBurn
         var fonts = new OfficeFonts();
         var units = new List<PdfEditablePageOverlayUnit>();
         var native = new List<(int Page, string Subtype, PdfContentStreamBuilder Drawing, (double, double, double, double) Area, int Turn, string? Contents)>();
+        int skipped = 0;
         foreach (var (index, items) in annotations.OrderBy(pair => pair.Key))
         {
             var visible = items.Where(item => item.IsVisible).ToList();
@@ -69,13 +70,13 @@ internal static partial class PdfEngineBurn
             {
                 if (!marks)
                 {
-                    Draw(content, fonts, item, baseColors);
+                    Draw(content, fonts, item, baseColors, ref skipped);
                     continue;
                 }
                 Rect area = Area(item);
                 if (area.IsEmpty)
                     continue;
-                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", Draw(Canvas(), fonts, item, baseColors),
+                native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", Draw(Canvas(), fonts, item, baseColors, ref skipped),
                     (area.Left * sx, height - area.Bottom * sy, area.Right * sx, height - area.Top * sy), turn,
                     (item as TextAnnotation)?.Content));
             }
@@ -93,10 +94,11 @@ internal static partial class PdfEngineBurn
         }
         if (!ReferenceEquals(bytes, source))
             AtomicFileOutput.Write(path, bytes, cancellationToken);
+        return skipped;
     }
 
-    /// <summary>Draws one mark in canvas space; kinds ThumbnailOverlay does not draw are left out here too.</summary>
-    private static PdfContentStreamBuilder Draw(PdfContentStreamBuilder content, OfficeFonts fonts, PageAnnotation item, bool baseColors)
+    /// <summary>Draws one mark in canvas space; kinds ThumbnailOverlay does not draw are left out here too, and a picture that does not decode is counted in <paramref name="skipped"/>.</summary>
+    private static PdfContentStreamBuilder Draw(PdfContentStreamBuilder content, OfficeFonts fonts, PageAnnotation item, bool baseColors, ref int skipped)
     {
         content.SaveState();
         switch (item)
@@ -160,6 +162,8 @@ internal static partial class PdfEngineBurn
                         Path(content, stroke.Select(point => new Point(placed.Position.X + point.X * placed.Scale, placed.Position.Y + point.Y * placed.Scale)).ToList());
                     content.Stroke();
                 }
+                else if (!string.IsNullOrEmpty(data))
+                    skipped++;
                 break;
         }
         return content.RestoreState();

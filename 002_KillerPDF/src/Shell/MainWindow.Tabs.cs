@@ -185,7 +185,8 @@ internal sealed partial class MainWindow
     {
         try
         {
-            string source = session.WithMarkup(destination);
+            var saved = session.CopyToSave(destination);
+            string source = saved.Path;
             if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
             {
                 if (PdfRestrictions.HasEncryption(source)) PdfEngineIntegration.ReplaceFileAtomically(source, destination);
@@ -193,6 +194,9 @@ internal sealed partial class MainWindow
             }
             session.Dirty = false;
             _viewer.Refresh();
+            if (saved.SkippedPictures > 0)
+                KillerDialog.Show(this, saved.Note(string.Format(Loc("Str_Save_Saved"), Path.GetFileName(destination)), Loc("Str_Save_PicturesSkipped")),
+                    Program.AppName, icon: MessageBoxImage.Warning);
             return true;
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)

@@ -142,12 +142,13 @@ internal sealed partial class MainWindow : Window, IShellServices
             string? original = session.Untitled ? null : session.OriginalFile;
             try
             {
-                string source = session.WithMarkup();
+                var saved = session.CopyToSave();
+                string source = saved.Path;
                 bool plainCopy = session.Protection.KeepsEncryption && !PdfRestrictions.HasEncryption(source);
                 var route = RenderFailureRecovery.Route(false, plainCopy, session.Protection);
                 if (route == RecoveryRoute.NotWritten) throw new IOException(Loc("Str_Recovery_NotSealed"));
                 RenderFailureRecovery.WriteCopy(source, copy, route, session.Protection);
-                return new RecoveredDocument(original, copy, session.Title, Protected: session.Protection.KeepsEncryption);
+                return new RecoveredDocument(original, copy, session.Title, Protected: session.Protection.KeepsEncryption, SkippedPictures: saved.SkippedPictures);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
             {
