@@ -61,6 +61,26 @@ public class StampBurnTests
     }
 
     [Fact]
+    public void HebrewPageNumbersAreSetInTheOrderTheyAreShown()
+    {
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(300, 200, new PdfContentStreamBuilder());
+        var step = new PdfMacroStep(PdfMacroOperation.Watermark, new Dictionary<string, string>
+        {
+            ["wmEnabled"] = "false", ["fontName"] = "DejaVu Sans", ["numbersEnabled"] = "true", ["numFormat"] = "עמוד {n} מתוך {total}",
+        });
+        byte[] stamped = PdfEngineBurn.ExecuteWatermarkMacro(step, builder.Build(), new Dictionary<string, string>(), default).Data.ToArray();
+        lock (DocLib.Instance)
+        {
+            using var reader = DocLib.Instance.GetDocReader(stamped, new PageDimensions(1.0));
+            using var page = reader.GetPageReader(0);
+            // "Page 1 of 1" runs right to left on the page, and PDFium reads it back in typing order.
+            var shown = page.GetCharacters().Where(c => !char.IsWhiteSpace(c.Char)).OrderBy(c => c.Box.Left).Select(c => c.Char);
+            Assert.Equal(("1ךותמ1דומע", "עמוד 1 מתוך 1"), (string.Concat(shown), page.GetText()));
+        }
+    }
+
+    [Fact]
     public void MarkAnnotationOnATurnedPageCoversTheAreaAsShown()
     {
         var builder = new PdfDocumentBuilder();

@@ -187,6 +187,16 @@ internal static class BidiLine
     }
 
     /// <summary>
+    /// The line as it is shown, left to right, for drawing glyph by glyph:
+    /// each right-to-left run reversed by grapheme cluster, its paired
+    /// signs mirrored.
+    /// </summary>
+    internal static string Visual(string line) =>
+        string.Concat(VisualRuns(line).Select(run => run.RightToLeft
+            ? string.Concat(Elements(run.Text).Select(element => Mirrored(element.Element)).Reverse())
+            : run.Text));
+
+    /// <summary>
     /// The mirror image of a single-character element, or the element
     /// itself where it has none.
     /// </summary>

@@ -104,10 +104,13 @@ internal static partial class PdfEngineBurn
         return turn % 180 == 0 ? (turn, page.Width, page.Height) : (turn, page.Height, page.Width);
     }
 
-    /// <summary>One line of text from (x, baseline), y upward, each run in the installed face that covers it.</summary>
+    /// <summary>
+    /// One line of text from (x, baseline), y upward, each run in the installed face that covers it;
+    /// glyphs go down in the order the line is shown (BidiLine), as WPF lays it out on the screen.
+    /// </summary>
     private static void ShowLine(PdfContentStreamBuilder content, OfficeFonts fonts, OfficeRunStyle style, string text, double x, double baseline)
     {
-        foreach (var (piece, font) in fonts.Segments(text, style))
+        foreach (var (piece, font) in fonts.Segments(BidiLine.Visual(text), style))
         {
             content.BeginText().SetFont(font, style.Size).SetTextMatrix(1, 0, 0, 1, x, baseline).ShowUnicodeText(piece).EndText();
             x += OfficeFonts.Width(piece, font, style.Size);
