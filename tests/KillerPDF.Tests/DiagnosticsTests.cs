@@ -64,9 +64,15 @@ public class DiagnosticsTests
     [Fact]
     public void BatesNumbersKeepTheFilesOwnXmpMetadata()
     {
+        // The packet's stream, written before the catalog, holds /Metadata references as text after its end.
+        string named = string.Concat(Enumerable.Range(1, 20).Select(number => $"\n/Metadata {number} 0 R"));
+        byte[] file = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(Pdf("<< /Type /Pages /Kids [2 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 1 0 R /MediaBox [0 0 200 200] >>", Stream(Xmp + named), "<< /Type /Catalog /Pages 1 0 R /Metadata 3 0 R >>"))
+            .Replace("/Root 1 0 R", "/Root 4 0 R"));
         var bates = PdfPageFurnitureMacro.BatesBatchStep(new PdfBatesMacroOptions { AllowCollisions = true });
-        var numbered = new PdfMacroDispatcher([]).Run(new PdfMacro("bates", [bates]), Square(tagged: true), "a.pdf");
-        var conditions = PdfUaValidator.Validate(PdfDocument.Open(numbered.Data.ToArray())).Failures.Select(failure => failure.Condition);
+        var numbered = new PdfMacroDispatcher([]).Run(new PdfMacro("bates", [bates]), file, "a.pdf");
+        var report = PdfUaValidator.Validate(PdfDocument.Open(numbered.Data.ToArray()));
+        var conditions = report.Failures.Select(failure => failure.Condition).Concat(report.Unchecked);
         Assert.DoesNotContain("5-Identification", conditions);
         Assert.DoesNotContain("7.1-Title", conditions);
     }

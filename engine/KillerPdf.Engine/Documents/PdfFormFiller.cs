@@ -498,7 +498,8 @@ internal sealed class FormWriter(SharpDocument sharp)
     /// identification and the title are held). PDFsharp points /Metadata at XMP of its own making
     /// as the last step before writing, after the objects are numbered, so the file's own stream
     /// is still written: the catalog's reference is turned back to it, padded to the same length
-    /// so that no offset moves. PDFsharp's stream is left unreferenced.
+    /// so that no offset moves. PDFsharp's stream is left unreferenced. The reference is looked for
+    /// from where the catalog was written, as a stream written before it may hold the same text.
     /// </summary>
     internal static byte[] Save(SharpDocument sharp)
     {
@@ -508,8 +509,9 @@ internal sealed class FormWriter(SharpDocument sharp)
         byte[] bytes = output.ToArray();
         if (own is null || sharp.Internals.Catalog.Elements.GetReference("/Metadata") is not { } made || made == own) return bytes;
         string from = $"/Metadata {made.ObjectNumber} 0 R";
-        int at = bytes.AsSpan().IndexOf(Encoding.ASCII.GetBytes(from));
-        if (at >= 0) Encoding.ASCII.GetBytes("/Metadata " + $"{own.ObjectNumber} 0 R".PadLeft(from.Length - 10)).CopyTo(bytes, at);
+        int catalog = (int)sharp.Internals.Catalog.Reference!.Position;
+        int at = bytes.AsSpan(catalog).IndexOf(Encoding.ASCII.GetBytes(from));
+        if (at >= 0) Encoding.ASCII.GetBytes("/Metadata " + $"{own.ObjectNumber} 0 R".PadLeft(from.Length - 10)).CopyTo(bytes, catalog + at);
         return bytes;
     }
 
