@@ -78,6 +78,13 @@ public class DiagnosticsTests
     }
 
     [Fact]
+    public void DividedSpreadsCarryTheSourcesXmpMetadata()
+    {
+        var report = PdfUaValidator.Validate(PdfDocument.Open(PdfSpreadDivision.Divide(Square(tagged: true), PdfSpreadDivisionDirection.LeftRight)));
+        Assert.DoesNotContain("5-Identification", report.Failures.Select(failure => failure.Condition).Concat(report.Unchecked));
+    }
+
+    [Fact]
     public void LanguageRepairClearsTheMissingLanguageFinding()
     {
         var document = PdfDocument.Open(Square(tagged: true, language: null));
