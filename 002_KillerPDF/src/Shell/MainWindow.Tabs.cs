@@ -312,6 +312,8 @@ internal sealed partial class MainWindow
             var done = await BusyCue.ThenRun(() => (Cursor, ForceCursor) = (Cursors.Wait, true),
                 async () => { if (!ComponentDispatcher.IsThreadModal) await Dispatcher.Yield(DispatcherPriority.ApplicationIdle); }, () =>
                 {
+                    // A tab closed while the change waited is let go: its document is released.
+                    if (!_viewer.Sessions.Contains(session)) throw new OperationCanceledException();
                     (undo, revision) = (documentUndo ?? Checkpoint(session), session.Revision);
                     session.Document.SavePlainThrowawayCopy(working);
                     session.CarryMarkup(working, remapRotations, keepAnnotations);
@@ -328,7 +330,7 @@ internal sealed partial class MainWindow
         {
             // Unless the result was loaded, the markup the change had moved, turned or taken out is as it was.
             if (session.Revision == revision) session.Restore(undo?.Markup);
-            // A change the user called off midway (a page they would not have turned into a picture) needs no word.
+            // A change the user called off midway (a page they would not have turned into a picture, a tab they closed) needs no word.
             if (failure is not OperationCanceledException) KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
         }
