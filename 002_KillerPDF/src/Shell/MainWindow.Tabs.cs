@@ -44,9 +44,10 @@ internal sealed partial class MainWindow
         }
         if (OpenSession(path) is not { } session) return null;
         // A copy recovery wrote holds changes its original lacks: it goes back under the original's
-        // path, or is a made document again, while its seal can still be applied.
+        // path, or is a made document again, while its seal can still be applied. A made one is
+        // named in the copy's folder: the proof store (RestoreProof) refuses a bare file name.
         if (_recovering.Take(path) is { } recovered && RenderFailureRecovery.MayReturnHome(recovered, session.Protection))
-            (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
+            (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? Path.Combine(Path.GetDirectoryName(path)!, recovered.SuggestedName), recovered.OriginalPath is null, true);
         if (snapshotName is not null) (session.OriginalFile, session.Untitled) = (Path.Combine(Path.GetDirectoryName(path)!, snapshotName), true);
         RestoreProof(session);
         _viewer.Add(session);
