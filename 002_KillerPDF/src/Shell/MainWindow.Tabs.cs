@@ -44,9 +44,10 @@ internal sealed partial class MainWindow
         }
         if (OpenSession(path) is not { } session) return null;
         // A copy recovery wrote holds changes its original lacks: it goes back under the original's
-        // path, or is a made document again, while its seal can still be applied.
+        // path, or is a made document again, while its seal can still be applied. A made one is
+        // named in the copy's folder: the proof store (RestoreProof) refuses a bare file name.
         if (_recovering.Take(path) is { } recovered && RenderFailureRecovery.MayReturnHome(recovered, session.Protection))
-            (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? recovered.SuggestedName, recovered.OriginalPath is null, true);
+            (session.OriginalFile, session.Untitled, session.Dirty) = (recovered.OriginalPath ?? Path.Combine(Path.GetDirectoryName(path)!, recovered.SuggestedName), recovered.OriginalPath is null, true);
         if (snapshotName is not null) (session.OriginalFile, session.Untitled) = (Path.Combine(Path.GetDirectoryName(path)!, snapshotName), true);
         RestoreProof(session);
         _viewer.Add(session);
@@ -312,6 +313,8 @@ internal sealed partial class MainWindow
             var done = await BusyCue.ThenRun(() => (Cursor, ForceCursor) = (Cursors.Wait, true),
                 async () => { if (!ComponentDispatcher.IsThreadModal) await Dispatcher.Yield(DispatcherPriority.ApplicationIdle); }, () =>
                 {
+                    // A tab closed while the change waited is let go: its document is released.
+                    if (!_viewer.Sessions.Contains(session)) throw new OperationCanceledException();
                     (undo, revision) = (documentUndo ?? Checkpoint(session), session.Revision);
                     session.Document.SavePlainThrowawayCopy(working);
                     session.CarryMarkup(working, remapRotations, keepAnnotations);
@@ -328,7 +331,7 @@ internal sealed partial class MainWindow
         {
             // Unless the result was loaded, the markup the change had moved, turned or taken out is as it was.
             if (session.Revision == revision) session.Restore(undo?.Markup);
-            // A change the user called off midway (a page they would not have turned into a picture) needs no word.
+            // A change the user called off midway (a page they would not have turned into a picture, a tab they closed) needs no word.
             if (failure is not OperationCanceledException) KillerDialog.Show(this, failure.Message, Program.AppName, icon: MessageBoxImage.Warning);
             return;
         }
