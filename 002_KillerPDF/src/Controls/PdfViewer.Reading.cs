@@ -92,7 +92,7 @@ internal sealed partial class PdfViewer : IDocumentReadingSource
     /// </summary>
     private static IEnumerable<PdfCommentInfo> Comments(DocumentSession session, int page) => session.Comments[page]
         .Where(comment => comment.Subtype != "Popup")
-        .Concat(session.Markup(page).Where(item => item.IsVisible && item is not CoverAnnotation && !Bounds(item).IsEmpty).Select(item => new PdfCommentInfo(page, -1, null, item switch
+        .Concat(session.Markup(page).Where(item => ReplacementLayers.IsVisible(item) && item is not CoverAnnotation && !Bounds(item).IsEmpty).Select(item => new PdfCommentInfo(page, -1, null, item switch
         {
             HighlightAnnotation { Style: HighlightStyle.Strikethrough } => "StrikeOut",
             HighlightAnnotation { Style: not HighlightStyle.Surface } highlight => highlight.Style.ToString(),
