@@ -247,13 +247,14 @@ internal static partial class PdfEngineBurn
         }
     }
 
-    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows.</summary>
+    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows, and a character wider than it stands alone.</summary>
     internal static IEnumerable<string> Wrap(string text, double width, Func<string, double> measure)
     {
         foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
         {
             string rest = paragraph;
-            while (measure(rest) > width)
+            // One character left has nowhere to break (LastIndexOf below would be past its end).
+            while (rest.Length > 1 && measure(rest) > width)
             {
                 int fit = 1;
                 while (fit < rest.Length && measure(rest[..(fit + 1)]) <= width)
