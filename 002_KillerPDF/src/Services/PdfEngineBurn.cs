@@ -79,6 +79,9 @@ internal static partial class PdfEngineBurn
                     continue;
                 if (ValueLabel(fonts, item) is { } label)
                     area.Union(label.Box);
+                // A distance's end ticks reach past its pen width.
+                foreach (var (start, end) in item is MeasurementAnnotation measurement ? MeasurementGeometry.DistanceTicks(measurement, 1) : [])
+                    area.Union(new Rect(start, end));
                 // A hidden replacement half draws nothing and says nothing.
                 bool shows = ReplacementLayers.IsVisible(item);
                 native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", shows ? Draw(Canvas(), fonts, item, baseColors, ref skipped) : Canvas(),
