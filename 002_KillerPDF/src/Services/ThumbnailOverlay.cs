@@ -188,7 +188,8 @@ internal static class ThumbnailOverlay
         {
             if (top > 0 && top + line > Math.Max(1, text.Height)) break;
             double x = 0;
-            var letters = StringInfo.GetTextElementEnumerator(row);
+            // In the order the line is shown (BidiLine), as the burn sets it: right-to-left runs reversed.
+            var letters = StringInfo.GetTextElementEnumerator(BidiLine.Visual(row));
             while (letters.MoveNext())
             {
                 var letter = Set(letters.GetTextElement());
