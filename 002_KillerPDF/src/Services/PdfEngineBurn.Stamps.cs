@@ -107,13 +107,14 @@ internal static partial class PdfEngineBurn
     /// <summary>
     /// One line of text from (x, baseline), y upward, each run in the installed face that covers it;
     /// glyphs go down in the order the line is shown (BidiLine), as WPF lays it out on the screen.
+    /// <paramref name="spacing"/> is the character spacing (Tc) set for it, which each run's glyphs add.
     /// </summary>
-    private static void ShowLine(PdfContentStreamBuilder content, OfficeFonts fonts, OfficeRunStyle style, string text, double x, double baseline)
+    private static void ShowLine(PdfContentStreamBuilder content, OfficeFonts fonts, OfficeRunStyle style, string text, double x, double baseline, double spacing = 0)
     {
         foreach (var (piece, font) in fonts.Segments(BidiLine.Visual(text), style))
         {
             content.BeginText().SetFont(font, style.Size).SetTextMatrix(1, 0, 0, 1, x, baseline).ShowUnicodeText(piece).EndText();
-            x += OfficeFonts.Width(piece, font, style.Size);
+            x += OfficeFonts.Width(piece, font, style.Size) + spacing * piece.EnumerateRunes().Count();
         }
     }
 }

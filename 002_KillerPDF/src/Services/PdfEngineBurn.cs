@@ -244,7 +244,7 @@ internal static partial class PdfEngineBurn
             {
                 if (top > 0 && top + line > Math.Max(1, text.Height))
                     break;
-                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size);
+                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size, text.LetterSpacing);
                 top += line;
             }
         }
