@@ -79,6 +79,9 @@ internal static partial class PdfEngineBurn
                     continue;
                 if (ValueLabel(fonts, item) is { } label)
                     area.Union(label.Box);
+                // A distance's end ticks reach past its pen width.
+                foreach (var (start, end) in item is MeasurementAnnotation measurement ? MeasurementGeometry.DistanceTicks(measurement, 1) : [])
+                    area.Union(new Rect(start, end));
                 // A hidden replacement half draws nothing and says nothing.
                 bool shows = ReplacementLayers.IsVisible(item);
                 native.Add((index, item is TextAnnotation ? "FreeText" : "Stamp", shows ? Draw(Canvas(), fonts, item, baseColors, ref skipped) : Canvas(),
@@ -241,19 +244,20 @@ internal static partial class PdfEngineBurn
             {
                 if (top > 0 && top + line > Math.Max(1, text.Height))
                     break;
-                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size);
+                ShowLine(content, fonts, style, row, offset.X, -top - offset.Y - metrics.Ascent * style.Size, text.LetterSpacing);
                 top += line;
             }
         }
     }
 
-    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows.</summary>
+    /// <summary>Lines broken at line ends, then after the last space that fits the width (by <paramref name="measure"/>); a word wider than the line breaks where it overflows, and a character wider than it stands alone.</summary>
     internal static IEnumerable<string> Wrap(string text, double width, Func<string, double> measure)
     {
         foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
         {
             string rest = paragraph;
-            while (measure(rest) > width)
+            // One character left has nowhere to break (LastIndexOf below would be past its end).
+            while (rest.Length > 1 && measure(rest) > width)
             {
                 int fit = 1;
                 while (fit < rest.Length && measure(rest[..(fit + 1)]) <= width)
