@@ -430,6 +430,7 @@ internal sealed partial class PdfViewer
     {
         RebuildTabs();
         RepaintMarks();
+        MarksChanged?.Invoke();
         StateChanged?.Invoke();
     }
 

@@ -71,6 +71,9 @@ internal sealed partial class PdfViewer : UserControl
     /// <summary>Raised when the front tab, its page, zoom or view, or the set of tabs changes.</summary>
     internal event Action? StateChanged;
 
+    /// <summary>Raised when the front tab's marks changed (a mark made, moved, restyled or removed).</summary>
+    internal event Action? MarksChanged;
+
     /// <summary>Raised by a tab's close button; the host decides (unsaved changes) and closes it.</summary>
     internal event Action<DocumentSession>? CloseRequested;
 

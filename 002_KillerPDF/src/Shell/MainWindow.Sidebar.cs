@@ -128,6 +128,15 @@ internal sealed partial class MainWindow
         _syncing = false;
     }
 
+    /// <summary>Draws the front tab's marks again over the thumbnails shown, as they stand after a change.</summary>
+    private void MarkThumbnails()
+    {
+        if (_viewer.Active is not { } session || _sidebarFor != (session, session.Revision)) return;
+        for (int page = 0; page < _pages.Items.Count; page++)
+            if (_pages.Items[page] is StackPanel { Children: [Border { Child: Image { Tag: BitmapSource plain } picture }, ..] })
+                picture.Source = ThumbnailOverlay.Compose(plain, session.Markup(page), session.Canvas(page), PdfViewer.Picture);
+    }
+
     /// <summary>The pages picked in the sidebar (zero-based, in page order), for the commands that work on them.</summary>
     private int[] SelectedPages() => [.. _pages.SelectedItems.Cast<object>().Select(_pages.Items.IndexOf).Order()];
 
@@ -162,9 +171,10 @@ internal sealed partial class MainWindow
                 render => PdfViewer.Frozen(render.RenderFittedPage(page, tile, tile)), token),
             (page, image) => Dispatcher.BeginInvoke(() =>
             {
-                // The page's marks, lifted out of the file the thumbnail is rendered from, are drawn over it as they stand now.
+                // The page's marks, lifted out of the file the thumbnail is rendered from, are drawn over it
+                // as they stand now; the plain picture is kept for when they change (MarkThumbnails).
                 if (_thumbnails == thumbnails && _pages.Items[page] is StackPanel { Children: [Border { Child: Image picture }, ..] })
-                    picture.Source = image is null ? null : ThumbnailOverlay.Compose(image, session.Markup(page), session.Canvas(page), PdfViewer.Picture);
+                    (picture.Tag, picture.Source) = (image, image is null ? null : ThumbnailOverlay.Compose(image, session.Markup(page), session.Canvas(page), PdfViewer.Picture));
             }),
             drained: owner.Release);
         for (int page = 0; page < session.Pages.Count; page++)

@@ -27,6 +27,7 @@ internal sealed partial class MainWindow
             session.Redo.Clear();
             if (!session.Dirty) session.Unchanged = entry;
         };
+        _viewer.MarksChanged += MarkThumbnails;
         _viewer.EditFile = edit => SaveTempAndReload(true, true, edit);
         _viewer.RunCommand = Run;
         _viewer.FieldBorder = EditFieldBorder;
