@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using KillerPDF.Controls;
 using KillerPDF.Services;
 using KillerPDF.ViewModels;
@@ -25,6 +26,7 @@ internal sealed partial class MainWindow
     private (bool Paired, bool Book) _pagesLayout;
     private IReadOnlyList<PdfBookmarkInfo> _bookmarks = [];
     private (Point Screen, PdfBookmarkInfo Bookmark)? _outlinePress;
+    private bool _followingPicks;
 
     private FrameworkElement BuildSidebar()
     {
@@ -38,8 +40,13 @@ internal sealed partial class MainWindow
         }
         _pages.SelectionChanged += (_, e) =>
         {
-            // Ctrl and Shift add pages to the selection; the view goes to the page last added.
-            if (!_syncing && e.AddedItems.Count > 0) _viewer.GoToPage(_pages.Items.IndexOf(e.AddedItems[^1]));
+            // Ctrl and Shift add pages to the selection; the view goes to the page last added. Until its
+            // scroll has landed, the page that makes current (the row's left page in two-page and book
+            // view, the last page at the end) leaves more than one picked page as it is.
+            if (_syncing || e.AddedItems.Count == 0) return;
+            _followingPicks = _pages.SelectedItems.Count > 1;
+            _viewer.GoToPage(_pages.Items.IndexOf(e.AddedItems[^1]));
+            Dispatcher.InvokeAsync(() => _followingPicks = false, DispatcherPriority.ContextIdle);
         };
         _outline.SelectedItemChanged += (_, e) =>
         {
@@ -119,7 +126,7 @@ internal sealed partial class MainWindow
         _syncing = true;
         int page = session?.Page ?? -1;
         if ((uint)page >= (uint)_pages.Items.Count) _pages.SelectedIndex = -1;
-        else
+        else if (!_followingPicks)
         {
             // Pages picked with Ctrl or Shift stay picked while the page shown is one of them.
             if (!_pages.SelectedItems.Contains(_pages.Items[page])) _pages.SelectedIndex = page;
