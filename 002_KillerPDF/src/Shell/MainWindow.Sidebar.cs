@@ -41,8 +41,8 @@ internal sealed partial class MainWindow
         _pages.SelectionChanged += (_, e) =>
         {
             // Ctrl and Shift add pages to the selection; the view goes to the page last added. Until its
-            // scroll has landed, the page that makes current (the row's left page in two-page and book
-            // view, the last page at the end) leaves more than one picked page as it is.
+            // scroll has landed, the page the landing makes current (the row's left page in two-page and
+            // book view, the last page at the end) leaves two or more picked pages as they are.
             if (_syncing || e.AddedItems.Count == 0) return;
             _followingPicks = _pages.SelectedItems.Count > 1;
             _viewer.GoToPage(_pages.Items.IndexOf(e.AddedItems[^1]));
