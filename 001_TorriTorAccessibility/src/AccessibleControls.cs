@@ -263,9 +263,9 @@ namespace TorriTor.Accessibility
 
         static void OnRadioGroupPreviewGotFocus(object sender, KeyboardFocusChangedEventArgs args)
         {
-            // Acts only when focus lands on a checked option that is entering the group from
+            // Acts only when focus lands on an unchecked option that is entering the group from
             // outside.
-            if (!(sender is Panel group) || !(args.NewFocus is RadioButton selectedOption) || !selectedOption.IsChecked.GetValueOrDefault()) return;
+            if (!(sender is Panel group) || !(args.NewFocus is RadioButton selectedOption) || selectedOption.IsChecked.GetValueOrDefault()) return;
             // Moves within the group, such as arrow keys, are left alone so that directional
             // navigation still works.
             if (args.OldFocus is Visual old && group.IsAncestorOf(old)) return;
