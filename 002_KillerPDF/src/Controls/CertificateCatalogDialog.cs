@@ -127,6 +127,7 @@ internal sealed class CertificateCatalogDialog : Window
         _message.Margin = new Thickness(0, 6, 0, 0);
         _message.Visibility = Visibility.Collapsed;
         AutomationProperties.SetLiveSetting(_message, AutomationLiveSetting.Polite);
+        footer.Children.Add(_message);
         _close = UiKit.Make(L("Str_DocumentTools_Close"), true);
         AutomationProperties.SetName(_close, L("Str_DocumentTools_Close"));
         AutomationProperties.SetAutomationId(_close, "CertificateCatalogClose");
