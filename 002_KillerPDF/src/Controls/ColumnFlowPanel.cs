@@ -30,6 +30,7 @@ internal sealed class ColumnFlowPanel : Panel
         // Only the outermost panel gets a finite height. Nested panels are measured with infinite
         // height, which comes from line 41 of the panel above them.
         var root = !double.IsInfinity(availableSize.Height);
+        var heightChanged = root && availableSize.Height != _columnHeight;
         if (root)
         {
             _columnHeight = availableSize.Height;
@@ -56,6 +57,10 @@ internal sealed class ColumnFlowPanel : Panel
             if (Math.Abs(width - _rootColumnWidth) > 0.5)
             {
                 _rootColumnWidth = _columnWidth = width;
+                InvalidateNestedPanels(this);
+            }
+            else if (heightChanged)
+            {
                 InvalidateNestedPanels(this);
             }
         }
