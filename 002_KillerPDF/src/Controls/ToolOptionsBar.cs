@@ -58,10 +58,11 @@ public sealed class ToolOptionsBar : Border
         AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {
             // Only plain buttons count: template parts such as a combo box's toggle are skipped,
-            // and so is the overflow button, whose popup takes focus. Keyboard activation keeps
-            // focus where the user put it.
+            // and so are the overflow button and the variant chips, whose popups take focus.
+            // Keyboard activation keeps focus where the user put it.
             if (e.OriginalSource is not ButtonBase { TemplatedParent: null }
                 || e.OriginalSource == OverflowButton
+                || _groups.Any(g => ReferenceEquals(g.Compact, e.OriginalSource))
                 || InputManager.Current.MostRecentInputDevice is not MouseDevice)
                 return;
             // The saved element is consumed so one press restores at most once.
