@@ -68,7 +68,7 @@ internal sealed class TwoColumnPanel : Panel
             ? PageWindowLayout.ContentWidth(columns)
             : available.Width;
         // For example, 500 wide gives two columns of (500 - 12) / 2 = 244.
-        column = columns == 2 ? (width - Gutter) / 2 : width;
+        column = columns == 2 ? Math.Max(0, (width - Gutter) / 2) : width;
         return width;
     }
 
