@@ -38,17 +38,17 @@ internal static class AnnotationNudge
             }
 
             any = true;
-            lowX = Math.Max(lowX, -bounds.Left);
+            lowX = Math.Max(lowX, Math.Min(0, -bounds.Left));
             // Floored at zero, so a box already past the right edge can still move left but is not
             // forced back. Example: a page 600 wide and a box ending at 610 give an upper bound of
             // 0, not -10.
             highX = Math.Min(highX, Math.Max(0, size.Width - bounds.Right));
-            lowY = Math.Max(lowY, -bounds.Top);
+            lowY = Math.Max(lowY, Math.Min(0, -bounds.Top));
             highY = Math.Min(highY, Math.Max(0, size.Height - bounds.Bottom));
         }
 
-        // Math.Clamp throws when low exceeds high. That is avoided for boxes lying inside their
-        // pages, because then low is at most 0 and high is at least 0.
+        // Math.Clamp throws when low exceeds high. That never happens, because every low bound is
+        // capped at 0 and every high bound is floored at 0.
         return any
             ? new System.Windows.Vector(
                 Math.Clamp(requested.X, lowX, highX),
