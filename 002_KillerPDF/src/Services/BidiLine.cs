@@ -427,6 +427,13 @@ internal static class BidiLine
             return Kind.AN;
         }
 
+        // Arabic, Syriac, Thaana and the Arabic presentation forms, apart from their marks.
+        if (value is (>= 0x0600 and <= 0x07BF) or (>= 0xFB50 and <= 0xFDFF) or (>= 0xFE70 and <= 0xFEFC)
+            && Rune.GetUnicodeCategory(rune) is not (UnicodeCategory.NonSpacingMark or UnicodeCategory.Format))
+        {
+            return Kind.R;
+        }
+
         if (value is 0x002B or 0x002D or 0x207A or 0x207B or 0x208A or 0x208B
             or 0x2212 or 0xFE62 or 0xFE63 or 0xFF0B or 0xFF0D)
         {
