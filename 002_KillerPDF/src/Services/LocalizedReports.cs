@@ -140,7 +140,7 @@ internal static class LocalizedReports
                 f.Line(2, "Str_Rep_Layers_Creator", config.Creator!);
             f.Line(2, "Str_Rep_Layers_VisibleObjects", Numbers(config.VisibleGroupObjectNumbers));
             f.Line(2, "Str_Rep_Layers_LockedObjects", Numbers(config.LockedGroupObjectNumbers));
-            f.Line(2, "Str_Rep_Layers_DisplayOrder", Numbers(config.DisplayOrderGroupObjectNumbers));
+            f.Line(2, "Str_Rep_Layers_DisplayOrder", Numbers(config.DisplayOrderGroupObjectNumbers, sort: false));
         }
         return f.ToString();
 
@@ -149,11 +149,11 @@ internal static class LocalizedReports
         string Tri(bool? value)
             => f.Loc(value == true ? "Str_Rep_Visible" : value == false ? "Str_Rep_Hidden" : "Str_Rep_Unspecified");
 
-        string Numbers(IEnumerable<int> values)
+        string Numbers(IEnumerable<int> values, bool sort = true)
         {
-            // Object numbers are sorted ascending and shown in the report culture. An empty set
-            // prints the localized "none" text.
-            var text = string.Join(", ", values.Order().Select(value => f.Integer(value)));
+            // Object numbers are sorted ascending unless sort is false, which keeps the given
+            // order, and shown in the report culture. An empty set prints the localized "none" text.
+            var text = string.Join(", ", (sort ? values.Order() : values).Select(value => f.Integer(value)));
             return text.Length == 0 ? f.Loc("Str_Rep_None") : text;
         }
     }
