@@ -165,11 +165,11 @@ internal static class MeasurementGeometry
             return 0.0;
         }
 
-        // Math.Clamp throws when LabelSize × 2.5 is below 6. Example: arms of 40 and 100 with
-        // label size 10 give 12, inside [6, 25].
+        // The upper bound never falls below 6, so a small label size yields 6. Example: arms of
+        // 40 and 100 with label size 10 give 12, inside [6, 25].
         return Math.Clamp(Math.Min((points[0] - points[1]).Length, (points[2] - points[1]).Length) * 0.3,
             6.0,
-            measurement.LabelSize * 2.5);
+            Math.Max(6.0, measurement.LabelSize * 2.5));
     }
 
     /// <summary>Samples the wedge arc from arm1 to arm2 along the shorter sweep, in at least four
