@@ -58,6 +58,18 @@ public class OfficeConversionTests
             Assert.Contains("Sales rose 12%", text);
         }
         finally { Directory.Delete(Path.GetDirectoryName(path)!, true); }
+
+        // A character outside the BMP that is wider than the line stands alone on it.
+        path = Package(".docx",
+            ("_rels/.rels", Rels(("r1", "officeDocument", "word/document.xml"))),
+            ("word/document.xml", $"<w:document xmlns:w=\"{w}\"><w:body><w:p><w:r><w:rPr><w:rFonts w:ascii=\"DejaVu Sans\"/><w:sz w:val=\"72\"/></w:rPr><w:t>\U0001F600</w:t></w:r></w:p>" +
+                "<w:sectPr><w:pgSz w:w=\"2000\" w:h=\"4000\"/><w:pgMar w:top=\"720\" w:right=\"900\" w:bottom=\"720\" w:left=\"900\"/></w:sectPr></w:body></w:document>"));
+        try
+        {
+            var conversion = Task.Run(() => OfficeConversion.ToPdf(path));
+            Assert.True(conversion.Wait(TimeSpan.FromSeconds(30)));
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(path)!, true); }
     }
 
     [Fact]

@@ -570,7 +570,7 @@ internal sealed class OfficeFlowLayout
             }
             // Splitting counts as a change only if it produced more than one atom. A single
             // character returns false, so it is placed overflowing and cannot loop forever.
-            changed |= atom.Text.Length > 1 || index > start;
+            changed |= atom.Text.EnumerateRunes().Skip(1).Any() || index > start;
         }
         if (!changed) return false;
         atoms.RemoveRange(start, end - start);
