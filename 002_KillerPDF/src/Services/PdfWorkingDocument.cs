@@ -139,7 +139,7 @@ namespace KillerPDF.Services
             // Raised after the lock is left, so handlers never run while holding it.
             if (idleDrop) ContentCopyDropped?.Invoke();
             failure?.Throw();
-            return copy!;
+            return copy ?? throw new InvalidOperationException("This encrypted PDF requires a password.");
         }
 
         /// <summary>
