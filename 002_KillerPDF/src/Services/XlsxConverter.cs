@@ -985,9 +985,10 @@ internal static class XlsxConverter
                             if (!wraps && cell.Kind == CellKind.Text && textColumn == column)
                             {
                                 double needed = fonts.Measure(lines[0], runStyle) + padding * 2;
+                                double middle = (x1 + x2) / 2;
                                 if (horizontal is "left" or "center")
                                 {
-                                    for (int next = column + 1; next <= lastPageColumn && clipRight - clipLeft < needed && !Occupied(row, next); next++)
+                                    for (int next = column + 1; next <= lastPageColumn && (horizontal == "center" ? clipRight < middle + needed / 2 : clipRight - clipLeft < needed) && !Occupied(row, next); next++)
                                     {
                                         clipRight = X(next + 1);
                                     }
@@ -995,7 +996,7 @@ internal static class XlsxConverter
 
                                 if (horizontal is "right" or "center")
                                 {
-                                    for (int next = column - 1; next >= firstPageColumn && clipRight - clipLeft < needed && !Occupied(row, next); next--)
+                                    for (int next = column - 1; next >= firstPageColumn && (horizontal == "center" ? clipLeft > middle - needed / 2 : clipRight - clipLeft < needed) && !Occupied(row, next); next--)
                                     {
                                         clipLeft = X(next);
                                     }
