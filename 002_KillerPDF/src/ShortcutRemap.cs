@@ -88,6 +88,8 @@ internal sealed class ShortcutRemap
 
   internal void Reset(KsCap original)
   {
+    // Another command now holds this chord, so the original cannot be restored.
+    if (_originalByCustom.ContainsKey(Name(original))) return;
     _customByOriginal.Remove(Name(original));
     Reindex();
   }
@@ -111,7 +113,8 @@ internal sealed class ShortcutRemap
   {
     var remap = new ShortcutRemap();
     if (string.IsNullOrWhiteSpace(text)) return remap;
-    // Entries apply in order, so an entry clashing with an earlier one is dropped.
+    // An entry blocked by a chord that a later entry frees is retried; one that still clashes is dropped.
+    var pending = new List<(KsCap Original, KsCap Custom)>();
     foreach (var part in text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
     {
       var pair = part.Split('=');
@@ -121,9 +124,21 @@ internal sealed class ShortcutRemap
       // Skip originals that are not remappable commands.
       if (!Commands.Any(command => Name(command.Original) == Name(original)))
         continue;
-      // Assign enforces the same gates as the editor will. A value that fails
-      // them is discarded, not half-applied.
-      remap.Assign(original, custom);
+      pending.Add((original, custom));
+    }
+    for (bool progress = true; progress && pending.Count > 0;)
+    {
+      progress = false;
+      for (int i = 0; i < pending.Count; i++)
+      {
+        var (original, custom) = pending[i];
+        // Assign enforces the same gates as the editor will. A value that fails
+        // them is discarded, not half-applied.
+        remap.Assign(original, custom);
+        if (Name(remap.Effective(original)) != Name(custom)) continue;
+        pending.RemoveAt(i--);
+        progress = true;
+      }
     }
     return remap;
   }

@@ -19,6 +19,13 @@ public class ShortcutRemapTests
         Assert.Null(reloaded.Translate(KbLayer.Ctrl, "F"));
         Assert.Equal((KbLayer.Alt, "D1"), reloaded.Translate(KbLayer.Alt, "D1"));
         Assert.Equal("%ctrl%+%shift%+G", ShortcutRowText.RowKeys("%ctrl%+F", [Chord("Ctrl:F")], reloaded));
+
+        // Another command takes the freed chord: the store keeps both moves, whichever it lists
+        // first, and the moved command cannot be reset onto the chord that is now taken.
+        Assert.Null(reloaded.Assign(Chord("Alt:D1"), Chord("Ctrl:F")));
+        Assert.Equal((KbLayer.Alt, "D1"), ShortcutRemap.Parse(reloaded.Serialize()).Translate(KbLayer.Ctrl, "F"));
+        reloaded.Reset(Chord("Ctrl:F"));
+        Assert.Equal((KbLayer.Ctrl, "F"), reloaded.Translate(KbLayer.CtrlShift, "G"));
     }
 
     [Fact]
