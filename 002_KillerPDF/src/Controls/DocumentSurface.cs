@@ -237,9 +237,9 @@ internal sealed class DocumentSurface : Border
             var source = Surface.Source;
             if (source == null) return Array.Empty<ITextRangeProvider>();
             var result = new List<ITextRangeProvider>();
-            foreach (var (page, caret, count) in source.VisibleCaretRanges())
+            foreach (var (page, caret, endCaret) in source.VisibleCaretRanges())
             {
-                var offsets = source.PageText(page).SelectionOffsets(caret, count);
+                var offsets = source.PageText(page).SelectionOffsets(caret, endCaret);
                 // Empty visible spans are skipped.
                 if (offsets.Start < offsets.End)
                     result.Add(new Range(this, new TextPosition(page, offsets.Start), new TextPosition(page, offsets.End)));
