@@ -265,7 +265,7 @@ namespace TorriTor.Accessibility
         {
             // Acts only when focus lands on an unchecked option that is entering the group from
             // outside.
-            if (!(sender is Panel group) || !(args.NewFocus is RadioButton selectedOption) || selectedOption.IsChecked.GetValueOrDefault()) return;
+            if (!(sender is Panel group) || !(args.NewFocus is RadioButton enteringOption) || enteringOption.IsChecked.GetValueOrDefault()) return;
             // Moves within the group, such as arrow keys, are left alone so that directional
             // navigation still works.
             if (args.OldFocus is Visual old && group.IsAncestorOf(old)) return;
