@@ -69,7 +69,7 @@ internal static class ExecutableDeployment
         finally { if (!retainStaged) TryDelete(staged, files); }
     }
 
-    /// <summary>Removes retired backups that are not marked for recovery (#18).</summary>
+    /// <summary>Removes retired backups that are not marked for recovery.</summary>
     internal static void RemoveRetiredBackups(string destination)
     {
         RemoveRetiredBackups(destination, new FileOperations());
@@ -109,7 +109,7 @@ internal static class ExecutableDeployment
         RemovePublicationLeftovers(destination, files);
     }
 
-    /// <summary>Removes orphaned update files (.old-, .new-, .restore-) once old enough (#18).</summary>
+    /// <summary>Removes orphaned update files (.old-, .new-, .restore-) once old enough.</summary>
     internal static void RemovePublicationLeftovers(string installedExe)
     {
         RemovePublicationLeftovers(installedExe, new FileOperations());
@@ -174,7 +174,7 @@ internal static class ExecutableDeployment
     }
 
     // Everything KillerPDF may have placed in its install folder, so uninstall
-    // can decline rather than leave a partial installation behind (#53).
+    // can decline rather than leave a partial installation behind.
     internal static string[] UninstallLeftovers(string directory, string exe)
     {
         string[] entries;
@@ -204,7 +204,7 @@ internal static class ExecutableDeployment
                                 ref bool retainStaged)
     {
         // A crash after committing the new executable kept the old one as an
-        // orphaned backup (#18), so backups still on disk are retired before a
+        // orphaned backup, so backups still on disk are retired before a
         // new one is made -- not only those that are old enough.
         RemoveRetiredBackups(destination, files);
         // The backup name uses the RemoveRetiredBackups pattern, so a crash leaves a file the next

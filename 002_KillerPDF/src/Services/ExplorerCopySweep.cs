@@ -3,11 +3,11 @@ using System.IO;
 namespace KillerPDF.Services;
 
 /// <summary>
-/// Removes Explorer drag-drop copies (#63). <see cref="ExplorerOpenServer"/>
+/// Removes Explorer drag-drop copies. <see cref="ExplorerOpenServer"/>
 /// copies a dragged, stream-backed item into a session folder. A copy is
 /// deleted only once it is untouched for <see cref="MaxAge"/> -- never on
 /// handoff -- because the file is handed to a window, and deleting it would
-/// delete a document the user is still reading (#17).
+/// delete a document the user is still reading.
 /// </summary>
 internal static class ExplorerCopySweep
 {
@@ -95,7 +95,7 @@ internal static class ExplorerCopySweep
 
     /// <summary>
     /// An exclusive open failing is direct evidence the file is in use -- the
-    /// one question a timestamp cannot answer (#17). A file that no longer
+    /// one question a timestamp cannot answer. A file that no longer
     /// exists is not locked.
     /// </summary>
     internal static bool IsLocked(string path)

@@ -1,7 +1,7 @@
 namespace KillerPDF.Services;
 
 /// <summary>
-/// Allow-list for document-authored hyperlinks handed to the shell (#37).
+/// Allow-list for document-authored hyperlinks handed to the shell.
 ///
 /// A PDF link's URI is attacker-controlled data: it can name a UNC share,
 /// a local file, a shortcut, or a custom scheme. Only http, https and mailto

@@ -35,7 +35,7 @@ internal sealed class ProtectedRecoveryList
     /// What settling a copy's actual opening brings. Only the caller that knows
     /// <em>this</em> copy was asked for may continue on a not-opened; a restore-while-loading, or
     /// any caller that knows a reply belongs to another tab, finds the copy still waiting and
-    /// waits on (REVIEW #117).
+    /// waits on.
     internal ProtectedReopen Settle(string recoveredPath, TabOpen open)
     {
         // A path no longer waiting was already taken by the opening, so it counts as reopened.

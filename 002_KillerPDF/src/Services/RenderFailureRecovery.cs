@@ -100,7 +100,7 @@ internal static class RenderFailureRecovery
     }
 
     /// Every candidate root already resolved to a full, separator-trimmed, deduplicated path, so
-    /// the resolution can be tested without reaching the file system (REVIEW #128).
+    /// the resolution can be tested without reaching the file system.
     internal static IReadOnlyList<string> FolderRoots(string userRoot, string localRoot, string systemTemp) =>
         new[] { userRoot, localRoot, Path.Combine(systemTemp, "KillerPDF") }
             .Select(root => Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)))

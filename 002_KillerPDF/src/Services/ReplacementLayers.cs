@@ -152,8 +152,7 @@ public static class ReplacementLayers
         return MovableMembers(members);
     }
 
-    /// A replacement half that is hidden still gets the control that can show it again
-    /// (issue #130).
+    /// A replacement half that is hidden still gets the control that can show it again.
     public static bool ShowsWhenHidden(PageAnnotation annotation) =>
         HasPairState(annotation) && !IsVisible(annotation);
 
