@@ -475,7 +475,7 @@ public sealed class ToolOptionsBar : Border
             // Re-enabled only after the Checked→Closed round trip completes, or the dismissal re-opens.
             button.Dispatcher.BeginInvoke(DispatcherPriority.Input, () => button.IsHitTestVisible = true);
         };
-        ((UIElement)button).PreviewKeyDown += (_, e) =>
+        button.PreviewKeyDown += (_, e) =>
         {
             // With Alt held, WPF reports the key as Key.System and puts the real key in SystemKey,
             // so both are checked for Alt+Down.

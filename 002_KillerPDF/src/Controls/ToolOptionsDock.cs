@@ -460,9 +460,9 @@ public sealed class ToolOptionsDock : FrameworkElement
         // The offset is clamped so the bar never leaves the dock, even when it is wider than the
         // area. For example, with an area of 400, a bar 100 wide and a fraction of 0.9, 360 − 50 =
         // 310 is clamped to 300.
-        double barW = BarWidth(area), overshoot = Math.Max(0, area - barW);
+        double barW = BarWidth(area), maxLeft = Math.Max(0, area - barW);
         return _centerFraction is double fraction
-            ? Math.Clamp(fraction * area - barW / 2, 0, overshoot)
+            ? Math.Clamp(fraction * area - barW / 2, 0, maxLeft)
             : Math.Max(0, area - barW - FloatingGap);
     }
 
@@ -630,7 +630,7 @@ public sealed class ToolOptionsDock : FrameworkElement
     /// visual-only chrome.
     /// </summary>
     protected override IEnumerator LogicalChildren
-        => new[] { (UIElement)_bar, _document }.Where(e => e != null).GetEnumerator();
+        => new[] { _bar, _document }.Where(e => e != null).GetEnumerator();
 
     protected override Size MeasureOverride(Size available)
     {

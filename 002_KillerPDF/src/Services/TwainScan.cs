@@ -197,10 +197,9 @@ internal sealed class TwainScan : IDisposable
             ? new PngBitmapEncoder()
             : new JpegBitmapEncoder { QualityLevel = 90 };
         encoder.Frames.Add(frame);
-        var outputFolder = folder;
         // A three-digit minimum gives scan-001 through scan-999, and page 1000 widens to four
         // digits.
-        var path = Path.Combine(outputFolder, $"scan-{number:000}{(grayscale ? ".png" : ".jpg")}");
+        var path = Path.Combine(folder, $"scan-{number:000}{(grayscale ? ".png" : ".jpg")}");
         AtomicFileOutput.Write(path, encoder.Save);
         return path;
     }
