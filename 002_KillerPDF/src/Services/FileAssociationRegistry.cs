@@ -165,7 +165,7 @@ static class FileAssociationRegistry
             handler!.SetValue("", "KillerPDF Explorer open");
         using var server = root.CreateSubKey(ExplorerOpenClassKey + @"\LocalServer32")!;
         // COM starts this command line when the DelegateExecute class is activated.
-        server.SetValue("", "\"" + exePath + "\" --explorer-open");
+        server.SetValue("", "\"" + exePath + "\" " + ExplorerOpenServer.Switch);
     }
 
     static void RegisterPrintVerbs(RegistryKey root, string classKey, string exePath, bool pdfOnly)

@@ -66,7 +66,7 @@ internal static class InstallPayloadOwnership
                 parent.Length > root.Length; parent = Path.GetDirectoryName(parent))
                 manifestDirectories.Add(parent);
         }
-        foreach (var auxiliary in new[] { ManifestName, PortableMarkerName, "KillerPDF.cmd" })
+        foreach (var auxiliary in new[] { ManifestName, PortableMarkerName, CommandLinePath.CommandFileName })
         {
             var path = Path.Combine(root, auxiliary);
             if (File.Exists(path)) files.Add(path);

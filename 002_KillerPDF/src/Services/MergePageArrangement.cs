@@ -39,7 +39,7 @@ internal sealed class MergePageArrangement
         before = Math.Clamp(before, 0, _pages.Count);
         if (pageCount is not { } count)
         {
-            _pages.Insert(before, new MergePage(path, -1));
+            _pages.Insert(before, new MergePage(path, MergePage.WholeFile));
             return 1;
         }
         _pages.InsertRange(before, Enumerable.Range(0, count)
@@ -57,7 +57,7 @@ internal sealed class MergePageArrangement
         // does nothing.
         if (!_counts.TryGetValue(path, out var known) || known is not null) return;
         _counts[path] = pageCount;
-        var unknown = _pages.FindIndex(page => SamePath(page.Path, path) && page.Page == -1);
+        var unknown = _pages.FindIndex(page => SamePath(page.Path, path) && page.Page == MergePage.WholeFile);
         if (unknown < 0) return;
         // The row keeps the path as it was listed, whatever casing the caller used.
         var listed = _pages[unknown].Path;
@@ -111,7 +111,7 @@ internal sealed class MergePageArrangement
                 var held = _pages[i];
                 if (!SamePath(held.Path, page.Path)) continue;
                 // A stand-in wants every row, an expanded count only its own page.
-                if (held.Page == page.Page || (page.Page == -1 && HasCount(page.Path)))
+                if (held.Page == page.Page || (page.Page == MergePage.WholeFile && HasCount(page.Path)))
                     indices.Add(i);
             }
         return [.. indices];
@@ -180,7 +180,7 @@ internal sealed class MergePageArrangement
     /// </summary>
     internal bool IsPlainOrder(IReadOnlyList<string> files) =>
         _pages.SequenceEqual(For(files.Select(path =>
-            (path, (int?)(_counts.TryGetValue(path, out var count) ? count : 0)))).Pages);
+            (path, _counts.TryGetValue(path, out var count) ? count : 0))).Pages);
 
     /// <summary>
     /// The transform taking the listing to this arrangement: the pages kept and the order
@@ -205,14 +205,14 @@ internal sealed class MergePageArrangement
         {
             // A page whose file is not in the merged list keeps nothing.
             if (!offsets.TryGetValue(Full(page.Path), out var span)) continue;
-            if (page.Page == -1) kept.AddRange(Enumerable.Range(span.Start, span.Count));
+            if (page.Page == MergePage.WholeFile) kept.AddRange(Enumerable.Range(span.Start, span.Count));
             else if (page.Page >= 0 && page.Page < span.Count) kept.Add(span.Start + page.Page);
         }
         kept = kept.Distinct().ToList();
         if (kept.Count == 0) return null;
-        var kept_ = new HashSet<int>(kept);
-        var removed = Enumerable.Range(0, total).Where(index => !kept_.Contains(index)).ToArray();
-        var survivors = Enumerable.Range(0, total).Where(kept_.Contains).ToArray();
+        var keptSet = new HashSet<int>(kept);
+        var removed = Enumerable.Range(0, total).Where(index => !keptSet.Contains(index)).ToArray();
+        var survivors = Enumerable.Range(0, total).Where(keptSet.Contains).ToArray();
         var position = new Dictionary<int, int>();
         for (var i = 0; i < survivors.Length; i++) position[survivors[i]] = i;
         // Each kept merged index is translated to its rank among the survivors, the numbering left
