@@ -90,8 +90,8 @@ internal static class PageWindowLayout
         // The factor is capped at 1, so it only ever shrinks. For example, a 432×632 frame leaves
         // 400×600; a 200×300 original gives a scale of 2; a 220×300 drawn page becomes 440×600,
         // then ×0.909 gives 400×545.5.
-        var lock_ = Math.Min(1, Math.Min(available.Width / width, available.Height / height));
-        return new Size(width * lock_, height * lock_);
+        var shrink = Math.Min(1, Math.Min(available.Width / width, available.Height / height));
+        return new Size(width * shrink, height * shrink);
     }
 
     // How far a page fitted to the frame's height, with the same margins FitPage uses, exceeds the frame's

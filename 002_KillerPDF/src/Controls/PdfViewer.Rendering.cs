@@ -17,7 +17,7 @@ namespace KillerPDF.Controls;
 /// </summary>
 internal sealed partial class PdfViewer
 {
-    private const double Margin0 = 16, Gap = 12;
+    private const double PageMargin = 16, Gap = 12;
 
     private readonly ViewportRenderQueue _queue = new();
     private readonly PdfPrimaryRenderSession _primary = new();
@@ -102,10 +102,10 @@ internal sealed partial class PdfViewer
         for (int i = 0; i < shown.Length; i++)
         {
             double pageWidth = sizes[shown[i]].Width * scale;
-            _slots[shown[i]] = new Rect(Margin0 + slots[i].Left + (width - pageWidth) / 2, Margin0 + slots[i].Top, pageWidth, slots[i].Height);
+            _slots[shown[i]] = new Rect(PageMargin + slots[i].Left + (width - pageWidth) / 2, PageMargin + slots[i].Top, pageWidth, slots[i].Height);
         }
-        _canvas.Width = (two ? 2 * width + Gap : width) + 2 * Margin0;
-        _canvas.Height = _slots.Where(slot => !slot.IsEmpty).Max(slot => slot.Bottom) + Margin0;
+        _canvas.Width = (two ? 2 * width + Gap : width) + 2 * PageMargin;
+        _canvas.Height = _slots.Where(slot => !slot.IsEmpty).Max(slot => slot.Bottom) + PageMargin;
         foreach (var page in _views.Keys.Where(page => _slots[page].IsEmpty).ToList()) Unrealize(page);
         foreach (var (page, view) in _views) Place(session, page, view);
         ViewportMoved();
@@ -115,11 +115,11 @@ internal sealed partial class PdfViewer
     /// view whole.</summary>
     private double FitZoom(FitMode fit, double widest, double height, bool two)
     {
-        double across = (_scroller.ViewportWidth - 2 * Margin0 - (two ? Gap : 0)) / ((two ? 2 : 1) * widest * 96 / 72);
+        double across = (_scroller.ViewportWidth - 2 * PageMargin - (two ? Gap : 0)) / ((two ? 2 : 1) * widest * 96 / 72);
         double zoom = fit switch
         {
             FitMode.FitWidth => across,
-            FitMode.FitPage => Math.Min(across, (_scroller.ViewportHeight - 2 * Margin0) / (height * 96 / 72)),
+            FitMode.FitPage => Math.Min(across, (_scroller.ViewportHeight - 2 * PageMargin) / (height * 96 / 72)),
             _ => 1,
         };
         return Math.Clamp(zoom, MinZoom, MaxZoom);
@@ -142,7 +142,7 @@ internal sealed partial class PdfViewer
         {
             // The first page reaching into the viewport is current; at the very end, the last one.
             int page = _scroller.ScrollableHeight > 0 && top >= _scroller.ScrollableHeight - 1 ? _slots.Count - 1
-                : Math.Max(0, _slots.FindIndex(slot => !slot.IsEmpty && slot.Bottom > top + Margin0 + 1));
+                : Math.Max(0, _slots.FindIndex(slot => !slot.IsEmpty && slot.Bottom > top + PageMargin + 1));
             if (page != session.Page)
             {
                 session.Page = page;

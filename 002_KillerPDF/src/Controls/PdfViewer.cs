@@ -141,7 +141,7 @@ internal sealed partial class PdfViewer : UserControl
         if (Active is not { } session || session.Pages.Count == 0) return;
         session.Page = Math.Clamp(page, 0, session.Pages.Count - 1);
         if (session.Mode == ViewMode.Single) Relayout();
-        if (_slots.Count > session.Page && !_slots[session.Page].IsEmpty) _scroller.ScrollToVerticalOffset(_slots[session.Page].Y - Margin0);
+        if (_slots.Count > session.Page && !_slots[session.Page].IsEmpty) _scroller.ScrollToVerticalOffset(_slots[session.Page].Y - PageMargin);
         StateChanged?.Invoke();
     }
 

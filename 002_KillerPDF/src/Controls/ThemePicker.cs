@@ -309,11 +309,11 @@ internal sealed class ThemePicker
         foreach (var dot in _accentDots)
         {
             var swatch = (Border)dot.Content;
-            bool current2 = dot.Tag is Accent a && a == current;
-            dot.IsChecked = current2;
+            bool isCurrent = dot.Tag is Accent a && a == current;
+            dot.IsChecked = isCurrent;
             // A dot shows the ring when hovered, when keyboard-focused, or when it is the current
             // choice. All others get Transparent rather than null, so the border keeps its layout.
-            swatch.BorderBrush = dot.IsMouseOver || dot.IsKeyboardFocusWithin || current2 ? ring : Brushes.Transparent;
+            swatch.BorderBrush = dot.IsMouseOver || dot.IsKeyboardFocusWithin || isCurrent ? ring : Brushes.Transparent;
             // Hover scaling is skipped for SE98. Its swatches stay flat, as they also skip the
             // resource-dictionary brush lookup.
             bool overFlat = dot.IsMouseOver && family != Theme.SE98;

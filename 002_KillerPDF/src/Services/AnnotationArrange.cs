@@ -237,11 +237,11 @@ internal static class AnnotationArrange
             // before this press.
             var previousOldEnd = Start(previous, horizontal) - shift + Length(previous, horizontal);
             // The original gap between the neighbours. It is negative when they overlap.
-            var needed = Start(current, horizontal) - previousOldEnd;
+            var originalGap = Start(current, horizontal) - previousOldEnd;
             // A negative step closes at most the existing gap, never below zero. Example: with a
             // gap of 3 and a step of -4, the shift is only -3, so the boxes touch but do not
             // overlap.
-            shift += step < 0 ? -Math.Min(-step, Math.Max(0, needed)) : step;
+            shift += step < 0 ? -Math.Min(-step, Math.Max(0, originalGap)) : step;
             boxes[ordered[position]] = Moved(current, horizontal, Start(current, horizontal) + shift);
         }
 

@@ -15,10 +15,10 @@ internal static class ComparisonGeometry
         double rightHeight,
         int rightRotation)
     {
-        (var left_width, var left_height) = Displayed(leftWidth, leftHeight, leftRotation);
-        (var right_width, var right_height) = Displayed(rightWidth, rightHeight, rightRotation);
-        return Math.Abs(left_width - right_width) <= TolerancePoints
-            && Math.Abs(left_height - right_height) <= TolerancePoints;
+        (var leftShownWidth, var leftShownHeight) = Displayed(leftWidth, leftHeight, leftRotation);
+        (var rightShownWidth, var rightShownHeight) = Displayed(rightWidth, rightHeight, rightRotation);
+        return Math.Abs(leftShownWidth - rightShownWidth) <= TolerancePoints
+            && Math.Abs(leftShownHeight - rightShownHeight) <= TolerancePoints;
     }
 
     private static (double Width, double Height) Displayed(

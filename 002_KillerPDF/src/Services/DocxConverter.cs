@@ -91,8 +91,8 @@ internal static class DocxConverter
                     case "rFonts":
                         // The theme and the fixed name can both appear; the theme wins.
                         string? ascii = Attr(e, "ascii") ?? Attr(e, "hAnsi");
-                        string? theme0 = Attr(e, "asciiTheme") ?? Attr(e, "hAnsiTheme");
-                        if (theme0 != null) ascii = theme0.StartsWith("major", StringComparison.OrdinalIgnoreCase) ? theme.MajorFont : theme.MinorFont;
+                        string? themeFont = Attr(e, "asciiTheme") ?? Attr(e, "hAnsiTheme");
+                        if (themeFont != null) ascii = themeFont.StartsWith("major", StringComparison.OrdinalIgnoreCase) ? theme.MajorFont : theme.MinorFont;
                         if (!string.IsNullOrWhiteSpace(ascii)) Font = ascii;
                         break;
                     case "sz":

@@ -48,12 +48,12 @@ internal static class FieldZMark
         // The minimum is applied first and the quarter cap last, so in very short areas the cap
         // wins.
         bar = Math.Min(Math.Max(bar, MinBarPoints * scale), height / 4);
-        double squared = bar * DiagonalPerBar;
-        double innerLeft = squared, rise = height - 2 * bar;
+        double diagonal = bar * DiagonalPerBar;
+        double innerLeft = diagonal, rise = height - 2 * bar;
         // Fixed-point iteration: the horizontal offset of the diagonal depends on its own slope;
         // eight passes settle it, capped at half the width.
         for (int pass = 0; pass < 8; pass++)
-            innerLeft = Math.Min(width / 2, squared * Math.Sqrt(rise * rise
+            innerLeft = Math.Min(width / 2, diagonal * Math.Sqrt(rise * rise
                 + (width - innerLeft) * (width - innerLeft)) / rise);
         Point topLeft = new(left, y);
         return

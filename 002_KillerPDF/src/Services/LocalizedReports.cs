@@ -414,9 +414,9 @@ internal static class LocalizedReports
         if (code.StartsWith("Conformance.PdfUa1.", StringComparison.Ordinal))
             return "Str_Rep_Pre_Conformance_PdfUa1";
         if (code.StartsWith("Structural.", StringComparison.Ordinal))
-            return Enum.TryParse<PdfDiagnosticCode>(code["Structural.".Length..], out var offset)
-                && Enum.IsDefined(offset)
-                    ? "Str_Rep_Pre_Structural_" + offset : null;
+            return Enum.TryParse<PdfDiagnosticCode>(code["Structural.".Length..], out var structuralCode)
+                && Enum.IsDefined(structuralCode)
+                    ? "Str_Rep_Pre_Structural_" + structuralCode : null;
         // Only codes listed in KnownPreflightCodes map to a resource key, with dots replaced by
         // underscores, for example "OutputIntent.Missing" becomes
         // "Str_Rep_Pre_OutputIntent_Missing". Any other code returns null so the caller can fall

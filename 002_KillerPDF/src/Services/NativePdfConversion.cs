@@ -103,10 +103,10 @@ internal static class NativePdfConversion
         string heading)
     {
         // A heading the default family covers yields an empty list, so no fallback is named.
-        string sheet = FontCoverage.PickFamily(defaultFamily, heading);
-        return string.Equals(sheet, defaultFamily, StringComparison.OrdinalIgnoreCase)
+        string headingFamily = FontCoverage.PickFamily(defaultFamily, heading);
+        return string.Equals(headingFamily, defaultFamily, StringComparison.OrdinalIgnoreCase)
             ? []
-            : [new EpubFontFamily(sheet, false)];
+            : [new EpubFontFamily(headingFamily, false)];
     }
 
     /// <summary>

@@ -535,11 +535,11 @@ internal sealed class OfficeFlowLayout
             }
             var end = index + 1;
             while (end < atoms.Count && atoms[end].Glue && atoms[end].Kind is AtomKind.Text or AtomKind.Picture) end++;
-            double width2 = 0;
-            for (var i = index; i < end; i++) width2 += atoms[i].Width;
+            double groupWidth = 0;
+            for (var i = index; i < end; i++) groupWidth += atoms[i].Width;
             // A pending center or right tab blocks wrapping, so the tabbed text stays on its line.
-            if (x + width2 > usableRight + 0.01 && HasContent() && pending is null) Finish(false, false);
-            else if (x + width2 > usableRight + 0.01 && !HasContent() && end - index >= 1 && SplitGroup(atoms, index, end))
+            if (x + groupWidth > usableRight + 0.01 && HasContent() && pending is null) Finish(false, false);
+            else if (x + groupWidth > usableRight + 0.01 && !HasContent() && end - index >= 1 && SplitGroup(atoms, index, end))
                 { }
             else
             {
@@ -681,13 +681,13 @@ internal sealed class OfficeFlowLayout
             var font = _fonts.Primary(style);
             // A leader character the font lacks is left out instead of drawn as a missing glyph.
             if (font.GetGlyphId(leader) == 0) continue;
-            var width2 = OfficeFonts.Width(text, font, style.DrawSize);
-            if (width2 <= 0) continue;
+            var glyphWidth = OfficeFonts.Width(text, font, style.DrawSize);
+            if (glyphWidth <= 0) continue;
             // The leader count leaves room for one glyph, and the run is placed so half a glyph
             // remains before the stop. For example, with a run from 100 to 200 and a glyph width
             // of 5, there are 19 glyphs starting at 102.5.
-            var count = (int)Math.Floor((to - from - width2) / width2);
-            if (count > 0) rendered.Add(new OfficeTextOp(to - width2 * (count + 0.5), baseline, new string(leader, count), font, style.DrawSize, style.Color));
+            var count = (int)Math.Floor((to - from - glyphWidth) / glyphWidth);
+            if (count > 0) rendered.Add(new OfficeTextOp(to - glyphWidth * (count + 0.5), baseline, new string(leader, count), font, style.DrawSize, style.Color));
         }
 
         for (var index = 0; index < line.Items.Count;)

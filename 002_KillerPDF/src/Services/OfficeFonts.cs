@@ -225,14 +225,14 @@ internal sealed class OfficeFonts
         double ascent = font.Ascender;
         double descent = -font.Descender;
         double gap = 0;
-        if (TryReadHorizontalHeader(font.FontData.Span, out var typoAscent, out var typoDescent, out var typoGap) &&
-            typoAscent > 0)
+        if (TryReadHorizontalHeader(font.FontData.Span, out var hheaAscent, out var hheaDescent, out var hheaGap) &&
+            hheaAscent > 0)
         {
-            ascent = typoAscent;
+            ascent = hheaAscent;
             // hhea descender is usually negative; both signs are accepted as a positive distance.
-            descent = Math.Abs((int)typoDescent);
+            descent = Math.Abs((int)hheaDescent);
             // A negative line gap is treated as no gap.
-            gap = Math.Max(0, (int)typoGap);
+            gap = Math.Max(0, (int)hheaGap);
         }
 
         if (ascent <= 0)

@@ -214,13 +214,13 @@ namespace KillerPDF.Services
             FileInfo? file;
             // The write time and length are taken before the read. A length of -1 can never equal
             // the bytes read, so a failed stat skips registration.
-            long forgedAt = 0;
-            long forgedLength = -1;
+            long lastWriteTicks = 0;
+            long fileLength = -1;
             try
             {
                 file = new FileInfo(path);
-                forgedAt = file.LastWriteTimeUtc.Ticks;
-                forgedLength = file.Length;
+                lastWriteTicks = file.LastWriteTimeUtc.Ticks;
+                fileLength = file.Length;
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -236,19 +236,19 @@ namespace KillerPDF.Services
             if (file is not null
                 && document._parsedDocument is { } parsed
                 && parsed.CanReadPageContent
-                && forgedLength == data.LongLength)
+                && fileLength == data.LongLength)
             {
                 try
                 {
                     file.Refresh();
                     if (file.Exists
-                        && file.Length == forgedLength
-                        && file.LastWriteTimeUtc.Ticks == forgedAt)
+                        && file.Length == fileLength
+                        && file.LastWriteTimeUtc.Ticks == lastWriteTicks)
                     {
                         PdfPageRenderSession.RegisterDocument(
                             file.FullName,
-                            forgedAt,
-                            forgedLength,
+                            lastWriteTicks,
+                            fileLength,
                             document,
                             parsed,
                             document._key);

@@ -14,10 +14,10 @@ internal static class PrintJobTicket
         Settings settings, int copies, bool fromDriverDialog,
         bool documentDuplex = false)
     {
-        System.Printing.PrintTicket ticket1 = ApplyLayout(ticket, settings, copies, fromDriverDialog, documentDuplex);
+        System.Printing.PrintTicket laidOut = ApplyLayout(ticket, settings, copies, fromDriverDialog, documentDuplex);
         // Colour management is stripped last, after layout, because ApplyLayout may return a new
         // ticket built from rewritten XML.
-        return settings.AppManagesColor ? WithoutDriverColorManagement(ticket1) : ticket1;
+        return settings.AppManagesColor ? WithoutDriverColorManagement(laidOut) : laidOut;
     }
 
     /// <summary>A copy of the ticket that asks the driver for no colour management

@@ -47,14 +47,14 @@ internal static class TextReplacePlanner
     internal static string ReplaceAt(string text, IReadOnlyList<int> starts,
         int findLength, string replace)
     {
-        var out_ = new StringBuilder(text.Length);
+        var output = new StringBuilder(text.Length);
         var prev = 0;
         foreach (var s in starts)
         {
-            out_.Append(text, prev, s - prev).Append(replace);
+            output.Append(text, prev, s - prev).Append(replace);
             prev = s + findLength;
         }
-        return out_.Append(text, prev, text.Length - prev).ToString();
+        return output.Append(text, prev, text.Length - prev).ToString();
     }
 
     internal static IReadOnlyList<MatchSpan> FindSpans(string text, string find,
@@ -213,14 +213,14 @@ internal static class TextReplacePlanner
             {
                 // This is the unfolded index into the joined line text, so it can index wordOf and
                 // renderOf directly.
-                var foldedStart = span.Start;
+                var start = span.Start;
                 // With onlyStart set, only a match whose first character maps to that source
                 // position is kept, and at most one per line.
-                if (onlyStart is { } wanted && (renderOf[foldedStart] != wanted
+                if (onlyStart is { } wanted && (renderOf[start] != wanted
                     || runSpans.Count != 0))
                     continue;
                 var bound = Rect.Empty;
-                foreach (var word in wordOf.Skip(foldedStart).Take(span.Length).Where(i => i >= 0).Distinct())
+                foreach (var word in wordOf.Skip(start).Take(span.Length).Where(i => i >= 0).Distinct())
                     bound.Union(words[word].Bounds);
                 // A match over only joining spaces has an empty bound and is dropped; includeMatch
                 // can veto any match by its area.

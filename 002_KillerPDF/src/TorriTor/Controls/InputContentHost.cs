@@ -38,16 +38,16 @@ public sealed class InputContentHost : ScrollViewer
     /// Without a compact padding the declared padding stands. With one, the compact value
     /// is used, and whichever side of the declared padding exceeds the other keeps that
     /// excess on top of the compact value.
-    private static object Compact(Thickness? compact, Thickness field)
+    private static object Compact(Thickness? compact, Thickness declared)
     {
         // For example, declared 12,0,4,0 with compact 2,2,2,2 gives 10,2,2,2: the left side keeps
         // its 8 extra. Top and bottom come from the compact value alone.
         return compact is { } slot
             ? new Thickness(
-                slot.Left + Math.Max(0, field.Left - field.Right),
+                slot.Left + Math.Max(0, declared.Left - declared.Right),
                 slot.Top,
-                slot.Right + Math.Max(0, field.Right - field.Left),
+                slot.Right + Math.Max(0, declared.Right - declared.Left),
                 slot.Bottom)
-            : field;
+            : declared;
     }
 }

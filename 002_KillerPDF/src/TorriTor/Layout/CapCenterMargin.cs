@@ -20,14 +20,14 @@ public sealed class CapCenterMargin : IMultiValueConverter
 
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        var unset = ParseMargin(parameter as string);
+        var margin = ParseMargin(parameter as string);
         if (values.Length < 2 || values[0] is not FontFamily family || values[1] is not double size)
-            return unset;
-        double ceiled = Offset(family, size);
+            return margin;
+        double offset = Offset(family, size);
         // Lift rounds the offset up to a whole pixel, with a 0.05 tolerance: 1.04 becomes 2, but
         // 1.03 becomes 1.
-        double shift = _sign < 0 ? -Math.Ceiling(ceiled - 0.05) : ceiled;
-        return new Thickness(unset.Left, unset.Top + shift, unset.Right, unset.Bottom - shift);
+        double shift = _sign < 0 ? -Math.Ceiling(offset - 0.05) : offset;
+        return new Thickness(margin.Left, margin.Top + shift, margin.Right, margin.Bottom - shift);
     }
 
     /// Ink center minus line center of a capital "H" in the given family and size,
