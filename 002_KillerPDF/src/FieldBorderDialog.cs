@@ -138,8 +138,8 @@ internal sealed class FieldBorderDialog : Window
         stack.Children.Add(pair);
         stack.Children.Add(UiKit.GroupLabel(L("Str_FieldBorder_Style")));
         _style = new ComboBox { Margin = new Thickness(0, 3, 0, 12) };
-        if (owner.TryFindResource("DarkComboBox") is Style comboStyle2)
-            _style.Style = comboStyle2;
+        if (owner.TryFindResource("DarkComboBox") is Style darkCombo)
+            _style.Style = darkCombo;
         foreach (var (s, key) in Styles)
             _style.Items.Add(new StyleChoice(L(key), s));
         _style.SelectedIndex = visible
@@ -170,18 +170,18 @@ internal sealed class FieldBorderDialog : Window
     private void UpdatePreview()
     {
         double width = BorderWidth;
-        bool hasBorder = width <= 0;
-        _swatchButton.IsEnabled = !hasBorder;
-        _style.IsEnabled = !hasBorder;
-        _swatch.Opacity = hasBorder ? 0.4 : 1;
+        bool noBorder = width <= 0;
+        _swatchButton.IsEnabled = !noBorder;
+        _style.IsEnabled = !noBorder;
+        _swatch.Opacity = noBorder ? 0.4 : 1;
         _preview.Children.Clear();
         _preview.Children.Add(new Border
         {
             Background = new SolidColorBrush(_fill),
             BorderBrush = UiKit.Brush("CardBorderBrush", null),
-            BorderThickness = new Thickness(hasBorder ? 1 : 0),
+            BorderThickness = new Thickness(noBorder ? 1 : 0),
         });
-        if (hasBorder)
+        if (noBorder)
             return;
 
         double points = Math.Max(1, width * 96.0 / 72.0);

@@ -70,11 +70,11 @@ internal sealed class MeasureScaleDialog : Window
         var familyUnit = current != null && MeasurementUnits.CanConvert(current.UnitSymbol)
             ? current.UnitSymbol : unit;
         var family = MeasurementUnits.Find(familyUnit).Metric ? "cm" : "in";
-        var realText = current != null && MeasurementUnits.CanConvert(current.UnitSymbol)
+        var realLength = current != null && MeasurementUnits.CanConvert(current.UnitSymbol)
             ? MeasurementUnits.ConvertScale(current.UnitsPerPoint, current.UnitSymbol, familyUnit)
                   * 72d * MeasurementUnits.Find(family).Inches
             : MeasurementUnits.Find(family).Inches / MeasurementUnits.Find(familyUnit).Inches;
-        previous ??= new DialogState(linePoints != null, "1", family, Number(realText, culture), familyUnit,
+        previous ??= new DialogState(linePoints != null, "1", family, Number(realLength, culture), familyUnit,
             current?.Precision ?? MeasurementUnits.DefaultPrecision(familyUnit), false, true);
 
         var panel = new StackPanel { Margin = new Thickness(20, 6, 20, 16) };
@@ -90,7 +90,7 @@ internal sealed class MeasureScaleDialog : Window
         };
         _paperLength = LengthField(previous.PaperLength);
         _paperUnit = UnitCombo(previous.PaperUnit);
-        _realLength = LengthField(previous.Calibrate ? Number(realText, culture) : previous.RealLength);
+        _realLength = LengthField(previous.Calibrate ? Number(realLength, culture) : previous.RealLength);
         _realUnit = UnitCombo(previous.Calibrate ? familyUnit : previous.RealUnit);
         ratioRow.Children.Add(_paperLength);
         ratioRow.Children.Add(_paperUnit);

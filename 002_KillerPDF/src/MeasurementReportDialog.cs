@@ -120,19 +120,19 @@ internal sealed class MeasurementReportDialog : Window
         {
             if (column == 0)
                 table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var done = new TextBlock
+            var cell = new TextBlock
             {
                 Text = text,
                 FontSize = 12,
                 FontWeight = weight ?? FontWeights.Normal,
                 Margin = margin ?? new Thickness(0, 2, column < 2 ? 28 : 0, 2)
             };
-            done.SetResourceReference(TextBlock.FontFamilyProperty, "UiFont");
-            done.SetResourceReference(TextBlock.ForegroundProperty, brush);
-            Grid.SetRow(done, table.RowDefinitions.Count - 1);
-            Grid.SetColumn(done, column);
-            Grid.SetColumnSpan(done, span);
-            table.Children.Add(done);
+            cell.SetResourceReference(TextBlock.FontFamilyProperty, "UiFont");
+            cell.SetResourceReference(TextBlock.ForegroundProperty, brush);
+            Grid.SetRow(cell, table.RowDefinitions.Count - 1);
+            Grid.SetColumn(cell, column);
+            Grid.SetColumnSpan(cell, span);
+            table.Children.Add(cell);
         }
     }
 

@@ -77,10 +77,10 @@ internal static class ShortcutRowText
         return string.Join(" / ", caps.Select(c => CapKeys(remap.Effective(c))));
       edits.Add((start, CapKeys(cap).Length, CapKeys(remap.Effective(cap))));
     }
-    var sb = keys;
+    var row = keys;
     foreach (var (start, length, text) in edits.OrderByDescending(edit => edit.Start))
-      sb = sb[..start] + text + sb[(start + length)..];
-    return sb;
+      row = row[..start] + text + row[(start + length)..];
+    return row;
   }
 
   private static int IndexOfKey(string keys, string key)

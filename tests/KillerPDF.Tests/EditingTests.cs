@@ -84,8 +84,8 @@ public class EditingTests
         damaged[damaged.AsSpan().LastIndexOf("startxref"u8) + "startxref\n".Length] = (byte)'9';
         var document = PdfDocument.OpenWithCompatibilityRecovery(damaged);
         Assert.True(document.CrossReferences.TryGetTrailerValue(new PdfName("Root"u8), out var root));
-        var pages = (PdfDictionary)document.Resolve((PdfIndirectReference)root);
-        var kids = (PdfArray)((PdfDictionary)document.Resolve((PdfIndirectReference)pages[new PdfName("Pages"u8)]))[new PdfName("Kids"u8)];
+        var catalog = (PdfDictionary)document.Resolve((PdfIndirectReference)root);
+        var kids = (PdfArray)((PdfDictionary)document.Resolve((PdfIndirectReference)catalog[new PdfName("Pages"u8)]))[new PdfName("Kids"u8)];
         var page = (PdfIndirectReference)kids[0];
         var entries = ((PdfDictionary)document.Resolve(page)).Append(new(new PdfName("Rotate"u8), new PdfInteger(180)));
         byte[] updated = new PdfIncrementalUpdateBuilder(document).ReplaceObject(page.ObjectNumber, new PdfDictionary(entries)).Build();

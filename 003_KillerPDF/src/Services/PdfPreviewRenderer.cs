@@ -23,13 +23,13 @@ internal enum PdfRenderDiagnosticKind { Information, Recovery, Degraded, Omitted
 /// </summary>
 internal sealed class PdfPreviewRenderer
 {
-    private readonly PdfPageRenderer? _pages;
+    private readonly PdfPageRenderer? _renderer;
 
     private PdfPreviewRenderer(PdfDocument? document, bool isProtected)
     {
         IsProtected = isProtected;
         if (document is null) return;
-        _pages = new PdfPageRenderer(document);
+        _renderer = new PdfPageRenderer(document);
         // Sizes are as the page is seen: PDFium draws a page turned by its /Rotate.
         Pages = [.. PdfPageInformation.Read(document).Select(page => page.Rotation is 90 or 270
             ? (page.Height * page.UserUnit, page.Width * page.UserUnit)
@@ -69,7 +69,7 @@ internal sealed class PdfPreviewRenderer
     /// </summary>
     internal (PdfRenderedFrame Frame, bool Complete) Render(int pageIndex, int width, int height, CancellationToken cancellationToken)
     {
-        var frame = (_pages ?? throw new InvalidOperationException("The file has no pages to render."))
+        var frame = (_renderer ?? throw new InvalidOperationException("The file has no pages to render."))
             .Render(pageIndex, new PdfRenderOptions(width, height), cancellationToken);
         return (frame, !PdfRenderCompleteness.Classify(frame.Diagnostics).Any(item => item.BlocksPublication));
     }
