@@ -139,7 +139,7 @@ internal static class CommandSearch
     // Scoring: 325 base, minus 6 per skipped character, plus 12 times the current contiguous run,
     // plus 25 when a letter opens a word. "grsc" in "greyscale" gives 325+12-12+12 = 337.
     if (token.Length < 2) return NoMatch; // a single letter is a prefix test
-    int best = -1;
+    int best = NoMatch;
     for (int start = 0; start < text.Length; start++)
     {
       if (text[start] != token[0]) continue;

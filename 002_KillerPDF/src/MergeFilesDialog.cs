@@ -779,8 +779,7 @@ internal sealed class MergeFilesDialog : Window
         foreach (var path in _files.Paths.Skip(before))
         {
             if (!_arranged.Add(path)) { continue; }
-            var count = _arrangement.InsertFile(path, null, at + inserted);
-            inserted += count;
+            inserted += _arrangement.InsertFile(path, null, at + inserted);
             if (_loadStarted) { Queue(path); }
         }
         Refresh(_files.Paths.Count > before ? before : _list.SelectedIndex);

@@ -51,7 +51,7 @@ namespace KillerPDF
             _everyPage = Choose("Str_Split_EveryPage", radio);
             _everyN = Choose("Str_Split_EveryN", radio, _every);
 
-            (contiguous ? _range : (RadioButton)_list).IsChecked = true;
+            (contiguous ? _range : _list).IsChecked = true;
             var choices = new StackPanel { Margin = new Thickness(12, 4, 12, 12) };
             foreach (var choice in new[] { _range, _list, _everyPage, _everyN })
             {

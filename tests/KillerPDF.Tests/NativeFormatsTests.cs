@@ -134,7 +134,7 @@ public class NativeFormatsTests
         var notices = new List<DjvuDiagnostic>();
         byte[] pdf = DjvuDocument.OpenOwned(file, default).ConvertToPdf(new DjvuPdfConversionOptions(), notices, default);
         var pages = PdfPageInformation.Read(PdfDocument.Open(pdf));
-        Assert.Equal([(612.0, 792.0), (216.0, 432.0)], pages.Select(page => ((double)page.Width, (double)page.Height)));
+        Assert.Equal([(612.0, 792.0), (216.0, 432.0)], pages.Select(page => (page.Width, page.Height)));
         Assert.Equal(["PageNotConverted", "TextNotConverted", "PageNotConverted", "TextNotConverted"], notices.Select(notice => notice.Code));
 
         Assert.Throws<InvalidDataException>(() => DjvuDocument.OpenOwned([.. "AT&T"u8, .. Chunk("FORM", "DJVM"u8.ToArray(), Chunk("DIRM", [0x81, 0, 2]))], default));

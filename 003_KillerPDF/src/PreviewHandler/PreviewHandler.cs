@@ -189,7 +189,7 @@ internal static class PreviewStrings
     /// <summary>
     /// For example, Retry (8) reads PageProblems[Language][1].
     /// </summary>
-    internal static string Get(Key key) => key < Key.Incomplete ? Current[(int)key] : PageProblems[Language][(int)key - 7];
+    internal static string Get(Key key) => key < Key.Incomplete ? Current[(int)key] : PageProblems[Language][(int)key - (int)Key.Incomplete];
 
     internal static string Resolve(CultureInfo culture)
     {

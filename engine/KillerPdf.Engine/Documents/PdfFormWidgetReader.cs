@@ -66,7 +66,7 @@ public sealed class PdfFormWidgetReader(PdfDocument document)
             yield return new(string.Join('.', names), maximum, index, rect.Left, rect.Bottom, rect.Right, rect.Top)
             {
                 FieldType = type,
-                Comb = type == "Tx" && ((flags ?? 0) & (1 << 24)) != 0,
+                Comb = type == "Tx" && ((flags ?? 0) & FormWriter.Comb) != 0,
                 ObjectNumber = number,
                 DefaultAppearance = appearance,
                 BorderStyle = (_pages.Deref(border?.Get("S")) as PdfName)?.ValueAsLatin1(),
@@ -147,7 +147,7 @@ public static class PdfFormDataExporter
                     continue;
                 }
                 // Push buttons (flag bit 17) and signatures hold no value.
-                if (type is "Sig" || type is "Btn" && (flags & 1 << 16) != 0) continue;
+                if (type is "Sig" || type is "Btn" && (flags & FormWriter.PushButton) != 0) continue;
                 fields.Add(new(name, Value(Deref(field.Get("V")))));
             }
         }
