@@ -36,7 +36,7 @@ public class DocumentReportsTests
         made.Save(bytes, false);
         var document = PdfDocument.Open(bytes.ToArray());
         int number = layer.Reference!.ObjectNumber;
-        var english = XDocument.Load(Path.Combine(ResourceDictionaryTests.RepoRoot(), "002_KillerPDF", "Strings", "en-US.xaml")).Root!.Elements()
+        var english = XDocument.Load(Path.Combine(ResourceDictionaryTests.RepoRoot(), "KillerPDF", "Strings", "en-US.xaml")).Root!.Elements()
             .ToDictionary(e => (string)e.Attribute(XName.Get("Key", "http://schemas.microsoft.com/winfx/2006/xaml"))!, e => e.Value);
         string Loc(string key) => english[key];
 

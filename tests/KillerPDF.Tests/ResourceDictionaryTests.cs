@@ -10,7 +10,7 @@ namespace KillerPDF.Tests;
 public class ResourceDictionaryTests
 {
     private static readonly XNamespace Xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
-    private static readonly string App = Path.Combine(RepoRoot(), "002_KillerPDF");
+    private static readonly string App = Path.Combine(RepoRoot(), "KillerPDF");
 
     [Fact]
     public void EveryStringKeyTheCodeNamesHasAnEnglishText()
@@ -20,8 +20,8 @@ public class ResourceDictionaryTests
         // Keys composed from enum member names: (file, enum, prefix).
         (string Source, string Enum, string Prefix)[] composed =
         [
-            ("002_KillerPDF/src/Services/ShellServices.cs", "Theme", "Str_Theme_"),
-            ("002_KillerPDF/src/Services/Accent.cs", "Accent", "Str_Color_"),
+            ("KillerPDF/src/Services/ShellServices.cs", "Theme", "Str_Theme_"),
+            ("KillerPDF/src/Services/Accent.cs", "Accent", "Str_Color_"),
             ("engine/KillerPdf.Engine/Diagnostics/PdfDiagnosticSeverity.cs", "PdfDiagnosticSeverity", "Str_Rep_Severity_"),
             ("engine/KillerPdf.Engine/Diagnostics/PdfDiagnosticSeverity.cs", "PdfDiagnosticCode", "Str_Rep_Pre_Structural_"),
             ("engine/KillerPdf.Engine/Diagnostics/PdfAccessibilityReport.cs", "PdfAccessibilityFindingCode", "Str_Rep_A11y_"),
@@ -65,8 +65,7 @@ public class ResourceDictionaryTests
     }
 
     private static IEnumerable<string> Sources() =>
-        new[] { Path.Combine(App, "src"), Path.Combine(RepoRoot(), "001_TorriTorAccessibility", "src") }
-            .SelectMany(dir => Directory.EnumerateFiles(dir, "*.cs", SearchOption.AllDirectories))
+        Directory.EnumerateFiles(Path.Combine(App, "src"), "*.cs", SearchOption.AllDirectories)
             .Select(File.ReadAllText);
 
     /// <summary>The member names of an enum declared in the source, its comments left out.</summary>
