@@ -377,7 +377,7 @@ internal sealed class AccessibilityReviewDialog : Window
         _busy = true; UpdateButtons();
         try {
             byte[] updated = await Task.Run(() => {
-                var document = PdfDocument.Open(source);
+                var document = AccessibilityReviewSource.Open(source, _protection);
                 PdfAccessibilityRepairResult repaired;
                 switch (finding.Code) {
                     case PdfAccessibilityFindingCode.MissingDocumentLanguage:
