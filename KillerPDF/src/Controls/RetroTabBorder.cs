@@ -226,9 +226,6 @@ public sealed class RetroTabBorder : Border
             return;
         }
 
-        // Flip vertically so the rows below are laid out from the bottom edge up.
-        dc.PushTransform(new MatrixTransform(1, 0, 0, -1, 0, h));
-
         Brush light = TryFindResource("BevelLightBrush") as Brush ?? Brushes.White;
         Brush dark = TryFindResource("BevelDarkBrush") as Brush ?? Brushes.Gray;
         Brush darkOuter = TryFindResource("BevelOuterDarkBrush") as Brush ?? Brushes.Black;
@@ -248,7 +245,5 @@ public sealed class RetroTabBorder : Border
         Row(dc, dark, 2, h - 2, w - 4);
         Row(dc, darkOuter, 2, h - 1, w - 4);
         Row(dc, darkOuter, w - 2, h - 2);
-
-        dc.Pop();
     }
 }
