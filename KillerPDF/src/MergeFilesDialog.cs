@@ -650,7 +650,8 @@ internal sealed class MergeFilesDialog : Window
     private void OnPageCount(string path, int count)
     {
         if (_arrangement.HasCount(path)) { return; }
-        var selected = SelectedTiles().Select(index => _arrangement.Pages[index]).ToArray();
+        // The hidden tiles of file view are not rebuilt as files go, so their picks count only in page view.
+        MergePage[] selected = _showingPages ? SelectedTiles().Select(index => _arrangement.Pages[index]).ToArray() : [];
         _arrangement.ExpandFile(path, count);
         if (!_showingPages)
         {
