@@ -129,18 +129,15 @@ internal sealed class ScanTextReviewDialog : Window
     {
         var root = new FrameworkElementFactory(typeof(Grid));
         root.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 3, 2, 3));
-        var check = new FrameworkElementFactory(typeof(ColumnDefinition));
-        check.SetValue(ColumnDefinition.WidthProperty, new GridLength(28));
-        var scan = new FrameworkElementFactory(typeof(ColumnDefinition));
-        scan.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        var available = new FrameworkElementFactory(typeof(ColumnDefinition));
-        available.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        var typing = new FrameworkElementFactory(typeof(ColumnDefinition));
-        typing.SetValue(ColumnDefinition.WidthProperty, new GridLength(TypedWidth));
-        root.AppendChild(check);
-        root.AppendChild(scan);
-        root.AppendChild(available);
-        root.AppendChild(typing);
+        // A template makes only elements, not column definitions: each row's grid gets its
+        // columns (check, scan, available text, typing) when it loads.
+        root.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
+        {
+            var grid = (Grid)sender;
+            if (grid.ColumnDefinitions.Count > 0) return;
+            foreach (var width in new[] { new GridLength(28), new GridLength(1, GridUnitType.Star), new GridLength(1, GridUnitType.Star), new GridLength(TypedWidth) })
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
+        }));
 
         var useText = new FrameworkElementFactory(typeof(CheckBox));
         useText.SetValue(Control.TemplateProperty, UiKit.CheckBox("").Template);
