@@ -158,8 +158,8 @@ public sealed class ProofProfileLibrary
         if (preset.PrinterProfileSha256 is null) return new ProofProfileResolution(preset.ResolveProfile(null), ProofProfileResolutionKind.NotSelected);
         byte[] bytes;
         // FileMode.Open means a library that was never created surfaces as FileNotFoundException
-        // and resolves as Missing. Checking the stored digest is not needed to rule out path
-        // input: a mismatched digest is reported as Changed below.
+        // and resolves as Missing. The digest names no other file: a preset holds 64 hex digits
+        // or none (PdfProofPreset refuses anything else, so FromJson throws FormatException).
         try { using (ProofLibraryGate.Open(GatePath, FileMode.Open)) bytes = ReadBoundedFile(Path.Combine(_directory, preset.PrinterProfileSha256 + ".icc"), 33_554_432); }
         catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) { return new ProofProfileResolution(preset.ResolveProfile(null), ProofProfileResolutionKind.Missing); }
         catch (FormatException) { return new ProofProfileResolution(preset.ResolveProfile(null), ProofProfileResolutionKind.Invalid); }
@@ -282,8 +282,10 @@ public sealed class ProofProfileLibrary
 
     /// <summary>
     /// Loads the working CMYK profile for a render, or null when none is chosen. Any reason it
-    /// cannot be used — the profile deleted or unreadable, not a CMYK profile any more, damaged
-    /// choice — yields null: the render must still produce its output.
+    /// cannot be used — the profile deleted or damaged, not a CMYK profile any more, damaged
+    /// choice — yields null: the render must still produce its output. A locked or denied file
+    /// throws IOException or UnauthorizedAccessException, so WorkingCmykProfiles.Current renders
+    /// without it and asks again next time instead of keeping null.
     /// </summary>
     public PdfColorProfile? ResolveWorkingCmykProfile()
     {
